@@ -1,0 +1,12 @@
+using System;
+
+namespace Synevan.Data
+{
+    public class HasSafetyAttribute : Attribute
+    {
+        public HasSafetyAttribute()
+        {
+
+        }
+    }
+}

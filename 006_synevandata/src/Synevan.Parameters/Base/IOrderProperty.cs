@@ -1,0 +1,7 @@
+namespace Synevan.Parameters
+{
+    public interface IOrderProperty
+    {
+        int Order { get; set; }
+    }
+}

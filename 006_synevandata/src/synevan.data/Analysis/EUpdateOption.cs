@@ -1,0 +1,14 @@
+using Synevan.Localize;
+
+namespace Synevan.Data
+{
+    public enum EUpdateOption
+	{
+        [LocalizedDescription("Enm_Default", "")]
+        Default = 1,
+        [LocalizedDescription("Enm_Auto", "")]
+        Auto = 2,
+        [LocalizedDescription("Enm_User", "")]
+        User = 3,
+    }
+}

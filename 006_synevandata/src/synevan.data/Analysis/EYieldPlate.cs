@@ -1,0 +1,12 @@
+using Synevan.Localize;
+
+namespace Synevan.Data
+{
+    public enum EYieldPlate
+	{
+        [LocalizedDescription("Enm_Square", "")]
+        Square = 0,
+        [LocalizedDescription("Enm_Diamond", "")]
+        Diamond = 1,
+	}
+}

@@ -1,0 +1,79 @@
+namespace Synevan.Data
+{
+    using Synevan.Localize;
+    using Synevan.Shared;
+    using Synevan.Shared.Attributes;
+
+    /// <summary>
+    /// Enumeration of all possible analysis types.
+    /// </summary>
+    public enum EAnalysisType
+    {
+		/// <summary>Input analysis.</summary>
+        [LocalizedDescription("Enm_Mesh")]
+        [FromStage(EFromStage.Source)]
+        [Application("WelviRel", "SynevanG3")]
+        Mesh,
+
+		/// <summary>Groundwater flow analysis.</summary>
+        [LocalizedDescription("Enm_Seepage")]
+        [FromStage(EFromStage.User)]
+        [Application("WelviRel")]
+        Flow,
+
+		/// <summary>Initial stress analysis.</summary>
+        [LocalizedDescription("Enm_InitialStress")]
+        [FromStage(EFromStage.Source)]
+        [HasSafety]
+        [Application("WelviRel", "SynevanG3")]
+        K0,
+
+		/// <summary>Elastic analysis.</summary>
+        [LocalizedDescription("Enm_Elastic")]
+        [FromStage(EFromStage.Both)]
+        [Application("WelviRel", "SynevanG3")]
+        Elastic,
+
+		/// <summary>Limit analysis.</summary>
+        [LocalizedDescription("Enm_LimitAnalysis")]
+        [FromStage(EFromStage.User)]
+        [HasSafety]
+        [Application("WelviRel", "SynevanG3")]
+        LimitAnalysis,
+
+		/// <summary>Strength reduction analysis.</summary>
+        [LocalizedDescription("Enm_StrengthReduction")]
+        [FromStage(EFromStage.User)]
+        [HasSafety]
+        [Application("WelviRel", "SynevanG3")]
+        StrengthReduction,
+
+		/// <summary>Elastic-plastic analysis.</summary>
+        [LocalizedDescription("Enm_Elastoplastic")]
+        [FromStage(EFromStage.Both)]
+        [Application("WelviRel", "SynevanG3")]
+        [HasSafety]
+        Elastoplastic,
+
+		/// <summary>Follow-up elastic-plastic analysis.</summary>
+        [LocalizedDescription("Enm_MultiplierElastoplastic")]
+        [FromStage(EFromStage.User)]
+        [Application("WelviRel")]
+        [HasSafety]
+        MultiplierElastoplastic,
+
+		/// <summary>Consolidation analysis.</summary>
+        [LocalizedDescription("Enm_Consolidation")]
+        [FromStage(EFromStage.Both)]
+        [Application("WelviRel")]
+        [HasSafety]
+        Consolidation,
+
+		/// <summary>Feasibility analysis.</summary>
+        [System.ComponentModel.Description("Feasibility")]
+        [FromStage(EFromStage.User)]
+        [Application("SynevanG3")]
+        [HasSafety]
+        Feasibility,
+    }
+}

@@ -1,0 +1,18 @@
+namespace Synevan.Data
+{
+    using Synevan.Localize;
+
+    /// <summary>
+    /// Enumeration used to identify different modes.
+    /// </summary>
+    public enum EAutoUser
+    {
+		/// <summary>Automatically mode.</summary>
+        [LocalizedDescription("Enm_Auto")]
+        Auto = 1,
+
+		/// <summary>User defined mode.</summary>
+        [LocalizedDescription("Enm_UserDefined")]
+        User = 2
+    }
+}

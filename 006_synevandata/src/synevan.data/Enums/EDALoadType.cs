@@ -1,0 +1,18 @@
+namespace Synevan.Data
+{
+    using Synevan.Localize;
+
+    /// <summary>
+    /// Lists the Unfavourable and Favourable options for the load factors set in the design approach.
+    /// </summary>
+    public enum EDALoadType
+    {
+		/// <summary>Unfavourable type.</summary>
+        [LocalizedDescription("Enm_Unfavourable")]
+        Unfavourable = 0,
+        
+		/// <summary>Favourable type.</summary>
+        [LocalizedDescription("Enm_Favourable")]
+        Favourable = 1
+    }
+}

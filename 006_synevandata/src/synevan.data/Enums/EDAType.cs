@@ -1,0 +1,22 @@
+namespace Synevan.Data
+{
+    using Synevan.Localize;
+
+    /// <summary>
+    /// Enumeration used in Design Approach.
+    /// </summary>
+    public enum EDAType
+    {        
+		/// <summary>The analysis step is based on load management, SLS or ULS.</summary>
+        [LocalizedDescription("Enm_Load")]
+        Load = 0,
+
+        /// <summary>The analysis step is based on material management. SLS only.</summary>
+        [LocalizedDescription("Enm_Material")]
+        Material = 1,
+
+        /// <summary>The analysis step is based on weight management. SLS only.</summary>
+        [LocalizedDescription("Enm_Weight")]
+        Weight = 2,
+    }
+}

@@ -1,0 +1,22 @@
+namespace Synevan.Data
+{
+    using Synevan.Localize;
+
+    /// <summary>
+    /// Enumeration of possibilities of elastic zone to be used in limit analysis.
+    /// </summary>
+    public enum EElasticZone
+    {
+		/// <summary>Elastic zone by upper bound theorem conditions.</summary>
+        [LocalizedDescription("Enm_Default")]
+        Default = 1,
+
+		/// <summary>User defined elastic zone.</summary>
+        [LocalizedDescription("Enm_User")]
+        User,
+
+		/// <summary>Without elastic zone (model as Drucker-Prager).</summary>
+        [LocalizedDescription("Enm_None")]
+        None
+    }
+}

@@ -1,0 +1,29 @@
+namespace Synevan.Data
+{
+    using Synevan.Localize;
+
+    /// <summary>
+    /// Enumeration of FE codes.
+    /// </summary>
+    public enum EFECode
+    {
+        /// <summary>Lower bound mixed FE code formulation.</summary>
+        [LocalizedDescription("Enm_Lower")]
+        Lower = 0,
+        /// <summary>Upper bound mixed FE code formulation.</summary>
+        [LocalizedDescription("Enm_Upper")]
+        Upper = 1,
+        /// <summary>Lower-Upper bound mixed FE code formulation.</summary>
+        [LocalizedDescription("Enm_Lower&Upper")]
+        LowerUpper = 2,
+        /// <summary>6 nodes Gaussian continuum-based FE code.</summary>
+        [LocalizedDescription("Enm_6nodeGauss")]
+        Mixed_FE = 3,
+        /// <summary>15 nodes Gaussian continuum-based FE code.</summary>
+        [LocalizedDescription("Enm_15nodeGauss")]
+        FE_15node = 4,
+        /// <summary>Hybrid mixed FE code formulation.</summary>
+        [LocalizedDescription("Enm_Others")]
+        Advanced = 5,
+    }
+}

@@ -1,0 +1,18 @@
+namespace Synevan.Data
+{
+    using Synevan.Localize;
+
+    /// <summary>
+    /// Enmuration of possible fluid rule types to be used in HMC material.
+    /// </summary>
+    public enum EHMCFlowRule
+    {
+		/// <summary>Taylor plastic potential.</summary>
+        [LocalizedDescription("Enm_Taylor")]
+        Taylor = 1,
+
+		/// <summary>Constant dilation rate plastic potential.</summary>
+        [LocalizedDescription("Enm_ConstantDilation")]
+        ConstantDilation
+    }
+}

@@ -1,0 +1,14 @@
+namespace Synevan.Data
+{
+    using Synevan.Localize;
+
+    /// <summary>
+    /// Enumeration of random field representations.
+    /// </summary>
+    public enum ERandomField
+    {
+		/// <summary>Using KL expansion with eigenvalues to represent random field.</summary>
+        [LocalizedDescription("Enm_KarhunenLoeve")]
+        KarhunenLoeve = 1,
+    }
+}

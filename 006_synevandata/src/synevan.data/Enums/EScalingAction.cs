@@ -1,0 +1,18 @@
+namespace Synevan.Data
+{
+    using Synevan.Localize;
+
+    /// <summary>
+    /// Enumeration of possibilities of scaling actions.
+    /// </summary>
+    public enum EScalingAction
+    {
+		/// <summary>Scaling to be applied.</summary>
+        [LocalizedDescription("Enm_Scale")]
+        Scale = 0,
+
+		/// <summary>Unscaling to be applied.</summary>
+        [LocalizedDescription("Enm_Unscale")]
+        Unscale = 1
+    }
+}

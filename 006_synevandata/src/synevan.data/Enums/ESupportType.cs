@@ -1,0 +1,21 @@
+namespace Synevan.Data
+{
+    using Synevan.Localize;
+
+    /// <summary>Enumeration identifying different node type constraints.</summary>
+    public enum ESupportType
+    {
+        /// <summary>(N) normal constraint.</summary>
+        [LocalizedDescription("Enm_SupportNormal", "12~")]
+        NormalFixed = 0,
+        /// <summary>(N+T) tangential constraint.</summary>
+        [LocalizedDescription("Enm_SupportTangential", "13~")]
+        TangentialFixed = 1,
+        /// <summary>(N+T+Rx) normal, tangential and rotation constraint.</summary>
+        [LocalizedDescription("Enm_SupportFull", "11~")]
+        FullyFixed = 2,
+        /// <summary>(None) free constraint.</summary>
+        [LocalizedDescription("Enm_SupportFree", "14~")]
+        NoneFixed = 3
+    }
+}

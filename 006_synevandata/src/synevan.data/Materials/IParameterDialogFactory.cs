@@ -1,0 +1,8 @@
+using System.Windows;
+namespace Synevan.Data.Parameters
+{
+    public interface IParameterDialogFactory
+    {
+        Window Create(MaterialParameter parameter, string displayName);
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Synevan.Localize
+{
+    public interface ILocalizer
+    {
+        string String(string key, string prefix = "");
+    }
+}

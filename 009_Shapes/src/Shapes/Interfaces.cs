@@ -1,0 +1,7 @@
+namespace Synevan.Shapes
+{
+	public interface IInvertEdgeFeature
+	{
+		void Invert();
+	}
+}

@@ -1,0 +1,5 @@
+namespace Synevan.Shared
+{
+  public delegate TOut EvtHandler<out TOut>(object sender);
+  public delegate TOut EvtHandler<out TOut, in TIn>(object sender, TIn target);
+}

@@ -1,0 +1,11 @@
+using System.ServiceModel;
+
+namespace Synevan.Shared
+{
+    [ServiceContract]
+    interface IOneInstanceService
+    {
+      [OperationContract(IsOneWay=true)]
+      void Send(string[] args);
+    }
+}

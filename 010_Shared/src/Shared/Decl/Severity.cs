@@ -1,0 +1,11 @@
+namespace Synevan.Shared
+{
+  public enum Severity
+  {
+    None,
+    Verbose,
+    Info,
+    Warn,
+    Error
+  }
+}

@@ -1,0 +1,9 @@
+namespace Synevan.Shared.Trace
+{
+    public enum Severity {
+        Info,
+        Trace,
+        Warn,
+        Error
+    }
+}

@@ -1,0 +1,4 @@
+namespace Synevan.Shared.Utilities
+{
+  public delegate void DataReceivedHandler(object sender, DataReceivedEventArgs e);
+}
