@@ -1,6 +1,6 @@
 using System.Xml.Linq;
 
-namespace Synevan.Shared.Extensions
+namespace Synevan.Common.Extensions
 {
   public static class XElementExtensions
   {
