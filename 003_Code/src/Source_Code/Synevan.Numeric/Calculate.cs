@@ -11,7 +11,7 @@ namespace Synevan.Numeric
 		/// <param name="a">first array</param>
 		/// <param name="b">second array</param>
 		/// <returns>dot product</returns>
-		public static double DotProduct(double[] a, double[] b)
+		public static double DotProduct(this double[] a, double[] b)
 		{
 			double res = 0.0;
 			for (int i = 0; i < a.Length; i++)
