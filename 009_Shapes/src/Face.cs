@@ -924,7 +924,7 @@ namespace Synevan.Shapes
             }
         }
 
-        public bool ContainsFace(Face face, bool holes, double gap)
+        public bool ContainsFace(Face face, bool holes, double gap = 1e-10)
         {
             if (holes)
             {

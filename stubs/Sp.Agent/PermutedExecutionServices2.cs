@@ -8,9 +8,14 @@ namespace Sp.Agent.Core.Execution
     /// <summary>Runs a licence-protected method body; here no licence is ever available.</summary>
     public static class PermutedExecutionServices2
     {
-        public static object ExecuteMethod(object instance, string methodToken, string permutationId, object[] arguments, object genericTypeArguments = null, object genericMethodArguments = null)
+        public static object ExecuteMethod(object instance, string methodToken, string permutationId, object[] arguments, Type[] genericTypeArguments, Type[] genericMethodArguments)
         {
             throw new UnauthorizedAccessException("No licence is available for this product: the protected method " + methodToken + " cannot run.");
+        }
+
+        public static object ExecuteMethod(object instance, string methodToken, string permutationId, params object[] arguments)
+        {
+            return ExecuteMethod(instance, methodToken, permutationId, arguments, null, null);
         }
     }
 }

@@ -72,7 +72,7 @@ namespace Telmeza.Mesh.D2
             nbrNor = Lagrange.SmpNormal( ma, ref nbrNor, nbrPrj );
             if ( nbrNor.DotProduct( curNor ) < 0.0 ) nbrNor.Negate();
             nbrRhs = nbrPrj.MatMul( nbrNor, ref tmp, 0, 1, false ).Sum();
-            nbrNor.CopyTo( ma, numPrn );
+            Vec.CopyTo( nbrNor, ma, numPrn );
             ma.CopyTo( ref mt, 0, numPrn + 1, 0 );
             mt.Normalize( numPrn + 1 );
             mt.CopyTo( ref nbrMtx, numPrn + 1, 2, 0 );

@@ -61,7 +61,7 @@ namespace Telmeza.Mesh.D2
             }
         }
 
-        public static bool MakeNeighbors( Front frt, Front nbr, DSimplex ifc = null )
+        public static bool MakeNeighbors( this Front frt, Front nbr, DSimplex ifc = null )
         {
             if ( nbr == null || frt == nbr ) return false;
             var ang = AngleFrontNeighbors( frt, nbr, ifc );

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using Synevan.Numeric;
 
 namespace Telmeza.Mesh.D2
 {
@@ -70,6 +72,37 @@ namespace Telmeza.Mesh.D2
 
             return new Synevan.Numeric.Sphere(center, quadraticTerm);
 
+        }
+
+        public static Synevan.Mesh.DSimplex FindSimplex(this Synevan.Numeric.Tree tre, double[] pntCrd, ref double[] smpShp, Synevan.Mesh.DSimplex refSmp = null)
+        {
+            // find the simplex of the tree that holds the point, and the area coordinates of the point in it
+            double[] shp;
+            if (refSmp != null && (shp = refSmp.GetAreaCrd(pntCrd)) != null && shp.Min() > -1e-8)
+            {
+                smpShp = shp;
+                return refSmp;
+            }
+
+            var objSet = new HashSet<Synevan.Numeric.TreeObject>();
+            var resSet = new HashSet<Synevan.Numeric.TreeObject>();
+            tre.PointSearch(objSet, resSet, pntCrd);
+
+            // the simplex with the largest smallest area coordinate holds the point, or is the closest to it
+            Synevan.Mesh.DSimplex smpFnd = null;
+            double maxMin = double.MinValue;
+            foreach (var smp in (objSet.Count > 0 ? objSet : resSet).OfType<Synevan.Mesh.DSimplex>())
+            {
+                shp = smp.GetAreaCrd(pntCrd);
+                if (shp == null) continue;
+                if (shp.Min() > maxMin)
+                {
+                    maxMin = shp.Min();
+                    smpFnd = smp;
+                    smpShp = shp;
+                }
+            }
+            return smpFnd;
         }
 
     }

@@ -210,7 +210,7 @@ namespace Synevan.Numeric {
             int n = pnt.Length;
             shp = shp ?? new double[n + 1];
             double[][] xjs = ToJagged(n, allCrd);
-            return Lagrange.Smp(n, pnt, xjs, ref shp);
+            return Lagrange.Smp(n, pnt, xjs, ref shp, true);
         }
 
         public double[] ShpFun(double[] pnt, Dictionary<int, double[]> allCrd, ref double pntDst, double[] shp = null) {
@@ -249,10 +249,10 @@ namespace Synevan.Numeric {
                 AXW = Dense.MatMul(X01, p1, ref AXW, 0, -1, false);
                 pntDst = Math.Abs(Ax0[0] - Calc.DotProduct(xjs[0], e0));
                 shp = shp ?? new double[n];
-                return Lagrange.Smp(n - k, AXW, AX0, ref shp);
+                return Lagrange.Smp(n - k, AXW, AX0, ref shp, true);
             } else {
                 shp = shp ?? new double[n + 1];
-                return Lagrange.Smp(n, pnt, xjs, ref shp);
+                return Lagrange.Smp(n, pnt, xjs, ref shp, true);
             }
         }
 
@@ -268,7 +268,7 @@ namespace Synevan.Numeric {
             int n = pnt.Length;
             shp = shp ?? new double[n + 1];
             double[][] xjs = ToJagged(n, allPnt);
-            return Lagrange.Smp(n, pnt, xjs, ref shp);
+            return Lagrange.Smp(n, pnt, xjs, ref shp, true);
         }
         #endregion
 

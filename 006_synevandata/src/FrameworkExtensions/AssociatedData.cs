@@ -9,7 +9,7 @@ namespace Synevan.Data
     {
         public string[] AppName { get; set; }
 
-        public ApplicationAttribute(string[] appName)
+        public ApplicationAttribute(params string[] appName)
         {
             AppName = appName;
         }

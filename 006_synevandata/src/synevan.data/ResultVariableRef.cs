@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using synevan.shared;
 namespace Synevan.Data {
     public class ResultVariableRef : ICloneable {
         public bool IsEmpty {

@@ -1,4 +1,3 @@
-using Synevan.Analysis.CrossDisciplinary;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -6,9 +5,7 @@ using System.Reflection;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
-using synevan.shared;
 using System.Runtime.Serialization;
-using Synevan.Analysis.NonLinear;
 using Synevan.Localize;
 using Synevan.Numeric;
 using Synevan.Shapes;

@@ -8,18 +8,41 @@ namespace Synevan.Shapes
 		[LocalizedDescription("Enm_Right", "")]
 		Right = 1,
 		[LocalizedDescription("Enm_Left", "")]
-		Left = 2
+		Left = 2,
+		LEFT = Left,
+		RIGHT = Right,
+		left = Left,
+		right = Right,
+		Plus = Left, // on the side of the edge normal
+		Minus = Right,
+		MinusCenter = Minus,
+		BOTM = Right,
+		Start = Left,
+		End = Right
 	}
 
 	public enum EdgeType
 	{
 		Line = 1,
-		Arc = 2
+		Arc = 2,
+		Standard = Line,
+		Straight = Line,
+		line = Line,
+		Curve = Arc,
+		Circular = Arc
 	}
 
 	public enum FaceType
 	{
 		Face = 1,
-		Hole = 2
+		Hole = 2,
+		Soil = Face,
+		Closed = Face,
+		Shape = Face,
+		Standard = Face,
+		regular = Face,
+		Cluster = Face,
+		Probe = Face,
+		electricFluid = Hole
 	}
 }

@@ -192,7 +192,7 @@ namespace Synevan.Shapes
             AssignSerializationID();
         }
         
-        public Node(Point pnt, bool isConnector)
+        public Node(Point pnt, bool isConnector = false)
             : this()
         {
             Position = pnt;

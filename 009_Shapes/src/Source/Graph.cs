@@ -597,7 +597,7 @@ namespace Synevan.Shapes
             {
                 Replace(new Node(endNod.Position, false), ref update);
             }
-            Edge newEdge = Edges.Retrieve(new Edge(EdgeType.Line, bgnNod, endNod, null, false));
+            Edge newEdge = Edges.Retrieve(new Edge(EdgeType.Line, bgnNod, endNod, (List<Point>)null, false));
             trace.Add(bgnNod);
             trace.Add(endNod);
             trace.Add(newEdge);
@@ -944,7 +944,7 @@ namespace Synevan.Shapes
         public SortedDictionary<double, Point> CrossSectionPoints(Point pntBgn, Point pntEnd, bool bounds = false)
         {
             SortedDictionary<double, Point> data = new SortedDictionary<double, Point>();
-            if (Extensions.DistanceToPoint(pntBgn, pntEnd) > 1e-08)
+            if (Synevan.Numeric.Extensions.DistanceToPoint(pntBgn, pntEnd) > 1e-08)
             {
                 foreach (Edge edg in Edges.Where(edge => !edge.IsConnector))
                 {
@@ -1187,7 +1187,7 @@ namespace Synevan.Shapes
         }
 
         // Add a node, an edge, or a face to the graph system
-        public bool Add(object shape, GraphUpdate update, bool plugin)
+        public bool Add(object shape, GraphUpdate update, bool plugin = true)
         {
             if (shape is Node)
             {
@@ -1223,7 +1223,7 @@ namespace Synevan.Shapes
         }
 
         // Remove a node, an edge, or a face from the graph system
-        public bool Remove(object shape, GraphUpdate update, bool delete, bool unplug, bool trace = true, bool? down = null, HashSet<SynevanShape> scope = null)
+        public bool Remove(object shape, GraphUpdate update, bool delete = true, bool unplug = false, bool trace = true, bool? down = null, HashSet<SynevanShape> scope = null)
         {
             bool res = true;
             if (shape is Node)
@@ -1544,7 +1544,7 @@ namespace Synevan.Shapes
                                 oldLst.Add(0.0, oldEdg.NodBgn);
                             if ((oldEdg.NodEnd != null) && !oldLst.ContainsKey(1.0))
                                 oldLst.Add(1.0, oldEdg.NodEnd);
-                            oldEdg.Split(oldLst, oldEdgs, null);
+                            oldEdg.Split(oldLst, newEdgs, null);
                             oldEdgs.Add(oldEdg);
                             oldLst.Clear();
                         }
@@ -1951,7 +1951,7 @@ namespace Synevan.Shapes
         /// <param name="reader">XML reader object.</param>
         public void ReadXml(XmlReader reader)
         {
-            Dictionary<string, Type> types = SerializationContext.RuntimeTypes.Values.Where(t => typeof(SynevanFeature).IsAssignableFrom(t)).ToDictionary(t => t.Name);
+            Dictionary<string, Type> types = SerializationContext.RuntimeTypes.Values.Where(t => t.IsSubclassOf(typeof(SynevanFeature))).ToDictionary(t => t.Name);
             string parent = reader.Name;
             reader.MoveToContent();
             while (reader.Read())

@@ -16,7 +16,11 @@ namespace Synevan.Shapes
     {
       Modify,
       Add,
-      Remove
+      Remove,
+      LoadOption,
+      Change = Modify,
+      FeatureAdd = Add,
+      FeatureRemove = Remove
     }
 
     /// <summary>
@@ -44,7 +48,7 @@ namespace Synevan.Shapes
     /// </summary>
     public Object NewValue { get; private set; }
 
-    public FeatureUpdate(SynevanFeature feature, EOperation op, string property, Object oldValue, Object newValue)
+    public FeatureUpdate(SynevanFeature feature, EOperation op, string property = null, Object oldValue = null, Object newValue = null)
     {
       this.Feature = feature;
       this.Operation = op;

@@ -478,5 +478,46 @@ namespace Telmeza.Conic
         });
       }
     }
+    /// <summary>
+    /// Jordan product r = x o y over the cones, or with invert the solution r of x o r = y.
+    /// Linear cone: r = x.y by entries; quadratic cone: r = (x'y, x0.yb + y0.xb), e marks the first entry of a cone
+    /// and q the signs of the cone form (x'Qx = x0^2 - |xb|^2).
+    /// </summary>
+    internal double[] BilinearXY(Dictionary<ECone, Cone> K, double[] r, double[] x, double[] y, double[] e, double[] q, bool invert = false)
+    {
+      if (r == null) r = new double[x.Length];
+      Parallel.For(0, K[ECone.L].Con.Count, i =>
+      {
+        for (int k = K[ECone.L].Pos[i], j = k + K[ECone.L].Con[i]; k < j; k++)
+        {
+          r[k] = invert ? y[k] / x[k] : x[k] * y[k];
+        }
+      });
+      Parallel.For(0, K[ECone.Q].Con.Count, i =>
+      {
+        int pos = K[ECone.Q].Pos[i];
+        int end = pos + K[ECone.Q].Con[i];
+        double x0 = x[pos], y0 = y[pos], xy = 0, xbyb = 0, det = 0;
+        for (int k = pos; k < end; k++)
+        {
+          xy += x[k] * y[k];
+          xbyb += (1 - e[k]) * x[k] * y[k];
+          det += q[k] * x[k] * x[k];
+        }
+        if (!invert)
+        {
+          for (int k = pos; k < end; k++)
+            r[k] = e[k] * xy + (1 - e[k]) * (x0 * y[k] + y0 * x[k]);
+        }
+        else
+        {
+          // inverse of the arrow matrix of x applied to y
+          det = Max(det, 1e-32);
+          for (int k = pos; k < end; k++)
+            r[k] = e[k] * (x0 * y0 - xbyb) / det + (1 - e[k]) * (-y0 * x[k] + det / x0 * y[k] + xbyb / x0 * x[k]) / det;
+        }
+      });
+      return r;
+    }
   }
 }

@@ -39,8 +39,8 @@ namespace Telmeza.Transform
                 int cmbDnum = K[ECone.L].Pos.Count > 0 ? K[ECone.L].Pos.Last() + K[ECone.L].Con.Last() : 0;
                 if (replace)
                 {
-                    T[ECone.L].Add(varLmt / 2, varPos, cmbDnum, 0.0, replace: true);
-                    T[ECone.L].Add(-varLmt / 2, varPos, cmbDnum + 1, 0.0, replace: true);
+                    T[ECone.L].Add(varLmt / 2, varPos, cmbDnum, 0.0, update: true);
+                    T[ECone.L].Add(-varLmt / 2, varPos, cmbDnum + 1, 0.0, update: true);
                     A[ECone.L].Add(1.0, AnumRow, cmbDnum, 0.0);
                     A[ECone.L].Add(1.0, AnumRow, cmbDnum + 1, 0.0);
                     Vec.Add(RA, cmbKnum, AnumRow, 0.0, replace: true);
@@ -59,7 +59,7 @@ namespace Telmeza.Transform
                     double[,] oneTiln = new double[cmbKnum, 1];
                     oneTiln[0, 0] = 1.0 / varLmt;
                     oneTiln[1, 0] = -1.0 / varLmt;
-                    T[ECone.F].Add(trfOne, varPos, trfDnum, 0.0, 1.0, replace: false, rowWise: true);
+                    T[ECone.F].Add(trfOne, varPos, trfDnum, 0.0, 1.0, transposed: false, update: false);
                     A[ECone.F].Add(oneTiln, AnumRow, trfDnum, 0.0, 1.0);
                     A[ECone.L].Add(trfEye, AnumRow, cmbDnum, 0.0, 1.0);
                     Vec.Add(RA, r, AnumRow, 0.0, true, 1.0);
@@ -88,7 +88,7 @@ namespace Telmeza.Transform
             int cmbDnum = K[ECone.L].Pos.Count > 0 ? K[ECone.L].Pos.Last() + K[ECone.L].Con.Last() : 0;
             if (replace)
             {
-                T[ECone.L].Add(1.0, varPos, cmbDnum, 0.0, replace: true);
+                T[ECone.L].Add(1.0, varPos, cmbDnum, 0.0, update: true);
                 Vec.Add(RT, -lowLmt, varPos, 0.0, replace: true);
                 A[ECone.L].Add(1.0, AnumRow, cmbDnum, 0.0);
                 A[ECone.L].Add(1.0, AnumRow, cmbDnum + 1, 0.0);
@@ -110,7 +110,7 @@ namespace Telmeza.Transform
                 oneTiln[1, 0] = 1.0;
                 r[0] = -lowLmt;
                 r[1] = uppLmt;
-                T[ECone.F].Add(trfOne, varPos, trfDnum, 0.0, 1.0, replace: false, rowWise: true);
+                T[ECone.F].Add(trfOne, varPos, trfDnum, 0.0, 1.0, transposed: false, update: false);
                 A[ECone.F].Add(oneTiln, AnumRow, trfDnum, 0.0, 1.0);
                 A[ECone.L].Add(trfEye, AnumRow, cmbDnum, 0.0, 1.0);
                 Vec.Add(RA, r, AnumRow, 0.0, true, 1.0);
@@ -200,29 +200,29 @@ namespace Telmeza.Transform
             if (yldPar.ContainsKey("α"))
             {
                 Transforms.UpdateConeGT(K, prbDim, replace, Stt, nod, yldPar["k"], yldPar["α"],
-                                        RA, RT, Rlc, ref AnumRow, mi, trtDim, dofSig, trfSet, solCod: null);
+                                        RA, RT, Rlc, ref AnumRow, mi, trtDim, dofSig, trfSet, dofOfs: null);
             }
             else if (yldPar.ContainsKey("su"))
             {
-                Transforms.UpdateConeMC(K, prbDim, replace, Stt, nod, cee: yldPar["su"], kay: null, phi: 0.0,
-                                        RA: RA, RT: RT, Rlc: Rlc, AnumRow: ref AnumRow, mi: mi, trtDim: trtDim, dfm: dofSig, trfSet: trfSet, solCod: null);
+                Transforms.UpdateConeMC(K, prbDim, replace, Stt, nod, c: yldPar["su"], k: null, phi: 0.0,
+                                        RA: RA, RT: RT, RRef: Rlc, AnumRow: ref AnumRow, stsPos: mi, posRef: trtDim, dofSts: dofSig, dofLst: trfSet, dofOfs: null);
             }
             else
             {
-                Transforms.UpdateConeMC(K, prbDim, replace, Stt, nod, cee: yldPar["c"], kay: null, phi: yldPar["φ"],
-                                        RA: RA, RT: RT, Rlc: Rlc, AnumRow: ref AnumRow, mi: mi, trtDim: trtDim, dfm: dofSig, trfSet: trfSet, solCod: null);
+                Transforms.UpdateConeMC(K, prbDim, replace, Stt, nod, c: yldPar["c"], k: null, phi: yldPar["φ"],
+                                        RA: RA, RT: RT, RRef: Rlc, AnumRow: ref AnumRow, stsPos: mi, posRef: trtDim, dofSts: dofSig, dofLst: trfSet, dofOfs: null);
             }
 
             if (yldPar.ContainsKey("kᵗ"))
             {
-                Transforms.UpdateConeMC(K, prbDim, replace, prbSts, nod, cee: null, kay: yldPar["kᵗ"], phi: yldPar["φᵗ"],
-                                        RA: RA, RT: RT, Rlc: Rlc, AnumRow: ref AnumRow, mi: mi, trtDim: trtDim, dfm: dofSig, trfSet: conSet, solCod: null);
+                Transforms.UpdateConeMC(K, prbDim, replace, prbSts, nod, c: null, k: yldPar["kᵗ"], phi: yldPar["φᵗ"],
+                                        RA: RA, RT: RT, RRef: Rlc, AnumRow: ref AnumRow, stsPos: mi, posRef: trtDim, dofSts: dofSig, dofLst: conSet, dofOfs: null);
             }
 
             if (yldPar.ContainsKey("kᶜ"))
             {
-                Transforms.UpdateConeMC(K, prbDim, replace, prbSts, nod, cee: null, kay: -yldPar["kᶜ"], phi: -yldPar["φᶜ"],
-                                        RA: RA, RT: RT, Rlc: Rlc, AnumRow: ref AnumRow, mi: mi, trtDim: trtDim, dfm: dofSig, trfSet: cmpSet, solCod: null);
+                Transforms.UpdateConeMC(K, prbDim, replace, prbSts, nod, c: null, k: -yldPar["kᶜ"], phi: -yldPar["φᶜ"],
+                                        RA: RA, RT: RT, RRef: Rlc, AnumRow: ref AnumRow, stsPos: mi, posRef: trtDim, dofSts: dofSig, dofLst: cmpSet, dofOfs: null);
             }
 
             if (yldPar.ContainsKey("c (F1)"))
@@ -262,24 +262,24 @@ namespace Telmeza.Transform
                 cmpSet.Add(EFEDof.Hybr);
             }
 
-            UpdateConeDP(K, prbDim, replace, prbSts, nod, kay: yldPar["k"], kum: null, phi: yldPar["M"],
-                         RA: RA, RT: RT, Rlc: Rlc, AnumRow: ref AnumRow, mi: mi, trtDim: trtDim, dfm: dofSig, trfSet: trfSet, solCod: null);
+            UpdateConeDP(K, prbDim, replace, prbSts, nod, k: yldPar["k"], kk: null, M: yldPar["M"],
+                         RA: RA, RT: RT, RRef: Rlc, AnumRow: ref AnumRow, stsPos: mi, posRef: trtDim, dofSts: dofSig, dofLst: trfSet, dofOfs: null);
 
             if (yldPar.ContainsKey("kᵗ"))
             {
-                UpdateConeDP(K, prbDim, replace, prbSts, nod, kay: null, kum: yldPar["kᵗ"], phi: yldPar["Mᵗ"],
-                             RA: RA, RT: RT, Rlc: Rlc, AnumRow: ref AnumRow, mi: mi, trtDim: trtDim, dfm: dofSig, trfSet: cmpSet, solCod: null);
+                UpdateConeDP(K, prbDim, replace, prbSts, nod, k: null, kk: yldPar["kᵗ"], M: yldPar["Mᵗ"],
+                             RA: RA, RT: RT, RRef: Rlc, AnumRow: ref AnumRow, stsPos: mi, posRef: trtDim, dofSts: dofSig, dofLst: cmpSet, dofOfs: null);
             }
 
             if (yldPar.ContainsKey("kᶜ"))
             {
-                UpdateConeDP(K, prbDim, replace, prbSts, nod, kay: null, kum: -yldPar["kᶜ"], phi: -yldPar["Mᶜ"],
-                             RA: RA, RT: RT, Rlc: Rlc, AnumRow: ref AnumRow, mi: mi, trtDim: trtDim, dfm: dofSig, trfSet: cmpSet, solCod: null);
+                UpdateConeDP(K, prbDim, replace, prbSts, nod, k: null, kk: -yldPar["kᶜ"], M: -yldPar["Mᶜ"],
+                             RA: RA, RT: RT, RRef: Rlc, AnumRow: ref AnumRow, stsPos: mi, posRef: trtDim, dofSts: dofSig, dofLst: cmpSet, dofOfs: null);
             }
 
             if (yldPar.ContainsKey("kᵇ"))
             {
-                Transforms.UpdatePlane(K, replace, yldPar["kᵇ"], tlnSet, RA, RT, Rlc, ref AnumRow, mi, trtDim, dfm: dofSig);
+                Transforms.UpdatePlane(K, replace, yldPar["kᵇ"], tlnSet, RA, RT, Rlc, ref AnumRow, mi, trtDim, dofSts: dofSig);
             }
         }
 
@@ -314,18 +314,18 @@ namespace Telmeza.Transform
             if (yldPar.ContainsKey("α"))
             {
                 Transforms.UpdateConeGT(K, prbDim, replace, prbSts, nod, yldPar["k"], yldPar["α"],
-                                         RA, RT, Rlc, ref AnumRow, mi, trtDim, dofSig, trfSet, solCod: null);
+                                         RA, RT, Rlc, ref AnumRow, mi, trtDim, dofSig, trfSet, dofOfs: null);
             }
             else
             {
-                Transforms.UpdateConeMC(K, prbDim, replace, Stt, nod, cee: yldPar["su"], kay: null, phi: 0.0,
-                                        RA: RA, RT: RT, Rlc: Rlc, AnumRow: ref AnumRow, mi: mi, trtDim: trtDim, dfm: dofSig, trfSet: trfSet, solCod: null);
+                Transforms.UpdateConeMC(K, prbDim, replace, Stt, nod, c: yldPar["su"], k: null, phi: 0.0,
+                                        RA: RA, RT: RT, RRef: Rlc, AnumRow: ref AnumRow, stsPos: mi, posRef: trtDim, dofSts: dofSig, dofLst: trfSet, dofOfs: null);
             }
 
             if (yldPar.ContainsKey("kᵗ"))
             {
-                Transforms.UpdateConeMC(K, prbDim, replace, prbSts, nod, cee: null, kay: yldPar["kᵗ"], phi: yldPar["φᵗ"],
-                                        RA: RA, RT: RT, Rlc: Rlc, AnumRow: ref AnumRow, mi: mi, trtDim: trtDim, dfm: dofSig, trfSet: conSet, solCod: null);
+                Transforms.UpdateConeMC(K, prbDim, replace, prbSts, nod, c: null, k: yldPar["kᵗ"], phi: yldPar["φᵗ"],
+                                        RA: RA, RT: RT, RRef: Rlc, AnumRow: ref AnumRow, stsPos: mi, posRef: trtDim, dofSts: dofSig, dofLst: conSet, dofOfs: null);
             }
         }
         /// <summary>
@@ -344,7 +344,7 @@ namespace Telmeza.Transform
             if (yldPar.ContainsKey("α"))
             {
                 Transforms.UpdateConeGT(K, prbDim, replace, prbSts, nod, yldPar["k"], yldPar["α"],
-                                        RA, RT, Rlc, ref AnumRow, mi, trtDim, dofSig, trfSet, solCod: null);
+                                        RA, RT, Rlc, ref AnumRow, mi, trtDim, dofSig, trfSet, dofOfs: null);
             }
             else if (yldPar.ContainsKey("M"))
             {
@@ -352,8 +352,8 @@ namespace Telmeza.Transform
                 {
                     trfSet.Add(EFEDof.Hybr);
                 }
-                Transforms.UpdateConeDP(K, prbDim, replace, prbSts, nod, kay: yldPar["k"], kum: null, phi: yldPar["M"],
-                                        RA: RA, RT: RT, Rlc: Rlc, AnumRow: ref AnumRow, mi: mi, trtDim: trtDim, dfm: dofSig, trfSet: trfSet, solCod: null);
+                Transforms.UpdateConeDP(K, prbDim, replace, prbSts, nod, k: yldPar["k"], kk: null, M: yldPar["M"],
+                                        RA: RA, RT: RT, RRef: Rlc, AnumRow: ref AnumRow, stsPos: mi, posRef: trtDim, dofSts: dofSig, dofLst: trfSet, dofOfs: null);
 
                 if (yldPar.ContainsKey("Hᶜ"))
                 {
@@ -363,8 +363,8 @@ namespace Telmeza.Transform
 
             if (yldPar.ContainsKey("kᵗ"))
             {
-                Transforms.UpdateConeMC(K, prbDim, replace, prbSts, nod, cee: null, kay: yldPar["kᵗ"], phi: yldPar["φᵗ"],
-                                        RA: RA, RT: RT, Rlc: Rlc, AnumRow: ref AnumRow, mi: mi, trtDim: trtDim, dfm: dofSig, trfSet: conSet, solCod: null);
+                Transforms.UpdateConeMC(K, prbDim, replace, prbSts, nod, c: null, k: yldPar["kᵗ"], phi: yldPar["φᵗ"],
+                                        RA: RA, RT: RT, RRef: Rlc, AnumRow: ref AnumRow, stsPos: mi, posRef: trtDim, dofSts: dofSig, dofLst: conSet, dofOfs: null);
             }
         }
 
@@ -386,18 +386,18 @@ namespace Telmeza.Transform
 
             if (yldPar.ContainsKey("MC"))
             {
-                Transforms.UpdateConeMC(K, prbDim, replace, prbSts, nod, cee: yldPar["c"], kay: null, phi: yldPar["φ"],
-                                        RA: RA, RT: RT, Rlc: Rlc, AnumRow: ref AnumRow, mi: mi, trtDim: trtDim, dfm: dofSig, trfSet: trfSet, solCod: null);
+                Transforms.UpdateConeMC(K, prbDim, replace, prbSts, nod, c: yldPar["c"], k: null, phi: yldPar["φ"],
+                                        RA: RA, RT: RT, RRef: Rlc, AnumRow: ref AnumRow, stsPos: mi, posRef: trtDim, dofSts: dofSig, dofLst: trfSet, dofOfs: null);
             }
             else if (yldPar.ContainsKey("DP"))
             {
-                Transforms.UpdateConeDP(K, prbDim, replace, prbSts, nod, kay: yldPar["k"], kum: null, phi: yldPar["M"],
-                                        RA: RA, RT: RT, Rlc: Rlc, AnumRow: ref AnumRow, mi: mi, trtDim: trtDim, dfm: dofSig, trfSet: trfSet, solCod: null);
+                Transforms.UpdateConeDP(K, prbDim, replace, prbSts, nod, k: yldPar["k"], kk: null, M: yldPar["M"],
+                                        RA: RA, RT: RT, RRef: Rlc, AnumRow: ref AnumRow, stsPos: mi, posRef: trtDim, dofSts: dofSig, dofLst: trfSet, dofOfs: null);
             }
             else if (yldPar.ContainsKey("α"))
             {
                 Transforms.UpdateConeGT(K, prbDim, replace, prbSts, nod, yldPar["k"], yldPar["α"],
-                                       RA, RT, Rlc, ref AnumRow, mi, trtDim, dfm: dofSig, trfSet: trfSet, solCod: null);
+                                       RA, RT, Rlc, ref AnumRow, mi, trtDim, dofSts: dofSig, dofLst: trfSet, dofOfs: null);
             }
             else
             {
@@ -431,16 +431,16 @@ namespace Telmeza.Transform
 
                     if (yldPar.ContainsKey("k"))
                     {
-                        Transforms.UpdateConeDP(K, prbDim, replace, prbSts, nod, kay: yldPar["k"], kum: null, phi: yldPar["N"],
-                                                 RA: RA, RT: RT, Rlc: Rlc, AnumRow: ref AnumRow, mi: mi, trtDim: trtDim, dfm: dofSig, trfSet: cmpSet, solCod: null);
+                        Transforms.UpdateConeDP(K, prbDim, replace, prbSts, nod, k: yldPar["k"], kk: null, M: yldPar["N"],
+                                                 RA: RA, RT: RT, RRef: Rlc, AnumRow: ref AnumRow, stsPos: mi, posRef: trtDim, dofSts: dofSig, dofLst: cmpSet, dofOfs: null);
                     }
                 }
             }
 
             if (yldPar.ContainsKey("kᵗ"))
             {
-                Transforms.UpdateConeMC(K, prbDim, replace, prbSts, nod, cee: null, kay: yldPar["kᵗ"], phi: yldPar["φᵗ"],
-                                        RA: RA, RT: RT, Rlc: Rlc, AnumRow: ref AnumRow, mi: mi, trtDim: trtDim, dfm: dofSig, trfSet: conSet, solCod: null);
+                Transforms.UpdateConeMC(K, prbDim, replace, prbSts, nod, c: null, k: yldPar["kᵗ"], phi: yldPar["φᵗ"],
+                                        RA: RA, RT: RT, RRef: Rlc, AnumRow: ref AnumRow, stsPos: mi, posRef: trtDim, dofSts: dofSig, dofLst: conSet, dofOfs: null);
             }
         }
     }

@@ -5,7 +5,6 @@ using Synevan.Numeric;
 using Synevan.Data;
 using Telmeza.Conic;
 using Telmeza.Fem;
-using Telmeza.Problem;
 
 namespace Telmeza.Transform
 {
@@ -47,7 +46,7 @@ namespace Telmeza.Transform
       double cosa = Math.Cos(phi);
 
       //Get the matrix for transform valid for stresses contributing to plane stress
-      Double[][] transMat = Stress.FormTransformMatrix(Synevan.Numeric.Extensions.DirMatrix(alpha), ECoordinateSystem.Local, prbDim, EFEDofType.Static, dofSts, dfm, includeAngularMomenta: true);
+      Double[][] transMat = Stress.FormTransformMatrix(Synevan.Numeric.Extensions.DirMatrix(alpha), ECoordinateSystem.Local, prbDim, EFEDofType.Static, dofSts, dfm, includePWP: true);
 
       int numStrMC = 2;//The MC cone has to be 2-dimensional
       int posStrMC = K[ECone.Q].Pos.Count > 0 ? K[ECone.Q].Pos.Last() + K[ECone.Q].Con.Last() : 0;//Next available position in the quad cone

@@ -66,8 +66,8 @@ namespace Telmeza.Transform
                                 drj[dof] = drj.ContainsKey(dof) ? drj[dof] - dofOfs[dof] : -dofOfs[dof];
                             }
                         }
-		                A[ECone.Q].Add(1.0, AnumRow + 0, lp1, replace: false);
-		                A[ECone.F].Add(sinPhi, AnumRow + 0, lp2, replace: false);
+		                A[ECone.Q].Add(1.0, AnumRow + 0, lp1, update: false);
+		                A[ECone.F].Add(sinPhi, AnumRow + 0, lp2, update: false);
 		                Vec.Add(RA, 2 * CcosPhi, AnumRow + 0, replace: true);
 		                AnumRow++;
 	                }
@@ -76,7 +76,7 @@ namespace Telmeza.Transform
 	                {
 		                foreach (EFEDof dof in dwj.Keys.Where(dof => (dof != EFEDof.o3Phi)))
 		                {
-			                T[ECone.F].Add(dwj[dof], stsPos + dofSts[dof], lp2, replace: true);
+			                T[ECone.F].Add(dwj[dof], stsPos + dofSts[dof], lp2, update: true);
 			                if (DRef.ContainsKey(ECone.F))
 			                {
 				                DRef[ECone.F][dof] = new Dictionary<int, double>();
@@ -87,7 +87,7 @@ namespace Telmeza.Transform
 
 		                foreach (EFEDof dof in dwi.Keys)
 		                {
-			                T[ECone.Q].Add(dwi[dof], stsPos + dofSts[dof], lp1, replace: true);
+			                T[ECone.Q].Add(dwi[dof], stsPos + dofSts[dof], lp1, update: true);
 			                if (DRef.ContainsKey(ECone.Q))
 			                {
 				                DRef[ECone.Q][dof] = new Dictionary<int, double>();
@@ -105,14 +105,14 @@ namespace Telmeza.Transform
 		                foreach (EFEDof dof in dofSts.Keys)
 		                {
 			                if (dwj.ContainsKey(dof))
-				                A[ECone.F].Add(dwj[dof], AnumRow, lp2, replace: false);
+				                A[ECone.F].Add(dwj[dof], AnumRow, lp2, update: false);
 			                if (dwi.ContainsKey(dof))
-				                A[ECone.Q].Add(dwi[dof], AnumRow, lp1, replace: false);
+				                A[ECone.Q].Add(dwi[dof], AnumRow, lp1, update: false);
 			                if (drj.ContainsKey(dof))
 				                Vec.Add(RA, drj[dof], AnumRow, replace: true);
 			                foreach (ECone key in DRef.Keys)
 				                if (DRef[key].ContainsKey(dof))
-					                A[key].Add(DRef[key][dof], AnumRow, posRef[key], replace: false);
+					                A[key].Add(DRef[key][dof], AnumRow, posRef[key], update: false);
 			                foreach (var key in RRef.Keys)
 				                if (RRef[key].ContainsKey(dof))
 					                Vec.Add(RA, -RRef[key][dof], AnumRow, replace: false);
@@ -143,13 +143,13 @@ namespace Telmeza.Transform
                     }
 
 		            foreach (EFEDof dof in dwj.Keys)
-			            A[ECone.F].Add(dwj[dof], AnumRow, lp2 + dofSts[dof], 1e-16, -1, 1.0, replace: false);
-		            A[ECone.Q].Add(dwk, AnumRow, lp1, 0, replace: false);
+			            A[ECone.F].Add(dwj[dof], AnumRow, lp2 + dofSts[dof], 1e-16, -1, 1.0, update: false);
+		            A[ECone.Q].Add(dwk, AnumRow, lp1, 0.0, 0, update: false);
 
                     if (fresh)
                     {
                         foreach (EFEDof dof in dri.Keys)
-			                T[ECone.F].Add(dri[dof], stsPos + dofSts[dof], lp2 + dofSts[dof], replace: true);
+			                T[ECone.F].Add(dri[dof], stsPos + dofSts[dof], lp2 + dofSts[dof], update: true);
 		                foreach (EFEDof dof in dri.Keys)
 		                {
 			                if (IRef.ContainsKey(ECone.F))

@@ -12,7 +12,7 @@ using Synevan.Localize;
 
 namespace Telmeza.Transform
 {
-	public static class Transforms
+	public static partial class Transforms
 	{
 		#region UpdateConeMC
 		/// <summary>

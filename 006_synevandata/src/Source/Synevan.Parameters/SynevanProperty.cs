@@ -60,6 +60,11 @@ namespace Synevan.Parameters
             setConverter = null;
         }
 
+        public static string FilterDisplayName(string displayName)
+        {
+            return Synevan.Shared.Extensions.PropertyExtensions.Trimmed(displayName);
+        }
+
         public void AddAttribute(Attribute attr)
         {
             customAttributes.Add(attr);

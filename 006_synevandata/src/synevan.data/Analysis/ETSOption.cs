@@ -8,5 +8,15 @@ namespace Synevan.Data
         Standard = 1,
         [LocalizedDescription("Enm_Generalized", "")]
         Generalised = 2,
+        Absolute,
+        RankineTrimmed,
+        Relative,
+        Tresca,
+        Ts1Ts3,
+        TsFix,
+        [LocalizedDescription("Enm_Standard", "")]
+        Isotropic = Standard,
+        [LocalizedDescription("Enm_Generalized", "")]
+        Anisotropic = Generalised
     }
 }

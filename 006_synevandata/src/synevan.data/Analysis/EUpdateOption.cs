@@ -10,5 +10,8 @@ namespace Synevan.Data
         Auto = 2,
         [LocalizedDescription("Enm_User", "")]
         User = 3,
+        UpdateFlow,
+        UpdateStress,
+        WriteAgain
     }
 }

@@ -8,5 +8,7 @@ namespace Synevan.Data
         No = 0,
         [LocalizedDescription("Enm_Yes", "")]
         Yes = 1,
+        no = No,
+        yes = Yes
 	}
 }

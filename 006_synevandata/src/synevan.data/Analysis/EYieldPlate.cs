@@ -8,5 +8,8 @@ namespace Synevan.Data
         Square = 0,
         [LocalizedDescription("Enm_Diamond", "")]
         Diamond = 1,
+        Isotropic,
+        K1,
+        K2
 	}
 }

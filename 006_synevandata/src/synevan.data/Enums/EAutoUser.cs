@@ -13,6 +13,9 @@ namespace Synevan.Data
 
 		/// <summary>User defined mode.</summary>
         [LocalizedDescription("Enm_UserDefined")]
-        User = 2
+        User = 2,
+        Automatic = Auto,
+        UserDefined = User,
+        _default_ = Auto
     }
 }

@@ -11,6 +11,8 @@ namespace Synevan.Data
         Fixed,
         /// <summary>Free Boundary.</summary>
         [LocalizedDescription("Enm_Free")] //Free
-        Free
+        Free,
+        Disabled = Fixed,
+        Enabled = Free
     }
 }

@@ -17,6 +17,9 @@ namespace Synevan.Data
 
 		/// <summary>Constant dilation rate plastic potential.</summary>
         [LocalizedDescription("Enm_ConstantDilation")]
-        ConstantDilation
+        ConstantDilation,
+        Nonlinear,
+        Fast_Eddy,
+        Cvasnickza
     }
 }

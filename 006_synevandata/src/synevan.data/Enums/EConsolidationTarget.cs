@@ -13,6 +13,16 @@ namespace Synevan.Data
 
 		/// <summary>Degree of consolidation.</summary>
         [LocalizedDescription("Enm_ConsolidationDegree")]
-        Degree = 2
+        Degree = 2,
+        Approach,
+        Consolidation,
+        Load,
+        TotalStrain,
+        [LocalizedDescription("Enm_ConsolidationTime")]
+        TimeTarget = Time,
+        [LocalizedDescription("Enm_ConsolidationDegree")]
+        DegreeTarget = Degree,
+        [LocalizedDescription("Enm_ConsolidationDegree")]
+        DoC = Degree
     }
 }

@@ -13,6 +13,17 @@ namespace Synevan.Data
 
 		/// <summary>Global system.</summary>
         [LocalizedDescription("Enm_Global")]
-        Global = 1
+        Global = 1,
+        Axisymmetric,
+        [LocalizedDescription("Enm_Global")]
+        Cartesian = Global,
+        [LocalizedDescription("Enm_Global")]
+        GlobalXY = Global,
+        [LocalizedDescription("Enm_Global")]
+        global = Global,
+        [LocalizedDescription("Enm_Local")]
+        local = Local,
+        [LocalizedDescription("Enm_Local")]
+        Tangential = Local
     }
 }

@@ -17,6 +17,8 @@ namespace Synevan.Data
 
 		/// <summary>Accidental load.</summary>
         [LocalizedDescription("Enm_Accidental")]
-        Accidental = 2
+        Accidental = 2,
+        Nominal,
+        Reduction
     }
 }

@@ -13,6 +13,10 @@ namespace Synevan.Data
         
 		/// <summary>Favourable type.</summary>
         [LocalizedDescription("Enm_Favourable")]
-        Favourable = 1
+        Favourable = 1,
+        Cohesion,
+        Friction,
+        Load,
+        Stress
     }
 }

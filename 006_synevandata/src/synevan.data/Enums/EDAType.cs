@@ -18,5 +18,21 @@ namespace Synevan.Data
         /// <summary>The analysis step is based on weight management. SLS only.</summary>
         [LocalizedDescription("Enm_Weight")]
         Weight = 2,
+        I,
+        Nodal,
+        Surcharge,
+        Wall,
+        [LocalizedDescription("Enm_Load")]
+        P = Load,
+        [LocalizedDescription("Enm_Material")]
+        M = Material,
+        [LocalizedDescription("Enm_Weight")]
+        Body = Weight,
+        [LocalizedDescription("Enm_Material")]
+        Constant = Material,
+        [LocalizedDescription("Enm_Material")]
+        Conditional = Material,
+        [LocalizedDescription("Enm_Material")]
+        StrReduc = Material
     }
 }

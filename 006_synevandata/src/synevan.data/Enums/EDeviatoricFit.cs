@@ -13,6 +13,10 @@ namespace Synevan.Data
 
 		/// <summary>Triaxial compression approximation.</summary>
         [LocalizedDescription("Enm_TriaxialCompression")]
-        TriaxialCompression
+        TriaxialCompression,
+        Circular,
+        LodeFixed,
+        LodeVariable,
+        VonMises
     }
 }

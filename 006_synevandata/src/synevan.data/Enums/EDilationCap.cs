@@ -17,6 +17,9 @@ namespace Synevan.Data
 
 		/// <summary>Model with shear strain cap.</summary>
         [LocalizedDescription("Enm_Shear")]
-        Shear
+        Shear,
+        Yes,
+        Deviatoric = Shear,
+        Distortional = Shear
     }
 }

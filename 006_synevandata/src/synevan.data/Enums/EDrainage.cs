@@ -15,6 +15,15 @@ namespace Synevan.Data
         DrainedUndrained = 1,
         /// <summary>Impermeable material behavior.</summary>
         [LocalizedDescription("Enm_Impermeable")]
-        Impermeable = 2
+        Impermeable = 2,
+        Undrained,
+        Z,
+        [LocalizedDescription("Enm_AlwaysDrained")]
+        Drained = AlwaysDrained,
+        [LocalizedDescription("Enm_AlwaysDrained")]
+        D = AlwaysDrained,
+        [LocalizedDescription("Enm_AlwaysDrained")]
+        Free = AlwaysDrained,
+        U = Undrained
     }
 }

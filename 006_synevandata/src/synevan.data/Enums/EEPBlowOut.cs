@@ -18,5 +18,8 @@ namespace Synevan.Data
 		/// <summary>Blow-out elements with parabolic/hyperbolic flow rule.</summary>
         [LocalizedDescription("Enm_Cone")]
         Cone,
+        Borrow,
+        Unbounded,
+        Elastic = None
     }
 }

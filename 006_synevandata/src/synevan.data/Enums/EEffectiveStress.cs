@@ -13,6 +13,8 @@ namespace Synevan.Data
 
 		/// <summary>Bishop definition.</summary>
         [LocalizedDescription("Enm_Bishop")]
-        Bishop
+        Bishop,
+        AverageAlphaDensity,
+        DensitySaturation
     }
 }

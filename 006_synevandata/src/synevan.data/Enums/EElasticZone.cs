@@ -17,6 +17,14 @@ namespace Synevan.Data
 
 		/// <summary>Without elastic zone (model as Drucker-Prager).</summary>
         [LocalizedDescription("Enm_None")]
-        None
+        None,
+        LargePlasticZone,
+        Stem,
+        [LocalizedDescription("Enm_None")]
+        No = None,
+        [LocalizedDescription("Enm_None")]
+        NoElasticZone = None,
+        [LocalizedDescription("Enm_User")]
+        Radius = User
     }
 }

@@ -13,6 +13,19 @@ namespace Synevan.Data
 
 		/// <summary>Lagrange element.</summary>
         [LocalizedDescription("Enm_Lagrange")]
-        Lagrange = 1
+        Lagrange = 1,
+        Standard,
+        Displacement,
+        P,
+        Primary,
+        Quad,
+        Simplex,
+        Solid,
+        StressStrain,
+        TRI,
+        [LocalizedDescription("Enm_Lagrange")]
+        Lagrangian = Lagrange,
+        [LocalizedDescription("Enm_Lagrange")]
+        LagrangeClassic = Lagrange
     }
 }

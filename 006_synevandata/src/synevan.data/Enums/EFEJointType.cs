@@ -15,5 +15,9 @@ namespace Synevan.Data
         SolidStrucNoInterface = 2,
         /// <summary>Solid-structure interface formulation with interface for linear and non-linear materials.</summary>
         SolidStrucInterface = 3,
+        FEJoint,
+        ShearJoint,
+        Strengthless,
+        Undefined
     }
 }

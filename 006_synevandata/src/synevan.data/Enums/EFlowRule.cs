@@ -15,6 +15,7 @@ namespace Synevan.Data
         /// <summary>Non-Associated plastic potential.</summary>
         [LocalizedDescription("Enm_Nonassociated")]
         [Hidden("SynevanG3")]
-        NonAssociated
+        NonAssociated,
+        Nonassociated = NonAssociated
     }
 }

@@ -17,6 +17,10 @@ namespace Synevan.Data
 
 		/// <summary>Constant dilation rate plastic potential.</summary>
         [LocalizedDescription("Enm_ConstantDilation")]
-        ConstantDilation
+        ConstantDilation,
+        Alonso,
+        Arrow,
+        Cvasnickza,
+        Nonlinear
     }
 }

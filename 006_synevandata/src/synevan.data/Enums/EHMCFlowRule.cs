@@ -13,6 +13,9 @@ namespace Synevan.Data
 
 		/// <summary>Constant dilation rate plastic potential.</summary>
         [LocalizedDescription("Enm_ConstantDilation")]
-        ConstantDilation
+        ConstantDilation,
+        Linear,
+        MCDilationCone,
+        Cvasnickza
     }
 }

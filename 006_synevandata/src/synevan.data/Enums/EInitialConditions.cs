@@ -13,6 +13,8 @@ namespace Synevan.Data
 
 		/// <summary>Settings is based on gravity loading.</summary>
         [LocalizedDescription("Enm_GravityLoading")]
-        Elastic
+        Elastic,
+        COEFF = K0,
+        EINPUT = Elastic
     }
 }

@@ -14,5 +14,8 @@ namespace Synevan.Data
 		/// <summary>Cohesion and tangent of friction.</summary>
         [LocalizedDescription("Enm_c_tanPhi")]
         TanPhi,
+        Strength,
+        ConstantProportion = Phi,
+        ConstantTangent = TanPhi
     }
 }

@@ -13,6 +13,19 @@ namespace Synevan.Data
 
 		/// <summary>Multiplier for gravity loading.</summary>
         [LocalizedDescription("Enm_Gravity")]
-        GravityMultiplier = 1
+        GravityMultiplier = 1,
+        ConcentratedLoad,
+        Drained,
+        Element,
+        Field,
+        MSC,
+        MSR,
+        Static,
+        Undrained,
+        UpdatedMech,
+        [LocalizedDescription("Enm_Load")]
+        ForceShare = ForceMultiplier,
+        [LocalizedDescription("Enm_Gravity")]
+        Geo = GravityMultiplier
     }
 }

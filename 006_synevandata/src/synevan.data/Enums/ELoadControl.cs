@@ -12,6 +12,9 @@ namespace Synevan.Data
         Load = 0,
         /// <summary>Displacement control.</summary>
         [LocalizedDescription("Enm_Displacement")]
-        Displacement = 1
+        Displacement = 1,
+        Parameterized,
+        DISPLACEMENT = Displacement,
+        LOAD = Load
     }
 }

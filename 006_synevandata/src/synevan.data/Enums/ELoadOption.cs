@@ -18,6 +18,27 @@ namespace Synevan.Data
         /// <summary>Fixed.</summary>
         [AssociatedColor("LoadFixed", 1)]
         [LocalizedDescription("Enm_Fixed")]
-        Fixed = 1
+        Fixed = 1,
+        [AssociatedColor("LoadFixed", 1)]
+        [LocalizedDescription("Enm_Fixed")]
+        Load = Fixed,
+        [AssociatedColor("LoadMultiplier", 1)]
+        [LocalizedDescription("Enm_Multiplier")]
+        Mass = Multiplier,
+        [AssociatedColor("LoadFixed", 1)]
+        [LocalizedDescription("Enm_Fixed")]
+        Dead = Fixed,
+        [AssociatedColor("LoadMultiplier", 1)]
+        [LocalizedDescription("Enm_Multiplier")]
+        Applied = Multiplier,
+        [AssociatedColor("LoadFixed", 1)]
+        [LocalizedDescription("Enm_Fixed")]
+        PorewaterBodyLoad = Fixed,
+        [AssociatedColor("LoadMultiplier", 1)]
+        [LocalizedDescription("Enm_Multiplier")]
+        NonPorewaterBodyLoad = Multiplier,
+        [AssociatedColor("LoadFixed", 1)]
+        [LocalizedDescription("Enm_Fixed")]
+        Prescribed = Fixed
     }
 }

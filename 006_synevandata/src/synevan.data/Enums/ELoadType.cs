@@ -33,6 +33,15 @@ namespace Synevan.Data
 
 		/// <summary>Prescribed displacements.</summary>
         [LocalizedDescription("Enm_Displacement")]
-        Displacement = 6
+        Displacement = 6,
+        FixedExcessPressure,
+        Prestress,
+        SolidLoad,
+        Support,
+        _Distributed,
+        [LocalizedDescription("Enm_Concentrated")]
+        ConcentratedLoad = Concentrated,
+        [LocalizedDescription("Enm_Distributed")]
+        DistributedLoad = Distributed
     }
 }

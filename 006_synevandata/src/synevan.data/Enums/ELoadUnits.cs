@@ -13,6 +13,9 @@ namespace Synevan.Data
 
         /// <summary>Acceleration.</summary>
         [LocalizedDescription("Enm_Acceleration")]
-        Acceleration = 1
+        Acceleration = 1,
+        KiloNewton = Force,
+        Nominal = Force,
+        SI = Force
     }
 }

@@ -17,6 +17,14 @@ namespace Synevan.Data
 
 		/// <summary>Work mode.</summary>
         [LocalizedDescription("Enm_Work")]
-        Work
+        Work,
+        Load,
+        Acceleration,
+        Approach,
+        Both,
+        External,
+        Failure,
+        Reduction,
+        RuntimeTarget
     }
 }

@@ -10,6 +10,11 @@ namespace Synevan.Data
         /// <summary> Object is based on an object on source geometry.</summary>
         From = 1,
         /// <summary> Object on user geometry is adapted by object on source geometry.</summary>
-        Adapt = 2
+        Adapt = 2,
+        DISPLACEMENT,
+        BANDWIDTH,
+        Remap,
+        NONE = None,
+        Auto = From
     }
 }

@@ -13,6 +13,16 @@ namespace Synevan.Data
 
 		/// <summary>With smoothing (sector method).</summary>
         [LocalizedDescription("Enm_Averaged")]
-        Averaged = 1
+        Averaged = 1,
+        ByParentElt,
+        GaussPoint,
+        Interpolate,
+        xOnly,
+        [LocalizedDescription("Enm_Averaged")]
+        ByNode = Averaged,
+        [LocalizedDescription("Enm_Averaged")]
+        Nodal = Averaged,
+        [LocalizedDescription("Enm_Direct")]
+        ByElement = Direct
     }
 }

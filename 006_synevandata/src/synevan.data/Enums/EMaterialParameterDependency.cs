@@ -21,6 +21,16 @@ namespace Synevan.Data
 
         /// <summary>Random material parameter.</summary>
 		[LocalizedDescription("Enm_Random")]
-        Random = 3
+        Random = 3,
+        Value = Space,
+        Constant = Space,
+        Depth = Space,
+        EDT = Space,
+        Global = Space,
+        Null = Space,
+        None = Space,
+        Intensity = Random,
+        Project = Random,
+        RandomLocation = Random
     }
 }

@@ -29,6 +29,16 @@ namespace Synevan.Data
 
         /// <summary>Log-normal distribution (LN(mean, stdev)) of random parameter.</summary>
         [LocalizedDescription("Enm_LogNormal")]
-        LogNormal = 5
+        LogNormal = 5,
+        [LocalizedDescription("Enm_Constant")]
+        Const = Constant,
+        [LocalizedDescription("Enm_Constant")]
+        Value = Constant,
+        [LocalizedDescription("Enm_Map")]
+        Permeability = Map,
+        [LocalizedDescription("Enm_Normal")]
+        Statistical = Normal,
+        [LocalizedDescription("Enm_LogNormal")]
+        Distribution = LogNormal
     }
 }

@@ -60,6 +60,23 @@ namespace Synevan.Data
         ParA = 18,
 
         /// <summary>Starting: Wini.</summary>
-        Wini = 19
+        Wini = 19,
+        ConeScale,
+        OptMinimize,
+        StepLength,
+        AccelMax_AccAll,
+        ArcLength,
+        Hardening,
+        LoadIncrement,
+        MultiplierMin,
+        OptCeiling,
+        Parameter0,
+        Parameter1,
+        WorkDone,
+        lLm,
+        lUm,
+        maxeta,
+        totalEtas,
+        totalEtasInv
     }
 }

@@ -15,6 +15,22 @@ namespace Synevan.Data
         Nonlinear = 2,
         /// <summary> Graham Houlsby constitutive theory.</summary>
         [LocalizedDescription("Enm_GrahamHoulsby")]
-        GrahamHoulsby = 3
+        GrahamHoulsby = 3,
+        Anisotropic,
+        Craig,
+        Credo,
+        Derived1,
+        Directional,
+        K_and_G,
+        NonLinearElastic,
+        Phase,
+        Poisson,
+        Primary,
+        Resultant,
+        Secondary,
+        Shear,
+        Standard,
+        Stress,
+        Y_and_N
     }
 }

@@ -13,6 +13,11 @@ namespace Synevan.Data
 
 		/// <summary>Dilation angle parameters set for NGI-Sand material.</summary>
         [LocalizedDescription("Enm_NGISand")]
-        NGISand
+        NGISand,
+        CompAngInt,
+        CompTension,
+        Correlation,
+        Regular,
+        Standard
     }
 }

@@ -24,6 +24,9 @@ namespace Synevan.Data
 
         /// <summary>Pile, with user-defined parameter set A, B, C and D.</summary>
         [LocalizedDescription("Enm_User")]
-        User = 4
+        User = 4,
+        Circular = MassiveCircular,
+        Hollow = CircularTube,
+        Rectangular = MassiveSquare
     }
 }

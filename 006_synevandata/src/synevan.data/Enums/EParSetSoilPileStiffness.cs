@@ -17,6 +17,9 @@ namespace Synevan.Data
 
 		/// <summary> Spring model is generated from user input of spring stiffness and gap length.</summary>
         [LocalizedDescription("Enm_SpringStiffness")]
-        SpringStiffness
+        SpringStiffness,
+        BBCComparison,
+        PlaxisKSoil,
+        KishidaUchida = Default
     }
 }

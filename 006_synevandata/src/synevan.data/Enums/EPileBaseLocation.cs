@@ -15,6 +15,26 @@ namespace Synevan.Data
         Bgn = 1,
         /// <summary>End.</summary>
         [LocalizedDescription("Enm_End")]
-        End = 2
+        End = 2,
+        [LocalizedDescription("Enm_Begin")]
+        Begin = Bgn,
+        [LocalizedDescription("Enm_Begin")]
+        bgn = Bgn,
+        [LocalizedDescription("Enm_Begin")]
+        AtStart = Bgn,
+        [LocalizedDescription("Enm_Begin")]
+        FanAtFirstEdge = Bgn,
+        [LocalizedDescription("Enm_End")]
+        end = End,
+        [LocalizedDescription("Enm_End")]
+        FanAtLastEdge = End,
+        [LocalizedDescription("Enm_None")]
+        No = None,
+        [LocalizedDescription("Enm_None")]
+        none = None,
+        [LocalizedDescription("Enm_None")]
+        NoSpecialBase = None,
+        [LocalizedDescription("Enm_None")]
+        NotActive = None
     }
 }

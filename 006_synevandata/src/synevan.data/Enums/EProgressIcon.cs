@@ -15,6 +15,9 @@ namespace Synevan.Data
         Warning = 2,
 
         /// <summary>As third option.</summary>
-        Error = 3
+        Error = 3,
+        FatalError,
+        Invalid = Error,
+        None = Verbose
     }
 }

@@ -9,6 +9,15 @@ namespace Synevan.Data
         /// <summary> Index of message tab.</summary>
         Messages = 1,
         /// <summary> Index of progress solver tab.</summary>
-        Solver = 2
+        Solver = 2,
+        Log1 = Log,
+        Log2 = Solver,
+        Analysis = Log,
+        Progress = Log,
+        AnalysisInfo = Log,
+        Problems = Messages,
+        Solve = Messages,
+        Analyze = Solver,
+        Plot = Solver
     }
 }

@@ -10,5 +10,6 @@ namespace Synevan.Data
 		/// <summary>Using KL expansion with eigenvalues to represent random field.</summary>
         [LocalizedDescription("Enm_KarhunenLoeve")]
         KarhunenLoeve = 1,
+        NemethPowerSpectrum
     }
 }

@@ -35,6 +35,71 @@ namespace Synevan.Data
 
         /// <summary>No results.</summary>
         [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
-        None = 7
+        None = 7,
+        [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
+        BC,
+        [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
+        Displacement,
+        [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
+        Element,
+        [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
+        ElementCenter,
+        [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
+        FEM,
+        [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
+        Final,
+        [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
+        Joint,
+        [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
+        Load,
+        [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
+        Multipliers,
+        [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
+        Output,
+        [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
+        Profile,
+        [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
+        Qs,
+        [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
+        RV,
+        [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
+        SR,
+        [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
+        SS,
+        [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
+        Scalar,
+        [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
+        Shape,
+        [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
+        Soil,
+        [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
+        Stochastic,
+        [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
+        Structural,
+        [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
+        Vector,
+        [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
+        tRes,
+        [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
+        vs,
+        [AssociatedShape(typeof(Synevan.Shapes.Node))]
+        Nodal = Nodes,
+        [AssociatedShape(typeof(Synevan.Shapes.Node))]
+        Vertex = Nodes,
+        [AssociatedShape(typeof(Synevan.Shapes.Face))]
+        Cell = Solids,
+        [AssociatedShape(typeof(Synevan.Shapes.Face))]
+        Triangle = Solids,
+        [AssociatedShape(typeof(Synevan.Shapes.Face))]
+        Interior = Solids,
+        [AssociatedShape(typeof(Synevan.Shapes.Face))]
+        Deformed = Solids,
+        [AssociatedShape(typeof(Synevan.Shapes.Edge))]
+        Edge = Structs,
+        [AssociatedShape(typeof(Synevan.Shapes.Edge))]
+        Boundary = Structs,
+        [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
+        SectionalForces = Sections,
+        qs = Qs
     }
 }

@@ -10,6 +10,23 @@ namespace Synevan.Data
         /// <summary>Tensor values.</summary>
         Tensor = 2,
         /// <summary>References to other values.</summary>
-        Reference = 3
+        Reference = 3,
+        X,
+        Flag,
+        Shape,
+        PointInput,
+        PointOutput,
+        Response,
+        Attribute = Reference,
+        Principal = Vector,
+        Numeric = Scalar,
+        Real = Scalar,
+        ScalarData = Scalar,
+        General = Scalar,
+        Data = Scalar,
+        Node = Scalar,
+        RealArray = X,
+        Stress = Tensor,
+        Flow = Vector
     }
 }

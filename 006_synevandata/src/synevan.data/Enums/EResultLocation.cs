@@ -13,6 +13,7 @@ namespace Synevan.Data
 
 		/// <summary>Separated per element.</summary>
         [LocalizedDescription("Enm_Separated")]
-        Separated = 1
+        Separated = 1,
+        SeparateFile = Separated
     }
 }

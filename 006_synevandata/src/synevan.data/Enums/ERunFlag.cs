@@ -12,6 +12,17 @@ namespace Synevan.Data
         /// <summary>Analysis has finished with one or more warnings.</summary>
         Yellow = 3,
         /// <summary>Analysis has finished with one or more errors.</summary>
-        Red = 4
+        Red = 4,
+        ReRun,
+        Ignore,
+        ForceAbort,
+        ForceDeprecate,
+        ToRun = Arrow,
+        Run = Arrow,
+        None = Blank,
+        FailedToRun = Red,
+        FAILURE = Red,
+        STOPCRITERIA = Yellow,
+        Hold = Ignore
     }
 }

@@ -17,6 +17,9 @@ namespace Synevan.Data
 
 		/// <summary>Tangent hyperbolic.</summary>
         [LocalizedDescription("Enm_Tanh")]
-        Tanh = 2
+        Tanh = 2,
+        Atan,
+        Constant,
+        vanGenuchten = Genutchen
     }
 }

@@ -21,6 +21,12 @@ namespace Synevan.Data
 
 		/// <summary>Automatic detemining of appropriate scaling approach.</summary>
         [LocalizedDescription("Enm_Auto")]
-        Auto = 3
+        Auto = 3,
+        ToMeters,
+        ToMillimetres,
+        [LocalizedDescription("Enm_Auto")]
+        AutomaticOptimal = Auto,
+        [LocalizedDescription("Enm_None")]
+        LeaveUntouched = Unit
     }
 }

@@ -13,6 +13,13 @@ namespace Synevan.Data
 
 		/// <summary>Unscaling to be applied.</summary>
         [LocalizedDescription("Enm_Unscale")]
-        Unscale = 1
+        Unscale = 1,
+        StoreUnscaled,
+        [LocalizedDescription("Enm_Unscale")]
+        Descale = Unscale,
+        [LocalizedDescription("Enm_Scale")]
+        Multiply = Scale,
+        [LocalizedDescription("Enm_Scale")]
+        ToAnalysisModel = Scale
     }
 }

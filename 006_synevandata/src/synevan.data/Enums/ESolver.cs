@@ -17,6 +17,8 @@ namespace Synevan.Data
 
 		/// <summary>Parallel external MOSEK solver for the conic problem.</summary>
         [LocalizedDescription("Enm_Mosek")]
-        Mosek = 2
+        Mosek = 2,
+        Classic,
+        Dense
     }
 }

@@ -10,6 +10,9 @@ namespace Synevan.Data
         /// <summary>Number of threats to be collected and to have all elements from the collection.</summary>
         Element = 1,
         /// <summary>Number of threats to be collected as sectors and each thread has one element.</summary>
-        Sector = 2
+        Sector = 2,
+        Copy,
+        Share,
+        Split
     }
 }

@@ -13,6 +13,16 @@ namespace Synevan.Data
 
         /// <summary>Stepping is at given target value.</summary>
         [LocalizedDescription("Enm_Target")]
-        Target
+        Target,
+        ArcLength,
+        Limit,
+        Load,
+        MEP,
+        Manual,
+        Regular,
+        [LocalizedDescription("Enm_Auto")]
+        Automatic = Auto,
+        [LocalizedDescription("Enm_Target")]
+        MEPtarget = Target
     }
 }

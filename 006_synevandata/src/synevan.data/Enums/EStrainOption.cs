@@ -13,6 +13,10 @@ namespace Synevan.Data
 
 		/// <summary>MSD secant computation.</summary>
         [LocalizedDescription("Enm_StrainSecant")]
-        Secant
+        Secant,
+        All,
+        First,
+        FirstSoilStructureInteraction,
+        TOTAL = All
     }
 }

@@ -16,6 +16,28 @@ namespace Synevan.Data
         FullyFixed = 2,
         /// <summary>(None) free constraint.</summary>
         [LocalizedDescription("Enm_SupportFree", "14~")]
-        NoneFixed = 3
+        NoneFixed = 3,
+        AboveGround,
+        Boundary,
+        Expulsion,
+        Mixim,
+        NonIntegrated,
+        Translation,
+        [LocalizedDescription("Enm_SupportFree", "14~")]
+        Free = NoneFixed,
+        [LocalizedDescription("Enm_SupportFull", "11~")]
+        Fixed = FullyFixed,
+        [LocalizedDescription("Enm_SupportFull", "11~")]
+        Encastre = FullyFixed,
+        [LocalizedDescription("Enm_SupportFull", "11~")]
+        Rigid = FullyFixed,
+        [LocalizedDescription("Enm_SupportFull", "11~")]
+        xy = FullyFixed,
+        [LocalizedDescription("Enm_SupportNormal", "12~")]
+        Roller = NormalFixed,
+        [LocalizedDescription("Enm_SupportNormal", "12~")]
+        SlidingHinge = NormalFixed,
+        [LocalizedDescription("Enm_SupportNormal", "12~")]
+        x = NormalFixed
     }
 }

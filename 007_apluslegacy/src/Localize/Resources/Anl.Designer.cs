@@ -953,6 +953,12 @@ namespace Synevan.Localize.Resources {
             }
         }
         
+        public static string Out_Locations {
+            get {
+                return ResourceManager.GetString("Out_Locations", resourceCulture);
+            }
+        }
+        
         public static string Out_MaterialParameters {
             get {
                 return ResourceManager.GetString("Out_MaterialParameters", resourceCulture);
@@ -1226,6 +1232,12 @@ namespace Synevan.Localize.Resources {
         public static string Out_StageDisplacements {
             get {
                 return ResourceManager.GetString("Out_StageDisplacements", resourceCulture);
+            }
+        }
+        
+        public static string Out_StochasticMessages {
+            get {
+                return ResourceManager.GetString("Out_StochasticMessages", resourceCulture);
             }
         }
         

@@ -5,10 +5,7 @@ using Synevan.Data;
 using Synevan.Numeric;
 using Telmeza.Fem;
 using Telmeza.Conic;
-using Telmeza.Task;
-using Telmeza.Material;
 using Sp.Agent;
-using Telmeza.Sparse;
 #region Main Transform Functions
 namespace Telmeza.Transform
 {

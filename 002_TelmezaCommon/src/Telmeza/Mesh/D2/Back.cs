@@ -9,7 +9,6 @@ using Synevan.Shapes;
 using Synevan.Parameters;
 using Synevan.Data;
 using Telmeza.Extensions;
-using Synevan.Mesh.Extensions;
 
 namespace Telmeza.Mesh.D2 {
     public class Back {
@@ -318,7 +317,7 @@ namespace Telmeza.Mesh.D2 {
                         hesVal[idx, k, j] = hesVal[idx, j, k] = hesCtr[j, k];
                     }
                 }
-                NumMethods.Jacobi(hesCtr, dim, eigVal, eigVec);
+                NumMethods.Jacobi(hesCtr, dim, eigVal, eigVec, 50);
                 eigVal = Vec.Abs(eigVal);
                 NumMethods.EigenSort(dim, eigVal, eigVec, true);
                 for (int i = 0; i < dim; i++) {

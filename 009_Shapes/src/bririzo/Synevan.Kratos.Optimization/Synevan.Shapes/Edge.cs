@@ -20,7 +20,7 @@ namespace Synevan.Shapes {
             this.AssignSerializationID();
         }
 
-        public Edge(EdgeType type, object objBgn, object objEnd, List<Point> points, bool isConnector)
+        public Edge(EdgeType type, object objBgn, object objEnd, List<Point> points = null, bool isConnector = false)
             : base() {
 
             this.Type = type;
@@ -780,7 +780,7 @@ namespace Synevan.Shapes {
             return orn;
         }
 
-        internal Edge NextEdgeTogo(ref Node curNod, ref LinkedListNode<EdgeKey> curLnk, int curOrn, ref double angle, bool rightWall) {
+        internal Edge NextEdgeTogo(ref Node curNod, ref LinkedListNode<EdgeKey> curLnk, int curOrn, ref double angle, bool rightWall = false) {
 
             double delAng = 0;
 

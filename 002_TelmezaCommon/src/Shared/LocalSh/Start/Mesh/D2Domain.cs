@@ -26,6 +26,25 @@ namespace Telmeza.Mesh.D2
 
         public EFEType FEType { get; set; }
 
+        /// <summary>
+        /// Domain of a geometrical shape, numbered by its position in the mesh representation of its level.
+        /// Sizes are in the units of the geometry until the domain is scaled to the mesh.
+        /// </summary>
+        /// <param name="shape">node, edge or face</param>
+        /// <param name="mesh"></param>
+        /// <param name="getSze">apply the size limits of the shape</param>
+        public D2Domain(SynevanShape shape, SimplexMesh mesh, bool getSze = true)
+            : base(mesh.Brp[shape.Lvl].Dom.Count, shape.Lvl)
+        {
+            Shp = shape;
+            Orn = new List<double>();
+            Prn = new List<D2Domain>();
+            Nod = new List<D2Node>();
+            Vtx = new HashSet<DNode>();
+            MaxSze = mesh.MaxSze / mesh.SclFct;
+            if (getSze) this.CheckSize(mesh);
+        }
+
         public bool TakeToResults(EResType resTyp)
         {
             if (Shp.Features.Keys.Any(t => t.GetCustomAttributes(typeof(AssociatedResType), true).Count() > 0 && t.FirstAttribute<AssociatedResType>().ResType ==
@@ -611,7 +630,7 @@ namespace Telmeza.Mesh.D2
             grdSze = 0;
             if (curFrt != null)
             {
-                foreach (var nod in curFrt.Smp.Nod) grdSzeAvg += nod.Sze;
+                foreach (D2Node nod in curFrt.Smp.Nod) grdSzeAvg += nod.Sze;
                 grdSzeAvg /= lvl;
                 if (lvl > 1) frtSze = curFrt.Smp.Sze;
                 tstCrd = curFrt.Nor.Multiply(-DSimplex.SmpHgt[lvl - 1] * grdSzeAvg / (lvl + 1), tstCrd).Plus(curFrt.Smp.Cnt, tstCrd);
@@ -691,7 +710,7 @@ namespace Telmeza.Mesh.D2
             {
                 Vec.CopyTo(p.Shp.Normal(pnt.ToPoint(), true, false).ToArray().Multiply(orn), ma, col);
                 double[,] md = null;
-                if (Math.Abs(Dense.Det(Dense.MatMul(ma, ma, ref md, 0, col + 1, 0, col + 1))) > 1e-12)
+                if (Math.Abs(Dense.Det(Dense.MatMul(ma, ma, ref md, 0, col + 1, 0, col + 1, true))) > 1e-12)
                     col++;
                 if (col == ma.GetLength(1)) return;
             }

@@ -12,6 +12,14 @@ namespace Telmeza.Conic
     L,
     Q,
     R,
-    S
+    S,
+    Zero = F,
+    Linear = L,
+    QuadraticVector = Q,
+    RotatedQuadraticVector = R,
+    Matrix3x3 = S,
+    Cone1 = F,
+    Cone3 = Q,
+    Cone4 = R
   }
 }

@@ -1,19 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Telmeza.Common;
 using Telmeza.Mesh;
 using Synevan.Numeric;
 using Telmeza.Conic;
 using Synevan.Data;
 using Telmeza.Fem;
 using Synevan.Shapes;
-using Telmeza.Geo;
 
 
 namespace Telmeza.Transform
 {
-    public static class Transforms
+    public static partial class Transforms
     {
         #region "GT"
 
@@ -130,7 +128,7 @@ namespace Telmeza.Transform
             if (noCone) return;
 
             double sinPhi = Math.Sin(phi); double cosPhi = Math.Cos(phi);
-            double[][] RM = Stress.FormTransformMatrix(Extensions.DirMatrix(alpha), ECoordinateSystem.Cartesian, prbDim,
+            double[][] RM = Stress.FormTransformMatrix(Synevan.Numeric.Extensions.DirMatrix(alpha), ECoordinateSystem.Cartesian, prbDim,
                 EFEDofType.Displacement, dofSts, dfm);
             //Project MC plane onto diretion of sig.1
             double[] projVec = Vec.Init(new double[2], 1.0);

@@ -161,7 +161,7 @@ namespace Telmeza.Mesh.D2
             int nznod = Smp.Nod.Length - 1;
             for (int i = 0; i < nznod; i++)
                 Vec.CopyTo(Vec.Minus(Smp.Nod[i].Crd, Smp.Cnt, tmpVec), CT, i + 1, -1);
-            CT.Normalize<double>(nznod + 1);
+            CT.Normalize(nznod + 1);
             // Coordinates are in tangent space at this point
             double[,] copy = new double[dim, dim];
             for (int i = 0; i < dim; ++i)
@@ -180,7 +180,7 @@ namespace Telmeza.Mesh.D2
                 CT[dim - 1, j] = copy[0, j];
             }
             CT.CopyTo(ref copy, 0, -1, 0, -1, false);
-            if (copy.Det<double>() < 0)
+            if (copy.Det() < 0)
                 for (int i = 0; i < dim; ++i)
                 {
                     CT[dim - 1, i] = -CT[dim - 1, i];
@@ -210,7 +210,7 @@ namespace Telmeza.Mesh.D2
             foreach (Front curNbr in nbrFrt.Where(nbr => nbr != this))
             {
                 double[] ntv2c = null;
-                ntv2c = curNbr.Smp.Cnt.Minus<double, double>(Smp.Cnt, ntv2c);
+                ntv2c = curNbr.Smp.Cnt.Minus(Smp.Cnt, ntv2c);
                 if (Calc.DotProduct(ntv2c, curNbr.Nor) <= -1e-8 && curNbr.Smp.Nod.Length >= lvl) continue;
                 bool prvSta = true;
                 foreach (var nod in curNbr.Smp.Nod)
@@ -277,14 +277,14 @@ namespace Telmeza.Mesh.D2
                     Front curFrt = nbrPair.Value.Frt;
                     if (curAng <= Math.PI)
                     {
-                        ntv = curNod.Crd.Minus<double, double>(curFrt.Smp.Cnt, ntv);
+                        ntv = curNod.Crd.Minus(curFrt.Smp.Cnt, ntv);
                         shp[i] = Calc.DotProduct(ntv, curFrt.Nor);
                         inside &= shp[i++] < chkTol;
                     }
                 }
                 if (chkFrt)
                 {
-                    ntv = curNod.Crd.Minus<double, double>(Smp.Cnt, ntv);
+                    ntv = curNod.Crd.Minus(Smp.Cnt, ntv);
                     shp[i] = Calc.DotProduct(ntv, Nor);
                     inside = inside && shp[i] < chkTol;
                     behind = shp[i] > chkTol;
@@ -354,9 +354,9 @@ namespace Telmeza.Mesh.D2
         public HashSet<DNode> SetTrialNodes(int lvl, double[] cntCrd, double[] idlCrd, HashSet<DNode> nodLst, D2Domain dom, double sclFct)
         {
             double[] ntv = new double[2], mdlCrd = new double[2], chgVec = new double[2], curNod = new double[2];
-            ntv = idlCrd.Minus<double, double>(cntCrd, ntv);
-            mdlCrd = cntCrd.Plus<double, double>(ntv.Multiply<double, double>(0.5, chgVec), mdlCrd);
-            ntv.Multiply<double>(0.1);
+            ntv = idlCrd.Minus(cntCrd, ntv);
+            mdlCrd = cntCrd.Plus(ntv.Multiply(0.5, chgVec), mdlCrd);
+            ntv.Multiply(0.1);
             for (int i = 0; i < 5; i++)
             {
                 mdlCrd.CopyTo(curNod);
@@ -365,7 +365,7 @@ namespace Telmeza.Mesh.D2
                     dom.BackToDomain(dom.Prn, ref curNod, sclFct);
                 }
                 nodLst.Add(new D2Node(curNod, 0));
-                mdlCrd.Plus<double>(ntv);
+                mdlCrd.Plus(ntv);
             }
             return nodLst;
         }
@@ -509,7 +509,7 @@ namespace Telmeza.Mesh.D2
             {
                 if (curNod != nbrNod_i)
                 {
-                    ntv = curNod.Crd.Minus<double, double>(nbrNod_i.Crd, ntv);
+                    ntv = curNod.Crd.Minus(nbrNod_i.Crd, ntv);
                     if (Calc.DotProduct(ntv, ntv) < dstNodNod)
                         return false;
                 }
@@ -521,7 +521,7 @@ namespace Telmeza.Mesh.D2
             double[] ntv = null;
             foreach (DNode fceNod in curFrt.Smp.Nod)
             {
-                ntv = curNod.Crd.Minus<double, double>(fceNod.Crd, ntv);
+                ntv = curNod.Crd.Minus(fceNod.Crd, ntv);
                 if (Calc.DotProduct(ntv, ntv) > dstNodFrt)
                     return false;
             }

@@ -1,4 +1,3 @@
-using Synevan.Base;
 using Synevan.Data;
 using Synevan.Localize;
 using Synevan.Parameters;
