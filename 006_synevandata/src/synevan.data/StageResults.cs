@@ -34,7 +34,7 @@ namespace Synevan.Data {
         }
         public void CloneData(Stage stage, Dictionary<SynevanFeature, Type> givenFeatures = null,
             Dictionary<Material, HashSet<SynevanShape>> givenMaterials = null, bool serialize = false) {
-            Data = stage.Data.Copy(serialize: serialize);
+            Data = stage.Data.Copy(false, serialize);
             Dimensionality = stage.Dimensionality;
             var givenFeat = givenFeatures ?? stage.Data.FormFeaturesList();
             var givenMat = givenMaterials ?? stage.GetUsedMaterials(givenFeat);
