@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Synevan.Numeric;
 
 namespace Synevan.Analysis.G2
 {
@@ -53,10 +54,10 @@ namespace Synevan.Analysis.G2
             {
                 case "Mohr-Coulomb":
                     nodPar["c"] = Reduce((double)GetParameterValue(material, "c", X, scaled), RF, Synevan.Data.EInterfaceSR.Strength);
-                    nodPar["φ"] = Reduce((double)GetParameterValue(material, "Phi", X, scaled) * Calculus.DegToRad, RF, (Synevan.Data.EInterfaceSR)interfacesr);
+                    nodPar["φ"] = Reduce((double)GetParameterValue(material, "Phi", X, scaled) * Const.DGTORD, RF, (Synevan.Data.EInterfaceSR)interfacesr);
                     if (use_flow)
                     {
-                        nodPar["ψ"] = Reduce((double)GetParameterValue(material, "Psi", X, scaled) * Calculus.DegToRad, RF, (Synevan.Data.EInterfaceSR)interfacesr);
+                        nodPar["ψ"] = Reduce((double)GetParameterValue(material, "Psi", X, scaled) * Const.DGTORD, RF, (Synevan.Data.EInterfaceSR)interfacesr);
                         switch ((Synevan.Data.EDilationCap)GetParameterValue(material, "UseDilationCap", null, true))
                         {
                             case Synevan.Data.EDilationCap.Volumetric:
@@ -71,28 +72,28 @@ namespace Synevan.Analysis.G2
                     if (use_cutoff)
                     {
                         nodPar["kᵗ"] = (double)GetParameterValue(material, "kt", X, scaled);
-                        nodPar["φᵗ"] = (double)GetParameterValue(material, "Phit", X, scaled) * Calculus.DegToRad;
+                        nodPar["φᵗ"] = (double)GetParameterValue(material, "Phit", X, scaled) * Const.DGTORD;
                     }
                     if (use_cap)
                     {
                         nodPar["kᶜ"] = (double)GetParameterValue(material, "kc", X, scaled);
-                        nodPar["φᶜ"] = (double)GetParameterValue(material, "Phic", X, scaled) * Calculus.DegToRad;
+                        nodPar["φᶜ"] = (double)GetParameterValue(material, "Phic", X, scaled) * Const.DGTORD;
                     }
                     if (GetParameterValue(material, "UseFissures", null, true) != null && (Synevan.Data.EYesNo)GetParameterValue(material, "UseFissures", null, true) == Synevan.Data.EYesNo.Yes)
                     {
                         if ((Synevan.Data.EYesNo)GetParameterValue(material, "UsePlaneOne", null, true) == Synevan.Data.EYesNo.Yes)
                         {
-                            nodPar["φ (F1)"] = (double)GetParameterValue(material, "PhiF1", X, scaled) * Calculus.DegToRad;
+                            nodPar["φ (F1)"] = (double)GetParameterValue(material, "PhiF1", X, scaled) * Const.DGTORD;
                             nodPar["c (F1)"] = (double)GetParameterValue(material, "cF1", X, scaled);
                             nodPar["kᵗ(F1)"] = (double)GetParameterValue(material, "ktF1", X, scaled);
-                            nodPar["α (F1)"] = (double)GetParameterValue(material, "alphaF1", X, scaled) * Calculus.DegToRad;
+                            nodPar["α (F1)"] = (double)GetParameterValue(material, "alphaF1", X, scaled) * Const.DGTORD;
                         }
                         if ((Synevan.Data.EYesNo)GetParameterValue(material, "UsePlaneTwo", null, true) == Synevan.Data.EYesNo.Yes)
                         {
-                            nodPar["φ (F2)"] = (double)GetParameterValue(material, "PhiF2", X, scaled) * Calculus.DegToRad;
+                            nodPar["φ (F2)"] = (double)GetParameterValue(material, "PhiF2", X, scaled) * Const.DGTORD;
                             nodPar["c (F2)"] = (double)GetParameterValue(material, "cF2", X, scaled);
                             nodPar["kᵗ(F2)"] = (double)GetParameterValue(material, "ktF2", X, scaled);
-                            nodPar["α (F2)"] = (double)GetParameterValue(material, "alphaF2", X, scaled) * Calculus.DegToRad;
+                            nodPar["α (F2)"] = (double)GetParameterValue(material, "alphaF2", X, scaled) * Const.DGTORD;
                         }
                     }
                     break;
@@ -147,7 +148,7 @@ namespace Synevan.Analysis.G2
                     if (use_cutoff)
                     {
                         nodPar["kᵗ"] = (double)GetParameterValue(material, "kt", X, scaled);
-                        nodPar["φᵗ"] = (double)GetParameterValue(material, "Phit", X, scaled) * Calculus.DegToRad;
+                        nodPar["φᵗ"] = (double)GetParameterValue(material, "Phit", X, scaled) * Const.DGTORD;
                     }
                     break;
                 case "AUS": //Asymmetric Undrained Strength
@@ -174,7 +175,7 @@ namespace Synevan.Analysis.G2
                     if (use_cutoff)
                     {
                         nodPar["kᵗ"] = (double)GetParameterValue(material, "kt", X, scaled);
-                        nodPar["φᵗ"] = (double)GetParameterValue(material, "Phit", X, scaled) * Calculus.DegToRad;
+                        nodPar["φᵗ"] = (double)GetParameterValue(material, "Phit", X, scaled) * Const.DGTORD;
                     }
                     break;
                 case "Hoek-Brown":
@@ -185,7 +186,7 @@ namespace Synevan.Analysis.G2
 
                     if (use_flow)
                     {
-                        nodPar["ψ"] = Reduce((double)GetParameterValue(material, "Psi", X, scaled) * Calculus.DegToRad, RF, Synevan.Data.EInterfaceSR.Strength);
+                        nodPar["ψ"] = Reduce((double)GetParameterValue(material, "Psi", X, scaled) * Const.DGTORD, RF, Synevan.Data.EInterfaceSR.Strength);
                         if ((Synevan.Data.EYesNo)GetParameterValue(material, "UseDilationCap", null, true) == Synevan.Data.EYesNo.Yes)
                         {
                             nodPar["σψ"] = (double)GetParameterValue(material, "SigPsi", X, scaled);
@@ -194,7 +195,7 @@ namespace Synevan.Analysis.G2
                     if (use_cap)
                     {
                         nodPar["kᶜ"] = (double)GetParameterValue(material, "kc", X, scaled);
-                        nodPar["φᶜ"] = (double)GetParameterValue(material, "Phic", X, scaled) * Calculus.DegToRad;
+                        nodPar["φᶜ"] = (double)GetParameterValue(material, "Phic", X, scaled) * Const.DGTORD;
                     }
 
                     break;
@@ -254,8 +255,8 @@ namespace Synevan.Analysis.G2
                             break;
                     }
 
-                    nodPar["φ0"] = Reduce((double)nodPar["φ0"] * Calculus.DegToRad, RF, (Synevan.Data.EInterfaceSR)interfacesr);
-                    nodPar["φ2"] = Reduce((double)nodPar["φ2"] * Calculus.DegToRad, RF, (Synevan.Data.EInterfaceSR)interfacesr);
+                    nodPar["φ0"] = Reduce((double)nodPar["φ0"] * Const.DGTORD, RF, (Synevan.Data.EInterfaceSR)interfacesr);
+                    nodPar["φ2"] = Reduce((double)nodPar["φ2"] * Const.DGTORD, RF, (Synevan.Data.EInterfaceSR)interfacesr);
                     nodPar["c2"] = Reduce((double)nodPar["c2"], RF, Synevan.Data.EInterfaceSR.Strength);
 
                     var GSKFlowRuleopt = (Synevan.Data.EGSKFlowRule)GetParameterValue(material, "GSKFlowRule", X, scaled);
@@ -269,7 +270,7 @@ namespace Synevan.Analysis.G2
                                 nodPar["β"] = (double)GetParameterValue(material, "GSKbetta", X, scaled);
                                 break;
                             case Synevan.Data.EGSKFlowRule.Nonlinear:
-                                nodPar["ψ"] = Reduce((double)GetParameterValue(material, "Psi", X, scaled) * Calculus.DegToRad, RF, (Synevan.Data.EInterfaceSR)interfacesr);
+                                nodPar["ψ"] = Reduce((double)GetParameterValue(material, "Psi", X, scaled) * Const.DGTORD, RF, (Synevan.Data.EInterfaceSR)interfacesr);
                                 break;
                         }
                         switch ((Synevan.Data.EDilationCap)GetParameterValue(material, "UseDilationCap", null, true))
@@ -286,7 +287,7 @@ namespace Synevan.Analysis.G2
                     if (use_cap)
                     {
                         nodPar["kᶜ"] = (double)GetParameterValue(material, "kc", X, scaled);
-                        nodPar["φᶜ"] = (double)GetParameterValue(material, "Phic", X, scaled) * Calculus.DegToRad;
+                        nodPar["φᶜ"] = (double)GetParameterValue(material, "Phic", X, scaled) * Const.DGTORD;
                     }
 
                     break;
@@ -315,7 +316,7 @@ namespace Synevan.Analysis.G2
                                 nodPar["β"] = (double)GetParameterValue(material, "BMbetta", X, scaled);
                                 break;
                             case Synevan.Data.EBMFlowRule.Nonlinear:
-                                nodPar["ψ"] = Reduce((double)GetParameterValue(material, "Psi", X, scaled) * Calculus.DegToRad, RF, (Synevan.Data.EInterfaceSR)interfacesr);
+                                nodPar["ψ"] = Reduce((double)GetParameterValue(material, "Psi", X, scaled) * Const.DGTORD, RF, (Synevan.Data.EInterfaceSR)interfacesr);
                                 break;
                         }
                         switch ((Synevan.Data.EDilationCap)GetParameterValue(material, "UseDilationCap", null, true))
@@ -331,12 +332,12 @@ namespace Synevan.Analysis.G2
                     if (use_cap)
                     {
                         nodPar["kᶜ"] = (double)GetParameterValue(material, "kc", X, scaled);
-                        nodPar["φᶜ"] = (double)GetParameterValue(material, "Phic", X, scaled) * Calculus.DegToRad;
+                        nodPar["φᶜ"] = (double)GetParameterValue(material, "Phic", X, scaled) * Const.DGTORD;
                     }
                     break;
                 case "Modified Cam Clay":
                     nodPar["c"] = Reduce((double)GetParameterValue(material, "c", X, scaled), RF, Synevan.Data.EInterfaceSR.Strength);
-                    nodPar["φ"] = Reduce((double)GetParameterValue(material, "Phi", X, scaled) * Calculus.DegToRad, RF, (Synevan.Data.EInterfaceSR)interfacesr);
+                    nodPar["φ"] = Reduce((double)GetParameterValue(material, "Phi", X, scaled) * Const.DGTORD, RF, (Synevan.Data.EInterfaceSR)interfacesr);
                     nodPar["OCR"] = (double)GetParameterValue(material, "OCR", X, scaled);
                     nodPar["K0"] = (double)GetParameterValue(material, "K0", X, scaled);
                     nodPar["Cc"] = (double)GetParameterValue(material, "Cc", X, scaled);
@@ -345,14 +346,14 @@ namespace Synevan.Analysis.G2
                     if (use_cutoff)
                     {
                         nodPar["kᵗ"] = (double)GetParameterValue(material, "kt", X, scaled);
-                        nodPar["φᵗ"] = (double)GetParameterValue(material, "Phit", X, scaled) * Calculus.DegToRad;
+                        nodPar["φᵗ"] = (double)GetParameterValue(material, "Phit", X, scaled) * Const.DGTORD;
                     }
                     break;
                 case "HMC":
                     nodPar["c"] = Reduce((double)GetParameterValue(material, "c", X, scaled), RF, Synevan.Data.EInterfaceSR.Strength);
-                    nodPar["φ"] = Reduce((double)GetParameterValue(material, "Phi", X, scaled) * Calculus.DegToRad, RF, (Synevan.Data.EInterfaceSR)interfacesr);
-                    nodPar["ψ"] = Reduce((double)GetParameterValue(material, "Psi", X, scaled) * Calculus.DegToRad, RF, (Synevan.Data.EInterfaceSR)interfacesr);
-                    nodPar["∆φ"] = (double)GetParameterValue(material, "deltaPhi", X, scaled) * Calculus.DegToRad;
+                    nodPar["φ"] = Reduce((double)GetParameterValue(material, "Phi", X, scaled) * Const.DGTORD, RF, (Synevan.Data.EInterfaceSR)interfacesr);
+                    nodPar["ψ"] = Reduce((double)GetParameterValue(material, "Psi", X, scaled) * Const.DGTORD, RF, (Synevan.Data.EInterfaceSR)interfacesr);
+                    nodPar["∆φ"] = (double)GetParameterValue(material, "deltaPhi", X, scaled) * Const.DGTORD;
                     nodPar["Pref"] = (double)GetParameterValue(material, "Pref", X, scaled);
                     nodPar["m"] = (double)GetParameterValue(material, "m", X, scaled);
                     switch ((Synevan.Data.EDilationCap)GetParameterValue(material, "UseDilationCap", null, true))
@@ -367,7 +368,7 @@ namespace Synevan.Analysis.G2
                     if (use_cutoff)
                     {
                         nodPar["kᵗ"] = (double)GetParameterValue(material, "kt", X, scaled);
-                        nodPar["φᵗ"] = (double)GetParameterValue(material, "Phit", X, scaled) * Calculus.DegToRad;
+                        nodPar["φᵗ"] = (double)GetParameterValue(material, "Phit", X, scaled) * Const.DGTORD;
                     }
                     break;
                 case "Plate":

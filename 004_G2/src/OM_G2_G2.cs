@@ -164,7 +164,7 @@ namespace Synevan.Analysis.G2
 									vec = Vec.Multiply(Vec.Minus(ctr, crd, vec), 1e-4);         // Semi-extrapolate the strain/stress field away from FEM boundary 
 																								// by moving the coordinate contribution slightly out into the domain
 									other = Vec.Plus(crd, vec, other);                          // Find new coordinate of the point
-									other = oldShp.ProjectPoint(other.ToPoint(), boundary: false);  // ... and force it back onto the old FEM domain
+									other = oldShp.ProjectPoint(other.ToPoint(), local: false);  // ... and force it back onto the old FEM domain
 									TreeSimplex tSmp; // Simplex in the back tree from which we want to extract FE information
 
 									// More expensive to call ContainsPoint method, but simpler to code
@@ -187,8 +187,8 @@ namespace Synevan.Analysis.G2
 
 									if (shp != null)
 									{
-										double[] oldCrd = shp.ProjectPoint(crd.ToPoint(), boundary: true);
-										double[] newCrd = shp.ProjectPoint(other.ToPoint(), boundary: true);
+										double[] oldCrd = shp.ProjectPoint(crd.ToPoint(), local: true);
+										double[] newCrd = shp.ProjectPoint(other.ToPoint(), local: true);
 
 										if (res[resTyp].ShapeResults.ContainsKey(shp))
 										{

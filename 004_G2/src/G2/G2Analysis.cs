@@ -4,7 +4,6 @@ using System.Linq;
 using Synevan.Data;
 using Synevan.Shapes;
 using Telmeza.Fem;
-using Telmeza.Common;
 
 namespace Synevan.Analysis.G2 {
     /// <summary>

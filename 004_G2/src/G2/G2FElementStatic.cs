@@ -9,7 +9,7 @@ using Synevan.Numeric;
 using Synevan.Shapes;
 
 namespace Synevan.Analysis.G2 {
-    public static class G2FElementStatic {
+    public static partial class G2FElementStatic {
         /// <summary>
         /// Get R value of element
         /// </summary>

@@ -44,7 +44,7 @@ namespace Synevan.Analysis.G2
 
 				if (bseCrd == null)
 				{
-					if (elt.Dom.AsD2Domain().Sup.Count > 0 &&
+					if ((elt.Dom as D2Domain).Sup.Count > 0 &&
 						SmpDic.ContainsKey(elt.Smp) && CplDic.ContainsKey(sNod))
 					{
 						sjtLst = CplDic[sNod].Select(c => c.CplElt as G2FElement).ToList();

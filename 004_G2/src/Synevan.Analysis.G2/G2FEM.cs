@@ -266,7 +266,7 @@ namespace Synevan.Analysis.G2
       // Check orientation
       Double[,] lSup = null;
       lSup = Dense.Plus(vtxCrd.ToMatrix(), vtxDsp, ref lSup);
-      Double smpVol = Lagrange.SmpVolume(lSup, lSup.GetLength(1));
+      Double smpVol = Lagrange.SmpVolume(lSup, lSup.GetLength(1), 0);
       if (smpVol < 0d)
       {
         Dense.SwapRows(vtxCrd, 0, 1);
@@ -403,7 +403,7 @@ namespace Synevan.Analysis.G2
               Double[] pr0opNew = new Double[elemNew.Dom.Lvl];
               Double minPrjDst = Double.MaxValue;
               SynevanShape shpNew = (elemNew.Dom as D2Domain).Shp;
-              Double[] prvNew = shpNew.ProjectPoint((elemNew.Smp.Cnt.Divide(sclFct)).ToPoint());
+              Double[] prvNew = shpNew.ProjectPoint((elemNew.Smp.Cnt.Divide(sclFct)).ToPoint(), true);
               foreach (EFEDofType dofTyp in elemOld.Nod.Keys.Where(dof => VarLst.ContainsKey(dof)))
               {
                 Int32 minDof = Math.Min(FENode.MatDof[elemOld.Mat][dofTyp].Count, FENode.MatDof[elemNew.Mat][dofTyp].Count);
@@ -420,7 +420,7 @@ namespace Synevan.Analysis.G2
                     }
                     else
                     {
-                      Double[] prvOld = shpNew.ProjectPoint((nodOld.Crd.Divide(sclFct)).ToPoint());
+                      Double[] prvOld = shpNew.ProjectPoint((nodOld.Crd.Divide(sclFct)).ToPoint(), true);
                       pr0opNew = (prvNew.Minus(prvOld, pr0opNew)).Multiply(0.0001);
                       pr0opNew = prvOld.Plus(pr0opNew, pr0opNew);
 
@@ -445,7 +445,7 @@ namespace Synevan.Analysis.G2
           }
 
       if (averaged != null && Var.ContainsKey("σ′ᵢ") && this.Analysis.Hardening)
-        G2Extensions.SyncVars<G2FEM>("init hardening", this.Analysis.Fem, null, true, Var["σ′ᵢ"]);
+        G2Extensions.SyncVars("init hardening", this.Analysis.Fem, null, true, Var["σ′ᵢ"]);
 
       switch (this.Analysis.Type)
       {
@@ -461,11 +461,11 @@ namespace Synevan.Analysis.G2
           if (Analysis.Hardening)
           {
             if (Var.ContainsKey("σ′"))
-              G2Extensions.SyncVars<G2FEM>("sync hardening", Analysis.Fem, null, true, Var["σ′"]);
+              G2Extensions.SyncVars("sync hardening", Analysis.Fem, null, true, Var["σ′"]);
             if (Var.ContainsKey("σ′ᵢ"))
-            G2Extensions.SyncVars<G2FEM>("sync hardening", Analysis.Fem, null, true, Var["σ′ᵢ"]);
+            G2Extensions.SyncVars("sync hardening", Analysis.Fem, null, true, Var["σ′ᵢ"]);
             if (Var.ContainsKey("σ′ₒ"))
-              G2Extensions.SyncVars<G2FEM>("sync hardening", Analysis.Fem, null, true, Var["σ′ₒ"]);
+              G2Extensions.SyncVars("sync hardening", Analysis.Fem, null, true, Var["σ′ₒ"]);
           }
           break;
 

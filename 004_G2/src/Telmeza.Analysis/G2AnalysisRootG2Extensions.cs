@@ -657,7 +657,7 @@ namespace Synevan.Analysis.G2
                         case Planar:
 
                             // classic
-                            Yld.GetSuMC(results, prbSts, sI1ini, su1cur, cc, sinθ0, cosθ0, saturation, xMohrCoulomb: aux2);
+                            Yld.GetSuMC(results, prbSts, sI1ini, su1cur, cc, sinθ0, cosθ0, saturation, factor: aux2);
 
                             break;
                     }

@@ -18,13 +18,8 @@ using Synevan.Shapes;
 
 using Telmeza.Extensions;
 using Telmeza.Mesh;
-using Telmeza.Mesh.D0;
-using Telmeza.Mesh.D1;
 using Telmeza.Mesh.D2;
 using Telmeza.Fem;
-using Telmeza.Linear.Elements.Area;
-using Telmeza.Linear.Elements.Solid;
-using Numeric.Linear;
 using System.Runtime.CompilerServices;
 //----------------------------------------------------------------------------------------------------
 //......................................................................................Class G2Assemble

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
+using System.Xml;
+using System.Xml.Schema;
+using System.Xml.Serialization;
 using Synevan.Parameters;
 using Synevan.Shapes;
 using Synevan.Utils;
@@ -13,7 +16,7 @@ namespace Synevan.Data
     /// A stage of the project: its geometry graph with features, analysis type, settings and results.
     /// A stage may start from the results of another stage (<see cref="StartFrom"/>).
     /// </summary>
-    public class Stage : INotifyPropertyChanged
+    public class Stage : INotifyPropertyChanged, IXmlSerializable
     {
         #region Fields
 
@@ -24,6 +27,7 @@ namespace Synevan.Data
         private EAnalysisType analysisType;
         private ERunFlag runFlag;
         private Stage startFrom;
+        private Guid startFromGUID;
         private EDimensionality dimensionality;
         private StageResults result;
         private readonly HashSet<Stage> followers = new HashSet<Stage>();
@@ -252,6 +256,114 @@ namespace Synevan.Data
         {
             return Name;
         }
+
+        /// <summary>
+        /// Sets <see cref="StartFrom"/> to the stage whose GUID was read with this stage, once all stages are read.
+        /// </summary>
+        internal void ResolveStartFrom(IEnumerable<Stage> stages)
+        {
+            if (startFromGUID != Guid.Empty)
+                StartFrom = stages.FirstOrDefault(s => s.GUID == startFromGUID);
+        }
+
+        #region IXmlSerializable
+
+        public XmlSchema GetSchema()
+        {
+            return null;
+        }
+
+        /// <summary>
+        /// Reads the stage from its element; the reader is left on the end tag (or on the empty element).
+        /// The parameter descriptors are those of the analysis type (<see cref="StageSettingsPerType"/>); the materials
+        /// of the project must be read before (features resolve them by ID). The stage the stage starts from is set by
+        /// <see cref="ResolveStartFrom"/>.
+        /// </summary>
+        public void ReadXml(XmlReader reader)
+        {
+            reader.MoveToContent();
+            Name = reader.GetAttribute("Name") ?? string.Empty;
+            GUID = new Guid(reader.GetAttribute("GUID"));
+            AnalysisType = (EAnalysisType)Enum.Parse(typeof(EAnalysisType), reader.GetAttribute("AnalysisType"));
+            RunFlag = (ERunFlag)Enum.Parse(typeof(ERunFlag), reader.GetAttribute("RunFlag"));
+            Dimensionality = (EDimensionality)Enum.Parse(typeof(EDimensionality), reader.GetAttribute("Dimensionality"));
+            var startFromText = reader.GetAttribute("StartFrom");
+            startFromGUID = startFromText != null ? new Guid(startFromText) : Guid.Empty;
+            SynevanParameters descriptors;
+            StageSettingsPerType.TryGetValue(AnalysisType.ToString(), out descriptors);
+            Parameters.LoadParametersFromTypeDescriptor(descriptors, true);
+            if (reader.IsEmptyElement)
+                return;
+
+            reader.Read();
+            while (reader.MoveToContent() == XmlNodeType.Element)
+            {
+                switch (reader.Name)
+                {
+                    case "Parameters":
+                        Parameters.ReadXml(reader);
+                        break;
+                    case "Graph":
+                        Data.ReadXml(reader);
+                        break;
+                    case "ResultGraph":
+                        // the graph the results were computed on, read before them: result blocks refer to its shapes by ID
+                        result.Data.ReadXml(reader);
+                        result.Materials = GetUsedMaterials(result.Data.FormFeaturesList());
+                        break;
+                    case "Results":
+                        result.ReadXml(reader);
+                        break;
+                    default:
+                        reader.Skip();
+                        continue;
+                }
+                reader.Read();
+            }
+        }
+
+        /// <summary>
+        /// Writes the attributes and the content of the stage element (the caller writes the element).
+        /// </summary>
+        public void WriteXml(XmlWriter writer)
+        {
+            WriteXml(writer, true, true);
+        }
+
+        // definition: parameters and graph; results: the results with the graph they were computed on.
+        internal void WriteXml(XmlWriter writer, bool definition, bool results)
+        {
+            writer.WriteAttributeString("Name", Name ?? string.Empty);
+            writer.WriteAttributeString("GUID", GUID.ToString());
+            writer.WriteAttributeString("AnalysisType", AnalysisType.ToString());
+            writer.WriteAttributeString("RunFlag", RunFlag.ToString());
+            writer.WriteAttributeString("Dimensionality", Dimensionality.ToString());
+            if (StartFrom != null)
+                writer.WriteAttributeString("StartFrom", StartFrom.GUID.ToString());
+            if (definition)
+            {
+                writer.WriteStartElement("Parameters");
+                Parameters.WriteXml(writer);
+                writer.WriteEndElement();
+                writer.WriteStartElement("Graph");
+                Data.WriteXml(writer);
+                writer.WriteEndElement();
+            }
+            if (results && result != null)
+            {
+                if (result.Data != null && result.Data.Nodes.Count > 0)
+                {
+                    writer.WriteStartElement("ResultGraph");
+                    result.Data.WriteXml(writer);
+                    writer.WriteEndElement();
+                }
+                writer.WriteStartElement("Results");
+                result.WriteXml(writer);
+                writer.WriteEndElement();
+            }
+        }
+
+        #endregion
 
         private IEnumerable<SynevanFeature> AllFeatures()
         {

@@ -86,6 +86,12 @@ namespace Synevan.G2Cmd
 			set;
 		}
 
+		public double StageProgress
+		{
+			private get;
+			set;
+		}
+
 		public double TotalProgress
 		{
 			get;

@@ -21,7 +21,7 @@ namespace Synevan.Analysis.G2
       double tolNTN = 1.0 / Tables.SclFct["Length"];
 
       G2FEM fem = Analysis.Fem;
-      Back back = (fem.Mesh as D2Mesh).Bck;
+      Back back = (fem.Mesh as SimplexMesh).Bck;
 
       Dictionary<DSimplex, int> simNumb = new Dictionary<DSimplex, int>();
 

@@ -11,7 +11,7 @@ using Telmeza.Extensions;
 
 namespace Synevan.Analysis.G2
 {
-	public static class G2Extensions
+	public static partial class G2Extensions
 	{
 		public static void FormDissipation(this G2Assemble asm, Dictionary<string, double[]> Var, Dictionary<string, double> Val)
 		{

@@ -15,10 +15,8 @@ using Synevan.Numeric;
 using Synevan.Parameters;
 using Telmeza.Fem;
 using Telmeza.Mesh;
-using Telmeza.Mesh.D1;
 using Telmeza.Mesh.D2;
 using Telmeza.Mesh.D3;
-using Telmeza.Analysis;
 
 #endregion // USING_DIRECTIVES
 

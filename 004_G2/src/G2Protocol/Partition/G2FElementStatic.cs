@@ -10,7 +10,6 @@ namespace Synevan.Analysis.G2 {
     using static Telmeza.Fem.Stress;
     using Telmeza.Fem;
     using static Telmeza.Extensions.Tables;
-    using static Synevan.Data.EVarKind;
     using static Synevan.Data.EFEDofType;
     using static Telmeza.Fem.FENode;
     using static Telmeza.Mesh.D2.SimplexExtensions;
@@ -31,7 +30,7 @@ namespace Synevan.Analysis.G2 {
                                             Dictionary<EFEType, int[,]> dfm, SynevanParameters info, double[] dfmFct) {
 
             G2FEM fem = asm.Fem;
-            EAnalysis anl = asm.anlTyp;
+            EAnalysisType anl = asm.anlTyp;
             double[] FIL = asm.Analysis.Var.ContainsKey("pᶠ") ? asm.Analysis.Var["pᶠ"] : null;
             EFEDofType dofI = EFEDofType.Nodal;
             EFEDofType dofO = EFEDofType.OutOfPlane;
@@ -102,7 +101,7 @@ namespace Synevan.Analysis.G2 {
                 Ahp = elt.Crd.FormLCS(true);
                 Bhp = elt.Crd.FormLCS(true);
 
-                if (dfm.ContainsKey(EFEType.Link2D)) { Ahdm = FormTransformMatrix(Ahp, ECoordinateSystem.Local, fmD, dofp, Dof[EFEType.Link2D][EFEDofType.OutOfPlane], dfm[EFEType.Link2D], true); }
+                if (dfm.ContainsKey(EFEType.Link2D)) { Ahdm = Telmeza.Fem.Stress.FormTransformMatrix(Ahp, ECoordinateSystem.Local, fmD, dofp, Dof[EFEType.Link2D][EFEDofType.OutOfPlane], dfm[EFEType.Link2D], true); }
 
                 if (femTyp == EFEType.Prestress) {
                     Connector conn = edge.FeatureOfType<Connector>();
@@ -140,8 +139,8 @@ namespace Synevan.Analysis.G2 {
                                 int kndex = nk.Str;
                                 if (!cpl.Contains(nk)) {
                                     cpl.Add(nk);
-                                    BB.Add(Ibj, BB.NumRow, jndex, fct: 1);
-                                    BB.Add(Idiag, BB.NumRow, kndex, fct: 1, neg: true);
+                                    BB.Add(Ibj, BB.NumRow, jndex, factor: 1);
+                                    BB.Add(Idiag, BB.NumRow, kndex, factor: 1);
                                     for (int a = 0; a < fmD; a++) {
                                         int row = jndex + a;
                                         if (!asm.Cpl.ContainsKey(row)) {
@@ -168,8 +167,8 @@ namespace Synevan.Analysis.G2 {
                             int kndex = nk.Str;
                             if (!cpl.Contains(nk)) {
                                 cpl.Add(nk);
-                                BB.Add(oth.Typ==EFEType.TrussAxial?G2Extensions.CheckOrientation(Bhp, oth, null): Ahp, BB.NumRow, jndex, fct: 1);
-                                BB.Add(Idiag, BB.NumRow, kndex, fct: 1, neg: true);
+                                BB.Add(oth.Typ==EFEType.TrussAxial?G2Extensions.CheckOrientation(Bhp, oth, null): Ahp, BB.NumRow, jndex, factor: 1);
+                                BB.Add(Idiag, BB.NumRow, kndex, factor: 1);
                             }
                         }
                     }
@@ -181,7 +180,7 @@ namespace Synevan.Analysis.G2 {
                         G2FENode nk = elt.Nod[dofO][k] as G2FENode;
                         int kndex = nk.Str;
                         B = FormBStrucAnl(elt, fem.Info.ElementCode == EFECode.Axisymmetric ? EFECode.Axisymmetric : EFECode.Planar, fmD, k, j, fmO, fmI, Ahp, sze, B);
-                        BE.Add(B, jndex, kndex, 1e-16, fct: 1, colMjr: true);
+                        BE.Add(B, jndex, kndex, 1e-16, factor: 1, transposed: true);
 
                         // Form momentum operators if needed
                         FormDfmSclAnl(elt, cde, femTyp, dfmFct, nk.Str, fmO, elt.Smp.Sze > 0 ? elt.Smp.Sze : 1);

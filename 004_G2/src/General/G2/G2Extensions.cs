@@ -8,7 +8,6 @@ using Synevan.Parameters;
 using Telmeza;
 using Telmeza.Fem;
 using Sp.Agent;
-using Synevan.Localize.Extensions;
 
 namespace Synevan.Analysis.G2
 {
@@ -508,7 +507,7 @@ namespace Synevan.Analysis.G2
             if (o != null && (EYesNo)o == EYesNo.Yes && (EYesNo)GetParameterValue(material, "UseHardening") == EYesNo.Yes)
             {
               I1 = stsVec != null ? -(Stress.I1(stsVec, ref cosDirArr, prbSts)) : 0;
-              J2 = stsVec != null ? Constants.SQRT_3 * Stress.J2(cosDirArr) : 0;
+              J2 = stsVec != null ? Const.SQRT3 * Stress.J2(cosDirArr) : 0;
 
               double kc = (double)nodPar["kᶜ"];
               double mc = (double)nodPar["Mᶜ"];
@@ -532,7 +531,7 @@ namespace Synevan.Analysis.G2
             // Invariants
             Stress.GetStressInvariants(stsVec, prbSts, ref I1, ref J2, ref I1_2D, ref J2_2D, ref theta, ref I3_2D, ref cosDir, ref detDif, cosDirs);
 
-            double J_2_D_eff = J2_2D / (6 / (Constants.SQRT_3 * (1 + 1 / ρ) * Math.Cos(theta) - 3 * (1 - 1 / ρ) * Math.Sin(theta)));
+            double J_2_D_eff = J2_2D / (6 / (Const.SQRT3 * (1 + 1 / ρ) * Math.Cos(theta) - 3 * (1 - 1 / ρ) * Math.Sin(theta)));
 
             matVar[EFEDof.AlphaD] = Math.Max(J_2_D_eff, Par["κ min"]);
           }
@@ -578,7 +577,7 @@ namespace Synevan.Analysis.G2
               break;
             case EDimensionality.PlaneStrain:
               // Plane strain
-              M_c = 3 * sin_φ / (Constants.SQRT_3 * Math.Cos(theta) + sin_φ * Math.Sin(theta));
+              M_c = 3 * sin_φ / (Const.SQRT3 * Math.Cos(theta) + sin_φ * Math.Sin(theta));
 
               double M_1 = 1 - sin_φ;
               double K0_PS = K0;
@@ -592,7 +591,7 @@ namespace Synevan.Analysis.G2
           break;
         case "HMC":
           I1 = stsVec != null ? -(Stress.I1(stsVec, ref cosDirArr, prbSts)) : 0;
-          J2 = stsVec != null ? Constants.SQRT_3 * Stress.J2(cosDirArr) : 0;
+          J2 = stsVec != null ? Const.SQRT3 * Stress.J2(cosDirArr) : 0;
 
           c = (double)nodPar["c"];
           φ = (double)nodPar["φ"];
@@ -625,14 +624,14 @@ namespace Synevan.Analysis.G2
           if (I1 > 1E-8)
           {
             double η = J2 / Math.Max(1E-16, I1);
-            sin_φ = Math.Sin(Math.Min(φ, Math.Asin(η * Constants.SQRT_3 * cosθ / (3 - η * sinθ)) + Δφ));
-            double M_phi = 3 * sin_φ / (Constants.SQRT_3 * cosθ + sinθ * sin_φ);
+            sin_φ = Math.Sin(Math.Min(φ, Math.Asin(η * Const.SQRT3 * cosθ / (3 - η * sinθ)) + Δφ));
+            double M_phi = 3 * sin_φ / (Const.SQRT3 * cosθ + sinθ * sin_φ);
 
             matVar[EFEDof.MuD] = Math.Max(matVar[EFEDof.MuD], Math.Max(M_phi, Par["μ min"]));
           }
           else
           {
-            double M_phi = 3 * sin_φ / (Constants.SQRT_3 * cosθ + sinθ * sin_φ);
+            double M_phi = 3 * sin_φ / (Const.SQRT3 * cosθ + sinθ * sin_φ);
 
             matVar[EFEDof.MuD] = Math.Max(M_phi, Par["μ min"]);
           }

@@ -9,7 +9,6 @@ using Synevan.Numeric;
 using Synevan.Parameters;
 using Synevan.Localize;
 using Telmeza.Fem;
-using Telmeza.Common;
 
 #pragma warning disable 0168, 1591
 

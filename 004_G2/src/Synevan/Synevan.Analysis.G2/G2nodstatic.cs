@@ -2,7 +2,6 @@ using Telmeza.Extensions;
 using Telmeza.Fem;
 using Telmeza.Mesh.D2;
 using Telmeza.Transform;
-using Telmeza.Utilities;
 using Synevan.Data;
 using Synevan.Numeric;
 using Synevan.Parameters;
@@ -83,7 +82,7 @@ namespace Synevan.Analysis.G2
                 case "map σ joints":
                     G2FEJoint jnt = (G2FEJoint)nod.Elt;
                     G2FElement smpEle = jnt.Ref;
-                    int nodID = nod.Elt.GetNode(EFEDofType.Displacement, null, nod).ID;
+                    int nodID = (nod.Elt.GetNode(EFEDofType.Displacement, null, nod) as FENode).ID;
                     int jd = fem.Mesh.Dim;
                     double[] smpCrd = new double[jd + 1];
                     smpCrd = Lagrange.Smp(jd, nod.Crd, smpEle.Crd, ref smpCrd, true);

@@ -8,17 +8,13 @@ using System.Collections.Generic;
 
 using Synevan.Data;
 using Synevan.Mesh;
-using Synevan.Event;
 using Synevan.Localize;
 using Synevan.Numeric;
-using Synevan.Linear;
 using Synevan.Shapes;
 
-using Telmeza.Agent;
 using Telmeza.Mesh;
 using Telmeza.Mesh.D2;
 using Telmeza.Fem;
-using Telmeza.Common;
 
 namespace Synevan.Analysis.G2
 {

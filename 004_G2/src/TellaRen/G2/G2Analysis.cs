@@ -1,5 +1,4 @@
 using Telmeza;
-using Telmeza.CSharp;
 using Telmeza.Extensions;
 using Telmeza.Mesh.D2;
 using Synevan.Localize;

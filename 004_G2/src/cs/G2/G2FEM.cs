@@ -1,28 +1,14 @@
 using Telmeza.Fem;
-using Telmeza.Fem.Brick;
-using Telmeza.Fem.Constraint;
-using Telmeza.Fem.Joint;
-using Telmeza.Fem.Mass;
-using Telmeza.Fem.Seep;
-using Telmeza.Fem.Structural;
 using Telmeza.Mesh.D2;
 using Synevan.Analysis;
 using Synevan.Data;
 using Synevan.Mesh;
 using Synevan.Numeric;
-using Synevan.Numeric.Contact;
 using Synevan.Shapes;
-using Synevan.Material;
-using Synevan.ScriptIn;
 using MeshSpace = Synevan.Mesh;
-using FEMESHSPACE = Telmeza.Fem.Mesh;
-using BCSpace = Synevan.Data.System;
-using MaterialSpace = Synevan.Material;
 using D2MeshSpace = Telmeza.Mesh.D2;
 using D3MeshSpace = Telmeza.Mesh.D3;
 using ShapesSpace = Synevan.Shapes;
-using SolverSpace = Synevan.Analysis.Solver;
-using WaterSpace = Synevan.Analysis.WaterFlow;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,7 +17,7 @@ using System.IO;
 
 namespace Synevan.Analysis.G2
 {
-    public class G2FEM
+    public partial class G2FEM
     {
         #region Data Member
         internal G2Analysis Analysis;
@@ -183,7 +169,7 @@ namespace Synevan.Analysis.G2
                                         {
                                             foreach (D2Simplex smp in smps)
                                                 FormElement(lvl, d, smp,
-                                                    ((d.Shp.FeatureOfType<Solid>()).Material as Synevan.Material.IMaterial),
+                                                    ((d.Shp.FeatureOfType<Solid>()).Material),
                                                     null, null);
                                         }
                                         if (Joint[EFEType.Contact] && FElement.DofTyp[EFEType.Contact] != null &&

@@ -16,63 +16,8 @@ namespace Synevan.Analysis.G2
     /// <summary>
     /// A class that handles G2-specific operations
     /// </summary>
-    public class G2FEM
+    public partial class G2FEM
     {
-        /// <summary>
-        /// A G2Analysis containing internal private variables
-        /// </summary>
-        internal G2Analysis Analysis;
-
-        /// <summary>
-        /// A FEInfo containing internal element information
-        /// </summary>
-        internal FEInfo Info;
-
-        /// <summary>
-        /// Mesh containing a correspongding SimplexMesh for a finite element mesh
-        /// </summary>
-        internal SimplexMesh Mesh;
-
-        /// <summary>
-        /// A dictionary containing nodal information corresponding to finite element type and dof type
-        /// </summary>
-        internal Dictionary<EFEType, Dictionary<EFEDofType, List<G2FENode>>> Nod;
-
-        /// <summary>
-        /// A dictionary containing elemental information corresponding to domain and finite element type
-        /// </summary>
-        internal Dictionary<D2Domain, SortedDictionary<EFEType, List<G2FElement>>> Elt;
-
-        /// <summary>
-        /// A dictionary corresponding to finite elments along a shape feature inside geometry
-        /// </summary>
-        internal Dictionary<D2Domain, Dictionary<SynevanFeature, List<G2FEBoundary>>> Bnd;
-
-        /// <summary>
-        /// A list of couplings
-        /// </summary>
-        internal Dictionary<FENode, List<FECoupling>> CplDic;
-
-        /// <summary>
-        /// A dictionary containing joint information corresponding to boolean
-        /// </summary>
-        internal Dictionary<EFEType, bool> Joint;
-
-        /// <summary>
-        /// A list of feature types
-        /// </summary>
-        internal Type[] FeatureTypes;
-
-        /// <summary>
-        /// A dictionary containing node parameteres corresponding to node source and string
-        /// </summary>
-        internal Dictionary<FENode, Dictionary<string, object>> NodPar;
-
-        /// <summary>
-        /// A list of nodes within elastic zones
-        /// </summary>
-        internal HashSet<FENode> NodEls;
-
         /// <summary>
         /// Determines whether a node should be included based on element type, dof type, and the analysis type
         /// </summary>
@@ -445,14 +390,14 @@ namespace Synevan.Analysis.G2
                     if (curMat == null || curEZtyp == EElasticZone.No)
                         continue;
                     //only 2D at the moment
-                    D2Domain domD = Mesh.Brp[dim].Dom.FirstOrDefault(d2d => d2d.Bnd[0].ID == pleEdg.ID || d2d.Bnd[1].ID == pleEdg.ID);
+                    D2Domain domD = Mesh.Brp[dim].Dom.FirstOrDefault(d2d => d2d.Shp.ID == pleEdg.ID);
                     HashSet<D2Domain> domLst = new HashSet<D2Domain>();
                     if (domD == null)
                         continue;
                     //add nodes in elastic zone around the edge (embedded)
                     if (pile.IsEmbedded == EYesNo.Yes)
                     {
-                          foreach (D2Domain dom in Elt.Keys.Where(d2d => d2d.Marker == "Inside"))
+                          foreach (D2Domain dom in Elt.Keys.Where(d2d => d2d.Lvl == Mesh.Dim))
                             {
                                 domLst.Add(dom);
                                 foreach (EFEType typ in Elt[dom].Keys.Where(femTyp => femTyp == EFEType.Structural || femTyp == EFEType.Structural2))
@@ -482,7 +427,7 @@ namespace Synevan.Analysis.G2
                     //add nodes in elastic zone around the base
                     if (pile.BaseLocation != EPileBaseLocation.No)
                     {
-                        foreach (D2Domain dom in Elt.Keys.Where(d2d => d2d.Marker == "Inside"))
+                        foreach (D2Domain dom in Elt.Keys.Where(d2d => d2d.Lvl == Mesh.Dim))
                         {
                             foreach (EFEType typ in Elt[dom].Keys.Where(femTyp => femTyp == EFEType.Structural || femTyp == EFEType.Structural2))
                             {

@@ -11,7 +11,7 @@ using Synevan.Shapes;
 
 namespace Synevan.Analysis.G2
 {
-	public static class G2Extensions
+	public static partial class G2Extensions
 	{
 		public static Dictionary<string, double> FormIntegralVals(this Edge shape, StageResults result, 
 		EResType resTyp, ResultSet resSet)
@@ -259,7 +259,7 @@ namespace Synevan.Analysis.G2
 						: (nodeNos.Contains(param.idxEnd) && !closeEnd) ? .5 : 1; //Exclude integration of previously integrated points
 					param.vecEdg.Normalize();
 					Vector crossVec = new Vector(-param.vecEdg.Y, param.vecEdg.X);
-					Vector normlVecSeg = shape.Normal(pntI + .5 * (pntJ - pntI), intrFce: true, local: true);
+					Vector normlVecSeg = shape.Normal(pntI + .5 * (pntJ - pntI), orn: true, chkSde: true);
 					if (crossVec * normlVecSeg < 0) 
 					{ 
 						param.vecEdg.Negate(); 

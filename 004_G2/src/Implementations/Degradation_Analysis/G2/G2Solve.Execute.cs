@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Linq;
 using Telmeza.Extensions;
 using Telmeza.Mesh.D2;
+using Telmeza.Conic;
 using Synevan.Data;
 using Synevan.Localize;
 using Synevan.Numeric;

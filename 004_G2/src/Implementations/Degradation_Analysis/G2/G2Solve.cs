@@ -12,8 +12,6 @@ using Synevan.Mesh;
 using Synevan.Numeric;
 using Telmeza.Mesh.D2;
 using Sp.Agent.Core.Execution;
-using AssemblyInfo = Sp.Agent.Assembly.AssemblyInfo;
-using Telmeza.Data;
 using Telmeza.Mesh.D3;
 using Telmeza.Transform;
 using Synevan.Parameters;

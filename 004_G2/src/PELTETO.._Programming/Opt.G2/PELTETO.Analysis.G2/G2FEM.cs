@@ -40,10 +40,10 @@ namespace Synevan.Analysis.G2 {
 
       if (lst.Count == 0) return;
 
-      var doms = Mesh.Brp[bli].Dom.Where(dom => dom.Sup.Any(sup => sup.Shp is BoundaryChain));
+      var doms = Mesh.Brp[bli].Dom.Where(dom => dom.Sup.Any(sup => (sup as D2Domain).Shp is CombinedShape));
 
       foreach (var dom in doms) {
-        var any_sup_Chs = dom.Sup.Any(sup => sup.Shp is BoundaryChain);
+        var any_sup_Chs = dom.Sup.Any(sup => (sup as D2Domain).Shp is CombinedShape);
         if (any_sup_Chs) continue;                                                                    //Domains not nested in BCs
 
         var anyBCs = dom.Sup.Count == 1 && ((dom.Shp as Edge).GetLeftFace() != null) && (dom.Shp as Edge).GetRightFace() != null;
@@ -131,7 +131,7 @@ namespace Synevan.Analysis.G2 {
         }// foreach SplitDef
         //Then groups
         if (grpSplitDic.ContainsValue(ESplit.Split) || grpSplitDic.ContainsValue(ESplit.Copy)) {
-          foreach (D2Domain domChl in dom.Chl.Where(chl => chl.Chl.Count == 0 && chl.Shp is Edge && (chl.Shp as Edge).Type == EdgeType.Line)) {    //and exterior segment
+          foreach (D2Domain domChl in dom.Chl.OfType<D2Domain>().Where(chl => chl.Chl.Count == 0 && chl.Shp is Edge && (chl.Shp as Edge).Type == EdgeType.Line)) {    //and exterior segment
             var nod = domChl.Nod[0];                                           //but vertex themselves
             var smp = domChl.Smp[0];
             GetEltSectors(bli, nod, smp, svt, ifcLst_List, eltLst_List, eltLst_All);

@@ -6,17 +6,11 @@ using Synevan.Localize;
 using Synevan.Shapes;
 using Synevan.Parameters;
 using Synevan.Numeric;
-using Synevan.Plot;
 using System.Linq;
-using Synevan.Calc;
-using Synevan.Building;
-using Synevan.Guts;
 using Synevan;
 using System.Windows;
-using Synevan.UI;
 using Telmeza;
 using Telmeza.Extensions;
-using Synevan.Units;
 
 namespace Synevan.Analysis.G2
 {

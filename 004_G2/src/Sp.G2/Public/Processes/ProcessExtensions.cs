@@ -42,7 +42,7 @@ namespace Synevan.Analysis.G2
             double pCut = nodPar.ContainsKey("pᶠ") ? ((double[])nodPar["pᶠ"])[0] : 0;
 
             //set general yield
-            Yield yld = new Yield(Mat: material, Typ: "");
+            Yield yld = new Yield(mat: material, typ: "");
 
             //general yield collection
             List<Yield> yldSet = new List<Yield>();
@@ -51,7 +51,7 @@ namespace Synevan.Analysis.G2
 
             switch (anlTyp)
             {
-                case EAnalysisType.Gravity: yldSet.Add(new Yield(Mat: null, Typ: "Free"));
+                case EAnalysisType.Gravity: yldSet.Add(new Yield(mat: null, typ: "Free"));
                     break;
 
                 case EAnalysisType.Initial:
@@ -2386,7 +2386,7 @@ namespace Synevan.Analysis.G2
                                 //shaft yield property
                                 case EFEType.FPile:
 
-                                    yld = new Yield(Mat: null, Typ: "SpringShaft");
+                                    yld = new Yield(mat: null, typ: "SpringShaft");
 
                                     yld.Par["FA"] = (double)nodPar["FA"] * redFct;
 
@@ -2397,7 +2397,7 @@ namespace Synevan.Analysis.G2
                                 //base yield property
                                 case EFEType.Tip:
 
-                                    yld = new Yield(Mat: null, Typ: "SpringBase");
+                                    yld = new Yield(mat: null, typ: "SpringBase");
 
                                     yld.Par["FB"] = (double)nodPar["FB"] * redFct;
 
@@ -2419,7 +2419,7 @@ namespace Synevan.Analysis.G2
                                 //shaft yield property
                                 case EFEType.FPile:
 
-                                    yld = new Yield(Mat: null, Typ: "SpringShaft");
+                                    yld = new Yield(mat: null, typ: "SpringShaft");
 
                                     yld.Par["FA"] = (double)nodPar["FA"] * redFct;
 
@@ -2509,7 +2509,7 @@ namespace Synevan.Analysis.G2
             {
 
                 //create effective potential based
-                yld = new Yield(Mat: null, Typ: "EPWP");
+                yld = new Yield(mat: null, typ: "EPWP");
 
                 //store yield
                 yldSet.Add(yld);

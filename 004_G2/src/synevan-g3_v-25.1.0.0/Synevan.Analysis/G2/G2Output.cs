@@ -1,13 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Telmeza.Data;
-using Telmeza.HDF5;
-using Telmeza.Parsers.Input;
 using Synevan;
-using Telmeza.Shapes;
-using Telmeza.Common.Extensions;
 using Telmeza.Extensions;
-using Telmeza.Analysis;
 using Synevan.Localize;
 using Synevan.Analysis;
 using Telmeza.Fem;
@@ -16,22 +10,12 @@ using Synevan.Data;
 using Synevan.Shapes;
 using System.Linq;
 using Synevan.Numeric;
-using Telmeza.Agent.Analysis;
 using Tab = Synevan.Localize.Resources;
 
 namespace Synevan.Analysis.G2
 {
-    public class G2Output
+    public partial class G2Output
     {
-        private G2Analysis Analysis;
-        public SynevanParameters Info;
-
-        internal Dictionary<string, Dictionary<string, List<double>>> XYplots = null;
-
-        internal Dictionary<string, int> VarIdx;
-
-        internal EAnalysisType anlTyp;
-
         public void InitPlotPointDic(ResultPoint resPnt, EFEType femTyp)
         {
             if (XYplots == null)
@@ -238,7 +222,7 @@ namespace Synevan.Analysis.G2
         public void FormPlotGeneral(Dictionary<string, List<double>> resSet)
         {
             Dictionary<string, double> valLst = Analysis.Val;
-            Dictionary<string, double> parLst = Analysis.Par;
+            Dictionary<object, double> parLst = Analysis.Par;
             object valObj = null;
 
             if (Analysis.Stochastic)

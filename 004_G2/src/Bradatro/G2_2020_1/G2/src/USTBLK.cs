@@ -5,20 +5,17 @@ using System.Windows;
 
 // Telmeza namespaces
 using Telmeza.Fem;
-using Telmeza.Gui;
 using Tables = Telmeza.Extensions.Tables;
 
 // Synevan namespaces
 using Synevan.Data;
-using Synevan.DataObjects;
-using Synevan.Native;
 using Synevan.Numeric;
 using Synevan.Parameters;
 using Synevan.Shapes;
 
 namespace Synevan.Analysis.G2
 {
-  public static class G2Extensions
+  public static partial class G2Extensions
   {
     public static void InitDamping(this Material material, bool initDamping, bool initCavitationTracker, Dictionary<FENode, Dictionary<String, Double[]>> NodDmp, FENode nod, EFEDofType dofTyp)
     {

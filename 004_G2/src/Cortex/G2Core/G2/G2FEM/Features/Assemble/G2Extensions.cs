@@ -13,7 +13,7 @@ using Synevan.Shapes;
 
 namespace Synevan.Analysis.G2
 {
-	public static class G2Extensions
+	public static partial class G2Extensions
 	{
 		public static double[] GetResultEarthPressures(this G2FElement elt, double[] point, EFECode eltKod, G2FEM fem, ResultBlock solids, string setName)
 		{
@@ -43,7 +43,7 @@ namespace Synevan.Analysis.G2
 					Vec.Init(nodSlide, 0d);
 					if (cplDct.ContainsKey(nod))
 					{
-						foreach (G2FECoupling cpl in cplDct[nod].Where(cpl => cpl.CurElt == elt))
+						foreach (FECoupling cpl in cplDct[nod].Where(cpl => cpl.CurElt == elt))
 						{
 							var nod1 = cpl.CplNod as G2FENode;
 							G2FElement elt1 = (G2FElement)nod1.Elt;
@@ -118,7 +118,7 @@ namespace Synevan.Analysis.G2
 
 					if (cplDct.ContainsKey(nod))
 					{
-						foreach (G2FECoupling cpl in cplDct[nod].Where(cpl => cpl.CurElt == elt))
+						foreach (FECoupling cpl in cplDct[nod].Where(cpl => cpl.CurElt == elt))
 						{
 							var nod1 = cpl.CplNod as G2FENode;
 							G2FElement elt1 = (G2FElement)nod1.Elt;
@@ -409,9 +409,9 @@ namespace Synevan.Analysis.G2
 			return avg;
 		}
 
-		public static string GetDescription(object enumValue, string defDesc)
+		public static string GetDescription(this Enum enumValue, string defDesc = null)
 		{
-			var output = defDesc;
+			var output = defDesc ?? enumValue.ToString();
 			FieldInfo field = enumValue.GetType().GetField(enumValue.ToString());
 			if (field != null)
 			{

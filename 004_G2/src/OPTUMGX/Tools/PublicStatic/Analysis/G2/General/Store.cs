@@ -8,13 +8,8 @@ using Synevan.Shapes;
 using Synevan.Numeric;
 using Telmeza.Extensions;
 using Telmeza.Mesh;
-using Telmeza.Fem.Graph;
 using Synevan.Mesh;
-using Telmeza.Fem.Generation;
-using Telmeza.Fem.Invariants;
 using System.Reflection;
-using Telmeza.Common.NRecord;
-using System.Windows.Media.Media3D;
 using System.Data;
 using System.Windows;
 
@@ -57,7 +52,7 @@ namespace Synevan.Analysis.G2
         {
             //Storing x,y-coordinates
             int dim = fem.Mesh.Dim;
-            EElementCode eltCode = fem.Info.ElementCode;
+            EFECode eltCode = fem.Info.ElementCode;
             Dictionary<int, double[]> NodeCrd = fem.Mesh.Bck.NodCrd;
 
             this.SclFct = sclFct;

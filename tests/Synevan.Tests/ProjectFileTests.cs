@@ -1,0 +1,218 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Windows;
+using System.Xml;
+using Synevan.Data;
+using Synevan.G2Cmd;
+using Synevan.Shapes;
+using Xunit;
+
+namespace Synevan.Tests
+{
+    [Collection("Graph")]
+    public class ProjectFileTests
+    {
+        private static readonly string Repo = FindRepo();
+
+        private static string FindRepo()
+        {
+            var dir = Path.GetDirectoryName(new Uri(typeof(ProjectFileTests).Assembly.CodeBase).LocalPath);
+            while (!Directory.Exists(Path.Combine(dir, "012_SybeLix")))
+                dir = Path.GetDirectoryName(dir);
+            return dir;
+        }
+
+        // The settings resources handed over as the program's Main does.
+        private static void LoadSettings()
+        {
+            SynevanProject.LoadXmlResources(G2AnalysisRunner.ReadXmlResources(null));
+        }
+
+        private static XmlReader Reader(TextReader text)
+        {
+            return XmlReader.Create(text, new XmlReaderSettings { IgnoreComments = true, IgnoreWhitespace = true });
+        }
+
+        private static SynevanProject Read(string xml)
+        {
+            string errorMessage;
+            using (var reader = Reader(new StringReader(xml)))
+                return G2AnalysisRunner.ReadProject(reader, out errorMessage);
+        }
+
+        private static string Write(SynevanProject project)
+        {
+            var text = new StringBuilder();
+            using (var writer = XmlWriter.Create(text, new XmlWriterSettings { Indent = true }))
+            {
+                writer.WriteStartElement("Project");
+                project.WriteXml(writer);
+                writer.WriteEndElement();
+            }
+            return text.ToString();
+        }
+
+        private static Stage NewStage(SynevanProject project, string name)
+        {
+            var stage = new Stage(project.DesignApproaches) { Name = name };
+            var nodes = new[] { new Point(0, 0), new Point(4, 0), new Point(4, 2), new Point(0, 2) }.Select(p => new Node(p)).ToList();
+            foreach (var node in nodes)
+                stage.Data.Insert(node);
+            for (int i = 0; i < 4; i++)
+                stage.Data.Insert(new Edge(EdgeType.Line, nodes[i], nodes[(i + 1) % 4]));
+            project.Stages.Add(stage);
+            return stage;
+        }
+
+        [Fact]
+        public void ExampleReadsWritesAndReadsBackToTheSameProject()
+        {
+            LoadSettings();
+            string errorMessage;
+            SynevanProject example;
+            using (var reader = Reader(new StreamReader(Path.Combine(Repo, "examples", "Footing.g2x"))))
+                example = G2AnalysisRunner.ReadProject(reader, out errorMessage);
+
+            Assert.Null(errorMessage);
+            Assert.Equal(new[] { "Sand", "Clay" }, example.Materials.Values.Select(m => m.Name));
+            var clay = example.Materials[2];
+            Assert.Same(MaterialType.Registered["Mohr-Coulomb"], clay.MaterialTypeName);
+            Assert.Equal(20.0, clay.Parameters.GetValue("c"));
+            Assert.Equal(EYesNo.No, clay.Parameters.GetValue("UseTensionCutOff"));
+            Assert.Equal(9.81, example.ProjectParameters.GetValue("Gravity"));
+            Assert.Equal(1.0, Assert.Single(example.DesignApproaches).Parameters.GetValue("U_Permanent"));
+            var stage = Assert.Single(example.Stages);
+            Assert.Equal(EAnalysisType.LimitAnalysis, stage.AnalysisType);
+            Assert.Equal(ERunFlag.ToRun, stage.RunFlag);
+            Assert.Equal(Stage.StageSettingsPerType["LimitAnalysis"].Properties.Count, stage.Parameters.Properties.Count);
+            Assert.Equal(8, stage.Data.Nodes.Count);
+            var faces = stage.Data.Faces.Where(f => f.Type == FaceType.Face).OrderBy(f => f.Bounds.Y).ToList();
+            Assert.Equal(new[] { new Rect(0, 0, 20, 5), new Rect(0, 5, 20, 5) }, faces.Select(f => f.Bounds));
+            Assert.Same(clay, faces[0].FeatureOfType<Solid>().Material);
+            Assert.Same(example.Materials[1], faces[1].FeatureOfType<Solid>().Material);
+            var load = stage.Data.Edges.Single(e => e.ContainsFeature(typeof(MultiplierDistributedLoad)));
+            Assert.Equal(new Rect(9, 10, 2, 0), load.Bounds);
+            Assert.Equal(5, stage.Data.Edges.Count(e => e.ContainsFeature(typeof(Support))));
+
+            string written = Write(example);
+            var copy = Read(written);
+
+            Assert.Equal(written, Write(copy));
+            Assert.Same(copy.Materials[2], copy.Stages[0].Data.Faces.Single(f => f.Bounds.Y == 0 && f.Type == FaceType.Face).FeatureOfType<Solid>().Material);
+        }
+
+        [Fact]
+        public void SettingsHandedOverGiveNewProjectsStagesAndMaterialsTheirDescriptorsAndDefaults()
+        {
+            LoadSettings();
+
+            // as FileRibbonMenu.NewProject makes a project and its first stage
+            var project = new SynevanProject(false);
+            var stage = new Stage(project.DesignApproaches) { Name = "Stage 1" };
+            stage.Parameters.LoadParametersFromTypeDescriptor((ICustomTypeDescriptor)Stage.StageSettingsPerType[stage.AnalysisType.ToString()], true);
+            var fluid = project.GetFirstOrNewMaterial(EMaterialCategory.Fluids);
+
+            Assert.Equal(9.81, project.ProjectParameters.GetValue("Gravity"));
+            Assert.Equal(1, project.ProjectParameters.GetValue("RFruns"));
+            Assert.Equal("Unity", Assert.Single(project.DesignApproaches).Name);
+            Assert.NotSame(SynevanProject.DefaultDesignApproaches[0].Parameters, project.DesignApproaches[0].Parameters);
+            Assert.Equal(1000, stage.Parameters.GetValue("TargetElements"));
+            Assert.Equal("Fluid", fluid.MaterialTypeName.Name);
+            Assert.Equal(MaterialType.Registered["Fluid"].Parameters.Properties.Count, fluid.Parameters.Properties.Count);
+        }
+
+        [Fact]
+        public void StagesKeepTheStageTheyStartFromAndTheirResultsOnTheGraphTheyWereComputedOn()
+        {
+            LoadSettings();
+            var project = new SynevanProject(false);
+            var first = NewStage(project, "Initial");
+            var second = NewStage(project, "Loading");
+            first.StartFrom = second; // a stage may name a stage written after it
+            var face = second.Data.Faces.Single(f => f.Type == FaceType.Face);
+            second.Result.CloneData(second);
+            second.Result.Status = EAnalysisStatus.Succeeded;
+            second.Result.CriticalResults = new Dictionary<string, string> { { "Load multiplier", "12.5" } };
+            var block = new ResultBlock { Points = new[] { new Point(0, 0), new Point(4, 0), new Point(4, 2) }, Indexes = new[] { 0, 1, 2 } };
+            block.ShapeResults[face.Clone] = new ShapeResults { Simplexes = new[,] { { 0, 1, 2 } } };
+            block.ResultSets["Displacements"] = new ResultSet("Displacements");
+            block.ResultSets["Displacements"].Variables[0] = new ResultVariable("u[y]", EResVarType.Scalar, "Displacements") { Values = new[] { 0.0, 0.0, -0.1 } };
+            second.Result[EResType.Solids] = block;
+            second.Data.Insert(new Node(new Point(2, 0))); // the stage changed after its analysis
+
+            var copy = Read(Write(project));
+
+            var readFirst = copy.Stages[0];
+            var readSecond = copy.Stages[1];
+            Assert.Same(readSecond, readFirst.StartFrom);
+            Assert.Equal(EAnalysisStatus.Succeeded, readSecond.Result.Status);
+            Assert.Equal("12.5", readSecond.Result.CriticalResults["Load multiplier"]);
+            Assert.Equal(5, readSecond.Data.Nodes.Count);
+            Assert.Equal(4, readSecond.Result.Data.Nodes.Count);
+            var shape = Assert.Single(readSecond.Result[EResType.Solids].ShapeResults.Keys);
+            Assert.Same(readSecond.Result.Data.Faces.Single(f => f.Type == FaceType.Face), shape);
+            Assert.Equal(EAnalysisStatus.None, readFirst.Result.Status);
+        }
+
+        [Fact]
+        public void SavedProjectLeavesSeparateResultsToItsResultFile()
+        {
+            LoadSettings();
+            var project = new SynevanProject(false) { IsModified = true };
+            var stage = NewStage(project, "Stage 1");
+            stage.Result.CloneData(stage);
+            stage.Result.Status = EAnalysisStatus.Succeeded;
+            string projectFile = Path.GetTempFileName();
+            string resultFile = Path.GetTempFileName();
+            try
+            {
+                // as FileRibbonMenu.Save_Click saves with results in a separate file
+                project.SaveProject(projectFile, true, false, true, w => w.WriteElementString("StageManager", "state"));
+                project.SaveProject(resultFile, true, true, false, null);
+
+                var saved = Read(File.ReadAllText(projectFile));
+                Assert.False(project.IsModified);
+                Assert.Equal(4, saved.Stages[0].Data.Nodes.Count);
+                Assert.Equal(EAnalysisStatus.None, saved.Stages[0].Result.Status);
+                Assert.Equal("<StageManager>state</StageManager>", saved.DeferredRead["PresentationState"]);
+                var results = Read(File.ReadAllText(resultFile));
+                Assert.Equal(stage.GUID, results.Stages[0].GUID);
+                Assert.Empty(results.Stages[0].Data.Nodes);
+                Assert.Equal(EAnalysisStatus.Succeeded, results.Stages[0].Result.Status);
+                Assert.Equal(4, results.Stages[0].Result.Data.Nodes.Count);
+            }
+            finally
+            {
+                File.Delete(projectFile);
+                File.Delete(resultFile);
+            }
+        }
+
+        [Fact]
+        public void FileThatIsNotAProjectOrIsCutShortReadsAsNoProject()
+        {
+            LoadSettings();
+            string written = Write(new SynevanProject(false));
+            string errorMessage;
+
+            Assert.Null(Read("<Materials><Material ID=\"1\" Name=\"Sand\" /></Materials>"));
+            Assert.Null(Read(written.Substring(0, written.IndexOf("<Stages", StringComparison.Ordinal))));
+
+            SynevanProject.DefaultDesignApproaches = null; // a project that cannot be made
+            try
+            {
+                using (var reader = Reader(new StringReader(written)))
+                    Assert.Null(G2AnalysisRunner.ReadProject(reader, out errorMessage));
+                Assert.Equal(Resources.Apl.Lic_26, errorMessage);
+            }
+            finally
+            {
+                LoadSettings();
+            }
+        }
+    }
+}
