@@ -42,6 +42,7 @@ namespace Synevan.Tests
                 string output;
                 Assert.Equal(1, Run(out output, "-v", file));
                 Assert.Contains("Analysis stopped: No licence is available", output);
+                Assert.Contains("The analysis ended with an error: No licence is available", output);
                 Assert.Contains("Stage 'Footing': not analysed", output);
                 Assert.Contains("No licence is available", File.ReadAllText(Path.ChangeExtension(file, ".log")));
             }

@@ -225,10 +225,10 @@ namespace Telmeza.Fem
 
                         for (int j = 0; j < nod.Length; j++) {
                             if (nod[j] == null) {
-                                fCrd = Dense.MatMul(vtxCrd, are[j], ref fCrd);
+                                fCrd = Dense.MatMul(vtxCrd, are[j], ref fCrd, 0, -1, true);
                                 //add dsplacement
                                 if (vtxDsp != null && nodTyp != EFEDofType.Any) {
-                                    fCrd = Vec.Plus(Dense.MatMul(vtxDsp, are[j], ref wkrCrd), fCrd, fCrd);
+                                    fCrd = Vec.Plus(Dense.MatMul(vtxDsp, are[j], ref wkrCrd, 0, -1, true), fCrd, fCrd);
                                 }
                                 for (int i = 0; i < fem.Nod[nodTyp].Length; i++) {
                                     var nod2 = fem.Nod[nodTyp][i];
@@ -236,7 +236,7 @@ namespace Telmeza.Fem
                                         eCrd = nod2.Crd;
                                         // add displacement
                                         if (eltDsp != null && nodTyp != EFEDofType.Any) {
-                                            eCrd = Vec.Plus(Dense.MatMul(eltDsp[e], ar2[i], ref wkrCrd), eCrd, eCrd);
+                                            eCrd = Vec.Plus(Dense.MatMul(eltDsp[e], ar2[i], ref wkrCrd, 0, -1, true), eCrd, eCrd);
                                         }
                                         if (Vec.Equal(fCrd, eCrd)) {
                                             nod[j] = nod2;
@@ -332,7 +332,7 @@ namespace Telmeza.Fem
                     nCrd = nod.Crd;
                     // add displacement
                     if (vtxDsp != null) {
-                        nCrd = Vec.Plus(Dense.MatMul(vtxDsp, ar[j], ref wkrCrd), nCrd, nCrd);
+                        nCrd = Vec.Plus(Dense.MatMul(vtxDsp, ar[j], ref wkrCrd, 0, -1, true), nCrd, nCrd);
                     }
                     if (Vec.Equal(cCrd, nCrd)) {
                         if (!CplDic.ContainsKey(node)) {
