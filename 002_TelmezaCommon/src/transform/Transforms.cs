@@ -66,7 +66,7 @@ namespace Telmeza.Transform
                                    DMap[EFEDof.TY][3] = -cof;
                                    DMap[EFEDof.TZ][3] = cof;
                                    DMap[EFEDof.TZ][1] = -cof;
-                                   DMap[EFEDof.RX][4] = sqrMdzDir;
+                                   DMap[EFEDof.Rx][4] = sqrMdzDir;
                                    if (dofLst.Contains(EFEDof.Rot))
                                    {
                                         DTrn[EFEDof.TX][obj] = val * slkCof;
@@ -95,7 +95,7 @@ namespace Telmeza.Transform
                                    DMap[EFEDof.TX][1] = sqrMdzTrc;
                                    DMap[EFEDof.TY][2] = sqrMdzTrc;
                                    DMap[EFEDof.TZ][3] = sqrMdzTrc;
-                                   DMap[EFEDof.RX][4] = sqrMdzDir;
+                                   DMap[EFEDof.Rx][4] = sqrMdzDir;
                                    A[Conic.ECone.Q].Add(1, AnumRow, trcPos, 0, false);
                                    A[Conic.ECone.F].Add(M, AnumRow, slkPos, 0, false);
                                    if (dofOfs != null)
@@ -221,7 +221,7 @@ namespace Telmeza.Transform
                               DMap[EFEDof.TZ][2] = cofSlkDir;
                               DMap[EFEDof.TX][3] = cofSlkDir;
                               DMap[EFEDof.TZ][3] = -cofSlkDir;
-                              DMap[EFEDof.RX][4] = -sqrMdzDir;
+                              DMap[EFEDof.Rx][4] = -sqrMdzDir;
                               if (dofOfs != null)
                               {
                                    foreach (EFEDof dofIdx in dofOfs.Keys)
@@ -328,8 +328,8 @@ namespace Telmeza.Transform
                                    DMap[EFEDof.TY][3] = -cof;
                                    DMap[EFEDof.TZ][3] = cof;
                                    DMap[EFEDof.TZ][1] = -cof;
-                                   DMap[EFEDof.RX][4] = sqrMdzDir;
-                                   DMap[EFEDof.RY][5] = sqrMdzDir;
+                                   DMap[EFEDof.Rx][4] = sqrMdzDir;
+                                   DMap[EFEDof.Ry][5] = sqrMdzDir;
                                    DMap[EFEDof.RZ][6] = sqrMdzDir;
                                    if (dofLst.Contains(EFEDof.Rot))
                                    {
@@ -359,8 +359,8 @@ namespace Telmeza.Transform
                                    DMap[EFEDof.TX][1] = sqrMdzTrc;
                                    DMap[EFEDof.TY][2] = sqrMdzTrc;
                                    DMap[EFEDof.TZ][3] = sqrMdzTrc;
-                                   DMap[EFEDof.RX][4] = sqrMdzDir;
-                                   DMap[EFEDof.RY][5] = sqrMdzDir;
+                                   DMap[EFEDof.Rx][4] = sqrMdzDir;
+                                   DMap[EFEDof.Ry][5] = sqrMdzDir;
                                    DMap[EFEDof.RZ][6] = sqrMdzDir;
                                    A[Conic.ECone.Q].Add(1, AnumRow, trcPos, 0, false);
                                    A[Conic.ECone.F].Add(M, AnumRow, slkPos, 0, false);
@@ -481,8 +481,8 @@ namespace Telmeza.Transform
                               DMap[EFEDof.TZ][2] = cofSlkDir;
                               DMap[EFEDof.TX][3] = cofSlkDir;
                               DMap[EFEDof.TZ][3] = -cofSlkDir;
-                              DMap[EFEDof.RX][4] = -sqrMdzDir;
-                              DMap[EFEDof.RY][5] = -sqrMdzDir;
+                              DMap[EFEDof.Rx][4] = -sqrMdzDir;
+                              DMap[EFEDof.Ry][5] = -sqrMdzDir;
                               DMap[EFEDof.RZ][6] = -sqrMdzDir;
                               if (dofOfs != null)
                               {

@@ -250,9 +250,6 @@ namespace Synevan.Data
         σy,
         σz,
         σʹ,
-        SecStC,
-        RX = Rx,
-        RY = Ry,
-        XY = xy
+        SecStC
     }
 }

@@ -34,7 +34,7 @@ namespace Synevan.Analysis.G2 {
 			switch (prbSts) {
 
 			case EDimensionality.PlaneStress:
-				K0[dofSts[EFEDof.X], dofSts[EFEDof.X]] = K0[dofSts[EFEDof.XY], dofSts[EFEDof.XY]] = val = 1;
+				K0[dofSts[EFEDof.X], dofSts[EFEDof.X]] = K0[dofSts[EFEDof.xy], dofSts[EFEDof.xy]] = val = 1;
 				K0[dofSts[EFEDof.X], dofSts[EFEDof.Y]] = K0[dofSts[EFEDof.Y], dofSts[EFEDof.X]] = val = -K0Val;
 				K0[dofSts[EFEDof.Y], dofSts[EFEDof.Y]] = K0Val * K0Val;
 
@@ -43,7 +43,7 @@ namespace Synevan.Analysis.G2 {
 			case EDimensionality.PlaneStrain:
 			case EDimensionality.Axisym:
 				K0[dofSts[EFEDof.X], dofSts[EFEDof.X]] = K0[dofSts[EFEDof.Z], dofSts[EFEDof.Z]] = val = 1;
-				K0[dofSts[EFEDof.XY], dofSts[EFEDof.XY]] = 0.01;
+				K0[dofSts[EFEDof.xy], dofSts[EFEDof.xy]] = 0.01;
 				K0[dofSts[EFEDof.X], dofSts[EFEDof.Y]] = K0[dofSts[EFEDof.Y], dofSts[EFEDof.X]] = val = -K0Val;
 				K0[dofSts[EFEDof.Y], dofSts[EFEDof.Z]] = K0[dofSts[EFEDof.Z], dofSts[EFEDof.Y]] = val = -K0Val * 0.9999;
 				K0[dofSts[EFEDof.Y], dofSts[EFEDof.Y]] = 2 * K0Val * K0Val;
