@@ -1,5 +1,3 @@
-global using D2Mesh = Telmeza.Mesh.D2.SimplexMesh;
-
 using System;
 using System.Collections.Generic;
 using System.Linq;
