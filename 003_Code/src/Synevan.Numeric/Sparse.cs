@@ -104,25 +104,6 @@ namespace Synevan.Numeric
             return Select(0, NumRow, 0, NumCol, (i, j) => upper ? j >= i : j <= i, true);
         }
 
-        /// <summary>
-        /// Returns the submatrix of rows rowStr..rowStp-1 and columns colStr..colStp-1.
-        /// </summary>
-        /// <param name="rowStr">First row</param>
-        /// <param name="rowStp">End row+1 (-1 = NumRow)</param>
-        /// <param name="colStr">First column</param>
-        /// <param name="colStp">End column+1 (-1 = NumCol)</param>
-        /// <returns>Submatrix</returns>
-        public Sparse SubMatrix(int rowStr = 0, int rowStp = -1, int colStr = 0, int colStp = -1)
-        {
-            rowStp = (rowStp == -1) ? NumRow : rowStp;
-            colStp = (colStp == -1) ? NumCol : colStp;
-            Sparse S = Select(rowStr, rowStp, colStr, colStp, (i, j) => true, Symmetric);
-            for (int k = 0; k < S.NumNnz; k++)
-                S.Col[k] -= colStr;
-            S.NumCol = colStp - colStr;
-            return S;
-        }
-
         // Keeps the entries of rows rowStr..rowStp-1 and columns colStr..colStp-1 that pass keep.
         private Sparse Select(int rowStr, int rowStp, int colStr, int colStp, Func<int, int, bool> keep, bool symmetric)
         {
