@@ -320,51 +320,7 @@ namespace Synevan.Numeric
         /// <returns>res = A·B</returns>
         public Sparse MultM(Sparse B, Sparse res = null, bool symmetric = false, bool sorted = true)
         {
-            int m = NumRow, n = B.NumCol;
-            double[] acc = new double[n];
-            int[] flag = Vec.Init(new int[n], -1);
-            int[] cols = new int[n];
-
-            // compute the values into the given structure
-            if (res != null && res.NumRow == m && res.NumCol == n)
-            {
-                bool fits = true;
-                for (int i = 0; i < m && fits; i++)
-                {
-                    int num = ProductRow(B, i, acc, flag, cols, symmetric);
-                    for (int k = res.Idr[i]; k < res.Idr[i + 1]; k++)
-                    {
-                        int j = res.Col[k];
-                        res.Cmp[k] = (flag[j] == i) ? acc[j] : 0.0;
-                        if (flag[j] == i) flag[j] = -2 - i;
-                    }
-                    for (int c = 0; c < num; c++)
-                        fits = fits && flag[cols[c]] != i;
-                }
-                if (fits) return res;
-                Vec.Init(flag, -1);
-            }
-
-            // compute the structure and the values
-            List<int> col = new List<int>();
-            List<double> cmp = new List<double>();
-            int[] idr = new int[m + 1];
-            for (int i = 0; i < m; i++)
-            {
-                int num = ProductRow(B, i, acc, flag, cols, symmetric);
-                if (sorted) Array.Sort(cols, 0, num);
-                for (int c = 0; c < num; c++)
-                {
-                    col.Add(cols[c]);
-                    cmp.Add(acc[cols[c]]);
-                }
-                idr[i + 1] = col.Count;
-            }
-            Sparse C = new Sparse(0, 0, -1, col.Count, n, m, symmetric);
-            C.Cmp = cmp.ToArray();
-            C.Col = col.ToArray();
-            C.Idr = idr;
-            return C;
+            return FormRows(NumRow, B.NumCol, res, sorted, symmetric, (i, acc, flag, cols) => ProductRow(B, i, acc, flag, cols, symmetric));
         }
 
         // Forms row i of A·B in acc for the columns listed in cols (flag[j] == i marks them).
@@ -400,7 +356,13 @@ namespace Synevan.Numeric
         public Sparse PlusM(Sparse B, Sparse res = null)
         {
             if (B == null) return Copy(true);
-            int m = Math.Max(NumRow, B.NumRow), n = Math.Max(NumCol, B.NumCol);
+            return FormRows(Math.Max(NumRow, B.NumRow), Math.Max(NumCol, B.NumCol), res, true, Symmetric && B.Symmetric, (i, acc, flag, cols) => SumRow(B, i, acc, flag, cols));
+        }
+
+        // Forms an m x n matrix row by row: row(i, acc, flag, cols) lists the columns of row i in cols (flag[j] == i marks them)
+        // and their values in acc. The values go into the structure of res when it holds every entry, else into a new matrix.
+        private static Sparse FormRows(int m, int n, Sparse res, bool sorted, bool symmetric, Func<int, double[], int[], int[], int> row)
+        {
             double[] acc = new double[n];
             int[] flag = Vec.Init(new int[n], -1);
             int[] cols = new int[n];
@@ -411,7 +373,7 @@ namespace Synevan.Numeric
                 bool fits = true;
                 for (int i = 0; i < m && fits; i++)
                 {
-                    int num = SumRow(B, i, acc, flag, cols);
+                    int num = row(i, acc, flag, cols);
                     for (int k = res.Idr[i]; k < res.Idr[i + 1]; k++)
                     {
                         int j = res.Col[k];
@@ -431,8 +393,8 @@ namespace Synevan.Numeric
             int[] idr = new int[m + 1];
             for (int i = 0; i < m; i++)
             {
-                int num = SumRow(B, i, acc, flag, cols);
-                Array.Sort(cols, 0, num);
+                int num = row(i, acc, flag, cols);
+                if (sorted) Array.Sort(cols, 0, num);
                 for (int c = 0; c < num; c++)
                 {
                     col.Add(cols[c]);
@@ -440,7 +402,7 @@ namespace Synevan.Numeric
                 }
                 idr[i + 1] = col.Count;
             }
-            Sparse C = new Sparse(0, 0, -1, col.Count, n, m, Symmetric && B.Symmetric);
+            Sparse C = new Sparse(0, 0, -1, col.Count, n, m, symmetric);
             C.Cmp = cmp.ToArray();
             C.Col = col.ToArray();
             C.Idr = idr;
