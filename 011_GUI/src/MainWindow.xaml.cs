@@ -30,7 +30,7 @@ using Synevan.Shapes;
 using Synevan.Utils;
 using WpfAnimatedGif;
 using ZalmeRel.DragDropAdorner;
-using Microsoft.Windows.Controls.Ribbon;
+using System.Windows.Controls.Ribbon;
 using Synevan.Shared.EAgents;
 using Sp.Agent.Core.Execution;
 using Sp.Agent.Core.Execution.ExecutionServiceUtils;

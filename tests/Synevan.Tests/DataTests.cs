@@ -15,7 +15,7 @@ namespace Synevan.Tests
     [Collection("Graph")]
     public class DataTests
     {
-        private static Graph Rectangle()
+        internal static Graph Rectangle()
         {
             var graph = new Graph();
             var nodes = new[] { new Point(0, 0), new Point(10, 0), new Point(10, 5), new Point(0, 5) }.Select(p => new Node(p)).ToList();

@@ -1,3 +1,5 @@
+using Synevan.Data;
+using Data = Synevan.Data;
 namespace ZalmeRel
 {
 	public class NotifyStageChangedArgs

@@ -3,7 +3,7 @@ namespace Synevan.App
     /// <summary>
     /// Context of the running program.
     /// </summary>
-    public class SynevanAppContext
+    public partial class SynevanAppContext
     {
         /// <summary>Gets or sets the name of the running program; each program sets it at start-up.</summary>
         public static string AppName { get; set; }

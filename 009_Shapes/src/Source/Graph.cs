@@ -84,7 +84,7 @@ namespace Synevan.Shapes
         /// <param name="edges">Look at arc boundaries of <see cref="Edge"/>s.</param>
         /// <param name="faces">Look at <see cref="Face"/> boundaries.</param>
         /// <returns>Rect</returns>
-        public Rect FindBounds(bool nodes = false, bool edges = false, bool faces = false)
+        public Rect FindBounds(bool nodes = true, bool edges = true, bool faces = true)
         {
             Point min = new Point(double.MaxValue, double.MaxValue);
             Point max = new Point(double.MinValue, double.MinValue);

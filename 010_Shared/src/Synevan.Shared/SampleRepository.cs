@@ -9,6 +9,8 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Synevan.Shared.Controls;
+using Synevan.Shared.Helper;
+using Synevan.Shared.Extensions;
 using Application = System.Windows.Application;
 
 namespace Synevan.Shared {

@@ -2,10 +2,6 @@ using System;
 using WelviRel.Properties;
 using System.Windows;
 using System.IO;
-using Distributor;
-using Sp.Agent.Local;
-using Sp.Agent.Removable;
-using Sp.Agent.Shared;
 using System.Collections.Generic;
 using System.Windows.Controls;
 

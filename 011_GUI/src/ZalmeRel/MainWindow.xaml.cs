@@ -21,7 +21,7 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using System.Xaml;
 using AvalonDock;
-using Microsoft.Windows.Controls.Ribbon;
+using System.Windows.Controls.Ribbon;
 using netDxf;
 using Synevan.Analysis;
 using Synevan.App;
@@ -38,7 +38,7 @@ using WelviRel.Data;
 using Sp.Agent.Core.Licensing;
 using WpfAnimatedGif;
 using IO = System.IO;
-using Window = Microsoft.Windows.Controls.Ribbon.RibbonWindow;
+using Window = System.Windows.Controls.Ribbon.RibbonWindow;
 using Numeric = Synevan.Numeric;
 
 namespace WelviRel.GUI

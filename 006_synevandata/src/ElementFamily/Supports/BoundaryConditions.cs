@@ -12,7 +12,7 @@ namespace Synevan.Data
     /// <summary>
     /// A value that is either a number or a member of an enumeration (e.g. a prescribed displacement or Fixed/Free).
     /// </summary>
-    public class ValueOrEnum<T> where T : struct
+    public class ValueOrEnum<T> : ICloneable where T : struct
     {
         private object currentValue;
 
@@ -40,6 +40,28 @@ namespace Synevan.Data
         public ValueOrEnum(T value)
         {
             currentValue = value;
+        }
+
+        public ValueOrEnum(double value)
+        {
+            CurrentValue = value;
+        }
+
+        public object Clone()
+        {
+            return MemberwiseClone();
+        }
+
+        /// <summary>Two values are equal when both are the same member, or both are numbers.</summary>
+        public override bool Equals(object obj)
+        {
+            var other = obj as ValueOrEnum<T>;
+            return other != null && (IsValue ? other.IsValue : currentValue.Equals(other.currentValue));
+        }
+
+        public override int GetHashCode()
+        {
+            return IsValue ? 0 : currentValue.GetHashCode();
         }
 
         public override string ToString()

@@ -6,7 +6,6 @@ using System.Windows.Media.Imaging;
 using Synevan;
 using Synevan.Shapes;
 using G2;
-using Synevan.Utility;
 using System.Windows.Threading;
 
 namespace WelviRel.GUI

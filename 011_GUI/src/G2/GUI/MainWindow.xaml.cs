@@ -21,7 +21,7 @@ using WelviRel.Data;
 
 namespace WelviRel.GUI
 {
-	public sealed partial class MainWindow : Microsoft.Windows.Controls.Ribbon.RibbonWindow
+	public sealed partial class MainWindow : System.Windows.Controls.Ribbon.RibbonWindow
 	{
         public void UpdateMaterialBrushForVisuals()
         {

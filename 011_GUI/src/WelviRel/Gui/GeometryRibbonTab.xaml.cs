@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.Win32;
-using Microsoft.Windows.Controls.Ribbon;
+using System.Windows.Controls.Ribbon;
 using Synevan.Data;
 using Synevan.App;
 using Synevan.Shapes;
@@ -98,7 +98,7 @@ namespace WelviRel.GUI
 
             // improve icon quality
             foreach (var groupItem in this.Items)
-                foreach (var buttonItem in ((Microsoft.Windows.Controls.Ribbon.RibbonGroup)groupItem).Items)
+                foreach (var buttonItem in ((System.Windows.Controls.Ribbon.RibbonGroup)groupItem).Items)
                     SynevanRibbonTab.ImproveIconQuality((System.Windows.Controls.Control)buttonItem);
             
         }

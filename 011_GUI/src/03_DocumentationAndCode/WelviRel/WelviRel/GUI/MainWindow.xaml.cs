@@ -29,7 +29,7 @@ using Synevan.Shapes;
 using Synevan.Utils;
 
 using AvalonDock;
-using Microsoft.Windows.Controls.Ribbon;
+using System.Windows.Controls.Ribbon;
 using System.Windows.Controls.Primitives;
 using Synevan.Numeric;
 

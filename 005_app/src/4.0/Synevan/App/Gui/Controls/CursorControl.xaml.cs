@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Synevan.Localize.Resources;
 using Synevan.Numeric;
+using Synevan.Data;
 
 namespace ZalmeRel
 {
