@@ -19,24 +19,18 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using AvalonDock;
 using Synevan.Analysis;
+using WelviRel.Analysis;
 using Synevan.App;
 using GUIApp = Synevan.App.SynevanAppContext;
 using Synevan.Data;
 using ZalmeRel;
 using Synevan.Localize;
 using Synevan.Numeric;
-using Synevan.PropertyGrid;
 using Synevan.Shapes;
 using Synevan.Utils;
 using WpfAnimatedGif;
-using ZalmeRel.DragDropAdorner;
 using System.Windows.Controls.Ribbon;
-using Synevan.Shared.EAgents;
 using Sp.Agent.Core.Execution;
-using Sp.Agent.Core.Execution.ExecutionServiceUtils;
-using Sp.Agent.Core.Reflection;
-using Sp.Agent.Integration;
-using Sp.Agent.Integration.Contracts;
 
 namespace WelviRel.GUI
 {
@@ -268,8 +262,8 @@ namespace WelviRel.GUI
             this.SelectedObjects = new HashSet<SynevanShape>();
             
             this.PreviewKeyDown += this.CursorKeyPressed;
-            this.PreviewMouseDown += this.MainWindow_PreviewMouseUpDown;
-            this.PreviewMouseUp += this.MainWindow_PreviewMouseUpDown;
+            this.PreviewMouseDown += MainWindow_PreviewMouseUpDown;
+            this.PreviewMouseUp += MainWindow_PreviewMouseUpDown;
             this.CustomizeTab.CustomizePropertyGrid.SelectedObject = GUIApp.Current.AppSettings.ScreenSettings;
             this.TheSettingsTab.SettingsPropertyGrid.ComponentChanged += this.SettingsPropertyGrid_ComponentChanged;
             this.ThePropertyTab.ThePropertyGrid.ComponentChanged += this.ThePropertyGrid_ComponentChanged;

@@ -13,15 +13,15 @@ namespace WelviRel.GUI
     public class MeshRenderer : System.Windows.Controls.Viewport3D
     {
         private readonly ModelVisual3D scene;
-        private readonly Material intermediateMaterial;
-        private readonly Material grayMaterial;
+        private readonly System.Windows.Media.Media3D.Material intermediateMaterial;
+        private readonly System.Windows.Media.Media3D.Material grayMaterial;
         
-        private Material gradientMaterial;
+        private System.Windows.Media.Media3D.Material gradientMaterial;
         private readonly WelviRelCanvas canvas;
         private GeometryModel3D meshModel;
         private GeometryModel3D geometryModel;
         private GeometryModel3D grayedAreaModel;
-        private Dictionary<Material, GeometryModel3D> materialModel;
+        private Dictionary<Synevan.Data.Material, GeometryModel3D> materialModel;
         private Point[] points;
         private Stage stage;
         private ResultVariable variable;
@@ -154,7 +154,7 @@ namespace WelviRel.GUI
             else if (view == SynevanCanvasBase.EResultView.Material)
             {
                 geometryModel.Geometry = new MeshGeometry3D();
-				materialModel = new Dictionary<Material, GeometryModel3D>();
+				materialModel = new Dictionary<Synevan.Data.Material, GeometryModel3D>();
 				BuildTrianglesMaterial();
             }
             else

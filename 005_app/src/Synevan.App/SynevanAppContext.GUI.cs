@@ -127,7 +127,7 @@ namespace Synevan.App
         public void EscapeCurrentTool(SynevanCanvasBase canvas) => Window.EscapeCurrentTool((WelviRelCanvas)canvas);
         public void PerformUndo() => Window.PerformUndo();
         public void PerformRedo() => Window.PerformRedo();
-        public void UpdateAllCanvases(WelviRelCanvas canvas = null) => Window.UpdateAllCanvases(canvas);
+        public void UpdateAllCanvases(SynevanCanvasBase canvas = null) => Window.UpdateAllCanvases((WelviRelCanvas)canvas);
         public void UpdateCriticalResults(Stage stage) => Window.UpdateCriticalResults(stage);
 
         #endregion

@@ -229,14 +229,14 @@ namespace Synevan.Data
         }
 
         /// <summary>
-        /// Returns the largest magnitude of the loads of the same type as the given load, or null when there is none.
+        /// Returns the largest magnitude of the loads of the same type as the given load (0 when there is none).
         /// </summary>
-        public double? GetMaxLoad(Load load)
+        public double GetMaxLoad(Load load)
         {
             var type = load.GetType();
             if (!maxLoads.ContainsKey(type))
                 ReevaluateMaxLoads(type);
-            return maxLoads[type] > 0 ? maxLoads[type] : (double?)null;
+            return maxLoads[type];
         }
 
         /// <summary>

@@ -398,7 +398,7 @@ namespace WelviRel.GUI
         /// <param name="ignoreFilter">Ignore selection filter when selecting shapes.</param>
         /// <param name="scanFaces">Whether to consider faces for snapping</param>
         /// <returns>The nearest point, including the snapped point</returns>
-        private Point FindSnapPoint(Point point, out SynevanShape nearestObject, WelviRelCanvas canvas, bool ignoreFilter, bool scanFaces, bool round)
+        private Point FindSnapPoint(Point point, out SynevanShape nearestObject, WelviRelCanvas canvas, bool ignoreFilter, bool scanFaces, bool round = false)
         {
             nearestObject = null;
 

@@ -552,10 +552,10 @@ namespace WelviRel.GUI
                 {
                     var coord = shape.ProjectPoint(shape.MidPoint, true);
                     double dist = double.MaxValue;
-                    var simp = block.ShapeResults[shape].Trees.FindSimplex(coord, out _N, block.ShapeResults[shape].TreePoints, ref dist, null, coord);
+                    var simp = block.ShapeResults[shape].Trees.FindSimplex(coord, ref _N, block.ShapeResults[shape].TreePoints, ref dist, null, coord);
                     if (simp != null && Vec.MinVal(_N) > -1e-08)
                     {
-                        deformedNodes[0] = Dense.MatMul(simp.ToJagged(2, points), _N, out _NT).ToPoint();
+                        deformedNodes[0] = Dense.MatMul(simp.ToJagged(2, points), _N, ref _NT).ToPoint();
                     }
                 }
             }

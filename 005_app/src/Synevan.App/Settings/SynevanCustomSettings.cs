@@ -34,6 +34,9 @@ namespace Synevan.App
         [Category("Colours")] public Brush Tensor1 { get; set; } = Brushes.Red;
         [Category("Colours")] public Brush Tensor2 { get; set; } = Brushes.Blue;
         [Category("Colours")] public Brush Vectors { get; set; } = Brushes.Black;
+        [Category("Colours")] public Brush SnapCue { get; set; } = Brushes.Green;
+        [Category("Colours")] public Brush ResultSnapCue { get; set; } = Brushes.DarkOrange;
+        [Category("Colours")] public Brush OrthoLine { get; set; } = Brushes.Gray;
 
         [Category("Background image")] public bool UseCanvasImage { get; set; }
         [Category("Background image")] public string CanvasImage { get; set; }

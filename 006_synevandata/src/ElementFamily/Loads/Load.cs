@@ -143,7 +143,7 @@ namespace Synevan.Data
 
     /// <summary>A point load (forces and moment) on a node.</summary>
     [AssociatedShape(typeof(Node))]
-    public abstract class ConcentratedLoad : Load
+    public abstract class ConcentratedLoad : Load, IPointCondition
     {
         [LocalizedCategory("Cat_Load", ""), LocalizedDisplayName("Nme_X", "")]
         public double X { get; set; }
@@ -176,6 +176,16 @@ namespace Synevan.Data
         public Edge FindRelatedEdge()
         {
             return RelatedEdgeOf(RelatedShape);
+        }
+
+        public ECoordinateSystem GetCS()
+        {
+            return CoordinateSystem;
+        }
+
+        public void SetCS(ECoordinateSystem cs)
+        {
+            CoordinateSystem = cs;
         }
 
         public override double[][] FormLCS(int dim, Point pnt)

@@ -87,7 +87,7 @@ namespace Synevan.Data
     [AssociatedShape(typeof(Node))]
     [AssociatedColor("PlateBC")]
     [LocalizedCategory("Cat_Support", ""), LocalizedDescription("Des_PlateBC", "")]
-    public class PlateBC : SynevanFeature
+    public class PlateBC : SynevanFeature, IPointCondition
     {
         [LocalizedCategory("Cat_Support", ""), LocalizedDisplayName("Nme_XDisplacement", "")]
         public ValueOrEnum<EBCDisplacement> XDisplacement { get; private set; }
@@ -142,6 +142,16 @@ namespace Synevan.Data
         public Edge FindRelatedEdge()
         {
             return Load.RelatedEdgeOf(RelatedShape);
+        }
+
+        public ECoordinateSystem GetCS()
+        {
+            return CoordinateSystem;
+        }
+
+        public void SetCS(ECoordinateSystem cs)
+        {
+            CoordinateSystem = cs;
         }
 
         public override bool Equals(object plateBC)
@@ -506,21 +516,6 @@ namespace Synevan.Data
         {
             base.WriteXml(writer);
             writer.WriteString(ControlNumber.ToString(CultureInfo.InvariantCulture) + "," + Control);
-        }
-    }
-
-    /// <summary>
-    /// Extensions of <see cref="Graph"/> for features.
-    /// </summary>
-    public static class GraphFeatureExtensions
-    {
-        /// <summary>
-        /// Returns the number the next result point gets: one more than the largest in use.
-        /// </summary>
-        public static int GetNextAvailableResultNumber(this Graph graph)
-        {
-            return graph.Nodes.Where(n => n.ContainsFeature(typeof(ResultPoint)))
-                .Select(n => n.FeatureOfType<ResultPoint>().ControlNumber).DefaultIfEmpty(0).Max() + 1;
         }
     }
 }

@@ -808,7 +808,7 @@ namespace WelviRel.GUI
             GenerateAllVisualsForShapes(graph.Faces, featuresOnly);
         }
   
-        public void GenerateAllVisualsForShapes(IEnumerable shapes, bool featuresOnly, bool onlyVisible = false)
+        public void GenerateAllVisualsForShapes(IEnumerable shapes, bool featuresOnly = false, bool onlyVisible = false)
         {
             foreach (SynevanShape shape in shapes)
             {

@@ -15,7 +15,6 @@ using Synevan.Numeric;
 using Synevan.Localize;
 using Synevan.Analysis;
 using ZalmeRel;
-using Synevan.Data.Visualization;
 using WelviRel.Analysis;
 using WelviRel.Data;
 
@@ -46,7 +45,7 @@ namespace WelviRel.GUI
                             refreshed.UnionWith( edges );
                         }
                     }
-                    canvas.GenerateAllVisualsForShapes( refreshed, refresh: true, contours: false );
+                    canvas.GenerateAllVisualsForShapes( refreshed, false );
                     canvas.UpdateLayout();
                 }
             }
@@ -67,14 +66,14 @@ namespace WelviRel.GUI
                     var c = GetCanvas( stage );
                     if ( null == c ) continue;
                     c.UpdateGrid();
-                    c.GenerateVisualsForGraph( contours: false );
+                    c.GenerateVisualsForGraph( );
                     c.ResultRenderer.InvalidateVisual();
                 }
             }
             else
             {
                 canvas.UpdateGrid();
-                canvas.GenerateVisualsForGraph( contours: false );
+                canvas.GenerateVisualsForGraph( );
                 canvas.ResultRenderer.InvalidateVisual();
                 this.Dispatcher.Invoke( System.Windows.Threading.DispatcherPriority.ApplicationIdle, new Action( delegate { } ) );
             }
@@ -88,7 +87,7 @@ namespace WelviRel.GUI
         {
             if ( this.DuringDrawing )
             {
-                this.FinishDragging( canvas, abort: true );
+                this.FinishDragging( canvas, rollback: true );
             }
             else
             {
@@ -96,7 +95,7 @@ namespace WelviRel.GUI
                 {
                     case ( ETool.Select ):
                         this.CancelSelection( canvas );
-                        this.FinishDragging( canvas, abort: true );
+                        this.FinishDragging( canvas, rollback: true );
                         break;
                     case ( ETool.Paste ):
                         canvas.SetClipboardShapes( null );
@@ -108,7 +107,7 @@ namespace WelviRel.GUI
                     case ( ETool.Rotate ):
                         break;
                     default:
-                        this.FinishDragging( canvas, abort: false );
+                        this.FinishDragging( canvas, rollback: false );
                         break;
                 }
                 // all tools go back to select
@@ -285,7 +284,7 @@ namespace WelviRel.GUI
                             if ( fu.Feature is Load || fu.Feature is FlowBC )
                                 canvas.Stage.ReevaluateMaxLoads( fu.Feature.GetType() );
                             canvas.GenerateAllVisualsForShapes(
-                                new SynevanShape[] { fu.Feature.RelatedShape }, refresh: true, contours: false );
+                                new SynevanShape[] { fu.Feature.RelatedShape }, false );
                         }
                         canvas.UpdateShapeStrokeFill( fu.Feature.RelatedShape );
                     }
@@ -301,7 +300,7 @@ namespace WelviRel.GUI
             WelviRelCanvas canvas = this.CurrentCanvas;
             if ( null == canvas ) return;
 
-            if ( this.DuringDrawing || this.DuringEditing ) this.FinishDragging( canvas, abort: true );
+            if ( this.DuringDrawing || this.DuringEditing ) this.FinishDragging( canvas, rollback: true );
 
             var redone = canvas.Stage.UndoEngine.Redo();
             canvas.Stage.ReevaluateMaxLoads( null );
@@ -334,7 +333,7 @@ namespace WelviRel.GUI
                             if ( fu.Feature is Load || fu.Feature is FlowBC )
                                 canvas.Stage.ReevaluateMaxLoads( fu.Feature.GetType() );
                             canvas.GenerateAllVisualsForShapes(
-                                new SynevanShape[] { fu.Feature.RelatedShape }, refresh: true, contours: false );
+                                new SynevanShape[] { fu.Feature.RelatedShape }, false );
                         }
                         canvas.UpdateShapeStrokeFill( fu.Feature.RelatedShape );
                     }
@@ -382,7 +381,7 @@ namespace WelviRel.GUI
             {
                 ( this.PropertiesTab as AvalonDock.DockableContent ).ContainerPane.SelectedItem = this.PropertiesTab;
             }
-            this.FinishDragging( canvas, abort: false );
+            this.FinishDragging( canvas, rollback: false );
         }
 
         private void MarkShapeAsSelected( SynevanShape shape, bool select )
@@ -578,8 +577,8 @@ namespace WelviRel.GUI
             var canvasInUse = this.CurrentCanvas;
             if ( null == canvasInUse ) return;
 
-            this.FinishShapeDrag( canvasInUse, abort: true );
-            this.FinishDragging( canvasInUse, abort: true );
+            this.FinishShapeDrag( canvasInUse, cancel: true );
+            this.FinishDragging( canvasInUse, rollback: true );
 
             // only show the waterlevel indicator when in water tool
             canvasInUse.WaterLine.Visibility = ( value == ETool.WaterTable ) ? Visibility.Visible : Visibility.Hidden;
@@ -707,7 +706,7 @@ namespace WelviRel.GUI
             canvas.Children.Add( nodeNumbers );
             this.UpdateAllCanvases( canvas );
             System.Windows.Controls.ContentControl canvasOwner = (System.Windows.Controls.ContentControl)canvas.Parent;
-            BitmapSource result = this.SaveCanvasToBitmap( canvasOwner, null, ( ctx ) =>
+            BitmapSource result = SaveCanvasToBitmap( canvasOwner, null, ( ctx ) =>
             {
                 // write license text if we have one
                 if ( !string.IsNullOrWhiteSpace( this.LicenseText.Text ) )

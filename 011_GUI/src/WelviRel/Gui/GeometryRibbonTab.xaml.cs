@@ -10,11 +10,7 @@ using Synevan.App;
 using Synevan.Shapes;
 using Synevan.Localize;
 using ZalmeRel;
-using Synevan.Mathematics;
 using G2;
-using G2.GUI;
-using G2.Cmd;
-using Synevan.PropertyGrid;
 
 namespace WelviRel.GUI
 {

@@ -19,12 +19,10 @@ using WelviRel.Data;
 using Synevan.Analysis;
 using Synevan.App;
 using Synevan.Data;
-using Synevan.Detail;
 using ZalmeRel;
 using ZalmeRel.PropertyGrid;
 using Synevan.Localize;
 using Synevan.Parameters;
-using Synevan.PropertyGrid;
 using Synevan.Shapes;
 using Synevan.Utils;
 
@@ -51,9 +49,9 @@ namespace WelviRel.GUI
 				AddExtension = true,
 				CheckPathExists = true,
 				DefaultExt = ".dxf",
-				Filter = Resources.Apl.Win_3 + " (*.dxf)|*.dxf",
+				Filter = Synevan.Localize.Resources.Apl.Win_3 + " (*.dxf)|*.dxf",
 				FilterIndex = 0,
-				Title = Resources.Apl.Win_4,
+				Title = Synevan.Localize.Resources.Apl.Win_4,
 			};
 
 			var ShowStage = (bool?)Dlg.ShowDialog();
@@ -65,7 +63,7 @@ namespace WelviRel.GUI
 
 					if (layers.Count == 0)
 					{
-						SynevanMessageBox.Show(MessageBoxImage.Warning, Resources.Apl.Win_5);
+						SynevanMessageBox.Show(MessageBoxImage.Warning, Synevan.Localize.Resources.Apl.Win_5);
 						return;
 					}
 
@@ -108,7 +106,7 @@ namespace WelviRel.GUI
 				}
 				catch (Exception)
 				{
-					SynevanMessageBox.Show(MessageBoxImage.Error, Resources.Apl.Win_6);
+					SynevanMessageBox.Show(MessageBoxImage.Error, Synevan.Localize.Resources.Apl.Win_6);
 				}
 			}
 		}
@@ -155,7 +153,7 @@ namespace WelviRel.GUI
 			}
 			catch (Exception)
 			{
-				SynevanMessageBox.Show(MessageBoxImage.Error, Resources.Apl.Win_7);
+				SynevanMessageBox.Show(MessageBoxImage.Error, Synevan.Localize.Resources.Apl.Win_7);
 			}
 		}
 
@@ -193,7 +191,7 @@ namespace WelviRel.GUI
 			}
 			catch (Exception)
 			{
-				SynevanMessageBox.Show(MessageBoxImage.Error, Resources.Apl.Win_7);
+				SynevanMessageBox.Show(MessageBoxImage.Error, Synevan.Localize.Resources.Apl.Win_7);
 			}
 		}
 
@@ -213,10 +211,10 @@ namespace WelviRel.GUI
 				CreatePrompt = false,
 				DefaultExt = SynevanAppContext.Current.DefaultExtension,
 				FileName = fileName,
-				Filter = Resources.Apl.Win_3 + " (*.dxf)|*.dxf",
+				Filter = Synevan.Localize.Resources.Apl.Win_3 + " (*.dxf)|*.dxf",
 				FilterIndex = 0,
 				OverwritePrompt = true,
-				Title = Resources.Apl.Win_8,
+				Title = Synevan.Localize.Resources.Apl.Win_8,
 				InitialDirectory = initialDirectory
 			};
 
@@ -234,7 +232,7 @@ namespace WelviRel.GUI
 				}
 				catch
 				{
-					SynevanMessageBox.Show(MessageBoxImage.Error, Resources.Apl.Win_9);
+					SynevanMessageBox.Show(MessageBoxImage.Error, Synevan.Localize.Resources.Apl.Win_9);
 				}
 			}
 		}
@@ -249,9 +247,9 @@ namespace WelviRel.GUI
 				AddExtension = true,
 				CheckPathExists = true,
 				DefaultExt = ".g2x",
-				Filter = SynevanAppContext.AppName + " " + Resources.Apl.Win_Project + " (*.g2x)|*.g2x",
+				Filter = SynevanAppContext.AppName + " " + Synevan.Localize.Resources.Apl.Win_Project + " (*.g2x)|*.g2x",
 				FilterIndex = 0,
-				Title = Resources.Apl.Win_10,
+				Title = Synevan.Localize.Resources.Apl.Win_10,
 				Multiselect = true
 			};
 
@@ -260,7 +258,7 @@ namespace WelviRel.GUI
 			{
 				if (Dlg.FileNames.Length < 1)
 				{
-					SynevanMessageBox.Show(MessageBoxImage.Error, Resources.Apl.Win_11);
+					SynevanMessageBox.Show(MessageBoxImage.Error, Synevan.Localize.Resources.Apl.Win_11);
 					return;
 				}
 
@@ -533,18 +531,18 @@ namespace WelviRel.GUI
 					Synevan.Data.Material currentMaterial = (Synevan.Data.Material)property.Component;
 
 					// Handle material type change
-					if (item == Resources.Dat.Nme_MaterialType)
+					if (item == Synevan.Localize.Resources.Dat.Nme_MaterialType)
 					{
 						currentGrid.ReloadItems();
 						StageManager.ProcessMaterialChange(currentMaterial);
 					}
 					// Name
-					else if (item == Resources.Dat.Nme_Name)
+					else if (item == Synevan.Localize.Resources.Dat.Nme_Name)
 					{
 						if (SynevanProject.Current.Materials.Values.Any(m => m.Name.Equals(e.NewValue) && m != currentMaterial))
 						{
 							currentMaterial.Name = (string)e.OldValue;
-							SynevanMessageBox.Show(MessageBoxImage.Warning, Resources.Apl.Win_12);
+							SynevanMessageBox.Show(MessageBoxImage.Warning, Synevan.Localize.Resources.Apl.Win_12);
 							currentGrid.ReloadItems();
 							return;
 						}
@@ -552,13 +550,13 @@ namespace WelviRel.GUI
 						MaterialsTab.UpdateMaterialButton(currentMaterial);
 					}
 					// Color 
-					else if (item == Resources.Dat.Nme_Color)
+					else if (item == Synevan.Localize.Resources.Dat.Nme_Color)
 					{
 						MaterialsTab.UpdateMaterialButton(currentMaterial);
 
-						foreach (Stage stage in SynevanProject.Current.Stages)
+						foreach (Stage otherStage in SynevanProject.Current.Stages)
 						{
-							var c = GetCanvas(stage);
+							var c = GetCanvas(otherStage);
 							if (c != null)
 							{
 								c.GenerateVisualsForGraph();
