@@ -50,7 +50,7 @@ namespace Synevan.Shared
 		/// </summary>
 		static CustomMessageBox()
 		{
-			BitmapImage bitmapImage = new BitmapImage(new Uri("pack://application:,,,/Synevan.Shared;component/Images/MessageIcons.png"));
+			BitmapImage bitmapImage = new BitmapImage(new Uri("pack://application:,,,/WelviRel;component/Resources/Icons/MessageIcons.png"));
 
 			
 			InfoImage = new CroppedBitmap(bitmapImage, new Int32Rect(0, 0, 32, 32));

@@ -103,7 +103,7 @@ namespace Synevan.Shared
 		/// </summary>
 		static Dialog()
 		{
-			BitmapImage bitmapImage = new BitmapImage(new System.Uri("pack://application:,,,/Synevan.Shared;component/Images/MessageIcons.png"));
+			BitmapImage bitmapImage = new BitmapImage(new System.Uri("pack://application:,,,/WelviRel;component/Resources/Icons/MessageIcons.png"));
 
 			InfoImage = new CroppedBitmap(bitmapImage, new System.Windows.Int32Rect(0, 0, 32, 32));
 			WarningImage = new CroppedBitmap(bitmapImage, new System.Windows.Int32Rect(32, 0, 32, 32));

@@ -90,7 +90,7 @@ namespace ZalmeRel
 		/// <summary>
 		///  Writes the welcome window's messages to <see cref="Trace"/>.
 		/// </summary>
-		private class TraceLogger : ILogger
+		internal class TraceLogger : ILogger
 		{
 			public void Info(object data)
 			{

@@ -17,7 +17,7 @@ namespace WelviRel.GUI
     {
         private static readonly BitmapSource WarningImage = new CroppedBitmap(
             new BitmapImage(
-                new Uri( "pack://application:,,,/Synevan.App;component/Resources/Icons/MessageIcons.png" )
+                new Uri( "pack://application:,,,/WelviRel;component/Resources/Icons/MessageIcons.png" )
             ),
             new System.Windows.Int32Rect( 32, 0, 32, 32 )
         );
