@@ -10,14 +10,6 @@ namespace Synevan.Tests
 {
     public class BatchRunTests
     {
-        private static string Example()
-        {
-            var dir = Path.GetDirectoryName(new Uri(typeof(BatchRunTests).Assembly.CodeBase).LocalPath);
-            while (!Directory.Exists(Path.Combine(dir, "examples")))
-                dir = Path.GetDirectoryName(dir);
-            return Path.Combine(dir, "examples", "Footing.g2x");
-        }
-
         [Fact]
         public void BatchRunRunsEachFileBySybeLixAndReportsEachOutcome()
         {
@@ -26,8 +18,8 @@ namespace Synevan.Tests
             var first = Path.Combine(dir, "First.g2x");
             var second = Path.Combine(dir, "Second copy.g2x");
             var missing = Path.Combine(dir, "Missing.g2x");
-            File.Copy(Example(), first);
-            File.Copy(Example(), second);
+            File.Copy(SybeLixTests.Example(), first);
+            File.Copy(SybeLixTests.Example(), second);
 
             bool? runningWhenFinished = null;
             var finished = new ManualResetEvent(false);

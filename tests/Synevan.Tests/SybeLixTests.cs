@@ -8,7 +8,7 @@ namespace Synevan.Tests
     [Collection("Graph")]
     public class SybeLixTests
     {
-        private static string Example()
+        internal static string Example()
         {
             var dir = Path.GetDirectoryName(new Uri(typeof(SybeLixTests).Assembly.CodeBase).LocalPath);
             while (!Directory.Exists(Path.Combine(dir, "examples")))

@@ -31,12 +31,12 @@ namespace Synevan.App
             Samples = samples;
             ProjectExamples = Directory.Exists(ExamplesFolder) ? samples.Samples.Select(f => f.Name).ToArray() : new string[0];
             VideoFiles = new ObservableCollection<KeyValuePair<string, string>>();
-            var ui = System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext();
-            samples.AsyncInfo.ContinueWith(t =>
+            // the feed's videos, when it has been read, on the application's thread
+            samples.AsyncInfo.ContinueWith(t => Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
                 foreach (var video in t.Result.Videos ?? new Shared.Controls.Video[0])
                     VideoFiles.Add(new KeyValuePair<string, string>(video.Key, "https://www.youtube.com/watch?v=" + video.YoutubeId));
-            }, System.Threading.CancellationToken.None, System.Threading.Tasks.TaskContinuationOptions.OnlyOnRanToCompletion, ui);
+            })), System.Threading.Tasks.TaskContinuationOptions.OnlyOnRanToCompletion);
         }
 
         private static MainWindow Window => Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
@@ -89,7 +89,7 @@ namespace Synevan.App
                 state.Value.WriteXml(writer);
                 writer.WriteEndElement();
             }
-            writer.WriteEndElement();
+            writer.WriteFullEndElement(); // the reader steps into the element: it must have an end tag
             writer.WriteStartElement("PointResultsStates");
             foreach (var state in PointResultsStates)
             {
@@ -98,7 +98,7 @@ namespace Synevan.App
                 state.Value.WriteXml(writer);
                 writer.WriteEndElement();
             }
-            writer.WriteEndElement();
+            writer.WriteFullEndElement();
         }
 
         #endregion

@@ -272,12 +272,12 @@ namespace WelviRel.GUI
             canvas.Stage.UndoEngine.StartSession();
             BuildingPoints.Add(new Node(point));
             BeginRubberband(canvas, point);
+            CursorEntry.Reference = point;
         }
 
         private void BeginRubberband(WelviRelCanvas canvas, Point point)
         {
             BeginDragPoint = point;
-            CursorEntry.Reference = point;
             RubberAdorner = new RubberbandAdorner(canvas, point, null, CurrentTool) { Visibility = Visibility.Visible };
         }
 
