@@ -1,27 +1,24 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Linq;
 using System.Runtime.CompilerServices;
 using Synevan.Data;
 
 namespace WelviRel.Analysis
 {
     /// <summary>
-    /// Progress state of an analysis run or a batch run: the log lines per page, the progress values, plot points and run flags.
-    /// Any thread may write to it; PropertyChanged is raised on the writing thread.
+    /// Progress state of an analysis run or a batch run: the log lines per page and the progress values, which the
+    /// progress dialog shows. Plots are not shown: their calls are taken and left. Any thread may write to it;
+    /// PropertyChanged is raised on the writing thread.
     /// </summary>
     public class AnalysisProgressState : IAnalysisProgress, INotifyPropertyChanged
     {
         private readonly object Sync = new object();
         private readonly Dictionary<EProgressPage, List<string>> Pages = new Dictionary<EProgressPage, List<string>>();
-        private readonly Dictionary<string, List<double[]>> Plots = new Dictionary<string, List<double[]>>();
-        private readonly Dictionary<string, ERunFlag> RunFlags = new Dictionary<string, ERunFlag>();
         private int _TotalSteps, _CurrentStep;
         private bool _MustTerminate;
         private double _SolverProgress, _StageProgress;
-        private string _StageName, _LastStageName, _AnalysisName, _CurrentPlotPage;
-        private EProgressPage _CurrentPage;
+        private string _StageName, _LastStageName, _AnalysisName;
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -36,10 +33,6 @@ namespace WelviRel.Analysis
         public string LastStageName { get => _LastStageName; set => Set(ref _LastStageName, value); }
         public string AnalysisName { get => _AnalysisName; set => Set(ref _AnalysisName, value); }
 
-        /// <summary>The page and the plot page last asked to be shown.</summary>
-        public EProgressPage CurrentPage { get => _CurrentPage; private set => Set(ref _CurrentPage, value); }
-        public string CurrentPlotPage { get => _CurrentPlotPage; private set => Set(ref _CurrentPlotPage, value); }
-
         /// <summary>Fraction done (0..1): finished steps plus the progress of the current one, or the stage progress alone.</summary>
         public double TotalProgress
         {
@@ -51,14 +44,14 @@ namespace WelviRel.Analysis
             }
         }
 
+        public void Terminate() => MustTerminate = true;
+
         #endregion
 
         #region Log pages
 
-        /// <summary>The lines of each page, joined by new lines (PropertyChanged names them on each change).</summary>
-        public string LogText => GetText(EProgressPage.Log);
-        public string MessagesText => GetText(EProgressPage.Messages);
-        public string SolverText => GetText(EProgressPage.Solver);
+        /// <summary>The lines of the log page, joined by new lines (PropertyChanged names it on each change).</summary>
+        public string LogText => string.Join(Environment.NewLine, GetLines(EProgressPage.Log));
 
         /// <summary>A copy of the lines of a page.</summary>
         public string[] GetLines(EProgressPage page)
@@ -67,118 +60,40 @@ namespace WelviRel.Analysis
                 return Pages.TryGetValue(page, out var lines) ? lines.ToArray() : new string[0];
         }
 
-        public string GetText(EProgressPage page) => string.Join(Environment.NewLine, GetLines(page));
-
         public void WriteLine(EProgressPage page, string message)
         {
-            WriteLine(page, message, null);
-        }
-
-        /// <summary>Appends a line to the page; warnings and errors go to the Messages page as well.</summary>
-        public void WriteLine(EProgressPage page, string message, EProgressIcon? image)
-        {
-            bool toMessages = page != EProgressPage.Messages && image.HasValue && image.Value >= EProgressIcon.Warning;
             lock (Sync)
             {
-                Append(page, message);
-                if (toMessages)
-                    Append(EProgressPage.Messages, message);
+                if (!Pages.TryGetValue(page, out var lines))
+                    Pages[page] = lines = new List<string>();
+                lines.Add(message ?? string.Empty);
             }
-            OnPropertyChanged(PageProperty(page));
-            if (toMessages)
-                OnPropertyChanged(nameof(MessagesText));
+            OnPropertyChanged(nameof(LogText));
         }
+
+        public void WriteLine(EProgressPage page, string message, EProgressIcon? image) => WriteLine(page, message);
 
         public void ClearPage(EProgressPage page)
         {
             lock (Sync)
                 Pages.Remove(page);
-            OnPropertyChanged(PageProperty(page));
+            OnPropertyChanged(nameof(LogText));
         }
-
-        public void ShowPage(EProgressPage page) => CurrentPage = page;
-
-        public void ShowPage(string plotPageName) => CurrentPlotPage = plotPageName;
-
-        public void Terminate() => MustTerminate = true;
-
-        private void Append(EProgressPage page, string message)
-        {
-            if (!Pages.TryGetValue(page, out var lines))
-                Pages[page] = lines = new List<string>();
-            lines.Add(message ?? string.Empty);
-        }
-
-        private static string PageProperty(EProgressPage page)
-            => page == EProgressPage.Messages ? nameof(MessagesText) : page == EProgressPage.Solver ? nameof(SolverText) : nameof(LogText);
 
         #endregion
 
-        #region Plots, histograms and run flags
+        #region Pages, plots and run flags that the progress dialog does not show
 
-        /// <summary>A copy of the (x, y) points of a plot series, or of a histogram (series name null).</summary>
-        public double[][] GetPlotPoints(string plotPageName, string seriesName)
-        {
-            lock (Sync)
-                return Plots.TryGetValue(PlotKey(plotPageName, seriesName), out var points) ? points.ToArray() : new double[0][];
-        }
-
-        /// <summary>The run flag last reported for the stage, or null.</summary>
-        public ERunFlag? GetRunFlag(string stageID)
-        {
-            lock (Sync)
-                return RunFlags.TryGetValue(stageID, out var flag) ? flag : (ERunFlag?)null;
-        }
-
-        /// <summary>Empties the plot page (its series and histogram).</summary>
-        public void InitializeProgressPlot(string plotPageName, double minX, double maxX)
-        {
-            lock (Sync)
-                foreach (var key in Plots.Keys.Where(k => k.StartsWith(PlotKey(plotPageName, ""))).ToList())
-                    Plots.Remove(key);
-            OnPropertyChanged("Plots");
-        }
-
-        public void AddProgressPlotLine(string plotPageName, string seriesName, string color) => EditPlot(plotPageName, seriesName, null, true);
-
-        public void UpdateProgressPlot(string plotPageName, string name, double x, double y) => EditPlot(plotPageName, name, new[] { new[] { x, y } }, false);
-
-        public void UpdateProgressPlot(string plotPageName, string name, IEnumerable<double[]> values) => EditPlot(plotPageName, name, values, false);
-
-        public void UpdateHistogram(string plotPageName, IEnumerable<double[]> values) => EditPlot(plotPageName, null, values, true);
-
-        public void UpdatePlotTitles(string plotPageName, string xtitle, string ytitle)
-        {
-        }
-
-        public void ClearPlots()
-        {
-            lock (Sync)
-                Plots.Clear();
-            OnPropertyChanged("Plots");
-        }
-
-        public void UpdateRunFlag(string stageID, ERunFlag runFlag)
-        {
-            lock (Sync)
-                RunFlags[stageID] = runFlag;
-            OnPropertyChanged("RunFlags");
-        }
-
-        private void EditPlot(string plotPageName, string seriesName, IEnumerable<double[]> points, bool clear)
-        {
-            lock (Sync)
-            {
-                string key = PlotKey(plotPageName, seriesName);
-                if (clear || !Plots.ContainsKey(key))
-                    Plots[key] = new List<double[]>();
-                if (points != null)
-                    Plots[key].AddRange(points);
-            }
-            OnPropertyChanged("Plots");
-        }
-
-        private static string PlotKey(string plotPageName, string seriesName) => plotPageName + "\n" + seriesName;
+        public void ShowPage(EProgressPage page) { }
+        public void ShowPage(string plotPageName) { }
+        public void InitializeProgressPlot(string plotPageName, double minX, double maxX) { }
+        public void AddProgressPlotLine(string plotPageName, string seriesName, string color) { }
+        public void UpdateProgressPlot(string plotPageName, string name, double x, double y) { }
+        public void UpdateProgressPlot(string plotPageName, string name, IEnumerable<double[]> values) { }
+        public void UpdateHistogram(string plotPageName, IEnumerable<double[]> values) { }
+        public void UpdatePlotTitles(string plotPageName, string xtitle, string ytitle) { }
+        public void ClearPlots() { }
+        public void UpdateRunFlag(string stageID, ERunFlag runFlag) { }
 
         #endregion
 
@@ -191,7 +106,7 @@ namespace WelviRel.Analysis
             return true;
         }
 
-        protected void OnPropertyChanged(string name)
+        private void OnPropertyChanged(string name)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
         }

@@ -11,22 +11,9 @@ namespace Synevan.Licensing
     {
         private static readonly char[] OptionSeparators = { ' ', ',', ';', '\t' };
 
-        public int DetachedDemo { get; private set; }
-        public string Key { get; private set; }
         public string Customer { get; private set; }
-        public string Expiration { get; private set; }
-        public int ExpirationDays { get; private set; }
-        public string LineItem { get; private set; }
-        public string Issuer { get; private set; }
-        public string HostId { get; private set; }
         public string Options { get; private set; }
-        public string Platforms { get; private set; }
         public string Product { get; private set; }
-        public string Server { get; private set; }
-        public int LicenseType { get; private set; }
-        public int Uncounted { get; private set; }
-        public string HostBased { get; private set; }
-        public bool Roaming { get; private set; }
 
         /// <summary>No licence: every attribute empty.</summary>
         public License()
@@ -39,9 +26,9 @@ namespace Synevan.Licensing
             if (other == null)
                 throw new ArgumentNullException(nameof(other));
 
-            Init(other.DetachedDemo, other.Key, other.Customer, other.Expiration, other.ExpirationDays, other.LineItem,
-                other.Issuer, other.HostId, other.Options, other.Platforms, other.Product, other.Server, other.LicenseType,
-                other.Uncounted, other.HostBased, other.Roaming);
+            Customer = other.Customer;
+            Options = other.Options;
+            Product = other.Product;
         }
 
         /// <summary>True if this is a licence of a product (the no-licence one has none).</summary>
@@ -74,27 +61,14 @@ namespace Synevan.Licensing
                 .Any(option => string.Equals(option, feature, StringComparison.OrdinalIgnoreCase));
         }
 
-        /// <summary>Sets the attributes as the licence server issued them.</summary>
+        /// <summary>Sets the attributes as the licence server issued them (those the program reads: customer, options, product).</summary>
         protected void Init(int detachedDemo, string akey, string customer, string exp, int expDays, string lineItem,
             string issuer, string hostid, string options, string platforms, string product, string server, int type,
             int uncounted, string hostBased, bool roaming)
         {
-            DetachedDemo = detachedDemo;
-            Key = akey;
             Customer = customer;
-            Expiration = exp;
-            ExpirationDays = expDays;
-            LineItem = lineItem;
-            Issuer = issuer;
-            HostId = hostid;
             Options = options;
-            Platforms = platforms;
             Product = product;
-            Server = server;
-            LicenseType = type;
-            Uncounted = uncounted;
-            HostBased = hostBased;
-            Roaming = roaming;
         }
     }
 }
