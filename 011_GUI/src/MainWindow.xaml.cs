@@ -466,7 +466,7 @@ namespace WelviRel.GUI
             }
         }
 
-        private void InvalidateResults(WelviRelCanvas canvas)
+        public void InvalidateResults(WelviRelCanvas canvas)
         {
             var resultTab = this.MainRibbon.Items.OfType<ResultsRibbonTab>().FirstOrDefault(rt => rt.TheCanvas == canvas);
             if (resultTab != null)

@@ -118,6 +118,7 @@ namespace Synevan.Tests
 
             Assert.Equal(9.81, project.ProjectParameters.GetValue("Gravity"));
             Assert.Equal(1, project.ProjectParameters.GetValue("RFruns"));
+            Assert.Equal(3, project.DigitsResults);
             Assert.Equal("Unity", Assert.Single(project.DesignApproaches).Name);
             Assert.NotSame(SynevanProject.DefaultDesignApproaches[0].Parameters, project.DesignApproaches[0].Parameters);
             Assert.Equal(1000, stage.Parameters.GetValue("TargetElements"));
@@ -140,11 +141,27 @@ namespace Synevan.Tests
             var block = new ResultBlock { Points = new[] { new Point(0, 0), new Point(4, 0), new Point(4, 2) }, Indexes = new[] { 0, 1, 2 } };
             block.ShapeResults[face.Clone] = new ShapeResults { Simplexes = new[,] { { 0, 1, 2 } } };
             block.ResultSets["Displacements"] = new ResultSet("Displacements");
-            block.ResultSets["Displacements"].Variables[0] = new ResultVariable("u[y]", EResVarType.Scalar, "Displacements") { Values = new[] { 0.0, 0.0, -0.1 } };
+            var displacements = block.ResultSets["Displacements"].Variables;
+            displacements[0] = new ResultVariable("u[x]", EResVarType.Node, "Displacements") { Values = new[] { 0.0, 0.05, 0.0 } };
+            displacements[1] = new ResultVariable("u[y]", EResVarType.Node, "Displacements") { Values = new[] { 0.0, 0.0, -0.1 } };
+            // as the engine builds them (Results.FormDistributions): the stage's deformations, which are the total ones too
+            block.StageDeformationVectors = new ResultVariable("StageDeformations", EResVarType.Vector) { Refs = new List<ResultVariable> { displacements[0], displacements[1] } };
+            block.TotalDeformationVectors = block.StageDeformationVectors;
             second.Result[EResType.Solids] = block;
             second.Data.Insert(new Node(new Point(2, 0))); // the stage changed after its analysis
 
-            var copy = Read(Write(project));
+            // saved as the file menu saves, read back as it reads
+            string file = Path.GetTempFileName();
+            SynevanProject copy;
+            try
+            {
+                project.SaveProject(file, true, false, false, null);
+                copy = Read(File.ReadAllText(file));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
 
             var readFirst = copy.Stages[0];
             var readSecond = copy.Stages[1];
@@ -155,6 +172,10 @@ namespace Synevan.Tests
             Assert.Equal(4, readSecond.Result.Data.Nodes.Count);
             var shape = Assert.Single(readSecond.Result[EResType.Solids].ShapeResults.Keys);
             Assert.Same(readSecond.Result.Data.Faces.Single(f => f.Type == FaceType.Face), shape);
+            var readBlock = readSecond.Result[EResType.Solids];
+            Assert.Equal(new[] { -0.1 }, readBlock.ResultSets["Displacements"].Variables[1].Values.Skip(2));
+            foreach (var vectors in new[] { readBlock.StageDeformationVectors, readBlock.TotalDeformationVectors })
+                Assert.Equal(new[] { readBlock.ResultSets["Displacements"].Variables[0], readBlock.ResultSets["Displacements"].Variables[1] }, vectors.Refs);
             Assert.Equal(EAnalysisStatus.None, readFirst.Result.Status);
         }
 

@@ -188,18 +188,18 @@ namespace Synevan.Tests
             shape.BuildTree(face, points);
             block.ShapeResults[face] = shape;
             var set = new ResultSet("Displacements") { Units = " [m]" };
-            set.Variables[0] = new ResultVariable("ux", EResVarType.Response, "Displacements", " [m]") { Values = new[] { 0.0, 1.0, 1.5, 0.5 } };  // ux = x / 10 + y / 10
+            set.Variables[0] = new ResultVariable("ux", EResVarType.Node, "Displacements", " [m]") { Values = new[] { 0.0, 1.0, 1.5, 0.5 } };  // ux = x / 10 + y / 10
             block.ResultSets[set.Name] = set;
             var results = new StageResults { Status = EAnalysisStatus.Succeeded };
-            results[EResType.Vertex] = block;
+            results[EResType.Solids] = block;
 
-            var atPoint = new PointResults2D(results, EResType.Vertex, 2);
+            var atPoint = new PointResults2D(results, EResType.Solids, 2);
             atPoint.CalculateResults(new Point(4, 3), null);
             var lines = atPoint["Displacements [m]"];
             Assert.Equal("Displacements", lines[0].Key);
             Assert.Equal(new KeyValuePair<string, string>("  ux [m]", "0.70"), lines[1]);
 
-            var outside = new PointResults2D(results, EResType.Vertex, 2);
+            var outside = new PointResults2D(results, EResType.Solids, 2);
             outside.CalculateResults(new Point(14, 3), null);
             Assert.Empty(outside);
         }

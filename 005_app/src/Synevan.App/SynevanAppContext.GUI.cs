@@ -129,6 +129,7 @@ namespace Synevan.App
         public void PerformRedo() => Window.PerformRedo();
         public void UpdateAllCanvases(SynevanCanvasBase canvas = null) => Window.UpdateAllCanvases((WelviRelCanvas)canvas);
         public void UpdateCriticalResults(Stage stage) => Window.UpdateCriticalResults(stage);
+        public void InvalidateResults(WelviRelCanvas canvas) => Window.InvalidateResults(canvas);
 
         #endregion
     }

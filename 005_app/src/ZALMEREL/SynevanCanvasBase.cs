@@ -23,7 +23,7 @@ namespace ZalmeRel
         // Properties
         public Stage Stage => DataContext as Stage;
         // Nested Enumerations
-        public enum EResultView { None, Mesh, Geometry, Variable, Reactions2D, Vector, Static, Solids, Original, Material, Gray, Damage }
+        public enum EResultView { None, Mesh, Geometry, Variable, Reactions2D, Vector, Solids, Original, Material, Damage, Static = Variable, Gray = Variable }
         public EResultView ResultView { get; set; }
     }
 }

@@ -41,9 +41,9 @@ namespace WelviRel.GUI
             result.Items.Add(variables);
             result.Items.Add(outdated);
             var view = new RibbonGroup { Header = "View" };
-            foreach (var v in new[] { SynevanCanvasBase.EResultView.Variable, SynevanCanvasBase.EResultView.Mesh, SynevanCanvasBase.EResultView.Damage, SynevanCanvasBase.EResultView.Material, SynevanCanvasBase.EResultView.Vector, SynevanCanvasBase.EResultView.Original })
+            foreach (var v in new[] { "Variable", "Mesh", "Damage", "Material", "Vector", "Original" })
             {
-                var button = new RibbonButton { Label = v.ToString(), CommandParameter = v };
+                var button = new RibbonButton { Label = v, CommandParameter = Enum.Parse(typeof(SynevanCanvasBase.EResultView), v) };
                 button.Click += (s, e) => ShowView((SynevanCanvasBase.EResultView)((RibbonButton)s).CommandParameter);
                 view.Items.Add(button);
             }
@@ -78,7 +78,7 @@ namespace WelviRel.GUI
         public void InitializeResultRibbon()
         {
             var items = stage.Result.SelectMany(block => block.Value.ResultSets.Values.SelectMany(set => set.Variables.Values
-                .Where(v => v.Type == EResVarType.Response)
+                .Where(v => v.Type == EResVarType.Response || v.Type == EResVarType.Vector || v.Type == EResVarType.Tensor)
                 .Select(v => new KeyValuePair<string, ResultVariableRef>(set.Name + ": " + v.Name + v.Units, new ResultVariableRef(stage, block.Key, set.Name, v.Category, v.Name)))))
                 .ToList();
             variables.DisplayMemberPath = "Key";
@@ -96,6 +96,7 @@ namespace WelviRel.GUI
                 return;
             stage.SelectedVariable = variable;
             TheCanvas.ResultView = SynevanCanvasBase.EResultView.Variable;
+            TheCanvas.UpdateTexture(ResultGradientSlider.CreateTexture());
             TheCanvas.UpdateResultCanvas(variable.GetResultSet(), variable.GetVariable());
         }
 

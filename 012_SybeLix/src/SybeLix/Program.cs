@@ -84,6 +84,14 @@ namespace Synevan.G2Cmd
 					Console.WriteLine("Stage '" + stage.Name + "': " + (status == EAnalysisStatus.Succeeded ? "succeeded"
 						: status == EAnalysisStatus.Failed ? "failed" : status == EAnalysisStatus.Terminated ? "terminated" : "not analysed"));
 				}
+
+				// The analysed stages (no longer queued) keep their status and results in the project file, beside the presentation state WelviRel stored there.
+				if (stages.Any(s => s.RunFlag != ERunFlag.ToRun))
+				{
+					string state;
+					project.DeferredRead.TryGetValue("PresentationState", out state);
+					project.SaveProject(filename, true, false, false, state == null ? null : (Action<XmlWriter>)(w => w.WriteRaw(state)));
+				}
 				return failed ? 1 : 0;
 			}
 		}

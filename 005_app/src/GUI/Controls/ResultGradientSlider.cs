@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using Synevan.Data;
 
 namespace ZalmeRel
@@ -17,6 +18,19 @@ namespace ZalmeRel
             brush.GradientStops.Clear();
             for (int i = 0; i < Colors.Length; i++)
                 brush.GradientStops.Add(new GradientStop(Colors[i], (double)i / (Colors.Length - 1)));
+        }
+
+        /// <summary>The scale as an image, lowest value on the left: the texture of the contours that MeshRenderer draws.</summary>
+        public static BitmapSource CreateTexture()
+        {
+            var brush = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(1, 0) };
+            InitializeGradientBrush(brush);
+            var visual = new DrawingVisual();
+            using (var context = visual.RenderOpen())
+                context.DrawRectangle(brush, null, new Rect(0, 0, 256, 1));
+            var texture = new RenderTargetBitmap(256, 1, 96, 96, PixelFormats.Pbgra32);
+            texture.Render(visual);
+            return texture;
         }
 
         /// <summary>Spreads the stops over the shown range, in the data's units, along the brush's absolute axis.</summary>

@@ -78,6 +78,7 @@ namespace ZalmeRel
         public void AddResultRibbonTab(Stage stage, ResultsRibbonTab tab)
         {
             resultTabs[stage] = tab;
+            tab.Visibility = stage == CurrentStage && stage.Result.Count > 0 ? Visibility.Visible : Visibility.Hidden;
         }
 
         /// <summary>Makes the stage the current one in the list (its canvas is shown) with the tool.</summary>
@@ -186,6 +187,7 @@ namespace ZalmeRel
                 {
                     stage.Result.Status = EAnalysisStatus.Deprecated;
                     stage.RunFlag = ERunFlag.Run;
+                    SynevanAppContext.Current.InvalidateResults(SynevanAppContext.Current.GetCanvas(stage));
                 }
                 foreach (var follower in SynevanProject.Current.Stages.Where(s => s.StartFrom == stage))
                     todo.Enqueue(follower);

@@ -109,6 +109,12 @@ namespace Synevan.Data
                         case "Set":
                             ReadSet(reader);
                             break;
+                        case "StageDeformationVectors":
+                            StageDeformationVectors = ReadVectors(reader);
+                            break;
+                        case "TotalDeformationVectors":
+                            TotalDeformationVectors = ReadVectors(reader);
+                            break;
                     }
                 }
                 reader.Read();
@@ -139,6 +145,30 @@ namespace Synevan.Data
             writer.WriteStartElement("ResultSets");
             foreach (var set in ResultSets.Values)
                 WriteSet(writer, set);
+            writer.WriteEndElement();
+            WriteVectors(writer, "StageDeformationVectors", StageDeformationVectors);
+            WriteVectors(writer, "TotalDeformationVectors", TotalDeformationVectors);
+        }
+
+        // A vector variable of the block (e.g. the deformations) refers to its components in a result set: the set's name and their keys.
+        private ResultVariable ReadVectors(XmlReader reader)
+        {
+            var set = ResultSets[reader.GetAttribute("Set")];
+            return new ResultVariable(reader.GetAttribute("Name"), EResVarType.Vector)
+            {
+                Refs = reader.GetAttribute("Refs").Split(',').Select(k => set.Variables[int.Parse(k, CultureInfo.InvariantCulture)]).ToList()
+            };
+        }
+
+        private void WriteVectors(XmlWriter writer, string name, ResultVariable vectors)
+        {
+            var set = vectors == null || vectors.Refs == null ? null : ResultSets.Values.FirstOrDefault(s => s.Variables.ContainsValue(vectors.Refs[0]));
+            if (set == null)
+                return;
+            writer.WriteStartElement(name);
+            writer.WriteAttributeString("Name", vectors.Name);
+            writer.WriteAttributeString("Set", set.Name);
+            writer.WriteAttributeString("Refs", string.Join(",", vectors.Refs.Select(r => set.Variables.First(v => v.Value == r).Key.ToString(CultureInfo.InvariantCulture))));
             writer.WriteEndElement();
         }
 

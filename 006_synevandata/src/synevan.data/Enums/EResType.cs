@@ -59,8 +59,6 @@ namespace Synevan.Data
         [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
         Profile,
         [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
-        Qs,
-        [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
         RV,
         [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
         SR,
@@ -78,14 +76,8 @@ namespace Synevan.Data
         Structural,
         [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
         Vector,
-        [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
-        tRes,
-        [AssociatedShape(typeof(Synevan.Shapes.SynevanShape))]
-        vs,
         [AssociatedShape(typeof(Synevan.Shapes.Node))]
         Nodal = Nodes,
-        [AssociatedShape(typeof(Synevan.Shapes.Node))]
-        Vertex = Nodes,
         [AssociatedShape(typeof(Synevan.Shapes.Face))]
         Cell = Solids,
         [AssociatedShape(typeof(Synevan.Shapes.Face))]
@@ -94,6 +86,16 @@ namespace Synevan.Data
         Interior = Solids,
         [AssociatedShape(typeof(Synevan.Shapes.Face))]
         Deformed = Solids,
+        /// <summary>Results at the vertices of the mesh, read at a point inside a face (PointResults2D).</summary>
+        [AssociatedShape(typeof(Synevan.Shapes.Face))]
+        Vertex = Solids,
+        /// <summary>The blocks that a click in the results view reads (ShowPointResultData): the solids' results.</summary>
+        [AssociatedShape(typeof(Synevan.Shapes.Face))]
+        tRes = Solids,
+        [AssociatedShape(typeof(Synevan.Shapes.Face))]
+        Qs = Solids,
+        [AssociatedShape(typeof(Synevan.Shapes.Face))]
+        vs = Solids,
         [AssociatedShape(typeof(Synevan.Shapes.Edge))]
         Edge = Structs,
         [AssociatedShape(typeof(Synevan.Shapes.Edge))]

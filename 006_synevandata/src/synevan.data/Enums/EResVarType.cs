@@ -16,7 +16,8 @@ namespace Synevan.Data
         Shape,
         PointInput,
         PointOutput,
-        Response,
+        /// <summary>The values of a response (the results shown at a point): scalar values.</summary>
+        Response = Scalar,
         Attribute = Reference,
         Principal = Vector,
         Numeric = Scalar,

@@ -500,7 +500,7 @@ namespace WelviRel.GUI
             else if ( stage.Result.ContainsKey( EResType.qs ) ) type = EResType.qs;
             else if ( stage.Result.ContainsKey( EResType.Qs ) ) type = EResType.Qs;
             else if ( stage.Result.ContainsKey( EResType.vs ) ) type = EResType.vs;
-            if ( canvas.ResultView == SynevanCanvasBase.EResultView.Vector ) type = stage.SelectedVariable.GetBlockType();
+            if ( canvas.ResultView == SynevanCanvasBase.EResultView.Vector || shape != null ) type = stage.SelectedVariable.GetBlockType();
 
             if ( stage.Result.ContainsKey( type ) )
             {
