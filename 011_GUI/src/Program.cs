@@ -64,7 +64,7 @@ namespace WelviRel
                     host = null;
                 }
                 if (filename != null)
-                    FileRibbonMenu.Instance.OpenFile(filename);
+                    FileRibbonMenu.Instance.OpenFile(Path.GetFullPath(filename));
             };
             window.Show();
             int code = app.Run();

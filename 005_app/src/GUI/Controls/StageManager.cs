@@ -21,6 +21,7 @@ namespace ZalmeRel
         private readonly Dictionary<Stage, ResultsRibbonTab> resultTabs = new Dictionary<Stage, ResultsRibbonTab>();
         private readonly Dictionary<Guid, string[]> selectedVariables = new Dictionary<Guid, string[]>();
         private bool switching;
+        private Stage shown;
 
         public StageManager()
         {
@@ -73,6 +74,7 @@ namespace ZalmeRel
             StageMgrButtons.IsEnabled = false;
             resultTabs.Clear();
             selectedVariables.Clear();
+            shown = null;
         }
 
         public void AddResultRibbonTab(Stage stage, ResultsRibbonTab tab)
@@ -90,7 +92,8 @@ namespace ZalmeRel
         /// <summary>The canvas shown is now the stage's: select it in the list, show its result tab, and notify.</summary>
         public void SwitchStage(Stage stage)
         {
-            var old = ListViewStages.SelectedItem as Stage;
+            var old = shown;
+            shown = stage;
             switching = true;
             ListViewStages.SelectedItem = stage;
             switching = false;
@@ -113,6 +116,8 @@ namespace ZalmeRel
         {
             if (e.PropertyName == "Name" || e.PropertyName == "RunFlag")
                 ListViewStages.Items.Refresh();
+            if (e.PropertyName == "RunFlag")
+                SynevanProject.Current.IsModified = true;
         }
 
         #endregion

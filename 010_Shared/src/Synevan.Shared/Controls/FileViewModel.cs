@@ -35,8 +35,9 @@ namespace Synevan.Shared.Controls
             {
                 isSelected = value;
                 RaisePropertyChanged();
+                // after the click (the binding would swallow an error), unselected so that a second click runs it again
                 if (value && open != null && !Broken)
-                    open();
+                    System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvoke(new Action(() => { IsSelected = false; open(); }));
             }
         }
     }

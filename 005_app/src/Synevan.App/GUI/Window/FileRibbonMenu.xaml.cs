@@ -347,7 +347,7 @@ namespace ZalmeRel
             SynevanProject.Current = project;
             HasValidFilename = !isExample;
 
-            if (string.IsNullOrWhiteSpace(project.Filename))
+            if (string.IsNullOrWhiteSpace(project.Filename) || filename != SynevanAppContext.Current.AutoSaveFilename)
                 project.Filename = filename;
 
             if (filename == SynevanAppContext.Current.AutoSaveFilename && !project.Filename.EndsWith(" (Recovered)"))
