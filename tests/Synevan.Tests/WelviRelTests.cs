@@ -39,9 +39,14 @@ namespace Synevan.Tests
             Assert.Equal(4, soil.OfType<Node>().Count());
             Assert.Equal(new[] { EdgeType.Line, EdgeType.Curve }, soil.OfType<Edge>().Select(e => e.Type).ToArray());
             Assert.Equal(new System.Windows.Point(10, 0), soil.OfType<Node>().ElementAt(1).Position);
-            var arc = soil.OfType<Node>().Skip(2).Select(n => n.Position).ToList();
-            Assert.Equal(10, arc[0].X, 6);
-            Assert.Equal(0, arc[1].X, 6);
+            // counter-clockwise from 0° to 180° (no $ANGDIR, or $ANGDIR 0): the top half, an edge turning clockwise from (0,0)
+            foreach (var header in new[] { "", "0 SECTION 2 HEADER 9 $ANGDIR 70 0 0 ENDSEC " })
+            {
+                var arc = Import(header + "0 SECTION 2 ENTITIES 0 ARC 8 Soil 10 5 20 0 40 5 50 0 51 180 0 ENDSEC 0 EOF")["Soil"].OfType<Edge>().Single();
+                Assert.Equal(0, arc.NodBgn.Position.X, 6);
+                Assert.Equal(10, arc.NodEnd.Position.X, 6);
+                Assert.Equal(Math.PI / 2, arc.AngleBgn, 6);
+            }
 
             var wall = layers["Wall"];
             Assert.Equal(3, wall.OfType<Edge>().Count(e => e.Type == EdgeType.Line)); // closed polyline of three vertices
@@ -72,8 +77,8 @@ namespace Synevan.Tests
                 var shapes = Assert.Single(layers).Value;
                 var points = shapes.OfType<Node>().Select(n => n.Position).ToList();
                 Assert.Equal(new System.Windows.Point(4, 3), points[1]);
-                Assert.Equal(2, points[2].X, 6);
-                Assert.Equal(2, points[3].Y, 6);
+                Assert.Equal(2, points[2].Y, 6); // the arc from (2,0) to (0,2), counter-clockwise
+                Assert.Equal(2, points[3].X, 6);
                 Assert.Equal(new System.Windows.Point(1.5, -2), points[4]);
                 Assert.Equal(new[] { EdgeType.Line, EdgeType.Curve }, shapes.OfType<Edge>().Select(e => e.Type).ToArray());
             }

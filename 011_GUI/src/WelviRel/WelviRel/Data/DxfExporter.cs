@@ -1,4 +1,5 @@
 using System;
+using Synevan.Numeric;
 using Synevan.Shapes;
 using ZalmeRel;
 using WelviRel.GUI;
@@ -39,8 +40,8 @@ namespace WelviRel.Data
             var arc = new Arc(
               new Vector2(edge.Center.X, edge.Center.Y),
               edge.Radius,
-              edge.AngleBgn,
-              edge.AngleEnd);
+              (edge.NodEnd.Position - edge.Center).DirAngle().ToDegrees(),
+              (edge.NodBgn.Position - edge.Center).DirAngle().ToDegrees());
             dxf.AddEntity(arc);
           }
         }
@@ -59,7 +60,7 @@ namespace WelviRel.Data
 
         foreach (var edge in node.Edges)
         {
-          if (edge.Edge.Type == EdgeType.Line)
+          if (edge.Edge.Type == EdgeType.Line && edge.Edge.NodBgn == node)
           {
             var line = new Line(
               new Vector2(
@@ -70,23 +71,6 @@ namespace WelviRel.Data
                 edge.Edge.NodEnd.Position.Y));
 
             dxf.AddEntity(line);
-          }
-          else if (edge.Edge.Type == EdgeType.Curve)
-          {
-            if (edge.Edge.AngleBgn == 0 && edge.Edge.AngleEnd == 0)
-            {
-              var circle = new Circle(new Vector2(edge.Edge.Center.X, edge.Edge.Center.Y), edge.Edge.Radius);
-              dxf.AddEntity(circle);
-            }
-            else
-            {
-              var arc = new Arc(
-                new Vector2(edge.Edge.Center.X, edge.Edge.Center.Y),
-                edge.Edge.Radius,
-                edge.Edge.AngleBgn,
-                edge.Edge.AngleEnd);
-              dxf.AddEntity(arc);
-            }
           }
         }
       }

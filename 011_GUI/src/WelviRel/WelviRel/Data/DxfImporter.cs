@@ -43,7 +43,7 @@ namespace WelviRel.Data
       }
     }
 
-    int clockwiseAngles = 1;
+    int clockwiseAngles = 0;
 
     #region Constructor
 
