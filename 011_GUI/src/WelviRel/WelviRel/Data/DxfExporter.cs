@@ -30,7 +30,7 @@ namespace WelviRel.Data
       {
         if (edge.Type == EdgeType.Curve)
         {
-          if (edge.AngleBgn == 0 && edge.AngleEnd == 0)
+          if (edge.IsCircle)
           {
             var circle = new Circle(new Vector2(edge.Center.X, edge.Center.Y), edge.Radius);
             dxf.AddEntity(circle);
