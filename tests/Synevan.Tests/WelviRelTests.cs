@@ -6,9 +6,11 @@ using System.Net;
 using System.Text;
 using System.Windows;
 using Synevan.Data;
+using Synevan.Numeric;
 using Synevan.Shapes;
 using Synevan.Shared;
 using Synevan.Shared.Controls;
+using Synevan.Utils;
 using WelviRel.Data;
 using Xunit;
 
@@ -202,6 +204,25 @@ namespace Synevan.Tests
             var outside = new PointResults2D(results, EResType.Vertex, 2);
             outside.CalculateResults(new Point(14, 3), null);
             Assert.Empty(outside);
+        }
+
+        [Fact]
+        public void MeshFanToolPlacesItsFeatureWhoseUndoAndRedoRemoveAndRedrawItsSymbols()
+        {
+            // MainWindow.FeatureOfTool finds the tool's feature by its AssociatedTool; WelviRelCanvas.AddFeature records it
+            Assert.Equal(nameof(WelviRel.GUI.ETool.MeshFan), typeof(MeshFan).FirstAttribute<AssociatedToolAttribute>()?.ToolName);
+            var node = new Node(new Point(1, 2));
+            var feature = SynevanFeature.CreateFeature<SynevanFeature>(typeof(MeshFan), node);
+            node.Features.Add(typeof(MeshFan), feature);
+            var undo = new UndoEngine();
+            undo.StartSession();
+            undo.PushMemento(feature, new FeatureUpdate(feature, FeatureUpdate.EOperation.Add));
+
+            // MainWindow.PerformUndo removes the symbols of a FeatureRemove, PerformRedo those of a FeatureAdd
+            Assert.Equal(FeatureUpdate.EOperation.FeatureRemove, ((FeatureUpdate)Assert.Single(undo.Undo())).Operation);
+            Assert.False(node.ContainsFeature(typeof(MeshFan)));
+            Assert.NotEqual(FeatureUpdate.EOperation.FeatureAdd, ((FeatureUpdate)Assert.Single(undo.Redo())).Operation);
+            Assert.True(node.ContainsFeature(typeof(MeshFan)));
         }
     }
 }

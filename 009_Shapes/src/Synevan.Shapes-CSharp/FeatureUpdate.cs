@@ -19,8 +19,9 @@ namespace Synevan.Shapes
       Remove,
       LoadOption,
       Change = Modify,
-      FeatureAdd = Add,
-      FeatureRemove = Remove
+      // the GUI's undo and redo name an update by what undoing it does: undoing an Add removes the feature
+      FeatureAdd = Remove,
+      FeatureRemove = Add
     }
 
     /// <summary>

@@ -77,6 +77,7 @@ namespace WelviRel.GUI
             canvas.ShowOrthoLine = canvas.ShowOrthoLine1 = canvas.OrthoIsContinuous = false;
             this.BeginDragPoint = null;
             this.CursorEntry.EnforceAbsolute = true;
+            this.CursorEntry.Visibility = Visibility.Visible;
             this.CursorEntry.FocusX();
         }
 
@@ -497,7 +498,7 @@ namespace WelviRel.GUI
                     if (face.Type == FaceType.Cluster && face.ContainsPoint(point, true))
                     {
                         nearestObject = face;
-                        return point;
+                        break;
                     }
                 }
             }

@@ -57,8 +57,8 @@ namespace WelviRel.GUI
                 return;
             }
             SynevanShape shape;
-            var snapped = FindSnapPoint(point, out shape, canvas, true, false, true);
             canvas.HideAllCues();
+            var snapped = SnapPoint(canvas, point, false, out shape);
             var cue = shape is Node ? canvas.SnapToNodeCue : shape is Edge ? canvas.SnapToEdgeCue : canvas.CalculateSnapToGrid(point, SnapThreshold) == snapped ? canvas.SnapToGridCue : null;
             if (cue != null && CurrentTool != ETool.Select)
             {
@@ -153,7 +153,7 @@ namespace WelviRel.GUI
                 return;
             }
             SynevanShape shape;
-            var snapped = FindSnapPoint(point, out shape, canvas, true, true, true);
+            var snapped = SnapPoint(canvas, point, true, out shape);
             var stage = canvas.Stage;
             switch (CurrentTool)
             {
@@ -199,7 +199,7 @@ namespace WelviRel.GUI
                     }
                     break;
                 case ETool.Copy:
-                    ClipboardShapes = DetermineCopyParticipants();
+                    ClipboardShapes = stage.Data.Copy(DetermineCopyParticipants());
                     ClipboardShapesBasepoint = snapped;
                     GeometryTab.CanPaste = true;
                     CurrentTool = ETool.Paste;
@@ -234,6 +234,7 @@ namespace WelviRel.GUI
             if ((point - begin).Length < 1e-9)
                 return;
             var update = new GraphUpdate();
+            var lineEdges = new List<SynevanShape>();
             switch (CurrentTool)
             {
                 case ETool.Rectangle:
@@ -251,20 +252,44 @@ namespace WelviRel.GUI
                     update = stage.Data.Insert(new Edge(EdgeType.Line, new Node(begin, true), new Node(point, true), (List<Point>)null, true), true);
                     break;
                 default:
-                    stage.Data.InsertLineEdge(begin, point, ref update);
+                    lineEdges = stage.Data.InsertLineEdge(begin, point, ref update);
                     break;
             }
-            Apply(canvas, update);
-            var feature = FeatureOfTool(CurrentTool);
-            if (feature != null)
-                canvas.ApplyFeatureToShapes(new FeatureReference { TypeOfFeature = feature, AssociatedTool = CurrentTool }, update.newEdges.ToList());
+            // the connector's feature first: AddFeature refuses it for an edge that has its drawing
             if (CurrentTool == ETool.Connector)
                 foreach (var edge in update.newEdges)
                     canvas.AddFeature(edge, typeof(Connector), null);
+            Apply(canvas, update);
+            var feature = FeatureOfTool(CurrentTool);
+            if (feature != null)
+                canvas.ApplyFeatureToShapes(new FeatureReference { TypeOfFeature = feature, AssociatedTool = CurrentTool }, lineEdges);
 
             FinishDragging(canvas, false);
             if (!TwoPointTools.Contains(CurrentTool) && CurrentTool != ETool.Arc && !onNode)
                 BeginBuilding(canvas, point);
+        }
+
+        /// <summary>
+        /// The point a tool takes at a point: the shape's point it snaps to, else (a free point) the rounded point, or the
+        /// grid's point near it, or its point on an ortho line (shown) from where the drawing or edit began, when these are on.
+        /// </summary>
+        private Point SnapPoint(WelviRelCanvas canvas, Point point, bool scanFaces, out SynevanShape shape)
+        {
+            var snapped = FindSnapPoint(point, out shape, canvas, true, scanFaces, true);
+            if (shape is Node || shape is Edge)
+                return snapped;
+            var grid = GeometryTab.CanSnapToGrid ? canvas.CalculateSnapToGrid(point, SnapThreshold) : null;
+            if (grid.HasValue)
+                return grid.Value;
+            Point ortho, orthoEnd;
+            bool twoLines;
+            if (!GeometryTab.CanSnapToOrtho || !(DuringDrawing || DuringEditing) || ToolsWithoutOrthoLine.Contains(CurrentTool) ||
+                !canvas.CalculateOrthoLine(out ortho, out orthoEnd, SnapThreshold, BeginDragPoint.Value, snapped, canvas.OrthoIsContinuous, out twoLines, BeginDragPoint.Value))
+                return snapped;
+            canvas.ShowOrthoLine = true;
+            canvas.OrthoCue.Margin = new Thickness(ortho.X * ScreenCoordinates.Scale, ortho.Y * ScreenCoordinates.Scale, 0, 0);
+            canvas.OrthoCue.Visibility = Visibility.Visible;
+            return ortho;
         }
 
         private void BeginBuilding(WelviRelCanvas canvas, Point point)
@@ -329,7 +354,7 @@ namespace WelviRel.GUI
                     // the point typed in the cursor entry
                     ProcessClick(canvas, CursorEntry.AbsolutePosition, false);
                     break;
-                case Key.Delete:
+                case Key.Delete when SelectedObjects.Count > 0:
                     GeometryTab.Delete_Click(this, e);
                     break;
                 case Key.A when control:
@@ -369,6 +394,7 @@ namespace WelviRel.GUI
         private void ContextMenu_CancelEditing(object sender, RoutedEventArgs e)
         {
             FinishShapeDrag(CurrentCanvas, true);
+            FinishDragging(CurrentCanvas, false);
         }
 
         #endregion

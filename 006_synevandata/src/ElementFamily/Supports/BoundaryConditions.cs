@@ -421,6 +421,7 @@ namespace Synevan.Data
     [AssociatedResType(EResType.None)]
     [AssociatedShape(typeof(Node))]
     [AssociatedColor("MeshFan")]
+    [AssociatedTool("MeshFan")]
     [LocalizedCategory("Cat_Mesh", ""), LocalizedDescription("Des_MeshFan", "")]
     public class MeshFan : SynevanFeature
     {

@@ -31,7 +31,8 @@ namespace WelviRel.GUI
             this.tool = tool;
             IsHitTestVisible = false;
             StrokeThickness = 1 / canvas.ScaledZoomFactor;
-            canvas.MouseMove += Canvas_MouseMove;
+            Loaded += (s, e) => canvas.MouseMove += Canvas_MouseMove;
+            Unloaded += (s, e) => canvas.MouseMove -= Canvas_MouseMove;
             AdornerLayer.GetAdornerLayer(canvas)?.Add(this);
         }
 
@@ -61,7 +62,7 @@ namespace WelviRel.GUI
                 case ETool.Scale:
                 case ETool.Rotate:
                     dc.DrawLine(pen, begin, end);
-                    foreach (var edge in (participants ?? new Dictionary<SynevanShape, Node>()).Keys.OfType<Edge>())
+                    foreach (var edge in (participants ?? new Dictionary<SynevanShape, Node>()).Keys.OfType<Edge>().Where(e => !e.IsCircle))
                         dc.DrawLine(pen, Transform(edge.NodBgn.Position), Transform(edge.NodEnd.Position));
                     break;
                 default:

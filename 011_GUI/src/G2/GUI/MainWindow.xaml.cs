@@ -570,6 +570,8 @@ namespace WelviRel.GUI
             UpdateToolRibbonButtons();
 
             // get the cursorEntry back focused on the X coordinate
+            this.CursorEntry.InputType = value == ETool.Scale ? EInputType.Scale : value == ETool.Rotate ? EInputType.Rotation :
+                                         value == ETool.Circle ? EInputType.Radius : this.CursorEntry.LastAbsoluteOrRelative;
             this.CursorEntry.EnforceAbsolute = true;
             this.CursorEntry.Reference = null;
             this.CursorEntry.FocusX();
