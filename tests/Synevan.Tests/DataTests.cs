@@ -5,9 +5,11 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 using System.Xml;
+using Synevan.Common.Extensions;
 using Synevan.Data;
 using Synevan.Parameters;
 using Synevan.Shapes;
+using Synevan.Shared.Attributes;
 using Xunit;
 
 namespace Synevan.Tests
@@ -93,6 +95,16 @@ namespace Synevan.Tests
             Assert.Equal(0.25, support.RelaxationFactor);
             var load = copy.Edges.Single(e => e.ContainsFeature(typeof(FixedDistributedLoad))).FeatureOfType<FixedDistributedLoad>();
             Assert.Equal(new[] { 0.0, -15.0 }, load.GetValue(new[] { 5.0, 5.0 }));
+        }
+
+        [Fact]
+        public void ListsOfferTheFirstCommitsValuesOnceUnderTheirFirstCommitNames()
+        {
+            var supports = HiddenAttribute.FilterEnum(typeof(ESupportType));
+
+            Assert.Equal(new object[] { ESupportType.NormalFixed, ESupportType.TangentialFixed, ESupportType.FullyFixed, ESupportType.NoneFixed }, supports);
+            Assert.Equal(new[] { "NormalFixed", "TangentialFixed", "FullyFixed", "NoneFixed" }, supports.Select(v => typeof(ESupportType).EnumField(v).Name));
+            Assert.Equal(new object[] { EYesNo.No, EYesNo.Yes }, HiddenAttribute.FilterEnum(typeof(EYesNo)));
         }
 
         [Fact]

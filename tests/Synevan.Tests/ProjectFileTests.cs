@@ -126,6 +126,35 @@ namespace Synevan.Tests
         }
 
         [Fact]
+        public void DefaultLibraryHoldsAMaterialOfEachRegisteredTypeWithItsDefaults()
+        {
+            LoadSettings();
+            var library = SynevanProject.DefaultMaterials.Values.ToList();
+
+            Assert.Equal(MaterialType.Registered.Values.OrderBy(t => t.Name), library.Select(m => m.MaterialTypeName).OrderBy(t => t.Name));
+            Assert.All(library, m => Assert.Equal(m.MaterialTypeName.Parameters.Properties.Count, m.Parameters.Properties.Count));
+            Assert.Equal(20.0, library.Single(m => m.Name == "Mohr-Coulomb").Parameters.GetValue("Gamma"));
+        }
+
+        [Fact]
+        public void MaterialGivesTheGridItsTypeColourAndParametersUnderTheNamesTheWindowReads()
+        {
+            LoadSettings();
+            Synevan.Shared.Localizer.Default = new Synevan.Localize.DefaultLocalizer();
+            var material = (Material)SynevanProject.DefaultMaterials.Values.Single(m => m.Name == "Mohr-Coulomb").Clone();
+            var shown = TypeDescriptor.GetProperties(material).Cast<PropertyDescriptor>().Where(p => p.IsBrowsable).ToDictionary(p => p.DisplayName);
+
+            Assert.Same(material.MaterialTypeName, shown[Resources.Dat.Nme_MaterialType].GetValue(material));
+            Assert.Equal(material.MaterialColor, shown[Resources.Dat.Nme_Color].GetValue(material));
+            Assert.Same(material.Parameters, shown.Values.Single(p => p.PropertyType == typeof(Synevan.Parameters.SynevanParameters)).GetValue(material));
+
+            // a type typed in the grid goes through the property's converter and brings that type's parameters
+            var type = shown[Resources.Dat.Nme_MaterialType];
+            type.SetValue(material, type.Converter.ConvertFrom("Tresca"));
+            Assert.Equal(MaterialType.Registered["Tresca"].Parameters.Properties.Count, material.Parameters.Properties.Count);
+        }
+
+        [Fact]
         public void StagesKeepTheStageTheyStartFromAndTheirResultsOnTheGraphTheyWereComputedOn()
         {
             LoadSettings();

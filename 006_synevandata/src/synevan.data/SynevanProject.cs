@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -9,6 +10,7 @@ using System.Windows;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
+using Synevan.Localize;
 using Synevan.Parameters;
 using Synevan.Shared;
 
@@ -120,63 +122,77 @@ namespace Synevan.Data
         #region Properties
 
         /// <summary>Gets or sets the unique identifier of the project.</summary>
+        [Browsable(false)]
         public Guid GUID { get; set; }
 
         /// <summary>Gets or sets the file the project is read from and saved to.</summary>
+        [Browsable(false)]
         public string Filename { get; set; }
 
         /// <summary>Gets or sets the title of the project.</summary>
+        [LocalizedCategory("Cat_General", ""), LocalizedDisplayName("Nme_Title", "")]
         public string Title { get; set; }
 
         /// <summary>Gets or sets the drawing boundaries.</summary>
+        [Browsable(false)]
         public Rect Boundaries { get; set; }
 
         /// <summary>Gets or sets the spacing of the drawing grid.</summary>
         public int GridSpacing { get; set; }
 
         /// <summary>Gets or sets whether the project changed since it was read or saved.</summary>
+        [Browsable(false)]
         public bool IsModified { get; set; }
 
         /// <summary>Gets the materials by ID.</summary>
+        [Browsable(false)]
         public MaterialLibrary Materials { get; private set; }
 
         /// <summary>Gets the stages in their order.</summary>
+        [Browsable(false)]
         public ObservableCollection<Stage> Stages { get; private set; }
 
         /// <summary>Gets the project settings.</summary>
         public SynevanParameters ProjectParameters { get; private set; }
 
         /// <summary>Gets the design approaches of the project.</summary>
+        [LocalizedDisplayName("Nme_DesignApproach", ""), TypeConverter(typeof(ExpandableObjectConverter))]
         public List<DesignApproach> DesignApproaches { get; private set; }
 
         /// <summary>Gets the parts of the project file kept as XML text to be read by the application later (e.g. "PresentationState").</summary>
+        [Browsable(false)]
         public Dictionary<string, string> DeferredRead { get; private set; }
 
         /// <summary>Gets whether any stage has results.</summary>
+        [Browsable(false)]
         public bool HasResults
         {
             get { return Stages.Any(s => s.Result != null && s.Result.Count > 0); }
         }
 
         /// <summary>Gets whether results are saved (project setting "SaveResults", Yes when absent).</summary>
+        [Browsable(false)]
         public EYesNo SaveResults
         {
             get { return ProjectParameters.GetValue("SaveResults") is EYesNo ? (EYesNo)ProjectParameters.GetValue("SaveResults") : EYesNo.Yes; }
         }
 
         /// <summary>Gets where results are saved (project setting "ResultLocation", in the project file when absent).</summary>
+        [Browsable(false)]
         public EResultLocation ResultLocation
         {
             get { return ProjectParameters.GetValue("ResultLocation") is EResultLocation ? (EResultLocation)ProjectParameters.GetValue("ResultLocation") : EResultLocation.Integrated; }
         }
 
         /// <summary>Gets the file results are saved to when they are kept apart: the project file with the results extension.</summary>
+        [Browsable(false)]
         public string ResultFilename
         {
             get { return Path.ChangeExtension(Path.GetFileName(Filename ?? string.Empty), ".g2r"); }
         }
 
         /// <summary>Gets the number of digits results are shown with (project setting "DigitsResults"), or null.</summary>
+        [Browsable(false)]
         public int? DigitsResults
         {
             get

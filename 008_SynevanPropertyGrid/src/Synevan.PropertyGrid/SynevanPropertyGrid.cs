@@ -12,6 +12,7 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
+using Synevan.Common.Extensions;
 using Synevan.Data;
 using Synevan.Parameters;
 using Synevan.Shapes;
@@ -222,7 +223,8 @@ namespace ZalmeRel
 		/// <summary>
 		/// Adds the rows of the browsable properties of obj to output. A value that is a custom type descriptor
 		/// (parameters) gives its properties in place of its own row; a collection gives the properties of the
-		/// features it holds; a value whose converter has properties gives its row, then its fields one level deeper.
+		/// features it holds (of all its items, under its name, when its converter expands it); a value whose
+		/// converter has properties gives its row, then its fields one level deeper.
 		/// </summary>
 		private void Collect( object obj, SimpleProperty parent, string category, bool forceCategory, int level, int depth, List<SimpleProperty> output )
 		{
@@ -264,9 +266,9 @@ namespace ZalmeRel
 				bool expandable = Converter( row ).GetPropertiesSupported();
 				if( value is IEnumerable )
 				{
-					var features = ( ( value as IDictionary )?.Values ?? ( IEnumerable )value ).OfType<SynevanFeature>().ToList();
+					var features = ( ( value as IDictionary )?.Values ?? ( IEnumerable )value ).OfType<object>().Where( i => expandable || i is SynevanFeature ).ToList();
 					foreach( var feature in features )
-						Collect( feature, null, FeatureCategory( feature ), false, level, depth + 1, output );
+						Collect( feature, null, feature is SynevanFeature ? FeatureCategory( feature ) : row.Name, false, level, depth + 1, output );
 					if( features.Count > 0 || !expandable )
 						continue;
 				}
@@ -548,6 +550,7 @@ namespace ZalmeRel
 				var box = new TextBox { BorderThickness = new Thickness( 0 ), Padding = new Thickness( 1, 2, 1, 2 ) };
 				row.Refresh = () => box.Tag = box.Text = ToText( row );
 				box.LostKeyboardFocus += ( s, e ) => CommitText( row, box );
+				box.LostFocus += ( s, e ) => CommitText( row, box ); // raised by the window before a mouse action
 				box.KeyDown += ( s, e ) =>
 				{
 					if( e.Key == Key.Enter )
@@ -569,9 +572,9 @@ namespace ZalmeRel
 
 		private static string EnumText( Type type, object value )
 		{
-			string name = Enum.GetName( type, value );
-			var description = name == null ? null : type.GetField( name )?.GetCustomAttribute<DescriptionAttribute>();
-			return string.IsNullOrEmpty( description?.Description ) ? Convert.ToString( value ) : description.Description;
+			var field = type.EnumField( value );
+			var description = field.GetCustomAttribute<DescriptionAttribute>();
+			return string.IsNullOrEmpty( description?.Description ) ? field.Name : description.Description.Trimmed();
 		}
 
 		private static string ToText( SimpleProperty row )

@@ -1,5 +1,6 @@
 using Synevan.Localize;
 using Synevan.Numeric;
+using Synevan.Shared.Attributes;
 
 namespace Synevan.Shapes
 {
@@ -9,16 +10,16 @@ namespace Synevan.Shapes
 		Right = 1,
 		[LocalizedDescription("Enm_Left", "")]
 		Left = 2,
-		LEFT = Left,
-		RIGHT = Right,
-		left = Left,
-		right = Right,
-		Plus = Left, // on the side of the edge normal
-		Minus = Right,
-		MinusCenter = Minus,
-		BOTM = Right,
-		Start = Left,
-		End = Right
+		[Hidden] LEFT = Left,
+		[Hidden] RIGHT = Right,
+		[Hidden] left = Left,
+		[Hidden] right = Right,
+		[Hidden] Plus = Left, // on the side of the edge normal
+		[Hidden] Minus = Right,
+		[Hidden] MinusCenter = Minus,
+		[Hidden] BOTM = Right,
+		[Hidden] Start = Left,
+		[Hidden] End = Right
 	}
 
 	public enum EdgeType

@@ -73,8 +73,8 @@ namespace Synevan.G2Cmd
             xmlResources[EXmlResource.StageSettings] = new BinaryReader(stream).ReadBytes((int)stream.Length);
             stream = executing.GetManifestResourceStream("SybeLix.Resources.Data" + langToUse + ".MaterialTypes" + langFile + ".xml");
             xmlResources[EXmlResource.MaterialTypes] = new BinaryReader(stream).ReadBytes((int)stream.Length);
-            xmlResources[EXmlResource.Materials] = System.Text.Encoding.UTF8.GetBytes(
-                @"<?xml version=""1.0"" encoding=""utf-8"" ?>" + "\r\n<Materials>\r\n</Materials>");
+            stream = executing.GetManifestResourceStream("SybeLix.Resources.Data" + langToUse + ".Materials" + langFile + ".xml");
+            xmlResources[EXmlResource.Materials] = new BinaryReader(stream).ReadBytes((int)stream.Length);
             return xmlResources;
         }
 

@@ -25,9 +25,9 @@ namespace Synevan.Data
         [LocalizedCategory("Cat_Load", ""), LocalizedDisplayName("Nme_CoordinateSystem", "")]
         public ECoordinateSystem CoordinateSystem { get; set; }
 
-        /// <summary>Gets whether the load is fixed or a multiplier load.</summary>
-        [Browsable(false)]
-        public abstract ELoadOption Option { get; }
+        /// <summary>Gets whether the load is fixed or a multiplier load; setting it changes nothing here: the window swaps the load for one of the other option.</summary>
+        [LocalizedCategory("Cat_Load", ""), LocalizedDisplayName("Nme_Option", "")]
+        public abstract ELoadOption Option { get; set; }
 
         protected Load(SynevanShape relatedShape, SynevanFeature oldLoad)
         {
@@ -367,7 +367,7 @@ namespace Synevan.Data
     [LocalizedCategory("Cat_Load", ""), LocalizedDescription("Des_FixedConcentratedLoad", "")]
     public class FixedConcentratedLoad : ConcentratedLoad
     {
-        public override ELoadOption Option { get { return ELoadOption.Fixed; } }
+        public override ELoadOption Option { get { return ELoadOption.Fixed; } set { } }
 
         public FixedConcentratedLoad(SynevanShape relatedShape, SynevanFeature oldLoad = null) : base(relatedShape, oldLoad) { }
     }
@@ -377,7 +377,7 @@ namespace Synevan.Data
     [LocalizedCategory("Cat_Load", ""), LocalizedDescription("Des_MultiplierConcentratedLoad", "")]
     public class MultiplierConcentratedLoad : ConcentratedLoad
     {
-        public override ELoadOption Option { get { return ELoadOption.Multiplier; } }
+        public override ELoadOption Option { get { return ELoadOption.Multiplier; } set { } }
 
         public MultiplierConcentratedLoad(SynevanShape relatedShape, SynevanFeature oldLoad = null) : base(relatedShape, oldLoad) { }
     }
@@ -387,7 +387,7 @@ namespace Synevan.Data
     [LocalizedCategory("Cat_Load", ""), LocalizedDescription("Des_FixedDistributedLoad", "")]
     public class FixedDistributedLoad : DistributedLoad
     {
-        public override ELoadOption Option { get { return ELoadOption.Fixed; } }
+        public override ELoadOption Option { get { return ELoadOption.Fixed; } set { } }
 
         public FixedDistributedLoad(SynevanShape relatedShape, SynevanFeature oldLoad = null) : base(relatedShape, oldLoad) { }
     }
@@ -397,7 +397,7 @@ namespace Synevan.Data
     [LocalizedCategory("Cat_Load", ""), LocalizedDescription("Des_MultiplierDistributedLoad", "")]
     public class MultiplierDistributedLoad : DistributedLoad
     {
-        public override ELoadOption Option { get { return ELoadOption.Multiplier; } }
+        public override ELoadOption Option { get { return ELoadOption.Multiplier; } set { } }
 
         public MultiplierDistributedLoad(SynevanShape relatedShape, SynevanFeature oldLoad = null) : base(relatedShape, oldLoad) { }
     }
@@ -407,7 +407,7 @@ namespace Synevan.Data
     [LocalizedCategory("Cat_Load", ""), LocalizedDescription("Des_FixedBodyLoad", "")]
     public class FixedBodyLoad : BodyLoad
     {
-        public override ELoadOption Option { get { return ELoadOption.Fixed; } }
+        public override ELoadOption Option { get { return ELoadOption.Fixed; } set { } }
 
         public FixedBodyLoad(SynevanShape relatedShape, SynevanFeature oldLoad = null) : base(relatedShape, oldLoad) { }
     }
@@ -417,7 +417,7 @@ namespace Synevan.Data
     [LocalizedCategory("Cat_Load", ""), LocalizedDescription("Des_MultiplierBodyLoad", "")]
     public class MultiplierBodyLoad : BodyLoad
     {
-        public override ELoadOption Option { get { return ELoadOption.Multiplier; } }
+        public override ELoadOption Option { get { return ELoadOption.Multiplier; } set { } }
 
         public MultiplierBodyLoad(SynevanShape relatedShape, SynevanFeature oldLoad = null) : base(relatedShape, oldLoad) { }
     }

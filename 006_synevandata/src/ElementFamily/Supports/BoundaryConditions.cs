@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Xml;
+using Synevan.Common.Extensions;
 using Synevan.Localize;
 using Synevan.Numeric;
 using Synevan.Shapes;
@@ -66,7 +67,7 @@ namespace Synevan.Data
 
         public override string ToString()
         {
-            return currentValue is double ? ((double)currentValue).ToString("R", CultureInfo.InvariantCulture) : currentValue.ToString();
+            return currentValue is double ? ((double)currentValue).ToString("R", CultureInfo.InvariantCulture) : typeof(T).EnumField(currentValue).Name;
         }
 
         /// <summary>Sets the value from its text: a number or the name of a member.</summary>

@@ -1,4 +1,5 @@
 using Synevan.Localize;
+using Synevan.Shared.Attributes;
 
 namespace Synevan.Data
 {
@@ -8,15 +9,15 @@ namespace Synevan.Data
         Standard = 1,
         [LocalizedDescription("Enm_Generalized", "")]
         Generalised = 2,
-        Absolute,
-        RankineTrimmed,
-        Relative,
-        Tresca,
-        Ts1Ts3,
-        TsFix,
+        [Hidden] Absolute,
+        [Hidden] RankineTrimmed,
+        [Hidden] Relative,
+        [Hidden] Tresca,
+        [Hidden] Ts1Ts3,
+        [Hidden] TsFix,
         [LocalizedDescription("Enm_Standard", "")]
-        Isotropic = Standard,
+        [Hidden] Isotropic = Standard,
         [LocalizedDescription("Enm_Generalized", "")]
-        Anisotropic = Generalised
+        [Hidden] Anisotropic = Generalised
     }
 }

@@ -1,4 +1,5 @@
 using Synevan.Localize;
+using Synevan.Shared.Attributes;
 
 namespace Synevan.Data
 {
@@ -8,25 +9,25 @@ namespace Synevan.Data
         LongTerm = 1,
         [LocalizedDescription("Enm_ShortTerm", "")]
         ShortTerm = 2,
-        Dynamic,
-        Actual,
-        Dissipation,
-        LE,
-        Reduction,
-        Transient,
+        [Hidden] Dynamic,
+        [Hidden] Actual,
+        [Hidden] Dissipation,
+        [Hidden] LE,
+        [Hidden] Reduction,
+        [Hidden] Transient,
         [LocalizedDescription("Enm_ShortTerm", "")]
-        Short = ShortTerm,
+        [Hidden] Short = ShortTerm,
         [LocalizedDescription("Enm_ShortTerm", "")]
-        Undrained = ShortTerm,
+        [Hidden] Undrained = ShortTerm,
         [LocalizedDescription("Enm_ShortTerm", "")]
-        Instantaneous = ShortTerm,
+        [Hidden] Instantaneous = ShortTerm,
         [LocalizedDescription("Enm_ShortTerm", "")]
-        InstantaneousResponse = ShortTerm,
+        [Hidden] InstantaneousResponse = ShortTerm,
         [LocalizedDescription("Enm_LongTerm", "")]
-        Static = LongTerm,
+        [Hidden] Static = LongTerm,
         [LocalizedDescription("Enm_LongTerm", "")]
-        Effective = LongTerm,
+        [Hidden] Effective = LongTerm,
         [LocalizedDescription("Enm_LongTerm", "")]
-        Sustained = LongTerm
+        [Hidden] Sustained = LongTerm
     }
 }

@@ -1,4 +1,5 @@
 using Synevan.Localize;
+using Synevan.Shared.Attributes;
 
 namespace Synevan.Data
 {
@@ -10,8 +11,8 @@ namespace Synevan.Data
         Auto = 2,
         [LocalizedDescription("Enm_User", "")]
         User = 3,
-        UpdateFlow,
-        UpdateStress,
-        WriteAgain
+        [Hidden] UpdateFlow,
+        [Hidden] UpdateStress,
+        [Hidden] WriteAgain
     }
 }

@@ -1,4 +1,5 @@
 using Synevan.Localize;
+using Synevan.Shared.Attributes;
 
 namespace Synevan.Data
 {
@@ -8,7 +9,7 @@ namespace Synevan.Data
         No = 0,
         [LocalizedDescription("Enm_Yes", "")]
         Yes = 1,
-        no = No,
-        yes = Yes
+        [Hidden] no = No,
+        [Hidden] yes = Yes
 	}
 }

@@ -1,4 +1,5 @@
 using Synevan.Localize;
+using Synevan.Shared.Attributes;
 
 namespace Synevan.Data
 {
@@ -8,8 +9,8 @@ namespace Synevan.Data
         Square = 0,
         [LocalizedDescription("Enm_Diamond", "")]
         Diamond = 1,
-        Isotropic,
-        K1,
-        K2
+        [Hidden] Isotropic,
+        [Hidden] K1,
+        [Hidden] K2
 	}
 }

@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Enumeration used to identify different modes.
@@ -14,8 +15,8 @@ namespace Synevan.Data
 		/// <summary>User defined mode.</summary>
         [LocalizedDescription("Enm_UserDefined")]
         User = 2,
-        Automatic = Auto,
-        UserDefined = User,
-        _default_ = Auto
+        [Hidden] Automatic = Auto,
+        [Hidden] UserDefined = User,
+        [Hidden] _default_ = Auto
     }
 }

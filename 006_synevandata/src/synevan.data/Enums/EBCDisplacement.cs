@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
     /// <summary>
     /// Enumeration used to identify prescribed displacement as Fixed or Free.
     /// </summary>	
@@ -12,7 +13,7 @@ namespace Synevan.Data
         /// <summary>Free Boundary.</summary>
         [LocalizedDescription("Enm_Free")] //Free
         Free,
-        Disabled = Fixed,
-        Enabled = Free
+        [Hidden] Disabled = Fixed,
+        [Hidden] Enabled = Free
     }
 }

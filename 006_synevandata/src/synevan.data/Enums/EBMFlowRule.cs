@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Enmuration of possible fluid rule types to be used in Blatz and Monroy material.
@@ -18,8 +19,8 @@ namespace Synevan.Data
 		/// <summary>Constant dilation rate plastic potential.</summary>
         [LocalizedDescription("Enm_ConstantDilation")]
         ConstantDilation,
-        Nonlinear,
-        Fast_Eddy,
-        Cvasnickza
+        [Hidden] Nonlinear,
+        [Hidden] Fast_Eddy,
+        [Hidden] Cvasnickza
     }
 }

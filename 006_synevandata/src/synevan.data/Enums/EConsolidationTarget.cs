@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Enumeration of possible modes to control the consolidation.
@@ -14,15 +15,15 @@ namespace Synevan.Data
 		/// <summary>Degree of consolidation.</summary>
         [LocalizedDescription("Enm_ConsolidationDegree")]
         Degree = 2,
-        Approach,
-        Consolidation,
-        Load,
-        TotalStrain,
+        [Hidden] Approach,
+        [Hidden] Consolidation,
+        [Hidden] Load,
+        [Hidden] TotalStrain,
         [LocalizedDescription("Enm_ConsolidationTime")]
-        TimeTarget = Time,
+        [Hidden] TimeTarget = Time,
         [LocalizedDescription("Enm_ConsolidationDegree")]
-        DegreeTarget = Degree,
+        [Hidden] DegreeTarget = Degree,
         [LocalizedDescription("Enm_ConsolidationDegree")]
-        DoC = Degree
+        [Hidden] DoC = Degree
     }
 }

@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Enumeration used to identify coordinate system on output plots.
@@ -14,16 +15,16 @@ namespace Synevan.Data
 		/// <summary>Global system.</summary>
         [LocalizedDescription("Enm_Global")]
         Global = 1,
-        Axisymmetric,
+        [Hidden] Axisymmetric,
         [LocalizedDescription("Enm_Global")]
-        Cartesian = Global,
+        [Hidden] Cartesian = Global,
         [LocalizedDescription("Enm_Global")]
-        GlobalXY = Global,
+        [Hidden] GlobalXY = Global,
         [LocalizedDescription("Enm_Global")]
-        global = Global,
+        [Hidden] global = Global,
         [LocalizedDescription("Enm_Local")]
-        local = Local,
+        [Hidden] local = Local,
         [LocalizedDescription("Enm_Local")]
-        Tangential = Local
+        [Hidden] Tangential = Local
     }
 }

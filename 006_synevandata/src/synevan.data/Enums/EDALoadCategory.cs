@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Enumeration used to identify load categories allocated to design approach.
@@ -18,7 +19,7 @@ namespace Synevan.Data
 		/// <summary>Accidental load.</summary>
         [LocalizedDescription("Enm_Accidental")]
         Accidental = 2,
-        Nominal,
-        Reduction
+        [Hidden] Nominal,
+        [Hidden] Reduction
     }
 }

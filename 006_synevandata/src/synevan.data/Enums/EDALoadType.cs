@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Lists the Unfavourable and Favourable options for the load factors set in the design approach.
@@ -14,9 +15,9 @@ namespace Synevan.Data
 		/// <summary>Favourable type.</summary>
         [LocalizedDescription("Enm_Favourable")]
         Favourable = 1,
-        Cohesion,
-        Friction,
-        Load,
-        Stress
+        [Hidden] Cohesion,
+        [Hidden] Friction,
+        [Hidden] Load,
+        [Hidden] Stress
     }
 }

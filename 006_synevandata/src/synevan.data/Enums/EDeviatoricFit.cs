@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Enumeration of possible approximation approaches of the Mohr-Coulomb failure criterion.
@@ -14,9 +15,9 @@ namespace Synevan.Data
 		/// <summary>Triaxial compression approximation.</summary>
         [LocalizedDescription("Enm_TriaxialCompression")]
         TriaxialCompression,
-        Circular,
-        LodeFixed,
-        LodeVariable,
-        VonMises
+        [Hidden] Circular,
+        [Hidden] LodeFixed,
+        [Hidden] LodeVariable,
+        [Hidden] VonMises
     }
 }

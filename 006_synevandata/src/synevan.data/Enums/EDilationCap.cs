@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Enumeration of possible modes to cap the dilation angle.
@@ -18,8 +19,8 @@ namespace Synevan.Data
 		/// <summary>Model with shear strain cap.</summary>
         [LocalizedDescription("Enm_Shear")]
         Shear,
-        Yes,
-        Deviatoric = Shear,
-        Distortional = Shear
+        [Hidden] Yes,
+        [Hidden] Deviatoric = Shear,
+        [Hidden] Distortional = Shear
     }
 }

@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Enumeration used to identify drainage conditions.
@@ -16,14 +17,14 @@ namespace Synevan.Data
         /// <summary>Impermeable material behavior.</summary>
         [LocalizedDescription("Enm_Impermeable")]
         Impermeable = 2,
-        Undrained,
-        Z,
+        [Hidden] Undrained,
+        [Hidden] Z,
         [LocalizedDescription("Enm_AlwaysDrained")]
-        Drained = AlwaysDrained,
+        [Hidden] Drained = AlwaysDrained,
         [LocalizedDescription("Enm_AlwaysDrained")]
-        D = AlwaysDrained,
+        [Hidden] D = AlwaysDrained,
         [LocalizedDescription("Enm_AlwaysDrained")]
-        Free = AlwaysDrained,
-        U = Undrained
+        [Hidden] Free = AlwaysDrained,
+        [Hidden] U = Undrained
     }
 }

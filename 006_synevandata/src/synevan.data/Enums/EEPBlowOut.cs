@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Enumeration for blow-out elements in elasto-plastic analysis.
@@ -18,8 +19,8 @@ namespace Synevan.Data
 		/// <summary>Blow-out elements with parabolic/hyperbolic flow rule.</summary>
         [LocalizedDescription("Enm_Cone")]
         Cone,
-        Borrow,
-        Unbounded,
-        Elastic = None
+        [Hidden] Borrow,
+        [Hidden] Unbounded,
+        [Hidden] Elastic = None
     }
 }

@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Lists the Terzaghi and Bishop options for interpretation of constitutive stress in definition of soil material.
@@ -14,7 +15,7 @@ namespace Synevan.Data
 		/// <summary>Bishop definition.</summary>
         [LocalizedDescription("Enm_Bishop")]
         Bishop,
-        AverageAlphaDensity,
-        DensitySaturation
+        [Hidden] AverageAlphaDensity,
+        [Hidden] DensitySaturation
     }
 }

@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Enumeration of possibilities of elastic zone to be used in limit analysis.
@@ -18,13 +19,13 @@ namespace Synevan.Data
 		/// <summary>Without elastic zone (model as Drucker-Prager).</summary>
         [LocalizedDescription("Enm_None")]
         None,
-        LargePlasticZone,
-        Stem,
+        [Hidden] LargePlasticZone,
+        [Hidden] Stem,
         [LocalizedDescription("Enm_None")]
-        No = None,
+        [Hidden] No = None,
         [LocalizedDescription("Enm_None")]
-        NoElasticZone = None,
+        [Hidden] NoElasticZone = None,
         [LocalizedDescription("Enm_User")]
-        Radius = User
+        [Hidden] Radius = User
     }
 }

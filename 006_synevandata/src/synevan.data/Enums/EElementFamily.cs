@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Enumeration of possible solid elements to be used fo purpose of stress interpolation.
@@ -14,18 +15,18 @@ namespace Synevan.Data
 		/// <summary>Lagrange element.</summary>
         [LocalizedDescription("Enm_Lagrange")]
         Lagrange = 1,
-        Standard,
-        Displacement,
-        P,
-        Primary,
-        Quad,
-        Simplex,
-        Solid,
-        StressStrain,
-        TRI,
+        [Hidden] Standard,
+        [Hidden] Displacement,
+        [Hidden] P,
+        [Hidden] Primary,
+        [Hidden] Quad,
+        [Hidden] Simplex,
+        [Hidden] Solid,
+        [Hidden] StressStrain,
+        [Hidden] TRI,
         [LocalizedDescription("Enm_Lagrange")]
-        Lagrangian = Lagrange,
+        [Hidden] Lagrangian = Lagrange,
         [LocalizedDescription("Enm_Lagrange")]
-        LagrangeClassic = Lagrange
+        [Hidden] LagrangeClassic = Lagrange
     }
 }

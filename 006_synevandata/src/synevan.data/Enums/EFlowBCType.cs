@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Enumerations of FlowBC sub types.
@@ -29,43 +30,43 @@ namespace Synevan.Data
         [AssociatedColor("FlowBCFixedHead", 0.5)]
         [LocalizedDescription("Enm_FixedHead", "96~")]
         FixedHead,
-        Flux,
-        Vertical_HG,
-        FluxSource,
-        StaticHead,
-        ZeroExcessHead,
-        Wetted,
-        ChargeBC,
-        FluidFlow,
-        ResidualFluidFlow,
-        ResidualStructureFlux,
-        Min,
-        SinkCircle,
-        Q = Flux,
-        infiltration = Flux,
+        [Hidden] Flux,
+        [Hidden] Vertical_HG,
+        [Hidden] FluxSource,
+        [Hidden] StaticHead,
+        [Hidden] ZeroExcessHead,
+        [Hidden] Wetted,
+        [Hidden] ChargeBC,
+        [Hidden] FluidFlow,
+        [Hidden] ResidualFluidFlow,
+        [Hidden] ResidualStructureFlux,
+        [Hidden] Min,
+        [Hidden] SinkCircle,
+        [Hidden] Q = Flux,
+        [Hidden] infiltration = Flux,
         [AssociatedColor("FlowBCFixedHead", 0.5)]
         [LocalizedDescription("Enm_FixedHead", "96~")]
-        Head = FixedHead,
+        [Hidden] Head = FixedHead,
         [AssociatedColor("FlowBCFixedHead", 0.5)]
         [LocalizedDescription("Enm_FixedHead", "96~")]
-        fixedHead = FixedHead,
+        [Hidden] fixedHead = FixedHead,
         [AssociatedColor("FlowBCFixedHead", 0.5)]
         [LocalizedDescription("Enm_FixedHead", "96~")]
-        Piezometric = FixedHead,
+        [Hidden] Piezometric = FixedHead,
         [AssociatedColor("FlowBCFixedPressure", 0.5)]
         [LocalizedDescription("Enm_FixedPressure", "95~")]
-        Pressure = FixedPressure,
+        [Hidden] Pressure = FixedPressure,
         [AssociatedColor("FlowBCNoFlow", 1.0)]
         [LocalizedDescription("Enm_NoFlow", "82~")]
-        Impermeable = NoFlow,
+        [Hidden] Impermeable = NoFlow,
         [AssociatedColor("FlowBCNoFlow", 1.0)]
         [LocalizedDescription("Enm_NoFlow", "82~")]
-        Impervious = NoFlow,
+        [Hidden] Impervious = NoFlow,
         [AssociatedColor("FlowBCSeepageFace", 0.8)]
         [LocalizedDescription("Enm_SeepageFace", "83~")]
-        SeepageFaceBC = SeepageFace,
+        [Hidden] SeepageFaceBC = SeepageFace,
         [AssociatedColor("FlowBCSeepageFace", 0.8)]
         [LocalizedDescription("Enm_SeepageFace", "83~")]
-        seepage = SeepageFace
+        [Hidden] seepage = SeepageFace
     }
 }

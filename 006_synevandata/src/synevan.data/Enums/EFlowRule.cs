@@ -16,6 +16,6 @@ namespace Synevan.Data
         [LocalizedDescription("Enm_Nonassociated")]
         [Hidden("SynevanG3")]
         NonAssociated,
-        Nonassociated = NonAssociated
+        [Hidden] Nonassociated = NonAssociated
     }
 }

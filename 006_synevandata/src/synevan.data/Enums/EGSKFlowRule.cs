@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Enmuration of possible fluid rule types to be used in GSK material.
@@ -18,9 +19,9 @@ namespace Synevan.Data
 		/// <summary>Constant dilation rate plastic potential.</summary>
         [LocalizedDescription("Enm_ConstantDilation")]
         ConstantDilation,
-        Alonso,
-        Arrow,
-        Cvasnickza,
-        Nonlinear
+        [Hidden] Alonso,
+        [Hidden] Arrow,
+        [Hidden] Cvasnickza,
+        [Hidden] Nonlinear
     }
 }

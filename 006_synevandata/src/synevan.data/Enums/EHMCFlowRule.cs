@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Enmuration of possible fluid rule types to be used in HMC material.
@@ -14,8 +15,8 @@ namespace Synevan.Data
 		/// <summary>Constant dilation rate plastic potential.</summary>
         [LocalizedDescription("Enm_ConstantDilation")]
         ConstantDilation,
-        Linear,
-        MCDilationCone,
-        Cvasnickza
+        [Hidden] Linear,
+        [Hidden] MCDilationCone,
+        [Hidden] Cvasnickza
     }
 }

@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Enumeration used to identify initial settings on displacement can be free or fixed.
@@ -14,7 +15,7 @@ namespace Synevan.Data
 		/// <summary>Settings is based on gravity loading.</summary>
         [LocalizedDescription("Enm_GravityLoading")]
         Elastic,
-        COEFF = K0,
-        EINPUT = Elastic
+        [Hidden] COEFF = K0,
+        [Hidden] EINPUT = Elastic
     }
 }

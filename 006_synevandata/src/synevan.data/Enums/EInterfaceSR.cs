@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Enumeration of possible strenght properties of interface elements to be reduced.
@@ -14,8 +15,8 @@ namespace Synevan.Data
 		/// <summary>Cohesion and tangent of friction.</summary>
         [LocalizedDescription("Enm_c_tanPhi")]
         TanPhi,
-        Strength,
-        ConstantProportion = Phi,
-        ConstantTangent = TanPhi
+        [Hidden] Strength,
+        [Hidden] ConstantProportion = Phi,
+        [Hidden] ConstantTangent = TanPhi
     }
 }

@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Enumeration of two main categories of load and used in limit analysis.
@@ -14,18 +15,18 @@ namespace Synevan.Data
 		/// <summary>Multiplier for gravity loading.</summary>
         [LocalizedDescription("Enm_Gravity")]
         GravityMultiplier = 1,
-        ConcentratedLoad,
-        Drained,
-        Element,
-        Field,
-        MSC,
-        MSR,
-        Static,
-        Undrained,
-        UpdatedMech,
+        [Hidden] ConcentratedLoad,
+        [Hidden] Drained,
+        [Hidden] Element,
+        [Hidden] Field,
+        [Hidden] MSC,
+        [Hidden] MSR,
+        [Hidden] Static,
+        [Hidden] Undrained,
+        [Hidden] UpdatedMech,
         [LocalizedDescription("Enm_Load")]
-        ForceShare = ForceMultiplier,
+        [Hidden] ForceShare = ForceMultiplier,
         [LocalizedDescription("Enm_Gravity")]
-        Geo = GravityMultiplier
+        [Hidden] Geo = GravityMultiplier
     }
 }

@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Enumeration of load options.
@@ -21,24 +22,24 @@ namespace Synevan.Data
         Fixed = 1,
         [AssociatedColor("LoadFixed", 1)]
         [LocalizedDescription("Enm_Fixed")]
-        Load = Fixed,
+        [Hidden] Load = Fixed,
         [AssociatedColor("LoadMultiplier", 1)]
         [LocalizedDescription("Enm_Multiplier")]
-        Mass = Multiplier,
+        [Hidden] Mass = Multiplier,
         [AssociatedColor("LoadFixed", 1)]
         [LocalizedDescription("Enm_Fixed")]
-        Dead = Fixed,
+        [Hidden] Dead = Fixed,
         [AssociatedColor("LoadMultiplier", 1)]
         [LocalizedDescription("Enm_Multiplier")]
-        Applied = Multiplier,
+        [Hidden] Applied = Multiplier,
         [AssociatedColor("LoadFixed", 1)]
         [LocalizedDescription("Enm_Fixed")]
-        PorewaterBodyLoad = Fixed,
+        [Hidden] PorewaterBodyLoad = Fixed,
         [AssociatedColor("LoadMultiplier", 1)]
         [LocalizedDescription("Enm_Multiplier")]
-        NonPorewaterBodyLoad = Multiplier,
+        [Hidden] NonPorewaterBodyLoad = Multiplier,
         [AssociatedColor("LoadFixed", 1)]
         [LocalizedDescription("Enm_Fixed")]
-        Prescribed = Fixed
+        [Hidden] Prescribed = Fixed
     }
 }

@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Enumeration of type of unit systems supported in input assistance tool.
@@ -14,8 +15,8 @@ namespace Synevan.Data
         /// <summary>Acceleration.</summary>
         [LocalizedDescription("Enm_Acceleration")]
         Acceleration = 1,
-        KiloNewton = Force,
-        Nominal = Force,
-        SI = Force
+        [Hidden] KiloNewton = Force,
+        [Hidden] Nominal = Force,
+        [Hidden] SI = Force
     }
 }

@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Enumeration of possible modes to control the multiple elasto-plastic stages.
@@ -18,13 +19,13 @@ namespace Synevan.Data
 		/// <summary>Work mode.</summary>
         [LocalizedDescription("Enm_Work")]
         Work,
-        Load,
-        Acceleration,
-        Approach,
-        Both,
-        External,
-        Failure,
-        Reduction,
-        RuntimeTarget
+        [Hidden] Load,
+        [Hidden] Acceleration,
+        [Hidden] Approach,
+        [Hidden] Both,
+        [Hidden] External,
+        [Hidden] Failure,
+        [Hidden] Reduction,
+        [Hidden] RuntimeTarget
     }
 }

@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Enumeration of possibilities mapping schemes.
@@ -14,15 +15,15 @@ namespace Synevan.Data
 		/// <summary>With smoothing (sector method).</summary>
         [LocalizedDescription("Enm_Averaged")]
         Averaged = 1,
-        ByParentElt,
-        GaussPoint,
-        Interpolate,
-        xOnly,
+        [Hidden] ByParentElt,
+        [Hidden] GaussPoint,
+        [Hidden] Interpolate,
+        [Hidden] xOnly,
         [LocalizedDescription("Enm_Averaged")]
-        ByNode = Averaged,
+        [Hidden] ByNode = Averaged,
         [LocalizedDescription("Enm_Averaged")]
-        Nodal = Averaged,
+        [Hidden] Nodal = Averaged,
         [LocalizedDescription("Enm_Direct")]
-        ByElement = Direct
+        [Hidden] ByElement = Direct
     }
 }

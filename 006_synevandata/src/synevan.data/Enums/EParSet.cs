@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
     /// <summary>
     /// Enumeration used to identify material parameter sets.
     /// </summary>	
@@ -16,21 +17,21 @@ namespace Synevan.Data
         /// <summary> Graham Houlsby constitutive theory.</summary>
         [LocalizedDescription("Enm_GrahamHoulsby")]
         GrahamHoulsby = 3,
-        Anisotropic,
-        Craig,
-        Credo,
-        Derived1,
-        Directional,
-        K_and_G,
-        NonLinearElastic,
-        Phase,
-        Poisson,
-        Primary,
-        Resultant,
-        Secondary,
-        Shear,
-        Standard,
-        Stress,
-        Y_and_N
+        [Hidden] Anisotropic,
+        [Hidden] Craig,
+        [Hidden] Credo,
+        [Hidden] Derived1,
+        [Hidden] Directional,
+        [Hidden] K_and_G,
+        [Hidden] NonLinearElastic,
+        [Hidden] Phase,
+        [Hidden] Poisson,
+        [Hidden] Primary,
+        [Hidden] Resultant,
+        [Hidden] Secondary,
+        [Hidden] Shear,
+        [Hidden] Standard,
+        [Hidden] Stress,
+        [Hidden] Y_and_N
     }
 }

@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Enmuration of possible parameter sets for dilation angle in GSK material.
@@ -14,10 +15,10 @@ namespace Synevan.Data
 		/// <summary>Dilation angle parameters set for NGI-Sand material.</summary>
         [LocalizedDescription("Enm_NGISand")]
         NGISand,
-        CompAngInt,
-        CompTension,
-        Correlation,
-        Regular,
-        Standard
+        [Hidden] CompAngInt,
+        [Hidden] CompTension,
+        [Hidden] Correlation,
+        [Hidden] Regular,
+        [Hidden] Standard
     }
 }

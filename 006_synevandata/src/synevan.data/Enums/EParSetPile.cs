@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// enumertation of Parameter set for Pile.
@@ -25,8 +26,8 @@ namespace Synevan.Data
         /// <summary>Pile, with user-defined parameter set A, B, C and D.</summary>
         [LocalizedDescription("Enm_User")]
         User = 4,
-        Circular = MassiveCircular,
-        Hollow = CircularTube,
-        Rectangular = MassiveSquare
+        [Hidden] Circular = MassiveCircular,
+        [Hidden] Hollow = CircularTube,
+        [Hidden] Rectangular = MassiveSquare
     }
 }

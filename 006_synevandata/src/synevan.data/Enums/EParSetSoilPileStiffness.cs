@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Enumeration of spring model used in soil-pile stiffness parameter set selection.
@@ -18,8 +19,8 @@ namespace Synevan.Data
 		/// <summary> Spring model is generated from user input of spring stiffness and gap length.</summary>
         [LocalizedDescription("Enm_SpringStiffness")]
         SpringStiffness,
-        BBCComparison,
-        PlaxisKSoil,
-        KishidaUchida = Default
+        [Hidden] BBCComparison,
+        [Hidden] PlaxisKSoil,
+        [Hidden] KishidaUchida = Default
     }
 }

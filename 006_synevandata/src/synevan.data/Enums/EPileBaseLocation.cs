@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Enumeration of pile base locations.
@@ -17,24 +18,24 @@ namespace Synevan.Data
         [LocalizedDescription("Enm_End")]
         End = 2,
         [LocalizedDescription("Enm_Begin")]
-        Begin = Bgn,
+        [Hidden] Begin = Bgn,
         [LocalizedDescription("Enm_Begin")]
-        bgn = Bgn,
+        [Hidden] bgn = Bgn,
         [LocalizedDescription("Enm_Begin")]
-        AtStart = Bgn,
+        [Hidden] AtStart = Bgn,
         [LocalizedDescription("Enm_Begin")]
-        FanAtFirstEdge = Bgn,
+        [Hidden] FanAtFirstEdge = Bgn,
         [LocalizedDescription("Enm_End")]
-        end = End,
+        [Hidden] end = End,
         [LocalizedDescription("Enm_End")]
-        FanAtLastEdge = End,
+        [Hidden] FanAtLastEdge = End,
         [LocalizedDescription("Enm_None")]
-        No = None,
+        [Hidden] No = None,
         [LocalizedDescription("Enm_None")]
-        none = None,
+        [Hidden] none = None,
         [LocalizedDescription("Enm_None")]
-        NoSpecialBase = None,
+        [Hidden] NoSpecialBase = None,
         [LocalizedDescription("Enm_None")]
-        NotActive = None
+        [Hidden] NotActive = None
     }
 }

@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Enumeration of random field representations.
@@ -10,6 +11,6 @@ namespace Synevan.Data
 		/// <summary>Using KL expansion with eigenvalues to represent random field.</summary>
         [LocalizedDescription("Enm_KarhunenLoeve")]
         KarhunenLoeve = 1,
-        NemethPowerSpectrum
+        [Hidden] NemethPowerSpectrum
     }
 }

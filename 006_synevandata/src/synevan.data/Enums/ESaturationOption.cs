@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Enumeration used to identify model usage for transition from saturated to full saturated state.
@@ -18,8 +19,8 @@ namespace Synevan.Data
 		/// <summary>Tangent hyperbolic.</summary>
         [LocalizedDescription("Enm_Tanh")]
         Tanh = 2,
-        Atan,
-        Constant,
-        vanGenuchten = Genutchen
+        [Hidden] Atan,
+        [Hidden] Constant,
+        [Hidden] vanGenuchten = Genutchen
     }
 }

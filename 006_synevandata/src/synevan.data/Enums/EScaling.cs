@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Enumeration of possibilities of scaling approaches.
@@ -22,11 +23,11 @@ namespace Synevan.Data
 		/// <summary>Automatic detemining of appropriate scaling approach.</summary>
         [LocalizedDescription("Enm_Auto")]
         Auto = 3,
-        ToMeters,
-        ToMillimetres,
+        [Hidden] ToMeters,
+        [Hidden] ToMillimetres,
         [LocalizedDescription("Enm_Auto")]
-        AutomaticOptimal = Auto,
+        [Hidden] AutomaticOptimal = Auto,
         [LocalizedDescription("Enm_None")]
-        LeaveUntouched = Unit
+        [Hidden] LeaveUntouched = Unit
     }
 }

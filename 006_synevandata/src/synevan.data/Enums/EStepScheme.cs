@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>
     /// Enumeration used to identify choices in stepping scheme for elasto-plastic analysis.
@@ -14,15 +15,15 @@ namespace Synevan.Data
         /// <summary>Stepping is at given target value.</summary>
         [LocalizedDescription("Enm_Target")]
         Target,
-        ArcLength,
-        Limit,
-        Load,
-        MEP,
-        Manual,
-        Regular,
+        [Hidden] ArcLength,
+        [Hidden] Limit,
+        [Hidden] Load,
+        [Hidden] MEP,
+        [Hidden] Manual,
+        [Hidden] Regular,
         [LocalizedDescription("Enm_Auto")]
-        Automatic = Auto,
+        [Hidden] Automatic = Auto,
         [LocalizedDescription("Enm_Target")]
-        MEPtarget = Target
+        [Hidden] MEPtarget = Target
     }
 }

@@ -1,6 +1,7 @@
 namespace Synevan.Data
 {
     using Synevan.Localize;
+    using Synevan.Shared.Attributes;
 
     /// <summary>Enumeration identifying different node type constraints.</summary>
     public enum ESupportType
@@ -17,27 +18,27 @@ namespace Synevan.Data
         /// <summary>(None) free constraint.</summary>
         [LocalizedDescription("Enm_SupportFree", "14~")]
         NoneFixed = 3,
-        AboveGround,
-        Boundary,
-        Expulsion,
-        Mixim,
-        NonIntegrated,
-        Translation,
+        [Hidden] AboveGround,
+        [Hidden] Boundary,
+        [Hidden] Expulsion,
+        [Hidden] Mixim,
+        [Hidden] NonIntegrated,
+        [Hidden] Translation,
         [LocalizedDescription("Enm_SupportFree", "14~")]
-        Free = NoneFixed,
+        [Hidden] Free = NoneFixed,
         [LocalizedDescription("Enm_SupportFull", "11~")]
-        Fixed = FullyFixed,
+        [Hidden] Fixed = FullyFixed,
         [LocalizedDescription("Enm_SupportFull", "11~")]
-        Encastre = FullyFixed,
+        [Hidden] Encastre = FullyFixed,
         [LocalizedDescription("Enm_SupportFull", "11~")]
-        Rigid = FullyFixed,
+        [Hidden] Rigid = FullyFixed,
         [LocalizedDescription("Enm_SupportFull", "11~")]
-        xy = FullyFixed,
+        [Hidden] xy = FullyFixed,
         [LocalizedDescription("Enm_SupportNormal", "12~")]
-        Roller = NormalFixed,
+        [Hidden] Roller = NormalFixed,
         [LocalizedDescription("Enm_SupportNormal", "12~")]
-        SlidingHinge = NormalFixed,
+        [Hidden] SlidingHinge = NormalFixed,
         [LocalizedDescription("Enm_SupportNormal", "12~")]
-        x = NormalFixed
+        [Hidden] x = NormalFixed
     }
 }

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
+using Synevan.Localize;
 using Synevan.Parameters;
 using Synevan.Shapes;
 using Synevan.Shared.Extensions;
@@ -30,16 +31,28 @@ namespace Synevan.Data
         [Browsable(false)]
         public EMaterialCategory Category { get; set; }
 
-        /// <summary>Gets or sets the material type (model) of the material.</summary>
-        [Browsable(false)]
-        public MaterialType MaterialTypeName { get; set; }
+        /// <summary>Gets or sets the material type (model) of the material; a change of type gives the material the category and the parameters (with their defaults) of the new type.</summary>
+        [LocalizedDisplayName("Nme_MaterialType", ""), TypeConverter(typeof(MaterialTypeConverter))]
+        public MaterialType MaterialTypeName
+        {
+            get { return materialType; }
+            set
+            {
+                if (materialType != null && value != materialType)
+                {
+                    Category = value.Category;
+                    Parameters.LoadParametersFromTypeDescriptor(value.Parameters, true);
+                }
+                materialType = value;
+            }
+        }
+        private MaterialType materialType;
 
         /// <summary>Gets or sets the colour the material is drawn with.</summary>
-        [Browsable(false)]
+        [LocalizedDisplayName("Nme_Color", ""), TypeConverter(typeof(ARGBConverter))]
         public ARGB MaterialColor { get; set; }
 
         /// <summary>Gets or sets the parameter values of the material.</summary>
-        [Browsable(false)]
         public SynevanParameters Parameters { get; set; }
 
         /// <summary>
@@ -185,6 +198,38 @@ namespace Synevan.Data
         public override string ToString()
         {
             return Name;
+        }
+    }
+
+    /// <summary>
+    /// Converts a material type from and to its name (a registered type), for the property grid.
+    /// </summary>
+    public class MaterialTypeConverter : TypeConverter
+    {
+        public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
+        {
+            return sourceType == typeof(string);
+        }
+
+        public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
+        {
+            return MaterialType.Registered[(string)value];
+        }
+    }
+
+    /// <summary>
+    /// Converts a colour from and to its text (#RRGGBB or #AARRGGBB), for the property grid.
+    /// </summary>
+    public class ARGBConverter : TypeConverter
+    {
+        public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
+        {
+            return sourceType == typeof(string);
+        }
+
+        public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
+        {
+            return ARGB.Parse((string)value);
         }
     }
 

@@ -5,11 +5,13 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Controls.Ribbon;
 using Synevan.App;
+using Synevan.Common.Extensions;
 using Synevan.Data;
 using Synevan.Localize;
 using Synevan.Numeric;
 using Synevan.Parameters;
 using Synevan.Shapes;
+using Synevan.Shared.Attributes;
 
 namespace WelviRel.GUI
 {
@@ -52,8 +54,8 @@ namespace WelviRel.GUI
             var subTypes = type.GetProperties().FirstOrDefault(p => p.GetCustomAttributes(typeof(FeatureTypeEnumAttribute), true).Length > 0);
             if (subTypes == null || !subTypes.PropertyType.IsEnum)
                 return new[] { new FeatureReference { TypeOfFeature = type, DisplayName = name, AssociatedTool = associatedTool } };
-            return Enum.GetValues(subTypes.PropertyType).Cast<object>()
-                .Select(v => new FeatureReference { TypeOfFeature = type, SubType = v, DisplayName = name + ": " + v, AssociatedTool = associatedTool });
+            return HiddenAttribute.FilterEnum(subTypes.PropertyType)
+                .Select(v => new FeatureReference { TypeOfFeature = type, SubType = v, DisplayName = name + ": " + subTypes.PropertyType.EnumField(v).Name, AssociatedTool = associatedTool });
         }
 
         private void Feature_Click(object sender, RoutedEventArgs e)

@@ -41,7 +41,7 @@ namespace ZalmeRel
                 return;
 
             Type voeType = valOrEnum.GetType();
-            var items = Enum.GetValues(voeType.GetGenericArguments()[0])
+            var items = Synevan.Shared.Attributes.HiddenAttribute.FilterEnum(voeType.GetGenericArguments()[0])
                             .Cast<Enum>()
                             .Select(enumval => Activator.CreateInstance(voeType, enumval))
                             .ToList();
