@@ -106,6 +106,22 @@ namespace Synevan.Tests
         }
 
         [Fact]
+        public void NewStageCopiesTheExampleGraphWithItsLoad()
+        {
+            LoadSettings();
+            string errorMessage;
+            SynevanProject example;
+            using (var reader = Reader(new StreamReader(Path.Combine(Repo, "examples", "Footing.g2x"))))
+                example = G2AnalysisRunner.ReadProject(reader, out errorMessage);
+
+            // as StageManager.CreateNewStage copies the current stage's graph
+            var copy = example.Stages[0].Data.Copy(true);
+            var load = copy.Edges.Single(e => e.ContainsFeature(typeof(MultiplierDistributedLoad)));
+            Assert.Equal(new Rect(9, 10, 2, 0), load.Bounds);
+            Assert.Same(load, load.FeatureOfType<MultiplierDistributedLoad>().RelatedShape);
+        }
+
+        [Fact]
         public void SettingsHandedOverGiveNewProjectsStagesAndMaterialsTheirDescriptorsAndDefaults()
         {
             LoadSettings();
@@ -203,6 +219,10 @@ namespace Synevan.Tests
             Assert.Same(readSecond.Result.Data.Faces.Single(f => f.Type == FaceType.Face), shape);
             var readBlock = readSecond.Result[EResType.Solids];
             Assert.Equal(new[] { -0.1 }, readBlock.ResultSets["Displacements"].Variables[1].Values.Skip(2));
+            // a click on the results view (PointResults2D) finds the simplex under the point in the block read back
+            var atPoint = new WelviRel.Data.PointResults2D(readSecond.Result, EResType.Solids, 3);
+            atPoint.CalculateResults(new Point(3, 1), null);
+            Assert.Equal(new KeyValuePair<string, string>("  u[y]", "-0.050"), atPoint["Displacements"][2]);
             foreach (var vectors in new[] { readBlock.StageDeformationVectors, readBlock.TotalDeformationVectors })
                 Assert.Equal(new[] { readBlock.ResultSets["Displacements"].Variables[0], readBlock.ResultSets["Displacements"].Variables[1] }, vectors.Refs);
             Assert.Equal(EAnalysisStatus.None, readFirst.Result.Status);

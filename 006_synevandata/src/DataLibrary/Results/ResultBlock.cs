@@ -119,6 +119,9 @@ namespace Synevan.Data
                 }
                 reader.Read();
             }
+            // as the engine builds them (Results.FormDistributions): the trees that find the simplex under a point
+            foreach (var pair in ShapeResults.Where(p => p.Value.Simplexes != null && Points != null))
+                pair.Value.BuildTree(pair.Key, Points);
         }
 
         public void WriteXml(XmlWriter writer)

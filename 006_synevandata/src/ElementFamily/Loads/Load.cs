@@ -88,7 +88,7 @@ namespace Synevan.Data
 
         public override object Clone()
         {
-            var clone = (Load)Activator.CreateInstance(GetType(), null, null);
+            var clone = (Load)Activator.CreateInstance(GetType(), RelatedShape, null);
             clone.FromText(ToText().Split(','));
             return clone;
         }

@@ -30,7 +30,7 @@ namespace WelviRel.Data
       {
         if (edge.Type == EdgeType.Curve)
         {
-          if (edge.IsCircle)
+          if (edge.IsCircle || edge.NodBgn == edge.NodEnd)
           {
             var circle = new Circle(new Vector2(edge.Center.X, edge.Center.Y), edge.Radius);
             dxf.AddEntity(circle);
