@@ -37,6 +37,13 @@ namespace Synevan.Tests
             return XmlReader.Create(text, new XmlReaderSettings { IgnoreComments = true, IgnoreWhitespace = true });
         }
 
+        // The example project, read as the file menu and SybeLix read a file.
+        private static SynevanProject ReadExample(out string errorMessage)
+        {
+            using (var reader = Reader(new StreamReader(Path.Combine(Repo, "examples", "Footing.g2x"))))
+                return G2AnalysisRunner.ReadProject(reader, out errorMessage);
+        }
+
         private static SynevanProject Read(string xml)
         {
             string errorMessage;
@@ -73,9 +80,7 @@ namespace Synevan.Tests
         {
             LoadSettings();
             string errorMessage;
-            SynevanProject example;
-            using (var reader = Reader(new StreamReader(Path.Combine(Repo, "examples", "Footing.g2x"))))
-                example = G2AnalysisRunner.ReadProject(reader, out errorMessage);
+            var example = ReadExample(out errorMessage);
 
             Assert.Null(errorMessage);
             Assert.Equal(new[] { "Sand", "Clay" }, example.Materials.Values.Select(m => m.Name));
@@ -110,9 +115,7 @@ namespace Synevan.Tests
         {
             LoadSettings();
             string errorMessage;
-            SynevanProject example;
-            using (var reader = Reader(new StreamReader(Path.Combine(Repo, "examples", "Footing.g2x"))))
-                example = G2AnalysisRunner.ReadProject(reader, out errorMessage);
+            var example = ReadExample(out errorMessage);
 
             // as StageManager.CreateNewStage copies the current stage's graph
             var copy = example.Stages[0].Data.Copy(true);
