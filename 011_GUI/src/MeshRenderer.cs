@@ -396,7 +396,7 @@ namespace WelviRel.GUI
 				return false;
 			}
 
-			return true;
+			return stage.Result.ContainsKey(EResType.Deformed) && stage.Result[EResType.Deformed].ResultSets.ContainsValue(resultSet);
 		}
     }
 }

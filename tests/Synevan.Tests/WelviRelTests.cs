@@ -229,5 +229,27 @@ namespace Synevan.Tests
             Assert.NotEqual(FeatureUpdate.EOperation.FeatureAdd, ((FeatureUpdate)Assert.Single(undo.Redo())).Operation);
             Assert.True(node.ContainsFeature(typeof(MeshFan)));
         }
+
+        [Fact]
+        public void UndoOfALoadOptionChangeGivesBackTheOldLoadAloneAndRedoTheNewOne()
+        {
+            var edge = new Edge(EdgeType.Line, new Node(new Point(0, 0)), new Node(new Point(2, 0)));
+            var fixedLoad = new FixedDistributedLoad(edge);
+            edge.Features[typeof(FixedDistributedLoad)] = fixedLoad;
+            var undo = new UndoEngine();
+            undo.StartSession();
+
+            // as MainWindow.ChangeLoadOption swaps the load: the old one's removal (WelviRelCanvas.RemoveFeature), then the new one
+            var multiplierLoad = fixedLoad.CloneAs(typeof(MultiplierDistributedLoad));
+            edge.Features.Remove(typeof(FixedDistributedLoad));
+            undo.PushMemento(fixedLoad, new FeatureUpdate(fixedLoad, FeatureUpdate.EOperation.Remove));
+            edge.Features[multiplierLoad.GetType()] = multiplierLoad;
+            undo.PushMemento(multiplierLoad, new FeatureUpdate(multiplierLoad, FeatureUpdate.EOperation.LoadOption));
+
+            undo.Undo();
+            Assert.Same(fixedLoad, Assert.Single(edge.Features.Values.OfType<Load>()));
+            undo.Redo();
+            Assert.Same(multiplierLoad, Assert.Single(edge.Features.Values.OfType<Load>()));
+        }
     }
 }

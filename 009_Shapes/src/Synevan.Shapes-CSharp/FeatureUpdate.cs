@@ -17,7 +17,8 @@ namespace Synevan.Shapes
       Modify,
       Add,
       Remove,
-      LoadOption,
+      // a load swapped for one of the other option is added (the old one's removal is recorded before it)
+      LoadOption = Add,
       Change = Modify,
       // the GUI's undo and redo name an update by what undoing it does: undoing an Add removes the feature
       FeatureAdd = Remove,

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using Synevan.Data;
@@ -142,7 +143,7 @@ namespace WelviRel.GUI
         #region The tools
 
         /// <summary>A click (or typed point) at a point in model units with the current tool.</summary>
-        private void ProcessClick(WelviRelCanvas canvas, Point point, bool accumulate)
+        private void ProcessClick(WelviRelCanvas canvas, Point point, bool accumulate, bool typed = false)
         {
             LastClick = point;
             if (ShowResults)
@@ -153,7 +154,7 @@ namespace WelviRel.GUI
                 return;
             }
             SynevanShape shape;
-            var snapped = SnapPoint(canvas, point, true, out shape);
+            var snapped = typed ? FindSnapPoint(point, out shape, canvas, true, true, true) : SnapPoint(canvas, point, true, out shape);
             var stage = canvas.Stage;
             switch (CurrentTool)
             {
@@ -303,6 +304,8 @@ namespace WelviRel.GUI
         private void BeginRubberband(WelviRelCanvas canvas, Point point)
         {
             BeginDragPoint = point;
+            if (RubberAdorner != null)
+                AdornerLayer.GetAdornerLayer(RubberAdorner.AdornedElement)?.Remove(RubberAdorner);
             RubberAdorner = new RubberbandAdorner(canvas, point, null, CurrentTool) { Visibility = Visibility.Visible };
         }
 
@@ -352,7 +355,7 @@ namespace WelviRel.GUI
                     break;
                 case Key.Enter:
                     // the point typed in the cursor entry
-                    ProcessClick(canvas, CursorEntry.AbsolutePosition, false);
+                    ProcessClick(canvas, CursorEntry.AbsolutePosition, false, true);
                     break;
                 case Key.Delete when SelectedObjects.Count > 0:
                     GeometryTab.Delete_Click(this, e);

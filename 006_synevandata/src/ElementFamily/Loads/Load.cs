@@ -151,7 +151,7 @@ namespace Synevan.Data
         [LocalizedCategory("Cat_Load", ""), LocalizedDisplayName("Nme_Y", "")]
         public double Y { get; set; }
 
-        [LocalizedCategory("Cat_Load", ""), LocalizedDisplayName("Nme_M", "")]
+        [LocalizedCategory("Cat_Load", ""), LocalizedDisplayName("Nme_Moment", "")]
         public double M { get; set; }
 
         protected ConcentratedLoad(SynevanShape relatedShape, SynevanFeature oldLoad) : base(relatedShape, oldLoad)

@@ -90,10 +90,10 @@ namespace Synevan.Data
     [LocalizedCategory("Cat_Support", ""), LocalizedDescription("Des_PlateBC", "")]
     public class PlateBC : SynevanFeature, IPointCondition
     {
-        [LocalizedCategory("Cat_Support", ""), LocalizedDisplayName("Nme_XDisplacement", "")]
+        [LocalizedCategory("Cat_Support", ""), LocalizedDisplayName("Nme_Xdisplacement", "")]
         public ValueOrEnum<EBCDisplacement> XDisplacement { get; private set; }
 
-        [LocalizedCategory("Cat_Support", ""), LocalizedDisplayName("Nme_YDisplacement", "")]
+        [LocalizedCategory("Cat_Support", ""), LocalizedDisplayName("Nme_Ydisplacement", "")]
         public ValueOrEnum<EBCDisplacement> YDisplacement { get; private set; }
 
         [LocalizedCategory("Cat_Support", ""), LocalizedDisplayName("Nme_Rotation", "")]
@@ -207,20 +207,20 @@ namespace Synevan.Data
     [LocalizedCategory("Cat_FlowBC", ""), LocalizedDescription("Des_FlowBC", "")]
     public class FlowBC : SynevanFeature
     {
-        [LocalizedCategory("Cat_FlowBC", ""), LocalizedDisplayName("Nme_FlowBC", "")]
+        [LocalizedCategory("Cat_FlowBC", ""), LocalizedDisplayName("Cat_FlowBC", "")]
         [FeatureTypeEnum]
         public EFlowBCType Type { get; set; }
 
-        [LocalizedCategory("Cat_FlowBC", ""), LocalizedDisplayName("Nme_BeginFH", "")]
+        [LocalizedCategory("Cat_FlowBC", ""), LocalizedDisplayName("Nme_Begin_h", "")]
         public double BeginFH { get; set; }
 
-        [LocalizedCategory("Cat_FlowBC", ""), LocalizedDisplayName("Nme_EndFH", "")]
+        [LocalizedCategory("Cat_FlowBC", ""), LocalizedDisplayName("Nme_End_h", "")]
         public double EndFH { get; set; }
 
-        [LocalizedCategory("Cat_FlowBC", ""), LocalizedDisplayName("Nme_BeginFP", "")]
+        [LocalizedCategory("Cat_FlowBC", ""), LocalizedDisplayName("Nme_Begin_p", "")]
         public double BeginFP { get; set; }
 
-        [LocalizedCategory("Cat_FlowBC", ""), LocalizedDisplayName("Nme_EndFP", "")]
+        [LocalizedCategory("Cat_FlowBC", ""), LocalizedDisplayName("Nme_End_p", "")]
         public double EndFP { get; set; }
 
         /// <summary>Gets or sets the side of the edge the condition acts on.</summary>
@@ -380,7 +380,7 @@ namespace Synevan.Data
     [LocalizedCategory("Cat_Mesh", ""), LocalizedDescription("Des_MeshSize", "")]
     public class MeshSize : SynevanFeature
     {
-        [LocalizedCategory("Cat_Mesh", ""), LocalizedDisplayName("Nme_MaxSize", "")]
+        [LocalizedCategory("Cat_Mesh", ""), LocalizedDisplayName("Nme_MaxMeshSize", "")]
         public double MaxSize { get; set; }
 
         public MeshSize(SynevanShape relatedShape, SynevanFeature oldMeshSize = null)
@@ -472,10 +472,10 @@ namespace Synevan.Data
     [LocalizedDescription("Des_ResultPoint", "")]
     public class ResultPoint : SynevanFeature
     {
-        [LocalizedCategory("Cat_ResultPoint", ""), LocalizedDisplayName("Nme_Control", "")]
+        [LocalizedCategory("Nme_ResultPoint", ""), LocalizedDisplayName("Nme_Control", "")]
         public EYesNo Control { get; set; }
 
-        [LocalizedCategory("Cat_ResultPoint", ""), LocalizedDisplayName("Nme_ControlNumber", "")]
+        [LocalizedCategory("Nme_ResultPoint", ""), LocalizedDisplayName("Nme_ControlNumber", "")]
         public int ControlNumber { get; set; }
 
         public ResultPoint(SynevanShape relatedShape, SynevanFeature oldResultPoint = null)

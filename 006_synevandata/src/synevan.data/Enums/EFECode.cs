@@ -15,7 +15,7 @@ namespace Synevan.Data
         [LocalizedDescription("Enm_Upper")]
         Upper = 1,
         /// <summary>Lower-Upper bound mixed FE code formulation.</summary>
-        [LocalizedDescription("Enm_Lower&Upper")]
+        [LocalizedDescription("Enm_LowerUpper")]
         LowerUpper = 2,
         /// <summary>6 nodes Gaussian continuum-based FE code.</summary>
         [LocalizedDescription("Enm_6nodeGauss")]

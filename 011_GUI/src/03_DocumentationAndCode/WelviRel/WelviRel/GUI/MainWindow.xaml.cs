@@ -525,10 +525,10 @@ namespace WelviRel.GUI
 				}
 
 				// Material change, update docking
-				if (property.ComponentType == typeof(Synevan.Data.Material))
+				if (property.ComponentType == typeof(Synevan.Data.Material) || selectedObject is Synevan.Data.Material)
 				{
 					string item = property.Name.Trim(new char[] { '.' });
-					Synevan.Data.Material currentMaterial = (Synevan.Data.Material)property.Component;
+					Synevan.Data.Material currentMaterial = property.Component as Synevan.Data.Material ?? (Synevan.Data.Material)selectedObject;
 
 					// Handle material type change
 					if (item == Synevan.Localize.Resources.Dat.Nme_MaterialType)
