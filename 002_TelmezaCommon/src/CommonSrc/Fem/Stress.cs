@@ -325,7 +325,7 @@ namespace Telmeza.Fem
     /// <returns>The first invariant of given stress vector</returns>
     public static double I1(this double[] stress, ref double[] stsDev, EDimensionality prbSts, bool incompressible = false, double[] stsOfs = null)
     {
-      stsDev = stress.Full3D(prbSts);
+      stsDev = stress.Length == 6 ? (double[])stress.Clone() : stress.Full3D(prbSts);
       double stsInv1 = (stsDev[0] + stsDev[1] + stsDev[2]) / 3.0;
 
       for (int i = 0; i < 3; i++)
