@@ -275,6 +275,7 @@ namespace Telmeza.Mesh.D3 {
         public double[] ScaleSize(D3Mesh mesh, double[] newSze, int numElt, double maxSze, bool reduce = true) {
             Dictionary<int, double[]> scaSze = new Dictionary<int, double[]>();
             int[] szeFlg = new int[newSze.Length];
+            Dictionary<int, int[]> keyFlg = new Dictionary<int, int[]>();
             double[] tmpSze = new double[newSze.Length];
             tmpSze = Vec.CopyTo(newSze, tmpSze);
 
@@ -285,7 +286,8 @@ namespace Telmeza.Mesh.D3 {
 
                 scaSze[key] = new double[newSze.Length];
                 scaSze[key] = Vec.CopyTo(newSze, scaSze[key]);
-                Vec.Init(szeFlg, 0);
+                szeFlg = new int[newSze.Length];
+                keyFlg[key] = szeFlg;
                 foreach(DDomain dom in mesh.Dom[key].Where(d => d.Sup.Count == 0)) {
                     foreach(DSimplex smp in dom.Smp) {
                         foreach(DNode nod in smp.Nod) {
@@ -339,7 +341,7 @@ namespace Telmeza.Mesh.D3 {
             Vec.Init(newSze, maxSze);
             foreach(int key in mesh.EltFrt.Keys) {
                 for(int j = 0; j < scaSze[key].Length; j++) {
-                    if(szeFlg[j] == 1) {
+                    if(keyFlg[key][j] == 1) {
                         newSze[j] = Math.Min(newSze[j], scaSze[key][j]);
                     }
                 }
