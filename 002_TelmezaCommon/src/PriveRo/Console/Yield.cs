@@ -99,7 +99,7 @@ namespace Telmeza.Fem
             switch (Typ)
             {
                 case "Mohr-Coulomb":
-                    value = Mohr_Coulomb(stsVec, prbSts, original, true);
+                    value = Mohr_Coulomb(stsVec, prbSts, original, correct);
                     break;
                 case "Drucker-Prager":
                     value = Drucker_Prager(stsVec, prbSts);
@@ -991,7 +991,7 @@ namespace Telmeza.Fem
         {
             double k = Par["kᵗ"];
             double sinPhi = Math.Sin(Par["φᵗ"]);
-            return Math.Abs(Sig1 - Sig3) + (Sig1 + Sig3) - 2 * k * sinPhi;
+            return Math.Abs(Sig1 - Sig3) + (Sig1 + Sig3) * sinPhi - 2 * k * sinPhi;
         }
 
         /// <summary>
@@ -2125,7 +2125,7 @@ namespace Telmeza.Fem
         #endregion
         public Dictionary<string, double> GetSuByMC(Dictionary<string, double> Su, EDimensionality prbSts, double I1, double p, double Sig1, double Sig3, double Sigt, double S)
         {
-            double phi = (Sig1 - Sig3 + Sigt) / (Sig1 + Sig3 - Sigt);
+            double phi = Math.Asin((Sig1 - Sig3 + Sigt) / (Sig1 + Sig3 - Sigt));
             double sinPhi = Math.Sin(phi), cosPhi = Math.Cos(phi),
                 c = Sigt * (1 + sinPhi) / 2 / cosPhi;
             return GetSuMC(Su, prbSts, I1, p, c, sinPhi, cosPhi, S, 1);
