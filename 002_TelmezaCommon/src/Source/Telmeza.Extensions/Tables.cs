@@ -30,7 +30,7 @@ namespace Telmeza.Extensions
 
 			// retrieve structured digits and reciprocal value
 			object val = info.GetValue("DigitsGeometry");
-			double scl = val != null ? 1.0 / Math.Max(1, Math.Min((int)val, 8)) : 1e-3;
+			double scl = val != null ? Math.Pow(10.0, -Math.Max(1, Math.Min((int)val, 8))) : 1e-3;
 			// retrieve material parameter 				
 			MaterialParameter mparNan = prop.GetValue(name) as MaterialParameter;
 			//(from) dependency type						val ranking		constant
