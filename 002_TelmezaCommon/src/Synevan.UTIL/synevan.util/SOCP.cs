@@ -455,15 +455,15 @@ namespace Telmeza.Conic
               foundRow++;
               for (int k = A.Idr[j]; k < A.Idr[j + 1]; k++)
               {
-                var zz = A.Col[A.Idr[j]];   // guarantees something to be xero
+                var zz = A.Col[k];   // guarantees something to be xero
                 if (isNotXZERO[zz] > 0)
                 {
                   isNotXZERO[zz] = 0;
-                  var rhsj = b[j];
+                  var rhsj = b[j] / A.Cmp[k];
                   for (int zzz = AT.Idr[zz]; zzz < AT.Idr[zz + 1]; ++zzz)
                   {
                     var ccc = AT.Col[zzz];
-                    b[ccc] -= rhsj;
+                    b[ccc] -= AT.Cmp[zzz] * rhsj;
                     cSze[ccc]--;
                   }
                 }
