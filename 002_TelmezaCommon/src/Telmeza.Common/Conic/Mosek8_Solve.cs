@@ -148,7 +148,7 @@ namespace Telmeza.Conic
             double inf = 0;
 
             stopwatch.Stop();
-            progress.WriteLine(EProgressPage.Plot, String.Format("MOSEK SUBMATRIX TIME = {0,9:mm\\.ss\\.ff}", stopwatch.Elapsed), EProgressIcon.None);
+            progress?.WriteLine(EProgressPage.Plot, String.Format("MOSEK SUBMATRIX TIME = {0,9:mm\\.ss\\.ff}", stopwatch.Elapsed), EProgressIcon.None);
             stopwatch.Reset();
             stopwatch.Start();
             try
@@ -235,7 +235,7 @@ namespace Telmeza.Conic
 
 
                         stopwatch.Stop();
-                        progress.WriteLine(EProgressPage.Plot, String.Format("MOSEK CONES & BOUNDS SETUP TIME = {0,9:mm\\.ss\\.ff}", stopwatch.Elapsed), EProgressIcon.None);
+                        progress?.WriteLine(EProgressPage.Plot, String.Format("MOSEK CONES & BOUNDS SETUP TIME = {0,9:mm\\.ss\\.ff}", stopwatch.Elapsed), EProgressIcon.None);
                         stopwatch.Reset();
                         stopwatch.Start();
 
@@ -256,7 +256,7 @@ namespace Telmeza.Conic
                         // END SET CONSTRAINT VECTOR (EQ)
 
                         stopwatch.Stop();
-                        progress.WriteLine(EProgressPage.Plot, String.Format("MOSEK A SETUP TIME = {0,9:mm\\.ss\\.ff}", stopwatch.Elapsed), EProgressIcon.None);
+                        progress?.WriteLine(EProgressPage.Plot, String.Format("MOSEK A SETUP TIME = {0,9:mm\\.ss\\.ff}", stopwatch.Elapsed), EProgressIcon.None);
                         stopwatch.Reset();
                         stopwatch.Start();
 
@@ -326,7 +326,7 @@ namespace Telmeza.Conic
                         // END SET SEMIDEFINITE CONE
 
                         stopwatch.Stop();
-                        progress.WriteLine(EProgressPage.Plot, String.Format("MOSEK ABAR SETUP TIME = {0,9:mm\\.ss\\.ff}", stopwatch.Elapsed), EProgressIcon.None);
+                        progress?.WriteLine(EProgressPage.Plot, String.Format("MOSEK ABAR SETUP TIME = {0,9:mm\\.ss\\.ff}", stopwatch.Elapsed), EProgressIcon.None);
                         stopwatch.Reset();
                         stopwatch.Start();
 
@@ -339,7 +339,7 @@ namespace Telmeza.Conic
                         task.putintparam(iparam.presolve_lindep_use, (int)onoffkey.off);
                         task.putintparam(iparam.preprocessing_dual, (int)onoffkey.off);
                         stopwatch.Stop();
-                        progress.WriteLine(EProgressPage.Plot, String.Format("MOSEK SETUP TIME = {0,9:mm\\.ss\\.ff}", stopwatch.Elapsed), EProgressIcon.None);
+                        progress?.WriteLine(EProgressPage.Plot, String.Format("MOSEK SETUP TIME = {0,9:mm\\.ss\\.ff}", stopwatch.Elapsed), EProgressIcon.None);
                         task.putobjsense(objsense.minimize);
                         task.optimize();
                         x = new double[A.NumCol];
@@ -381,34 +381,34 @@ namespace Telmeza.Conic
                             case solsta.optimal:
                             case solsta.near_optimal:
                                 p.ErrKod = 0;
-                                progress.WriteLine(EProgressPage.Plot, "Optimal primal solution", EProgressIcon.None);
+                                progress?.WriteLine(EProgressPage.Plot, "Optimal primal solution", EProgressIcon.None);
                                 break;
                             case solsta.prim_infeas_cer:
                             case solsta.dual_infeas_cer:
                             case solsta.near_prim_infeas_cer:
                             case solsta.near_dual_infeas_cer:
                                 p.ErrKod = 1;
-                                progress.WriteLine(EProgressPage.Plot, "Primal or dual infeasibility", EProgressIcon.None);
+                                progress?.WriteLine(EProgressPage.Plot, "Primal or dual infeasibility", EProgressIcon.None);
                                 break;
                             case solsta.unknown:
                                 if (maxConicOpt < 1E-3 && rel >= p.FigTol)
                                 {
                                     p.ErrKod = 0;
-                                    progress.WriteLine(EProgressPage.Plot,
+                                    progress?.WriteLine(EProgressPage.Plot,
                                         string.Format("Converged solution status (max violation = {0:G4}, significant figures = {1})",
                                         maxConicOpt, rel), EProgressIcon.None);
                                 }
                                 else
                                 {
                                     p.ErrKod = 3;
-                                    progress.WriteLine(EProgressPage.Plot,
+                                    progress?.WriteLine(EProgressPage.Plot,
                                         string.Format("Unknown solution status (max violation = {0:G4}, significant figures = {1})",
                                         maxConicOpt, rel), EProgressIcon.None);
                                 }
                                 break;
                             default:
                                 p.ErrKod = 3;
-                                progress.WriteLine(EProgressPage.Plot, "Other solution status", EProgressIcon.None);
+                                progress?.WriteLine(EProgressPage.Plot, "Other solution status", EProgressIcon.None);
                                 break;
                         }
                     }
@@ -416,8 +416,8 @@ namespace Telmeza.Conic
             }
             catch (mosek.Exception e)
             {
-                moseklog.ForEach(o => progress.WriteLine(EProgressPage.Plot, o));
-                progress.WriteLine(EProgressPage.Plot, string.Format("{0}: {1}", e.GetType().Name, e.Message), EProgressIcon.None);
+                moseklog.ForEach(o => progress?.WriteLine(EProgressPage.Plot, o));
+                progress?.WriteLine(EProgressPage.Plot, string.Format("{0}: {1}", e.GetType().Name, e.Message), EProgressIcon.None);
                 solved = false;
             }
             finally
