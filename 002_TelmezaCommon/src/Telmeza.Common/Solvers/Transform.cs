@@ -268,7 +268,7 @@ namespace Telmeza.Transform
             if (yldPar.ContainsKey("kᵗ"))
             {
                 UpdateConeDP(K, prbDim, replace, prbSts, nod, k: null, kk: yldPar["kᵗ"], M: yldPar["Mᵗ"],
-                             RA: RA, RT: RT, RRef: Rlc, AnumRow: ref AnumRow, stsPos: mi, posRef: trtDim, dofSts: dofSig, dofLst: cmpSet, dofOfs: null);
+                             RA: RA, RT: RT, RRef: Rlc, AnumRow: ref AnumRow, stsPos: mi, posRef: trtDim, dofSts: dofSig, dofLst: conSet, dofOfs: null);
             }
 
             if (yldPar.ContainsKey("kᶜ"))
@@ -313,7 +313,7 @@ namespace Telmeza.Transform
 
             if (yldPar.ContainsKey("α"))
             {
-                Transforms.UpdateConeGT(K, prbDim, replace, prbSts, nod, yldPar["k"], yldPar["α"],
+                Transforms.UpdateConeGT(K, prbDim, replace, Stt, nod, yldPar["k"], yldPar["α"],
                                          RA, RT, Rlc, ref AnumRow, mi, trtDim, dofSig, trfSet, dofOfs: null);
             }
             else
