@@ -151,7 +151,7 @@ namespace Telmeza.Extensions
           {
             var varVal = resSet.Variables[varID].Values;
             var chk = Vec.Init(new int[varVal.Length], 0);
-            var fGrayAll = mesh.Brp[lvl].Dom.All(d => d.Lvl == lvl && d.Shp.Clone != null && resBlk.ShapeResults.ContainsKey(d.Shp.Clone) && !resSet.Variables[varID].GrayedFaces.Contains(d.Shp.Clone));
+            var fGrayAll = mesh.Brp[lvl].Dom.Where(d => d.Lvl == lvl && d.Shp.Clone != null && resBlk.ShapeResults.ContainsKey(d.Shp.Clone)).All(d => resSet.Variables[varID].GrayedFaces.Contains(d.Shp.Clone));
             foreach (var fc in mesh.Brp[lvl].Dom.Where(d => d.Lvl == lvl && d.Shp.Clone != null && resBlk.ShapeResults.ContainsKey(d.Shp.Clone)))
             {
               var fcRes = resBlk.ShapeResults[fc.Shp.Clone].Simplexes;
