@@ -101,12 +101,14 @@ namespace Telmeza.Transform
       K[ECone.Q].Pos.Add(posStrMC);
       K[ECone.Q].Con.Add(numStrMC);
 
-      A[ECone.L].NumCol = Math.Max(A[ECone.L].NumCol, posStrMC + numStrMC);
+      A[ECone.Q].NumCol = Math.Max(A[ECone.Q].NumCol, posStrMC + numStrMC);
 
       if (!NodCon[nod].ContainsKey(ECone.Q))
         NodCon[nod][ECone.Q] = new List<int>();
       if (!NodPos[nod].ContainsKey(ECone.Q))
         NodPos[nod][ECone.Q] = new List<int>();
+      NodCon[nod][ECone.Q].Add(numStrMC);
+      NodPos[nod][ECone.Q].Add(posStrMC);
     }
     #endregion TransformPlaneMC
     #region TransformPlane
