@@ -302,7 +302,7 @@ namespace Telmeza.Transform
                 foreach (EFEDof dof in dofSts.Keys) dofOfsF[dof] = -gradF[dofSts[dof]];
                 if (noCone)
                 {
-                    foreach (EFEDof dof in dofOfsN.Keys) Vec.Add(RT, dofOfsF[dof], stsPos + dofSts[dof], 0);
+                    foreach (EFEDof dof in dofOfsF.Keys) Vec.Add(RT, dofOfsF[dof], stsPos + dofSts[dof], 0);
                     RRef[Cone] = dofOfsF;
                 }
                 else
@@ -325,7 +325,7 @@ namespace Telmeza.Transform
                     dfIvdv[dof] = 1;
                     gFdiv[dof] = -(gradF[dofSts[dof]] / gradShiftF[dofSts[dof]]);
                 }
-                foreach (EFEDof dof in rfIvdv.Keys)
+                foreach (EFEDof dof in gFdiv.Keys)
                 {
                     Vec.Add(RA, gFdiv[dof], AnumRow, 0);
                     AnumRow += 1;
