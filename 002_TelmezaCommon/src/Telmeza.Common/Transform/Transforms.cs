@@ -67,7 +67,7 @@ namespace Telmeza.Transform {
                         A[ECone.Q].Add(1.0, AnumRow, qP + 0, 0.0, false);
 
                         A[ECone.F].Add(alpha / alpha2, AnumRow, posBlkDimF + 0, 0.0, false);
-                        A[ECone.F].Add(-2.0 * alpha / alpha2, AnumRow, posBlkDimF + dCol, 0.0, false);
+                        if (dofLst.Contains(EFEDof.Tzz)) { A[ECone.F].Add(-2.0 * alpha / alpha2, AnumRow, posBlkDimF + dCol, 0.0, false); }
                         if (dofLst.Contains(EFEDof.Bzx)) { A[ECone.F].Add(-2.0 / alpha2, AnumRow, posBlkDimF + bCol, 0.0, false); }
                         else { Vec.Add(RA, mu2 / alpha2, AnumRow, 0.0, true); }
                         AnumRow++;
@@ -123,7 +123,7 @@ namespace Telmeza.Transform {
                         A[ECone.Q].Add(1.0, AnumRow, posBlkDimQ, 0.0, false);
 
                         A[ECone.F].Add((1) / twoalpha1, AnumRow, posBlkDimF + 0, 0.0, false);
-                        A[ECone.F].Add(-2.0 / twoalpha1, AnumRow, posBlkDimF + dCol, 0.0, false);
+                        if (dofLst.Contains(EFEDof.Tzz)) { A[ECone.F].Add(-2.0 / twoalpha1, AnumRow, posBlkDimF + dCol, 0.0, false); }
                         if (dofLst.Contains(EFEDof.Bzx)) { A[ECone.F].Add(-2.0 / twoalpha1, AnumRow, posBlkDimF + bCol, 0.0, false); }
                         else { Vec.Add(RA, mu2 / twoalpha1, AnumRow, 0.0, true); }
                         AnumRow++;
@@ -147,7 +147,7 @@ namespace Telmeza.Transform {
                         A[ECone.Q].Add(1.0, AnumRow, posBlkDimQ, 0.0, false);
 
                         A[ECone.F].Add(-(1 + alpha), AnumRow, posBlkDimF + 0, 0.0, false);
-                        A[ECone.F].Add(+((2) * (1 + alpha)), AnumRow, posBlkDimF + dCol, 0.0, false);
+                        if (dofLst.Contains(EFEDof.Tzz)) { A[ECone.F].Add(+((2) * (1 + alpha)), AnumRow, posBlkDimF + dCol, 0.0, false); }
                         if (dofLst.Contains(EFEDof.Bzx)) { A[ECone.F].Add(-((2) * 1.0), AnumRow, posBlkDimF + bCol, 0.0, false); }
                         else { Vec.Add(RA, mu2, AnumRow, 0.0, true); }
                         AnumRow++;
@@ -195,7 +195,7 @@ namespace Telmeza.Transform {
                         A[ECone.Q].Add(e, AnumRow, posBlkDimQ, 0.0, 0, false);
 
                         if (FirstCall) {
-                            foreach (var dof in RRl.Keys) { T[ECone.F].Add(RRl[dof], stsPos + dofSts[dof], posBlkDimF + dofSts[dof], 1e-16, true); }
+                            foreach (var dof in RRl.Keys.Where(dof => dof != EFEDof.Bzx)) { T[ECone.F].Add(RRl[dof], stsPos + dofSts[dof], posBlkDimF + dofSts[dof], 1e-16, true); }
                             foreach (var dof in RRl.Keys) {
                                 if (IRef.ContainsKey(ECone.F)) { IRef[ECone.F][dof] = -RRl[dof]; }
                             }
