@@ -121,8 +121,9 @@ namespace Telmeza.Fem
         /// <returns> input string plus current action</returns>
         public string Write(StreamWriter stream, Boolean finish = true) {
             string line = string.Format("Nod:{0,6:G}, Elt:{1,6:G}, Str:{2,6:G}, ", ID, Elt != null ? Elt.ID : -1, Str);
-            for (int i = 0; i < Crd.Length; i++) {
-                line += string.Format("   Crd{0,1:G}: {1,24:0.0000000000000000E+00}", i, Crd[i]);
+            double[] crd = Elt != null ? Crd : null;
+            for (int i = 0; crd != null && i < crd.Length; i++) {
+                line += string.Format("   Crd{0,1:G}: {1,24:0.0000000000000000E+00}", i, crd[i]);
             }
             if (finish) stream.WriteLine(line);
             return line;
