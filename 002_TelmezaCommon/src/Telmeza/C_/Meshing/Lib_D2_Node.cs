@@ -52,7 +52,7 @@ namespace Telmeza.Mesh.D2
         /// <param name="nodLst"> nodes from subset that are actually found </param>
         /// <returns> true is the subset was found. Otherwise false. The matching boundary can be fount in the nodLst at the finding index </returns>
         public static Boolean Contains (this DNode[] nodSet, DNode[] nodSub, int numNod = 0, List<DNode> nodLst = null) {
-            if (nodSub.Length > nodSet.Length) {
+            if (numNod == 0 && nodSub.Length > nodSet.Length) {
                 return false;
             }
             int numFnd = 0;
