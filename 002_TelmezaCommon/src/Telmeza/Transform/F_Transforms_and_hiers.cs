@@ -138,7 +138,7 @@ namespace Telmeza.Transform
 		            Vec.Add(RA, 2 * CcosPhi, AnumRow + 0, replace: true);
                     if (dofOfs != null)
                     {
-                        Vec.Add(RA, -(dofOfs[EFEDof.sxx] + dofOfs[EFEDof.syy]) * sinPhi, AnumRow + 0, replace: true);
+                        Vec.Add(RA, -(dofOfs[EFEDof.sxx] + dofOfs[EFEDof.syy]) * sinPhi, AnumRow + 0, replace: false);
                         Vec.Add(RA, -(dofOfs[EFEDof.sxx] - dofOfs[EFEDof.syy]), AnumRow + 1, replace: true);
                     }
 
