@@ -212,19 +212,19 @@ namespace Telmeza.Transform
 							NcI = 3;
 							if (!dofLst.Contains(EFEDof.DOF_NU))
 								Vec.Add(RA
-								, c.HasValue ? C5 : k.HasValue ? C2p * k.Value : 0.0
+								, c.HasValue ? C5 * c.Value : k.HasValue ? C2p * k.Value : 0.0
 								, AnumRow);
 							AnumRow += NcI;
 
 							if (!dofLst.Contains(EFEDof.DOF_NU))
 								Vec.Add(RA
-								, c.HasValue ? 2.0 * C5 / Cp : k.HasValue ? 2.0 * C2p * k.Value / Cp : 0.0
+								, c.HasValue ? 2.0 * C5 * c.Value / Cp : k.HasValue ? 2.0 * C2p * k.Value / Cp : 0.0
 								, AnumRow);
 							AnumRow += NcI;
 
 							if (!dofLst.Contains(EFEDof.DOF_NU))
 								Vec.Add(RA
-								, c.HasValue ? 2.0 * C5 / Cm : k.HasValue ? 2.0 * C2p * k.Value / Cm : 0.0
+								, c.HasValue ? 2.0 * C5 * c.Value / Cm : k.HasValue ? 2.0 * C2p * k.Value / Cm : 0.0
 								, AnumRow);
 							AnumRow += NcI;
 						}
@@ -265,9 +265,9 @@ namespace Telmeza.Transform
 						{
 							if (!dofLst.Contains(EFEDof.DOF_NU))
 							{
-								FcoefRtStrain[EFEDof.DOF_SXX] = c.HasValue ? c.Value * 2.0 * cosphi / Cp : k.HasValue ? k.Value * 2.0 * sinphi : 0.0;
-								FcoefRtStrain[EFEDof.DOF_SYY] = c.HasValue ? c.Value * 2.0 * cosphi / Cp : k.HasValue ? k.Value * 2.0 * sinphi : 0.0;
-								FcoefRtStrain[EFEDof.DOF_SZZ] = c.HasValue ? c.Value * 2.0 * cosphi / Cp : k.HasValue ? k.Value * 2.0 * sinphi : 0.0;
+								FcoefRtStrain[EFEDof.DOF_SXX] = c.HasValue ? c.Value * 2.0 * cosphi / Cp : k.HasValue ? k.Value * 2.0 * sinphi / Cp : 0.0;
+								FcoefRtStrain[EFEDof.DOF_SYY] = c.HasValue ? c.Value * 2.0 * cosphi / Cp : k.HasValue ? k.Value * 2.0 * sinphi / Cp : 0.0;
+								FcoefRtStrain[EFEDof.DOF_SZZ] = c.HasValue ? c.Value * 2.0 * cosphi / Cp : k.HasValue ? k.Value * 2.0 * sinphi / Cp : 0.0;
 							}
 
 							AnumRow += RCols;
@@ -413,7 +413,7 @@ namespace Telmeza.Transform
 							
 							if (dofOfs != null)
 							{
-								Vec.Add(RA, -(dofOfs[EFEDof.DOF_NX] + dofOfs[EFEDof.DOF_NY]) * sinPhi, AnumRow, 0.0, true);
+								Vec.Add(RA, -(dofOfs[EFEDof.DOF_NX] + dofOfs[EFEDof.DOF_NY]) * sinPhi, AnumRow, 0.0, false);
 								Vec.Add(RA, -(dofOfs[EFEDof.DOF_NX] - dofOfs[EFEDof.DOF_NY]), AnumRow + 1, 0.0, true);
 							}
 
