@@ -224,7 +224,7 @@ namespace Telmeza.Transform
                             Vec.Add(RA, c.HasValue ? 2 * c.Value * cos_phi : k.HasValue ? 2 * k.Value * sin_phi : 0, AnumRow, 0, true);
                         if (dofOfs != null)
                         {
-                            Vec.Add(RA, -(dofOfs[EFEDof.Sxx] + dofOfs[EFEDof.Syy]) * sin_phi, AnumRow, 0, true);
+                            Vec.Add(RA, -(dofOfs[EFEDof.Sxx] + dofOfs[EFEDof.Syy]) * sin_phi, AnumRow, 0, false);
                             Vec.Add(RA, -(dofOfs[EFEDof.Sxx] - dofOfs[EFEDof.Syy]), AnumRow + 1, 0, true);
                         }
 
@@ -248,7 +248,7 @@ namespace Telmeza.Transform
                                     IRef[ECone.F][dof] = -I1_mats[dof];
                             }
                         }
-                        if (dofLst.Contains(EFEDof.dStrr))
+                        if (!Add && dofLst.Contains(EFEDof.dStrr))
                             T[ECone.F].Add(I1_mats[EFEDof.dStrr], stsPos + dofSts[EFEDof.dStrr], ATc_ATr + dofSts[EFEDof.dStrr], 1E-16, true);
 
                         AnumRow += ATr;
@@ -484,7 +484,7 @@ namespace Telmeza.Transform
                                     IRef[ECone.F][dof] = -I1_mats[dof];
                             }
                         }
-                        if (dofLst.Contains(EFEDof.dStrr))
+                        if (!Add && dofLst.Contains(EFEDof.dStrr))
                             T[ECone.F].Add(I1_mats[EFEDof.dStrr], stsPos + dofSts[EFEDof.dStrr], ATc_ATr + dofSts[EFEDof.dStrr], 1E-16, true);
 
                         AnumRow += ATr;
