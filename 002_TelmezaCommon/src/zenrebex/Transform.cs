@@ -333,7 +333,7 @@ namespace Telmeza.Transform
 
             // eta in t = totalEtas
             Int32 seqPos = -1;
-            for (Int32 bl = 0; bl < blocks.Count; bl++)
+            for (Int32 bl = 0; blocks != null && bl < blocks.Count; bl++)
             {
                 Int32 block = blocks[bl];
                 if (block > 0)
