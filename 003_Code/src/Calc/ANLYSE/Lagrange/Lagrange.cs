@@ -627,7 +627,7 @@ namespace Synevan.Numeric
         public static double[] GetAreaCrdSingle(int n, int m, int node)
         {
             double areStr;
-            areStr = m > 0 ? 1E+00d : 1e0d/3e0d;// surface one, edges 1/2
+            areStr = m > 0 ? 1E+00d : 1e0d/(n+1);// surface one, edges 1/2
             double areMax = areStr / Math.Max(m, 1);
             double[] areStrSet = null;
             double[] areLclSet = null; //the new position order
@@ -651,7 +651,7 @@ namespace Synevan.Numeric
             for (int i = 0; i < totLvl; i++)
             {
                 areStrSet = rootList[i]; //pure node
-                if (num == node) return areStrSet;
+                if ((i > 0 ? ++num : num) == node) return areStrSet;
 
                 Vec.CopyTo(rootList[i], ref areStrSet, 0, -1);
                 int indStr = areLst.Count;
@@ -716,7 +716,7 @@ namespace Synevan.Numeric
 
                 // add to the list the centre node
                 if (m - ordInt > 1e-8 && ordInt % (n + 1) != 0)
-                    rootList.Add(Vec.Init(new double[n + 1], 1e0d / 3e0d));
+                    rootList.Add(Vec.Init(new double[n + 1], 1e0d / (n + 1)));
                 //get permuted area coordinates, very inefficient, there is no need 
                 //to overhead the area generation method
                 List<double[]> areLst = new List<double[]>();
@@ -1599,7 +1599,7 @@ namespace Synevan.Numeric
         public static double IntTriAnl(int dim, int[] idx, double factor)
         {
             double res = 0.0;
-            double quo = (idx.Length - 1) * factor;
+            double quo = Calc.Factorial(idx.Length - 1) * factor;
             int sumBas = idx.Length - 1;
 
             for (int i = 0; i < idx.Length; i++)
