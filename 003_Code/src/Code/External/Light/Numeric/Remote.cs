@@ -99,6 +99,7 @@ namespace Synevan.Numeric.Numeric
 
         protected void Bind<T>(T[] f, T[] t)
         {
+            if (f == null) return;
             for (int c = 0; c < f.Length; c++)
                 t[c] = f[c];
         }
