@@ -59,7 +59,7 @@ namespace Synevan.Numeric
         public void Write(StreamWriter stream, String title = "VectorList", int rowStr = -1, int rowStp = -1)
         {
             rowStr = (rowStr < 0) ? 0 : rowStr;
-            rowStp = (rowStp < 0) ? NumRow : rowStp;
+            rowStp = (rowStp < 0) ? Cmp.Count : rowStp;
             string line = "--------------------------------------------------------------------------------";
             stream.WriteLine("");
             stream.WriteLine(line);
