@@ -21,7 +21,7 @@ namespace Synevan.Numeric
             double numer = x1 - x0;
             double denom = f1 - f0;
 
-            if (Math.Abs(numer) < 1e-16)
+            if (Math.Abs(numer) < 1e-16 || Math.Abs(denom) < 1e-16)
             {
                 x2 = (x0 + x1) * 0.5;
             }
