@@ -542,9 +542,9 @@ namespace Synevan.Numeric
                             d[iq] = d[iq] + h;
                             a[ip, iq] = 0.0;
 
-                            // rotate the 4 quadrants according to case 1<=j<p-1, p<j<q-1, q<j<n
+                            // rotate the 4 quadrants according to case 0<=j<p, p<j<q, q<j<n
                             // left quadrant
-                            for (int j = 0; j < ip - 1; j++)
+                            for (int j = 0; j < ip; j++)
                             {
                                 g = a[j, ip];
                                 h = a[j, iq];
@@ -553,7 +553,7 @@ namespace Synevan.Numeric
                             }
 
                             // middle
-                            for (int j = ip + 1; j < iq - 1; j++)
+                            for (int j = ip + 1; j < iq; j++)
                             {
                                 g = a[ip, j];
                                 h = a[j, iq];
