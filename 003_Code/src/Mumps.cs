@@ -260,6 +260,7 @@ namespace Synevan.Numeric
                                    rPtr[7], rPtr[8], rPtr[9], rPtr[10], rPtr[11], rPtr[12], rPtr[13], 
                                    rPtr[14], rPtr[15], rPtr[16]);
             }            
+            info = Math.Min(iInfo[0], 0);   // INFO(1) > 0 is a warning
             return info;
         }
 
@@ -337,6 +338,7 @@ namespace Synevan.Numeric
                                    rPtr[7], rPtr[8], rPtr[9], rPtr[10], rPtr[11], rPtr[12], rPtr[13], 
                                    rPtr[14], rPtr[15], rPtr[16]);
             }            
+            info = Math.Min(iInfo[0], 0);   // INFO(1) > 0 is a warning
             return info;
         }
 
@@ -412,6 +414,7 @@ namespace Synevan.Numeric
                                    rPtr[7], rPtr[8], rPtr[9], rPtr[10], rPtr[11], rPtr[12], rPtr[13], 
                                    rPtr[14], rPtr[15], rPtr[16]);
             }            
+            info = Math.Min(iInfo[0], 0);   // INFO(1) > 0 is a warning
             return info;
         }
 
