@@ -55,6 +55,12 @@ namespace Synevan.Numeric
             Wgh = new Dictionary<int, Dictionary<int, double[]>>();
 
         /// <summary>
+        /// Accumulated Lagrange weights for various dimensions and polynomial degress
+        /// </summary>
+        private static readonly Dictionary<int, Dictionary<int, double[]>>
+            LagWgh = new Dictionary<int, Dictionary<int, double[]>>();
+
+        /// <summary>
         /// Gauss weights for some standard schemes
         /// </summary>
         /// <param name="n">Dimension of the domain (1, 2, or 3)</param>
@@ -170,15 +176,18 @@ namespace Synevan.Numeric
                         case 4: // 11 point rule
                             wgh = new double[] { -0.0131555555555556, 0.0076222222222222, 0.0076222222222222, 0.0076222222222222, 0.0076222222222222,
                                           0.0248888888888889, 0.0248888888888889, 0.0248888888888889, 0.0248888888888889, 0.0248888888888889, 0.0248888888888889 };
+                            for (int i = 0; i < wgh.Length; i++) wgh[i] *= 6.0;
                             break;
                         case 5: // 15 point rule
                             wgh = new double[] { 0.030283678097089, 0.006026785714286, 0.006026785714286, 0.006026785714286, 0.006026785714286,
                                             0.011645249086029, 0.011645249086029, 0.011645249086029, 0.011645249086029,
                                             0.010949141561386, 0.010949141561386, 0.010949141561386, 0.010949141561386, 0.010949141561386, 0.010949141561386 };
+                            for (int i = 0; i < wgh.Length; i++) wgh[i] *= 6.0;
                             break;
                     }
                     break;
             }
+            if (wgh == null) throw new ArgumentOutOfRangeException("intOrd");
             // Store in the accumulator
             if (!Wgh.ContainsKey(n))
             {
@@ -214,9 +223,9 @@ namespace Synevan.Numeric
         {
             int o = (intOrd >= 0 ? intOrd : (polOrd >= 0 ? Math.Min(8, Gauss.IntegrationOrderFromPolynomial(n, polOrd)) : 0));
             // If the scheme and its order are already accumulated
-            if (Wgh.ContainsKey(n) && Wgh[n].ContainsKey(o))
+            if (LagWgh.ContainsKey(n) && LagWgh[n].ContainsKey(o))
             {
-                return Wgh[n][o];
+                return LagWgh[n][o];
             }
             // Otherwise the scheme is to be generated
             double[] wgh = null;
@@ -267,14 +276,15 @@ namespace Synevan.Numeric
                     }
                     break;
             }
+            if (wgh == null) throw new ArgumentOutOfRangeException("intOrd");
             // Store in the accumulator
-            if (!Wgh.ContainsKey(n))
+            if (!LagWgh.ContainsKey(n))
             {
-                Wgh[n] = new Dictionary<int, double[]>();
+                LagWgh[n] = new Dictionary<int, double[]>();
             }
-            if (!Wgh[n].ContainsKey(o))
+            if (!LagWgh[n].ContainsKey(o))
             {
-                Wgh[n][o] = wgh;
+                LagWgh[n][o] = wgh;
             }
             // Desired polynomial degree
             o = (polOrd >= 0 ? polOrd :
