@@ -32,7 +32,7 @@ namespace Synevan.Numeric
 			for ( int lev = 0; lev < lvl; lev++ )
 			{
 				var dirs = Comb.GetSmpSets( n - lev, 1 );
-				int ind = Calc.Decode( lev+1, lvl, 0 );
+				int ind = ( kod / (int)Math.Pow( 10, lvl - 1 - lev ) ) % 10 - 1;
 				sdx = Calc.ExcludeIndex( dirs[ind], n + 1 - lev, ref sdx );
 
 				indFxd[lev] = idx[ sdx[0] ];
