@@ -99,7 +99,7 @@ namespace Synevan.Numeric
 
 			// find the kod in the position p backwards
 			var ix = kod;
-			for (int n = 0; n < numPos - 1; n++)
+			for (int n = 0; n < posMax - pos + 1; n++)
 			{
 				ix -= ix / p * p;
 				p = p / 10;
@@ -231,7 +231,7 @@ namespace Synevan.Numeric
 			NumMethods.LUbksb(mtx, idx, lhs);
 
 			for (int i = 0; i < dim; i++)
-				nor[idc[i]] = lhs[i];
+				nor[idc[i] + rowStr] = lhs[i];
 
 			return Vec.Normalize(nor, 0);
 		}
