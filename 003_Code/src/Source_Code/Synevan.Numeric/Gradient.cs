@@ -58,7 +58,7 @@ namespace Synevan.Numeric
 		}
 		public override int GetHashCode()
 		{
-			return (Ref.GetHashCode()) * 397 ^ (Grad.GetHashCode());
+			return (Ref.Length.GetHashCode()) * 397 ^ (Grad.Length.GetHashCode());
 		}
 		public object Clone()
 		{
