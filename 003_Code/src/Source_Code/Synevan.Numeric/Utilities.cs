@@ -624,7 +624,7 @@ namespace Synevan.Numeric
 					newBlocks.Add(cur);
 					n++;
 				}
-				else if (cur <= maxSmall && cur > 0)
+				else if (cur <= maxSmall && cur > 0 && num > -1)
 				{
 					if (num > -1)
 						newBlocks[num] += cur;
@@ -654,7 +654,9 @@ namespace Synevan.Numeric
 		{
 			if (a.Length != b.Length)
 				return false;
+			a = (Int32[])a.Clone();
 			Array.Sort(a);
+			b = (Int32[])b.Clone();
 			Array.Sort(b);
 			return a.SequenceEqual(b);
 		}
