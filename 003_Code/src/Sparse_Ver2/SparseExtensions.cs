@@ -38,7 +38,7 @@ namespace Synevan.Numeric
 					for ( int k = A.Idr[i]; k < A.Idr[i+1]; k++ )
 					{
 						int l = A.Col[k];
-						ra[l] += A.Cmp[k] * v[i];
+						ra[l] += A.Cmp[k] * v[i - str_];
 					}
 
 					return ra;
