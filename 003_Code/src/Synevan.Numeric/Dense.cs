@@ -170,7 +170,7 @@ namespace Synevan.Numeric
         {
             for (int j = 0; j < chkCol.Count; j++)
             {
-                if (A[row][chkCol[j]] > 1.0e-14) return true;
+                if (Math.Abs(A[row][chkCol[j]]) > 1.0e-14) return true;
             }
             return false;
         }
@@ -296,7 +296,7 @@ namespace Synevan.Numeric
             {
                 for (int i = rowStr; i < rowStp; i++)
                     for (int j = colStr; j < colStp; j++)
-                        res[j, i] = A[i, j];
+                        res[j - colStr, i - rowStr] = A[i, j];
             }
             return res;
         }
@@ -337,7 +337,7 @@ namespace Synevan.Numeric
             {
                 for (int i = rowStr; i < rowStp; i++)
                     for (int j = colStr; j < colStp; j++)
-                        res[j][i] = A[i][j];
+                        res[j - colStr][i - rowStr] = A[i][j];
             }
             return res;
         }
@@ -1267,8 +1267,8 @@ namespace Synevan.Numeric
                 for (int i = 0; i < n; i++)
                 {
                     for (int j = 0; j < n; j++)
-                        B[i, j] = Math.Abs(B[i, j]) > eps ? B[i, j] : 0.0;
-                    B[i, i] += perm;
+                        A[i, j] = Math.Abs(A[i, j]) > eps ? A[i, j] : 0.0;
+                    A[i, i] += perm;
                 }
             }
             if (scale)
@@ -1291,13 +1291,13 @@ namespace Synevan.Numeric
                         break;
                     case 3:
                         B[0, 0] = A[1, 1] * A[2, 2] - A[1, 2] * A[2, 1];
-                        B[0, 1] = A[1, 2] * A[2, 0] - A[1, 0] * A[2, 2];
-                        B[0, 2] = A[1, 0] * A[2, 1] - A[1, 1] * A[2, 0];
-                        B[1, 0] = A[0, 2] * A[2, 1] - A[0, 1] * A[2, 2];
+                        B[0, 1] = A[0, 2] * A[2, 1] - A[0, 1] * A[2, 2];
+                        B[0, 2] = A[0, 1] * A[1, 2] - A[0, 2] * A[1, 1];
+                        B[1, 0] = A[1, 2] * A[2, 0] - A[1, 0] * A[2, 2];
                         B[1, 1] = A[0, 0] * A[2, 2] - A[0, 2] * A[2, 0];
-                        B[1, 2] = A[0, 1] * A[2, 0] - A[0, 0] * A[2, 1];
-                        B[2, 0] = A[0, 1] * A[1, 2] - A[0, 2] * A[1, 1];
-                        B[2, 1] = A[0, 2] * A[1, 0] - A[0, 0] * A[1, 2];
+                        B[1, 2] = A[0, 2] * A[1, 0] - A[0, 0] * A[1, 2];
+                        B[2, 0] = A[1, 0] * A[2, 1] - A[1, 1] * A[2, 0];
+                        B[2, 1] = A[0, 1] * A[2, 0] - A[0, 0] * A[2, 1];
                         B[2, 2] = A[0, 0] * A[1, 1] - A[0, 1] * A[1, 0];
                         break;
                 }
@@ -1356,8 +1356,8 @@ namespace Synevan.Numeric
                 for (int i = 0; i < n; i++)
                 {
                     for (int j = 0; j < n; j++)
-                        B[i, j] = Math.Abs(B[i, j]) > eps ? B[i, j] : 0.0;
-                    B[i, i] += perm;
+                        A[i, j] = Math.Abs(A[i, j]) > eps ? A[i, j] : 0.0;
+                    A[i, i] += perm;
                 }
             }
             if (scale)
@@ -1401,7 +1401,7 @@ namespace Synevan.Numeric
             for (int i = 0; i < n; i++)
             {
                 for (int j = i; j < m; j++)
-                    cur = (D[i, j] != 0.0) ? j : cur;
+                    cur = (D[i, j] != 0.0) ? Math.Max(cur, j) : cur;
                 if (cur == i)
                 {
                     dim.Add(cur - old + 1);
