@@ -16,6 +16,16 @@ namespace Synevan.Numeric
         public static Dictionary<int, Dictionary<Double, List<int[]>>> Pwr = 
             new Dictionary<int, Dictionary<double, List<int[]>>>();
 
+        // caches for the boundary factor methods, kept apart from the gauss order caches
+        private static Dictionary<int, Dictionary<Double, List<Double[]>>> FacAre = 
+            new Dictionary<int, Dictionary<double, List<Double[]>>>();
+
+        private static Dictionary<int, Dictionary<Double, Dictionary<int, Double[]>>> FacCof = 
+            new Dictionary<int, Dictionary<Double, Dictionary<int, Double[]>>>();
+
+        private static Dictionary<int, Dictionary<Double, List<int[]>>> FacPwr = 
+            new Dictionary<int, Dictionary<double, List<int[]>>>();
+
         // added global for ouput
         public static Dictionary<int, Dictionary<Double, Dictionary<Double[], Dictionary<int, Double>>>> LclShp = 
             new Dictionary<int, Dictionary<double, Dictionary<double[], Dictionary<int, Double>>>>();
@@ -672,9 +682,9 @@ namespace Synevan.Numeric
         public static List<Double[]> GetAreaCrd(int n, double factor = 1)
         {
             // get from cache as needed
-            if (Are.ContainsKey(n) && Are[n].ContainsKey(factor))
+            if (FacAre.ContainsKey(n) && FacAre[n].ContainsKey(factor))
             {
-                return Are[n][factor];
+                return FacAre[n][factor];
             }
 
             List<Double[]> pnts = new List<double[]>();
@@ -689,13 +699,13 @@ namespace Synevan.Numeric
             }
 
             // add to the caches, if needed
-            if (!Are.ContainsKey(n))
+            if (!FacAre.ContainsKey(n))
             {
-                Are[n] = new Dictionary<double, List<Double[]>>();
+                FacAre[n] = new Dictionary<double, List<Double[]>>();
             }
-            if (!Are[n].ContainsKey(factor))
+            if (!FacAre[n].ContainsKey(factor))
             {
-                Are[n][factor] = pnts;
+                FacAre[n][factor] = pnts;
             }
 
             return pnts;           
@@ -717,17 +727,17 @@ namespace Synevan.Numeric
         private static List<int[]> GetPwr(int n, double factor)
         {
             // get from cache as needed
-            if (Pwr.ContainsKey(n) && Pwr[n].ContainsKey(factor))
+            if (FacPwr.ContainsKey(n) && FacPwr[n].ContainsKey(factor))
             {
-                return Pwr[n][factor];
+                return FacPwr[n][factor];
             }
-            if (!Pwr.ContainsKey(n))
+            if (!FacPwr.ContainsKey(n))
             {
-                Pwr[n] = new Dictionary<double, List<int[]>>();
+                FacPwr[n] = new Dictionary<double, List<int[]>>();
             }
-            if (!Pwr[n].ContainsKey(factor))
+            if (!FacPwr[n].ContainsKey(factor))
             {
-                Pwr[n][factor] = new List<int[]>();
+                FacPwr[n][factor] = new List<int[]>();
             }
             // add the powers
             for (int j = 0; j < n + 1; j++)
@@ -737,9 +747,9 @@ namespace Synevan.Numeric
                 {
                     pwr[i] = (j == i) ? 1 : 0;
                 }
-                Pwr[n][factor].Add(pwr);
+                FacPwr[n][factor].Add(pwr);
             }
-            return Pwr[n][factor];
+            return FacPwr[n][factor];
         }
 
         /// <summary>
@@ -804,17 +814,17 @@ namespace Synevan.Numeric
         private static Double[] GetCof(int n, double factor, int node, List<int[]> pwr)
         {
             // init the dicition
-            if (!Cof.ContainsKey(n))
+            if (!FacCof.ContainsKey(n))
             {
-                Cof[n] = new Dictionary<double, Dictionary<int, double[]>>();
+                FacCof[n] = new Dictionary<double, Dictionary<int, double[]>>();
             }
             // insert gauss order
-            if (!Cof[n].ContainsKey(factor))
+            if (!FacCof[n].ContainsKey(factor))
             {
-                Cof[n][factor] = new Dictionary<int, double[]>();
+                FacCof[n][factor] = new Dictionary<int, double[]>();
             }
             // insert nodes
-            if (!Cof[n][factor].ContainsKey(node))
+            if (!FacCof[n][factor].ContainsKey(node))
             {
                 int num = pwr.Count;
                 // init the matrix data
@@ -839,9 +849,9 @@ namespace Synevan.Numeric
                 {
                     for (int j = 0; j < pnts.Count; j++)
                     {
-                        Cof[n][factor][j] = new double[num];
-                        Cof[n][factor][j][j] = 1.0;
-                        NumMethods.LUbksb(dat, indx, Cof[n][factor][j]);
+                        FacCof[n][factor][j] = new double[num];
+                        FacCof[n][factor][j][j] = 1.0;
+                        NumMethods.LUbksb(dat, indx, FacCof[n][factor][j]);
                     }
                 }
                 else
@@ -849,7 +859,7 @@ namespace Synevan.Numeric
                     throw new Exception("Matrix in Halvorsen is singular");
                 }
             }
-            return Cof[n][factor][node];
+            return FacCof[n][factor][node];
         }
 
         /// <summary>
