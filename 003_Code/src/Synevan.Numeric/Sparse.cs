@@ -356,7 +356,18 @@ namespace Synevan.Numeric
         public Sparse PlusM(Sparse B, Sparse res = null)
         {
             if (B == null) return Copy(true);
+            if (Symmetric != B.Symmetric) return (Symmetric ? Full(this) : this).PlusM(B.Symmetric ? Full(B) : B, res);
             return FormRows(Math.Max(NumRow, B.NumRow), Math.Max(NumCol, B.NumCol), res, true, Symmetric && B.Symmetric, (i, acc, flag, cols) => SumRow(B, i, acc, flag, cols));
+        }
+
+        // Returns the fully stored matrix of a matrix stored by one triangle.
+        private static Sparse Full(Sparse S)
+        {
+            Sparse T = S.Transpose();
+            T = T.Select(0, T.NumRow, 0, T.NumCol, (i, j) => i != j, false);
+            Sparse F = S.Copy(false);
+            F.Symmetric = false;
+            return F.PlusM(T);
         }
 
         // Forms an m x n matrix row by row: row(i, acc, flag, cols) lists the columns of row i in cols (flag[j] == i marks them)
