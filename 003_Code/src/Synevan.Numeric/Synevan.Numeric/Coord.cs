@@ -10,7 +10,7 @@ namespace Synevan.Numeric {
         public int NumCol;
         public int NumNnz;
         public Coord(int numCol = 0, int numRow = 0, int numNnz = 0) {
-            if (numNnz > 0) {
+            if (numNnz >= 0) {
                 Cmp = new double[numNnz];
                 Col = new int[numNnz];
                 Row = new int[numNnz];
@@ -76,6 +76,12 @@ namespace Synevan.Numeric {
             return this;
         }
         public void Add(double s, int row, int col, double filter = 0, bool update = true) {
+            if (update) {
+                NumRow = Math.Max(NumRow, row + 1);
+                NumCol = Math.Max(NumCol, col + 1);
+            }
+            if (Math.Abs(s) <= filter)
+                return;
             int size = NumNnz + 1;
             if (size > Cmp.Length) {
                 size = Math.Max(size, Cmp.Length * 4 / 3);
@@ -174,8 +180,9 @@ namespace Synevan.Numeric {
                 k++;
             }
             if (update) {
-                NumRow = Math.Max(NumRow, rowStr + ((orient <= 0) ? V.Count : 1));
-                NumCol = Math.Max(NumCol, colStr + ((orient >= 0) ? V.Count : 1));
+                int span = V.Count > 0 ? V.Keys.Max() + 1 : 0;
+                NumRow = Math.Max(NumRow, rowStr + ((orient <= 0) ? span : 1));
+                NumCol = Math.Max(NumCol, colStr + ((orient < -1) ? V.Count : (orient >= 0) ? span : 1));
             }
         }
 
