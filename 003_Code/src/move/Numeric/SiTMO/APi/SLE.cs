@@ -202,7 +202,13 @@ namespace Synevan.Numeric
                     Error = Error
                 };
                 if (Hook.Trigger != null) Hook.Trigger(null, ptr);
-                new Test().doTest(r);
+                unsafe
+                {
+                    fixed (int* Ap = A.Idr, Aj = A.Col, unixiParm = iParm, unixPerm = Perm)
+                    fixed (double* Ax = A.Cmp)
+                        NativeMethods.pardiso_factorize(ptr, ref MaxFct, ref MtxNum, ref MtxTyp, ref A.NumCol, ref A.NumNnz, Ax, Ap,
+                            Aj, unixPerm, ref RhsNum, unixiParm, ref MsgLvl, ref Error);
+                }
                
             } 
             
@@ -275,7 +281,7 @@ namespace Synevan.Numeric
         #region IDisposable implementation
         public void Dispose()
         {
-            pth.Free();
+            if (pth.IsAllocated) pth.Free();
         }
         #endregion
     }
