@@ -519,6 +519,7 @@ namespace Synevan.Numeric
                     Perm[ptr + 20 - 1] = Perm[ptr + 20 - 1] + temW;
                     continue;
                 }
+                if (iInfo[0] < 0) result = iInfo[0];
                 break;
             }
             return result;
