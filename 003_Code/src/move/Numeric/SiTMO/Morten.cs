@@ -186,7 +186,7 @@ namespace Synevan.Numeric {
         /// <param name="pntAre">integration points</param>
         /// <returns></returns>
         public static Dictionary<int, Dictionary<int, Dictionary<double[], Dictionary<int, double>>>> AddLclShp(int n, int order, List<double[]> pntAre) {
-            var are = GetAreaCrd(n, order);
+            var are = GetAreaCrd(n);
             if(!LclShp.ContainsKey(n)) LclShp[n] = new Dictionary<int, Dictionary<double[], Dictionary<int, double>>>();
             if(!LclShp[n].ContainsKey(order)) LclShp[n][order] = new Dictionary<double[], Dictionary<int, double>>();
             var shp = LclShp[n][order];
@@ -195,7 +195,7 @@ namespace Synevan.Numeric {
                 if(!shp.ContainsKey(pnt)) shp[pnt] = new Dictionary<int, double>();
                 for(var j = 0; j < are.Count; j++) {
                     if(!shp[pnt].ContainsKey(j)) {
-                        shp[pnt][j] = TriAreSingle(n, order, pnt, j);
+                        shp[pnt][j] = TriAreSingle(n, 1, pnt, j);
                     }
                 }
             }
