@@ -167,8 +167,9 @@ namespace Synevan.Numeric {
         k++;
       }
       if (update) {
-        this.NumRow = Math.Max(this.NumRow, rowStr + (orient > 0 ? 1 : V.Count));
-        this.NumCol = Math.Max(this.NumCol, colStr + (orient >= 0 ? V.Count : 1));
+        int kmax = V.Count > 0 ? Math.Max(V.Count, V.Keys.Max() + 1) : 0;
+        this.NumRow = Math.Max(this.NumRow, rowStr + (orient > 0 ? 1 : kmax));
+        this.NumCol = Math.Max(this.NumCol, colStr + (orient < -1 ? V.Count : orient < 0 ? 1 : kmax));
       }
       return;
     }
