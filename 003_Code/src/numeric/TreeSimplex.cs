@@ -98,6 +98,9 @@ namespace Synevan.Numeric {
                 return false;
             }
             Sphere sph = FitSphere(points);
+            if (sph == null) {
+                return false;
+            }
             double[] diff = new double[n];
             diff = Vec.Minus(point, sph.Cnt, diff);
             return Calc.DotProduct(diff, diff) < sph.Rad * sph.Rad;
