@@ -203,21 +203,22 @@ namespace Synevan.Analysis.G2
 									{
 										
 										case ESaturationOption.vanGenuchten:
-											Sr = (double)GetParameterValue(elt.Mat, "Sr", crd, true);
-											Ss = (double)GetParameterValue(elt.Mat, "Ss", crd, true);
-											alpha = (double)GetParameterValue(elt.Mat, "alpha", crd, true);
-											mn = (double)GetParameterValue(elt.Mat, "n", crd, true);
+											Sr = (double)GetParameterValue(mt, "Sr", crd, true);
+											Ss = (double)GetParameterValue(mt, "Ss", crd, true);
+											alpha = (double)GetParameterValue(mt, "alpha", crd, true);
+											mn = (double)GetParameterValue(mt, "n", crd, true);
 											nnset = (mn - 1) / mn;
 											break;
 										case ESaturationOption.Constant:
-											object hsVal = GetParameterValue(elt.Mat, "hstar", crd, true);
+											object hsVal = GetParameterValue(mt, "hstar", crd, true);
 											hstar = hsVal != null ? (double)hsVal * γF : 0.0;
 											break;
 										case ESaturationOption.Atan:
-											object atVal = GetParameterValue(elt.Mat, "hstar", crd, true);
+											object atVal = GetParameterValue(mt, "hstar", crd, true);
 											atanScl = atVal != null ? 2.0 / (double)atVal / γF : 0.0;
 											break;	
 									}
+									sft = 0;
 									foreach (FENode ft in elt.Nod[EFEDofType.Pot])
 									{
 										int fstr = ft.Str;
@@ -297,22 +298,22 @@ namespace Synevan.Analysis.G2
 										switch (opt)
 										{
 											case ESaturationOption.vanGenuchten:
-												double Sr = (double)GetParameterValue(elt.Mat, "Sr", crd, true);
-												double Ss = (double)GetParameterValue(elt.Mat, "Ss", crd, true);
-												double alpha = (double)GetParameterValue(elt.Mat, "alpha", crd, true);
-												double mn = (double) GetParameterValue(elt.Mat, "n", crd, true);
+												double Sr = (double)GetParameterValue(mt, "Sr", crd, true);
+												double Ss = (double)GetParameterValue(mt, "Ss", crd, true);
+												double alpha = (double)GetParameterValue(mt, "alpha", crd, true);
+												double mn = (double) GetParameterValue(mt, "n", crd, true);
 												double nnset = (mn - 1) / mn;
 												double hpc = -qf / γF;
 												Sqf = p != null ? hpc > 0.0 ? Ss : Sr + (Ss - Sr) * Math.Pow(1 + Math.Pow(Math.Abs(alpha * hpc), mn), -nnset) : 1.0;
 												Sqf = (Sqf - Sr) / (Ss - Sr);
 												break;
 											case ESaturationOption.Constant:
-												object hsVal = GetParameterValue(elt.Mat, "hstar", crd, true);
+												object hsVal = GetParameterValue(mt, "hstar", crd, true);
 												double hstar = hsVal != null ? (double)hsVal * γF : 0.0;
 												Sqf = p != null ? qf < 1e-6 ? 1.0 : qf <= hstar ? 1 - qf / Math.Max(hstar, 1e-8) : 0.0 : 1.0;
 												break;
 											case ESaturationOption.Atan:
-												object atVal = GetParameterValue(elt.Mat, "hstar", crd, true);
+												object atVal = GetParameterValue(mt, "hstar", crd, true);
 												double Sqfm = atVal != null ? 2.0 / (double)atVal / γF : 0.0;
 												Sqf = p != null ? Math.Max(fmin, 0.5 * (1 + Math.Tanh(Sqfm * -qf))) : 1.0;
 												break;
