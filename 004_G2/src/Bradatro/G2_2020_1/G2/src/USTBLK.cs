@@ -42,6 +42,7 @@ namespace Synevan.Analysis.G2
 
                 NodDmp[nod] = new Dictionary<String, Double[]>();
                 NodDmp[nod]["h"] = Vec.Init(new Double[3], Double.MinValue);
+                hasDamping = true;
                 break;
             }
             break;
@@ -314,7 +315,7 @@ namespace Synevan.Analysis.G2
 
             case "PlasticModulus":
             case "CrossAreaPile":
-              scl = 1.0 / Tables.SclFct["Length"] * Tables.SclFct["Length"];
+              scl = 1.0 / Tables.SclFct["Length"] / Tables.SclFct["Length"];
               break;
 
             case "kx":
