@@ -168,7 +168,7 @@ namespace Synevan.Analysis.G2
                                             idx = VarIdx["R[x]" + Resources.Anl.Out_NodalReactions + XYString + suffix];
                                             for (int i = 0; i < nDof; i++)
                                             {
-                                                resP[idx++] = varn[i] * recip * spc / (i < Dim ? SclFct["Force"] : SclFct["Moment"]);
+                                                resP[idx++] += varn[i] * recip * spc / (i < Dim ? SclFct["Force"] : SclFct["Moment"]);
                                             }
                                             resP[idx] = Math.Sqrt(resP[idx - nDof] * resP[idx - nDof] + resP[idx - nDof + 1] * resP[idx - nDof + 1]);
                                             break;
@@ -194,8 +194,8 @@ namespace Synevan.Analysis.G2
                                                     continue;
                                                 }
                                                 Telmeza.Fem.FElement anchorElm = fem.SmpDic[anchorDom.Smp.First()].First();
-                                                Telmeza.Fem.FENode anchorNode = anchorElm.Nod[EFEDofType.Displacement].First(nodAnc => Vec.Equal(
-                                                              nodAnc.Crd, nodAnc.Crd.ToArray(), 1E-12)) ??
+                                                Telmeza.Fem.FENode anchorNode = anchorElm.Nod[EFEDofType.Displacement].FirstOrDefault(nodAnc => Vec.Equal(
+                                                              nodAnc.Crd, pnt, 1E-12)) ??
                                                               anchorElm.Nod[EFEDofType.Displacement][0];
                                                 varVal = (anchorElm as G2FElement).GetStructForces(var["σ′"], anchorNode as G2FENode, code, 1D / SclFct["Force"]);
                                                 idx = VarIdx["N" + Resources.Anl.Out_AnchorForce + XYString + suffix];
@@ -365,7 +365,7 @@ namespace Synevan.Analysis.G2
                                         idx = VarIdx["R[x]" + Resources.Anl.Out_NodalReactions + XYString + suffix];
                                         for (int i = 0; i < nDof; i++)
                                         {
-                                            resP[idx++] = varn[i] * recip * spc / (i < Dim ? SclFct["Force"] : SclFct["Moment"]);
+                                            resP[idx++] += varn[i] * recip * spc / (i < Dim ? SclFct["Force"] : SclFct["Moment"]);
                                         }
                                         resP[idx] = Math.Sqrt(resP[idx - nDof] * resP[idx - nDof] + resP[idx - nDof + 1] * resP[idx - nDof + 1]);
                                         break;
@@ -390,8 +390,8 @@ namespace Synevan.Analysis.G2
                                                 continue;
                                             }
                                             Telmeza.Fem.FElement anchorElm = fem.SmpDic[anchorDom.Smp.First()].First();
-                                            Telmeza.Fem.FENode anchorNode = anchorElm.Nod[EFEDofType.Displacement].First(nodAnc => Vec.Equal(
-                                                          nodAnc.Crd, nodAnc.Crd.ToArray(), 1E-12)) ??
+                                            Telmeza.Fem.FENode anchorNode = anchorElm.Nod[EFEDofType.Displacement].FirstOrDefault(nodAnc => Vec.Equal(
+                                                          nodAnc.Crd, pnt, 1E-12)) ??
                                                           anchorElm.Nod[EFEDofType.Displacement][0];
                                             varVal = (anchorElm as G2FElement).GetStructForces(var["σ′"], anchorNode as G2FENode, code, 1D / SclFct["Force"]);
                                             idx = VarIdx["N" + Resources.Anl.Out_AnchorForce + XYString + suffix];
