@@ -115,6 +115,7 @@ namespace Synevan.Analysis.G2
 				for (int i = 0; i < Math.Min(elt.Nod[slidDofTyp].Length, n); i++)
 				{
 					FENode nod = elt.Nod[slidDofTyp][i];
+					Vec.Init(nodSlide, 0d);
 
 					if (cplDct.ContainsKey(nod))
 					{
