@@ -76,7 +76,7 @@ namespace Synevan.Analysis.G2
                     {
                         // Check if it is a coupling node
                         G2FENode Nodp = Elt.Nod[EFEDofType.Line][P] as G2FENode; int NodStrP = Nodp.Str;
-                        if (typCoup == EFEDofType.Line && Fem.CplDic.ContainsKey(Nodp))
+                        if (typCoup == EFEDofType.Line && E == 0 && Fem.CplDic.ContainsKey(Nodp))
                         {
                             // Only handle the coupling if all the coupled elements are solids
                             if (Fem.CplDic[Nodp].All(c => Telmeza.Fem.FElement.TypAsm[c.CplElt.Typ] == EFEType.Solid))
@@ -169,7 +169,7 @@ namespace Synevan.Analysis.G2
                         {
                             int nodstrPar3 = hostEle.Nod[EFEDofType.Point][0].Str;
                             BB.Add(sprGCS, BB.NumRow, nodstrPar3, 1e-16, 1.0, false, false);
-                            BB.Add(Jag.Multiply(sprLGT, (-1.0), ref W), BB.NumRow, BE.NumRow, 1e-16, 1.0, false, true);
+                            BB.Add(Jag.Multiply(sprLGT, (-1.0), ref W), BB.NumRow, strSpr, 1e-16, 1.0, false, true);
                         }
                         BE.Add(Jag.Multiply(sprGCS, (-1.0), ref W), BE.NumRow, strSpr, 1e-16, 1.0, false, true);
                         break;
@@ -256,7 +256,7 @@ namespace Synevan.Analysis.G2
                     // Loop over elements
                     foreach (G2FElement EltDim in Fem.Elt[dom][femTyp])
                     {
-                        int EltMin = int.MaxValue;
+                        int EltMin = EltDim.Nod[EFEDofType.Line].Min(nd => nd.Str);
                         double sclOld = (EltDim.Smp.Sze > 0) ? EltDim.Smp.Sze : 1.0;
 
                         // Form prestress vector
@@ -465,7 +465,7 @@ namespace Synevan.Analysis.G2
                             break;
 
                         case EFEType.Joint:
-                            double gap = (double)(asm.Info.GetValue("JointThickness") ?? 1E-06);
+                            double gap = (double)(asm.Info.GetValue("JointThickness") ?? 1E-06) * Tables.SclFct["Length"];
 
                             // For linear elements
                             foreach (G2FElement elt1 in Fem.Elt[dom][typ])
