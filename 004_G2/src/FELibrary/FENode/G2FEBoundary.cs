@@ -50,9 +50,10 @@ namespace Synevan.Analysis.G2
                   }
                 else
                   {
-                    for (int i = 0; i < Elt.Nod[dof].Length; i++)
+                    double[][] crd = dof == EFEDofType.Time ? Elt.Crd : Elt.Nod[dof].Select(n => n.Crd).ToArray();
+                    for (int i = 0; i < crd.Length; i++)
                       {
-                        if (Smp.Nod.Any(n => Vec.Equal(n.Crd, Elt.Nod[dof][i].Crd, 1e-12)))
+                        if (Smp.Nod.Any(n => Vec.Equal(n.Crd, crd[i], 1e-12)))
                             nod.Add(i);
                       }
                   }
