@@ -293,7 +293,7 @@ namespace Synevan.Analysis.G2
                     break;
                 case "Bolton":
 
-                    var phicv = Reduce((double)GetParameterValue(material, "Phicv", X, scaled), RF, (Synevan.Data.EInterfaceSR)interfacesr);
+                    var phicv = Reduce((double)GetParameterValue(material, "Phicv", X, scaled) * Const.DGTORD, RF, (Synevan.Data.EInterfaceSR)interfacesr) / Const.DGTORD;
                     Id = (double)GetParameterValue(material, "Id", X, scaled);
                     double Q = (double)GetParameterValue(material, "Q", X, scaled);
                     double R = (double)GetParameterValue(material, "R", X, scaled);
