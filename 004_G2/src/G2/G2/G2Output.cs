@@ -176,9 +176,9 @@ namespace Synevan.Analysis.G2
           resSet.Variables[++i] = new ResultVariable("ε", EResVarType.Scalar, Synevan.Localize.Resources.Anl.Out_Strains);
           if (Analysis.Var.ContainsKey("εᵖ"))
             resSet.Variables[++i] = new ResultVariable("ε[p]", EResVarType.Scalar, Synevan.Localize.Resources.Anl.Out_Strains);
-          if (Telmeza.Fem.FENode.Dof.ContainsKey(EFEType.ENT8LUPB) || 
-              Telmeza.Fem.FENode.Dof.ContainsKey(EFEType.ENT6LUPB) || 
-              Telmeza.Fem.FENode.Dof.ContainsKey(EFEType.ENT9LUPB))
+          if (femTyp == EFEType.ENT8LUPB || 
+              femTyp == EFEType.ENT6LUPB || 
+              femTyp == EFEType.ENT9LUPB)
             resSet.Variables[++i] = new ResultVariable("κ[e]", EResVarType.Scalar, Synevan.Localize.Resources.Anl.Out_Strains);
         }
       }
