@@ -115,7 +115,7 @@ namespace Synevan.Analysis.G2 {
                     shp = Lagrange.Smp(n, pntCrd, a.Crd, ref shp);
                     var hVal = a.GetVarValue(var, n, fem, FElement.TypAsm[femTyp], varTyp, varTyp, -1, null, shp, null, null, family, numVar);
                     if (hVal == null) continue;
-                    if (val == null) val = new double[hVal.Length];
+                    if (val == null) val = option == 0 ? new double[hVal.Length] : (double[])hVal.Clone();
                     for (var i = 0; i < val.Length; i++) {
                         switch (option) {
                             case -1:
@@ -207,7 +207,7 @@ namespace Synevan.Analysis.G2 {
                 if (!pntVar.ContainsKey(name)) pntVar[name] = new double[nVar];
                 Vec.Init(pntVar[name], 0);
                 for (var a = 0; a < Math.Min(shp.Length, nLst.Count); a++) {
-                    var aa = nmeLst[name] == 0 ? nLst[a].Str : nLst[a].ID;
+                    var aa = nmeLst[name] == 0 ? nLst[a].Str : nLst[a].ID * nVar;
                     for (var v = 0; v < nVar; v++) pntVar[name][v] += Var[name][aa + v] * shp[a];
                 }
             }
