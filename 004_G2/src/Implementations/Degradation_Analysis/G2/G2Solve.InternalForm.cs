@@ -376,7 +376,7 @@ namespace Synevan.Analysis.G2
                     Dictionary<string, AdaptControl> ctrLst = new Dictionary<string, AdaptControl>();
                     if (anlTyp == Analysis.Type)
                     {
-                        string adpCtr = Info.GetValue("AdaptivityControl").ToString();
+                        string adpCtr = Info.GetValue("AdaptivityControl")?.ToString();
                         object adapt = EAdaptivityOption.Average;
                         if (adpCtr != null && adapt != null)
                         {
