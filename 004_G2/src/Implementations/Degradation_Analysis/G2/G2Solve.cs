@@ -344,8 +344,8 @@ namespace Synevan.Analysis.G2
             // remove inactive rows of quad when using smoothing
             if (option < 3 && Tran["q"] != null) ScaleQuad("q", Tran["q"]);
             if (OptCtr[EOptControl.OptMinimize] > 1) return; // leave it untransformed
-            List<int> blockPos = Quad["q"].FindBlocks(true);
-            double[] dummy = new double[Quad["q"].NumCol];
+            List<int> blockPos = Tran["q"].FindBlocks(true);
+            double[] dummy = new double[Tran["q"].NumCol];
             Tran["q"] = Tran["q"].RemoveBlocks(blockPos, ref dummy, true);
 
             // update dimensions of arrays
