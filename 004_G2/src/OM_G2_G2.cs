@@ -58,8 +58,8 @@ namespace Synevan.Analysis.G2
 					if (!Var.ContainsKey("Cᵢ·σ′ᵢ")) Var["Cᵢ·σ′ᵢ"] = new double[Fem.TotDof[EFEDofType.Cartesian]];
 					if (!Var.ContainsKey("uᵢ")) Var["uᵢ"] = new double[Fem.TotDof[EFEDofType.Displacement]];
 					if (!Var.ContainsKey("Rᵢ")) Var["Rᵢ"] = new double[Fem.TotDof[EFEDofType.Displacement]];
-					varNames[EFEDofType.Cartesian] = new List<string> { "σ′ᵢ", "Rᵢ" };
-					varNames[EFEDofType.Displacement] = new List<string> { "uᵢ" };
+					varNames[EFEDofType.Cartesian] = new List<string> { "σ′ᵢ" };
+					varNames[EFEDofType.Displacement] = new List<string> { "uᵢ", "Rᵢ" };
 					break;
 				case EAnalysisType.IWP:
 					if (!Var.ContainsKey("σ′ᵢ")) Var["σ′ᵢ"] = new double[Fem.TotDof[EFEDofType.Cartesian]];
