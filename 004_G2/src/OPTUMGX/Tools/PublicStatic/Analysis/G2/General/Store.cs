@@ -185,7 +185,7 @@ namespace Synevan.Analysis.G2
                 EElementFamily eltFam = dofTyp == EFEDofType.Wat ? fem.Info.ElementFamily : EElementFamily.Standard; //For pore pressure arrays
                 int numEltDof = FENode.MatDof[elt.Mat][dofTyp].Count;
                 int dofOffset = numNod * numEltDof;
-                foreach (var varName in VarSet.Keys)
+                foreach (var varName in VarSet.Keys.Where(Var.ContainsKey))
                 {
                     int numVars = VarLst[dofTyp].ContainsKey(varName) && VarLst[dofTyp][varName] > 0 ? VarLst[dofTyp][varName] : numEltDof;
                     double[] value = G2FElementStatic.GetVarValue(elt, Var[varName], dim, fem, eltTyp, dofTyp, dofTyp, -1, null, L, null, null, eltFam, numEltDof == numVars ? -1 : numVars);
@@ -207,7 +207,7 @@ namespace Synevan.Analysis.G2
                 EElementFamily eltFam = EElementFamily.Standard;
                 int numEltDof = FENode.MatDof[elt.Mat][dofTyp].Count;
                 int dofOffset = numNod * numEltDof;
-                foreach (var varName in VarSet.Keys)
+                foreach (var varName in VarSet.Keys.Where(Var.ContainsKey))
                 {
                     int numVars = VarLst[dofTyp].ContainsKey(varName) && VarLst[dofTyp][varName] > 0 ? VarLst[dofTyp][varName] : numEltDof;
                     double[] value = G2FElementStatic.GetVarValue(elt, Var[varName], dim-1, fem, eltTyp, dofTyp, dofTyp, -1, null, L, null, null, eltFam, numEltDof == numVars ? -1 : numVars);
@@ -231,7 +231,7 @@ namespace Synevan.Analysis.G2
                 int dofOffset = numNod * numEltDof;
                 double matSpacing = (double)elt.Mat.GetParameterValue("Spacing");
                 double scl = matSpacing;
-                foreach (var varName in VarSet.Keys)
+                foreach (var varName in VarSet.Keys.Where(Var.ContainsKey))
                 {
                     int numVars = VarLst[dofTyp].ContainsKey(varName) && VarLst[dofTyp][varName] > 0 ? VarLst[dofTyp][varName] : numEltDof;
                     double[] value = G2FElementStatic.GetVarValue(elt, Var[varName], dim - 1, fem, eltTyp, dofTyp, dofTyp, -1, null, L, null, null, eltFam, numEltDof == numVars ? -1 : numVars);
@@ -257,7 +257,7 @@ namespace Synevan.Analysis.G2
                     double matSpacing = (double)elt.Mat.GetParameterValue("Spacing");
                     double scl = Tables.SclFct["Length"] * 2.0 * matSpacing / ((G2FEJoint)elt).Ref.Smp.Sze; // Multiplying by scaling factor
                     int glbStr = elt.Nod[dofTyp][0].Str;
-                    foreach (var varName in VarSet.Keys)
+                    foreach (var varName in VarSet.Keys.Where(Var.ContainsKey))
                     {
                         int numVars = VarLst[dofTyp].ContainsKey(varName) && VarLst[dofTyp][varName] > 0 ? VarLst[dofTyp][varName] : numEltDof;
                         for (int i = 0; i < numVars; i++)
@@ -283,7 +283,7 @@ namespace Synevan.Analysis.G2
                     double matSpacing = (double)elt.Mat.GetParameterValue("Spacing");
                     double scl = matSpacing;
                     int glbStr = elt.Nod[dofTyp][0].Str;
-                    foreach (var varName in VarSet.Keys)
+                    foreach (var varName in VarSet.Keys.Where(Var.ContainsKey))
                     {
                         int numVars = VarLst[dofTyp].ContainsKey(varName) && VarLst[dofTyp][varName] > 0 ? VarLst[dofTyp][varName] : numEltDof;
                         for (int i = 0; i < numVars; i++)
@@ -307,7 +307,7 @@ namespace Synevan.Analysis.G2
                     int numEltDof = FENode.MatDof[elt.Mat][dofTyp].Count;
                     int dofOffset = numNod * numEltDof;
                     int glbStr = elt.Nod[dofTyp][0].Str;
-                    foreach (var varName in VarSet.Keys)
+                    foreach (var varName in VarSet.Keys.Where(Var.ContainsKey))
                     {
                         int numVars = VarLst[dofTyp].ContainsKey(varName) && VarLst[dofTyp][varName] > 0 ? VarLst[dofTyp][varName] : numEltDof;
                         for (int i = 0; i < numVars; i++)
