@@ -40,7 +40,7 @@ namespace Synevan.Analysis.G2 {
 
       if (lst.Count == 0) return;
 
-      var doms = Mesh.Brp[bli].Dom.Where(dom => dom.Sup.Any(sup => (sup as D2Domain).Shp is CombinedShape));
+      var doms = Mesh.Brp[bli].Dom.Where(dom => !dom.Sup.Any(sup => (sup as D2Domain).Shp is CombinedShape));
 
       foreach (var dom in doms) {
         var any_sup_Chs = dom.Sup.Any(sup => (sup as D2Domain).Shp is CombinedShape);
