@@ -40,7 +40,8 @@ namespace Synevan.Analysis.G2
                 Telmeza.Fem.Yield suction = new Telmeza.Fem.Yield((Data.Material)null, "SPWP");
                 Head.Add(suction);
                 object cutoff = material.GetParameterValue("UseCavitationCutOff", null, true);
-                if (cutoff != null && (Data.EYesNo)cutoff == Data.EYesNo.Yes) suction.Par["pᵗ"] = (double)nodPar["pᵗ"] - pᶠ;
+                if (cutoff != null && (Data.EYesNo)cutoff == Data.EYesNo.Yes && nodPar != null && nodPar.ContainsKey("pᵗ"))
+                    suction.Par["pᵗ"] = (double)nodPar["pᵗ"] - pᶠ;
             }
             return Head;
 
