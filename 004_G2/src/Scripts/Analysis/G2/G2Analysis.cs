@@ -170,7 +170,7 @@ namespace Synevan.Analysis.G2
                     continue; // Skip if the node is attached to e.g. a pile, nail or plate.
 
                 Node node = null; Edge edge = null;
-                double rad = (feature as FixedEndAnchor).InclinationAngle > 0.0 ? 
+                double rad = (feature as FixedEndAnchor).InclinationAngle >= 0.0 ? 
                     ((feature as FixedEndAnchor).InclinationAngle * (Math.PI / 180)) : 
                     (2 * Math.PI + ((feature as FixedEndAnchor).InclinationAngle * (Math.PI / 180)));
                 // Get connected structure from FixedEndAnchor which is of Connector or GeoGrid type
