@@ -405,6 +405,14 @@ namespace Synevan.Analysis.G2
             }
             else                                            //549
             {
+              if (node.ContainsFeature(typeof(Support)))
+              {
+                SynevanFeature oldSupp = node.FeatureOfType<Support>();
+                node.Features.Remove(typeof(Support));
+                if (!OldFeature.ContainsKey(node))
+                  OldFeature[node] = new List<SynevanFeature>();
+                OldFeature[node].Add(oldSupp);
+              }
               Support supp = new Support(node);             //550
               supp.Type = ESupportType.Encastre;            //551
               node.Features.Add(typeof(Support), supp);     //552
