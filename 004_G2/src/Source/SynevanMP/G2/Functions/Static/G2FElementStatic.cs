@@ -417,7 +417,7 @@ namespace Synevan.Analysis.G2
                         Math.Cos(Lode) - 3.0 * (1.0 - 1.0 / rho) * Math.Sin(Lode))));
                     }
 
-                    N = Math.Max(par["H min"], Math.Abs(s2[dofMat[EFEDof.Hc]] - par["κ min"]) > 1e-8 ?
+                    N = Math.Max(par["H min"], s2 != null && Math.Abs(s2[dofMat[EFEDof.Hc]] - par["κ min"]) > 1e-8 ?
                       0.5 * (Math.Max(par["H min"], H0) + H1) : H1);
                     variables["E"][nod.ID] = E;
                     variables["H"][nod.ID] = localD != null ? G2Extensions.Damp(N, localD["H"]) : N;
