@@ -1658,7 +1658,7 @@ namespace Synevan.Analysis.G2
                                     yld.Par["J2"] = !double.IsNaN(pint[1]) ? pint[1] : yld.Par["J2"];
                                 }
                             }
-                            else { Par["J2"] = yld.GetYLine(yld.Par["I1"], 1, -Math.Sin(yld.Par["φ"]), 0); }
+                            else { yld.Par["J2"] = yld.GetYLine(yld.Par["I1"], 1, -Math.Sin(yld.Par["φ"]), 0); }
 
                             #region Use plastic dilation
 
