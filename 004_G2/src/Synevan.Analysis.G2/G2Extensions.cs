@@ -76,7 +76,7 @@ namespace Synevan.Analysis.G2
           var yNeg = Math.Tan(φ); var komos = Math.Abs(yNeg) > 1e-16 ? c / yNeg : 0;
           matVar[EFEDof.ShrLat] = Math.Max(matVar[EFEDof.ShrLat], Math.Max(Par["μ min"], J2 / Math.Max(1e-16, I1 + komos)));
 
-          var lode = Stress.Lode(stsVec, prbSts); double SlL = Math.Sin(lode); double CmL = Math.Cos(lode);
+          var lode = stsVec != null ? Stress.Lode(stsVec, prbSts) : 0; double SlL = Math.Sin(lode); double CmL = Math.Cos(lode);
           var SoS = 3 * SmL / (Math.Sqrt(3) * CmL + SlL * SmL);
           matVar[EFEDof.ShrLat] = Math.Min(matVar[EFEDof.ShrLat], SoS);
           break;
