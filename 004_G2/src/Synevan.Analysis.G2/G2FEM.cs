@@ -205,7 +205,7 @@ namespace Synevan.Analysis.G2
                   EFEType eTyp = domTyp == "JointFlow" ? EFEType.Strengthless : EFEType.ShearJoint;
                   if (rep)
                     IfMat = dim - j - 1 > j ? iMats[0] : iMats[1];
-                  G2FEJoint FEJoint = FormJointElement(eTyp, nodCnt, dom, ifc, IfMat, ng, Vrx, eDsp, eDsps);
+                  G2FEJoint FEJoint = FormJointElement(eTyp, lvl, dom, ifc, IfMat, ng, Vrx, eDsp, eDsps);
                   if (FEJoint != null)
                   {
                     ng[0] = FEJoint;
@@ -347,6 +347,8 @@ namespace Synevan.Analysis.G2
         foreach (D2Domain chld in dom.Chl)
           if (ReferenceEquals(chld.Shp, edge.NodEnd))
             {
+              if (hinge != null && hinge.Dom != null)
+                Elt[hinge.Dom as D2Domain][EFEType.PlateHinge].Add(hinge);
               SetElementDictionary(dom, EFEType.PlateHinge, analyses);
               Double[][] Vrx = new Double[chld.Smp[0].Nod.Length][];
               Vrx = chld.Smp[0].ToJagged(Vrx);
