@@ -239,7 +239,8 @@ namespace Synevan.Analysis.G2
         {
             progress.WriteLine(EProgressPage.Log1, string.Format(stage.Name + Anl.Msg_6 + " '{0}' " + Anl.Msg_7, stage.StartFrom.Name), EProgressIcon.FatalError);
             progress.ShowPage(EProgressPage.Log1);
-            analyses[stage].Log["Solver Status"] = analyses[stage.StartFrom].Log["Solver Status"];
+            if (analyses.ContainsKey(stage.StartFrom) && analyses[stage.StartFrom].Log.ContainsKey("Solver Status"))
+                analyses[stage].Log["Solver Status"] = analyses[stage.StartFrom].Log["Solver Status"];
             stage.Result.Status = EAnalysisStatus.Failed;
             if (lastRun) stage.RunFlag = ERunFlag.FailedToRun;
             if (analyses[stage].Stochastic)
