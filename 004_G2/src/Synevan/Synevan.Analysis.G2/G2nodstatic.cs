@@ -418,7 +418,7 @@ namespace Synevan.Analysis.G2
                     break;
                 case EFEDofType.Rotation:
                     int countR = FENode.Dof[eltTyp][EFEDofType.Rotation].Count;
-                    double Smom = action == EScalingAction.Scale ? SclFct["Stress"] : 1 / SclFct["Stress"];
+                    double Smom = action == EScalingAction.Scale ? SclFct["Moment"] : 1 / SclFct["Moment"];
                     foreach (var varID in varLst.Where(name => Var.ContainsKey(name)))
                     {
                         if (varID == "Rᵢ" || varID == "R" || varID == "F" || varID == "Fᵢ")
