@@ -534,7 +534,7 @@ namespace Synevan.Analysis.G2
                 case "Bolton":
                     if (drain != Undrained) return results;
 
-                    φcv = (double)material.GetParameterValue("Phicv", point, hasInterpolationPoints) * (PI / 180);
+                    φcv = (double)material.GetParameterValue("Phicv", point, hasInterpolationPoints);
                     Id = (double)material.GetParameterValue("Id", point, hasInterpolationPoints);
                     double Q = (double)material.GetParameterValue("Q", point, hasInterpolationPoints);
                     double R = (double)material.GetParameterValue("R", point, hasInterpolationPoints);
