@@ -374,6 +374,7 @@ namespace Synevan.Analysis.G2 {
         /// <param name="stressLevel">Mean stress-level in analyzed domain. Used to compute M of MCC.</param>
         public static double GetConsolidationTime(this G2Solve solve, double stressLevel) {
             double t = 1000.0;
+            double tMin = double.PositiveInfinity;
             // Mobilize mean elastic properties for existing undrained solids
             double γW = (double)solve.Info.GetValue("Gravity");
             foreach (Solid drn in solve.Analysis.Features.Keys.Where(s => s is Solid && Drainage(((Solid)s).Material) == EDrainage.Undrained)) {
@@ -449,9 +450,9 @@ namespace Synevan.Analysis.G2 {
                 }
                 var α = (1.0 - ν) * E / (1.0 + ν) / (1.0 - 2 * ν);
                 var kMax = Math.Max(kx, ky) * α / γW;
-                t = 4.0 * Math.Max(0.001, Math.Min(t, (z * z) / kMax));
+                tMin = Math.Min(tMin, 4.0 * Math.Max(0.001, Math.Min(t, (z * z) / kMax)));
             }
-            return t;
+            return double.IsPositiveInfinity(tMin) ? t : tMin;
         }
 
         /// <summary>Gets the time-step for the given consolidation target and whether the step size may be incremented.</summary>
