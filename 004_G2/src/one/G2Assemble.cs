@@ -760,7 +760,7 @@ public class G2Assemble
         if (anlPhs != Analysis.Analyses[anlTyp].Last())
         {
             if (Var.ContainsKey("r")) Var["rₒ"] = new double[Var["r"].Length];
-            Var["rₒ"] = Var["r"].CopyTo(Var["rₒ"]);
+            if (Var.ContainsKey("r")) Var["rₒ"] = Var["r"].CopyTo(Var["rₒ"]);
 
             foreach (string k in Var.Keys.Where(k => k.Contains("ₒ")).ToList())
             {
