@@ -285,7 +285,7 @@ namespace Synevan.Analysis.G2
                     double[] por = G2Extensions.GetVarVector(block, porresSet, pnts, prob1, varNames);
 
                     if (varNames.Contains("p[s]")) varRes[porIdx] = por[0];
-                    if (varNames.Contains("p[e]")) varRes[porIdx] = por[1];                    
+                    if (varNames.Contains("p[e]")) varRes[porIdx + 1] = por[varNames.IndexOf("p[e]")];                    
                 }
                 #endregion total pore pressures
             }
