@@ -146,7 +146,9 @@ namespace ZalmeRel
             var xSel = TextX.SelectionLength;
             var ySel = TextY.SelectionLength;
 
-            var type = EnforceAbsolute ? EInputType.Absolute : InputType;
+            var type = (EnforceAbsolute || (InputType == EInputType.Relative && !Reference.HasValue))
+                            ? EInputType.Absolute
+                            : InputType;
             switch (type)
             {
                 case EInputType.Absolute:
