@@ -337,6 +337,12 @@ namespace ZalmeRel
                 SynevanAppContext.Current.AppSettings.Save();
                 project = null;
             }
+            catch (Exception ex) when (ex is IOException || ex is XmlException || ex is UnauthorizedAccessException)
+            {
+                Mouse.OverrideCursor = null;
+                SynevanMessageBox.Show(MessageBoxImage.Error, ex.Message);
+                project = null;
+            }
 
             if (project == null)
             {
