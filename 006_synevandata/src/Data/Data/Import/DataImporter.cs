@@ -2,6 +2,7 @@ namespace Synevan.Data
 {
     using System;
     using System.Collections;
+    using System.Globalization;
     using System.IO;
     using System.Linq;
     using DocumentFormat.OpenXml.Packaging;
@@ -118,8 +119,8 @@ namespace Synevan.Data
             {
                 if (row is Row)
                 {
-                    return ConvertToDouble(
-                        (row as Row).Descendants<Cell>().ElementAt(col).CellValue.InnerXml);
+                    return double.Parse(
+                        (row as Row).Descendants<Cell>().First(c => GetColumnNumber(c.CellReference) == col + 1).CellValue.InnerXml, CultureInfo.InvariantCulture);
                 }
                 if (row is string[])
                 {
@@ -167,7 +168,7 @@ namespace Synevan.Data
             for (int position = 0; position < reversed.Length; position++)
             {
                 char digit = reversed[position];
-                int digitValue = position == 0 ? digit - 'A' : digit - '@';
+                int digitValue = digit - '@';
                 result += digitValue * (int)Math.Pow(26, position);
             }
             return result;
