@@ -43,7 +43,7 @@ namespace Synevan.Data
         {
             var other = nail as Nail;
             if (other == null) return false;
-            return MaterialCategory == other.MaterialCategory;
+            return Material == other.Material;
         }
 
         public override int GetHashCode()
