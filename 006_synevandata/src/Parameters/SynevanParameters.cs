@@ -291,7 +291,7 @@ namespace Synevan.Parameters
             foreach (SynevanProperty pro in (other as SynevanParameters).Properties)
                 otherPro[pro.Name] = pro.value;
 
-            return thisPro.Keys.All(key => otherPro.ContainsKey(key) && otherPro[key] == thisPro[key]);
+            return thisPro.Keys.All(key => otherPro.ContainsKey(key) && Equals(otherPro[key], thisPro[key]));
         }
 
         public override int GetHashCode()
