@@ -265,6 +265,8 @@ namespace Synevan.Parameters
                 setIsBrowsable = this.setIsBrowsable,
                 setIsReadOnly = this.setIsReadOnly,
                 setDefaultValue = this.setDefaultValue,
+                setMinimumValue = this.setMinimumValue,
+                setMaximumValue = this.setMaximumValue,
                 setConverter = setConverter,
                 customAttributes = new List<Attribute>(customAttributes),
                 affectedProperties = new HashSet<SynevanProperty>(affectedProperties)
