@@ -86,7 +86,7 @@ namespace Synevan.Data
         {
             var other = geogrid as GeoGrid;
             if (other == null) return false;
-            return (MaterialCategory == other.MaterialCategory) && StrengthPlus.Equals(other.StrengthPlus) && StrengthMinus.Equals(other.StrengthMinus) && 
+            return (MaterialCategory == other.MaterialCategory) && Material == other.Material && StrengthPlus.Equals(other.StrengthPlus) && StrengthMinus.Equals(other.StrengthMinus) && 
                 InterfacePlus == other.InterfacePlus && InterfaceMinus == other.InterfaceMinus;
         }
 
