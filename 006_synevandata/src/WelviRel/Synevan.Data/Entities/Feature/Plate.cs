@@ -105,7 +105,7 @@ namespace Synevan.Data
             if (other == null) return false;
             return MaterialCategory == other.MaterialCategory && (StrengthPlus.Equals(other.StrengthPlus)) && 
                  (StrengthMinus.Equals(other.StrengthMinus)) && InterfacePlus == other.InterfacePlus && 
-                 InterfaceMinus == other.InterfaceMinus && HingeBegin == other.HingeBegin && HingeEnd == other.HingeEnd && WeightType == other.WeightType;
+                 InterfaceMinus == other.InterfaceMinus && HingeBegin == other.HingeBegin && HingeEnd == other.HingeEnd && WeightType == other.WeightType && Material == other.Material;
         }
 
         public override int GetHashCode()
