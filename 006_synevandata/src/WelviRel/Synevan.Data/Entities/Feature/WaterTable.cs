@@ -27,7 +27,7 @@ namespace Synevan.Data
 
         public override int GetHashCode()
         {
-            return RelatedShape.GetHashCode();
+            return RelatedShape == null ? 0 : RelatedShape.GetHashCode();
         }
 
         public override object Clone()
