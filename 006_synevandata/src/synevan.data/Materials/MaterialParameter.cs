@@ -284,7 +284,23 @@ namespace Synevan.Data
             var clone = (MaterialParameterData)MemberwiseClone();
             clone.Random = Random.Clone();
             clone.Import = Import != null ? (CsvImportParameters)Import.Clone() : null;
+            clone.Profile = CopyFunction(Profile);
+            clone.Map = CopyFunction(Map);
             return clone;
+        }
+
+        private static FunctionParameter CopyFunction(FunctionParameter function)
+        {
+            if (function == null)
+                return null;
+            var copy = new FunctionParameter
+            {
+                Points = function.Points != null ? function.Points.Select(p => p.ToArray()).ToList() : null,
+                Values = function.Values != null ? function.Values.ToArray() : null
+            };
+            if (function.IsValid)
+                copy.Build(0.0, string.Empty);
+            return copy;
         }
     }
 
