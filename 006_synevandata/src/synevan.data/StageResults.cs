@@ -26,7 +26,12 @@ namespace Synevan.Data {
             IsStochastic = false;
         }
         public StageResults(SerializationInfo info, StreamingContext context)
-            : this() { }
+            : base(info, context) {
+            Status = EAnalysisStatus.None;
+            Data = new Graph();
+            Materials = new Dictionary<Material, HashSet<SynevanShape>>();
+            IsStochastic = false;
+        }
         public void CopyFrom(StageResults results) {
             Clear();
             foreach (var kvp in results) Add(kvp.Key, kvp.Value);
@@ -133,7 +138,7 @@ namespace Synevan.Data {
             var usedParams = GetUsedMaterialParameters(resType);
             var estres = new ResultSet(Resources.Anl.Out_MaterialParameters);
             estres.Averaged = MPset != null ? MPset.Averaged : true;
-            foreach (var mat in Materials.Keys)
+            foreach (var mat in Materials.Keys.DistinctBy(m => m.MaterialTypeName.Name))
             {
                 foreach (var par in usedParams.Where(p => p.MaterialType == mat.MaterialTypeName.Name))
                 {
