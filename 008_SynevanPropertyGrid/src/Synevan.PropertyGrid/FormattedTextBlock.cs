@@ -53,6 +53,7 @@ namespace ZalmeRel
 
 		protected override void OnInitialized( EventArgs e )
 		{
+			base.OnInitialized( e );
 			if( this.InitialFormattedText != null )
 			{
 				this.FormattedText = InitialFormattedText;
