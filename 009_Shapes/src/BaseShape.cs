@@ -138,7 +138,7 @@ namespace Synevan.Shapes
 					// compare propertygrid content
 					{
 						var mine = Features[feature.GetType()];
-						foreach (var info in feature.GetType().GetProperties(System.Reflection.BindingFlags.SetProperty))
+						foreach (var info in feature.GetType().GetProperties(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public).Where(p => p.CanWrite && !(p.PropertyType.IsGenericType && p.PropertyType.GetGenericTypeDefinition() == typeof(Synevan.Data.ValueOrEnum<>))))
 						{
 							var browserInfo = info.FirstAttribute<BrowsableAttribute>();
 							if (browserInfo == null || browserInfo.Browsable)
