@@ -62,8 +62,9 @@ namespace Synevan.Shapes
                 foreach (var edgeKey in Edges)
                 {
                     var edge = edgeKey.Edge;
-                    var value = edge.DistanceToPoint(point, out closest);
-                    dist = Math.Min(dist, value);
+                    Point pt;
+                    var value = edge.DistanceToPoint(point, out pt);
+                    if (value < dist) { dist = value; closest = pt; }
                 }
 
                 return dist;
@@ -537,10 +538,10 @@ namespace Synevan.Shapes
             if (!incldes)
                 return incldes;
 
-            foreach (var item1 in Edges)
+            foreach (var item1 in other.Edges)
             {
                 incldes = false;
-                foreach (var item2 in other.Edges)
+                foreach (var item2 in Edges)
                 {
                     if (item1.Edge.ID == item2.Edge.ID)
                     {
@@ -906,7 +907,7 @@ namespace Synevan.Shapes
             if (node != null)
             {
                 graph.Remove(this, update, false, true);
-                key = newEdge.NodBgn == oldEdges[0].NodBgn ? key : key;
+                key = newEdge.NodBgn == oldEdges[0].NodBgn || newEdge.NodEnd == oldEdges[0].NodEnd ? key : -key;
                 var edgeKey = new EdgeKey(newEdge, key);
                 edgeKey.Pos = newFace.Edges.AddBefore(node, edgeKey);
                 newFace.Edges.Remove(node);
