@@ -35,6 +35,7 @@ namespace Synevan.Shapes
            oldNodes.Clear(); oldEdges.Clear(); oldFaces.Clear();
            newNodes.Clear(); newEdges.Clear(); newFaces.Clear();
            Trace.Clear();
+           ReplaceFeatures.Clear();
         }
 
         public GraphUpdate Reverse()
@@ -91,7 +92,7 @@ namespace Synevan.Shapes
             newFaces.UnionWith(update.newFaces);
             Trace.UnionWith(update.Trace);
             foreach(var pair in update.ReplaceFeatures)
-                ReplaceFeatures.Add(pair.Key, pair.Value);
+                ReplaceFeatures[pair.Key] = pair.Value;
         }
         
         public void Add(SynevanShape shape)
