@@ -170,7 +170,8 @@ namespace Synevan.Shapes
         {
             if (doneShapes == null)
                 doneShapes = new HashSet<SynevanShape>();
-            doneShapes.Add(this);
+            if (!doneShapes.Add(this))
+                return false;
             
             if (this == node)
                 return true;
@@ -432,9 +433,10 @@ namespace Synevan.Shapes
                 // connectors on a surface are not related, because they're not association's roots
                 return;
             
-            LinkedListNode<EdgeKey> node1 = Edges.First;
+            LinkedListNode<EdgeKey> node1 = null;
             foreach(var key1 in Edges)
             {
+                node1 = node1 == null ? Edges.First : node1.Next;
                 var edge1 = key1.Edge;
                 if (edge1.IsConnector)
                     continue;
@@ -472,7 +474,7 @@ namespace Synevan.Shapes
                    if (graph != null)
                        graph.Add(new Face(FaceType.Hole, edges), update);
                    if (newFaces != null)
-                       newFaces.Add(new Face(FaceType.Face, edges));
+                       newFaces.Add(new Face(FaceType.Hole, edges));
                 }
             }
         }
