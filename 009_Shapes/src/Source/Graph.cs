@@ -895,7 +895,7 @@ namespace Synevan.Shapes
         {
             HashSet<SynevanShape> trace = new HashSet<SynevanShape>();
             bool newSegment = true;
-            double gp = (pntRef.X - pntBgn.X) / (pntEnd.X - pntBgn.X);
+            double gp = (pntEnd.X != pntBgn.X) ? (pntRef.X - pntBgn.X) / (pntEnd.X - pntBgn.X) : (pntRef.Y - pntBgn.Y) / (pntEnd.Y - pntBgn.Y);
             Point bgn = pntBgn;
             Point end = pntEnd;
             SortedDictionary<double, Point> tempCross = CrossSectionPoints(pntBgn, pntEnd, false);
@@ -1025,7 +1025,7 @@ namespace Synevan.Shapes
                 }
                 if (aux0 != null)
                     hash.Remove(aux0);
-                if (node0 == null)
+                if (node0 == null || aux0 == null)
                     break;
             }
             return edges;
@@ -2030,7 +2030,8 @@ namespace Synevan.Shapes
                                     if (strType == "Beam") strType = "Plate";
                                     if (strType == "BeamBC") strType = "PlateBC";
 #pragma warning restore
-                                    Type type = types[strType];
+                                    Type type;
+                                    types.TryGetValue(strType, out type);
                                     SynevanShape shape = null;
                                     if (element == "Node.Features")
                                     {
