@@ -1760,7 +1760,7 @@ namespace Synevan.Shapes {
         }
 
         public override int GetHashCode() {
-            int code = Par.GetHashCode();
+            int code = Type.GetHashCode();
 
             if (!IsCircle) {
                 code = code ^ NodBgn.GetHashCode() ^ NodEnd.GetHashCode() ^ IsConnector.GetHashCode();
