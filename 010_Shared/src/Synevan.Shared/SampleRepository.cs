@@ -87,6 +87,9 @@ namespace Synevan.Shared {
                             FileIO.TryDeleteFile(Directory.GetFiles(FileIO.TempFile(WelcomeCacheFolder), "*.*"));
                             File.WriteAllText(WelcomeCacheFile, JsonHelper.Serialize(welcomeInfo));
                         }
+                        else if (welcomeInfo==null) {
+                            Thread.Sleep(WelcomeLoadRetryInterval);
+                        }
                     }catch(Exception) {
                         if (welcomeInfo==null) {
                             Thread.Sleep(WelcomeLoadRetryInterval);
