@@ -48,8 +48,7 @@ namespace Synevan.Shared {
         private static ConcurrentDictionary<string, Task> _loadingTasks=new ConcurrentDictionary<string, Task>();
         public void TryDownloadFile(string address, string fileName, TimeSpan? refreshInterval=null) {
             var key=address+fileName;
-            if (_loadingTasks.ContainsKey(key)) {
-                var lastTask=_loadingTasks[key];
+            if (_loadingTasks.TryGetValue(key, out var lastTask) && !lastTask.IsCompleted) {
                 Task.WaitAll(lastTask);
                 return;
             }
