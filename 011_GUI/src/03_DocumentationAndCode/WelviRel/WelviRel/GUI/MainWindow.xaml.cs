@@ -420,6 +420,7 @@ namespace WelviRel.GUI
 								if (propType.IsGenericType && propType.GetGenericTypeDefinition() == typeof(ValueOrEnum<>))
 								{
 									object curProp = prop.GetValue(feature, null);
+									oldValue = ((ICloneable)curProp).Clone();
 									curProp.GetType().GetProperty("CurrentValue").SetValue(curProp, e.NewValue, null);
 								}
 								else
