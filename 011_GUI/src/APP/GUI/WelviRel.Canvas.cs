@@ -434,7 +434,13 @@ namespace WelviRel.GUI
 
             this.ClipboardCanvas = new Canvas();
             this.ClipboardCanvas.SetBinding(VisibilityProperty,
-                bind_image);
+                new Binding()
+                {
+                    Mode = BindingMode.OneWay,
+                    Source = Application.Current.MainWindow,
+                    Path = new PropertyPath( MainWindow.ShowDrawingProperty ),
+                    Converter = new BooleanToVisibilityConverter()
+                });
             Children.Add(ClipboardCanvas);
 
             #endregion
