@@ -192,7 +192,7 @@ namespace WelviRel.Data
                 }
                 
                 // Retrieve integral results
-                if (meshBlock.ShapeResults[selectedShape].Integrals != null)
+                if (meshBlock.ShapeResults.ContainsKey(selectedShape) && meshBlock.ShapeResults[selectedShape].Integrals != null)
                 {
                     foreach (string s in meshBlock.ShapeResults[selectedShape].Integrals.Keys)
                     {
