@@ -247,7 +247,10 @@ namespace WelviRel.GUI
                     update = stage.Data.Insert(new Edge(EdgeType.Arc, null, null, new List<Point> { begin, point }), true);
                     break;
                 case ETool.Arc:
-                    update = stage.Data.Insert(ArcThrough(BuildingPoints[0].Position, BuildingPoints[1].Position, point), true);
+                    var arc = ArcThrough(BuildingPoints[0].Position, BuildingPoints[1].Position, point);
+                    if (arc == null)
+                        return;
+                    update = stage.Data.Insert(arc, true);
                     break;
                 case ETool.Connector:
                     update = stage.Data.Insert(new Edge(EdgeType.Line, new Node(begin, true), new Node(point, true), (List<Point>)null, true), true);
@@ -324,11 +327,13 @@ namespace WelviRel.GUI
                 && ((AssociatedToolAttribute)Attribute.GetCustomAttribute(t, typeof(AssociatedToolAttribute)))?.ToolName == tool.ToString());
         }
 
-        /// <summary>The arc from begin to end through a third point (counter-clockwise from its first node, about its centre).</summary>
+        /// <summary>The arc from begin to end through a third point (counter-clockwise from its first node, about its centre), or null when the three points are on one line.</summary>
         private static Edge ArcThrough(Point begin, Point end, Point through)
         {
             double ax = begin.X, ay = begin.Y, bx = through.X, by = through.Y, cx = end.X, cy = end.Y;
             double d = 2 * (ax * (by - cy) + bx * (cy - ay) + cx * (ay - by));
+            if (Math.Abs(d) < 1e-9)
+                return null;
             var centre = new Point(((ax * ax + ay * ay) * (by - cy) + (bx * bx + by * by) * (cy - ay) + (cx * cx + cy * cy) * (ay - by)) / d,
                                    ((ax * ax + ay * ay) * (cx - bx) + (bx * bx + by * by) * (ax - cx) + (cx * cx + cy * cy) * (bx - ax)) / d);
             bool counterClockwise = (bx - ax) * (cy - ay) - (by - ay) * (cx - ax) < 0;
