@@ -364,7 +364,7 @@ namespace WelviRel.GUI
                 }
                 if (!(meshNodes[simplexes[0, 0]] == meshNodes[simplexes[length - 1, 1]])) continue;
                 int indValBegin = averaged ? indexes[simplexes[0, 0]] : simplexes[0, 0];
-                int indValEnd = averaged ? indexes[simplexes[length - 1, 1] - 1] : simplexes[length - 1, 1];
+                int indValEnd = averaged ? indexes[simplexes[length - 1, 1]] : simplexes[length - 1, 1];
                 if (double.IsNaN(value.Values[indValBegin]) || double.IsNaN(value.Values[indValEnd])) continue;
                 if (Math.Sign(value.Values[indValBegin]) != Math.Sign(value.Values[indValEnd])) continue;
                 PathFigure endSquare1 = new PathFigure()
