@@ -633,10 +633,10 @@ namespace WelviRel.Data
 
                 foreach (var holeFace in dictHoles.Keys)
                 {
-                    delete = delete || holeFace.ContainsPoint(point, true, -1e-8);
+                    delete = delete || holeFace.ContainsPoint(midPnt, true, -1e-8);
                     if (dictHoles[holeFace] != null)
                     {
-                        delete = dictHoles[holeFace].Aggregate(delete, (current, hole) => current || hole.ContainsPoint(point, true, -1e-8));
+                        delete = dictHoles[holeFace].Aggregate(delete, (current, hole) => current || hole.ContainsPoint(midPnt, true, -1e-8));
                     }
                 }
 
