@@ -108,7 +108,7 @@ namespace WelviRel.GUI
             var view = this.canvas.ResultView;
             if (view == SynevanCanvasBase.EResultView.Original)
             {
-                Children.Clear();
+                Children.Remove(scene);
                 return;
             }
 
@@ -242,6 +242,10 @@ namespace WelviRel.GUI
 						{
 							var value = variable.Values[bin];
 							mesh.TextureCoordinates.Add(new Point((value - minimum) / range, j / 3.0));
+						}
+						else
+						{
+							mesh.TextureCoordinates.Add(new Point(0, j / 3.0));
 						}
                     }
                 }
