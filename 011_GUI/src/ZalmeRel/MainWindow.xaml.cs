@@ -124,10 +124,10 @@ namespace WelviRel.GUI
       var shapeTypes = new HashSet<Type>();
       foreach (var shape in SelectedObjects)
       {
+        shapeTypes.Add(shape.GetType());
         foreach (var feature in shape.Features)
         {
           featureStats[feature.Key] = featureStats.ContainsKey(feature.Key) ? featureStats[feature.Key] + 1 : 1;
-          shapeTypes.Add(shape.GetType());
         }
       }
 
@@ -594,6 +594,7 @@ namespace WelviRel.GUI
         var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(sbitmap));
         encoder.Save(stream);
+        stream.Position = 0;
         bitmapImage.BeginInit();
         bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
         bitmapImage.StreamSource = stream;
