@@ -797,7 +797,7 @@ namespace WelviRel.GUI
         {
             Node node = (Node)plateBC.RelatedShape;
             Point nodPos = meshNodes == null ? node.Position : meshNodes.DeformedPoints[0];
-            var geometry = new PathGeometry { Figures = new PathFigureCollection(GeneratePlateBCFigures(plateBC)) };
+            var geometry = new PathGeometry { Figures = new PathFigureCollection(GeneratePlateBCFigures(plateBC)), Transform = GenerateTransformGroup(0) };
 
             if (plateBC.CoordinateSystem == ECoordinateSystem.Tangential)
             {
@@ -980,7 +980,7 @@ namespace WelviRel.GUI
                 }
                 if (length * ScaledZoomFactor * ScaleFactor > SynevanAppContext.Current.CurrentSettings.LineThickness.Value * ArrowHeadLength)
                 {
-                    var steps = (int)(length * ScaledZoomFactor * ScaleFactor / InterfaceAndHingeRadius / 3);
+                    var steps = Math.Max(1, (int)(length * ScaledZoomFactor * ScaleFactor / InterfaceAndHingeRadius / 3));
                     var offsets = meshNodes == null ? edge.GetIntermediatePoints(steps, false) : GetIntermediatePoints(meshNodes.DeformedPoints, steps, length, false, false);
                     if (plate.HingeBegin != null)
                     {
