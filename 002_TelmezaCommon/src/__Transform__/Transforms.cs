@@ -103,7 +103,7 @@ namespace Telmeza.Transform {
                 if (yldPar.ContainsKey("σ1-σ3 guard")) ftnScn = EDimensionality._3D;
             }
             if (yldPar.ContainsKey("α")) {
-                TransformConeGT(K, prbDim, replace, prbSts, nod, yldPar["k"], yldPar["α"], A, RA, T, RT,
+                TransformConeGT(K, prbDim, replace, ftnScn, nod, yldPar["k"], yldPar["α"], A, RA, T, RT,
                                                          matD, matR, matI, ref AnumRow, nodStr, nodStrAdr, nodDfmStr, dofTrf);
             }
             else {
