@@ -616,7 +616,7 @@ namespace Synevan.Analysis.G2
           I1 += UCS;
 
           // Compute Lode angle
-          theta = Stress.Lode(stsVec, prbSts);
+          theta = stsVec != null ? Stress.Lode(stsVec, prbSts) : 0;
           double sinθ = Math.Sin(theta);
           double cosθ = Math.Cos(theta);
 
