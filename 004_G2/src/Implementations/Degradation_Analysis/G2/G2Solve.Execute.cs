@@ -92,10 +92,10 @@ namespace Synevan.Analysis.G2
                     {
                         Asm.FormVars(Var, Val, Par, anlTyp, anlPhs, EScalingAction.Unscale);
 
-                        string adpCtr = Info.GetValue("AdaptivityControl").ToString();
+                        string adpCtr = Info.GetValue("AdaptivityControl")?.ToString();
                         EAdaptivityOption adpOpt = EAdaptivityOption.Average;
-                        Dictionary<string, AdaptControl> ctrLst = new Dictionary<string, AdaptControl>() {
-                            {adpCtr, new AdaptControl(adpOpt, Val.ContainsKey("|∆εᵖ|")?Val["|∆εᵖ|"]:0.5, 0) }};
+                        Dictionary<string, AdaptControl> ctrLst = new Dictionary<string, AdaptControl>();
+                        if (adpCtr != null) ctrLst[adpCtr] = new AdaptControl(adpOpt, Val.ContainsKey("|∆εᵖ|")?Val["|∆εᵖ|"]:0.5, 0);
                         if (!ctrLst.ContainsKey("ElasticEnergy"))
                             ctrLst["ElasticEnergy"] = new AdaptControl(EAdaptivityOption.Average, Val.ContainsKey("|∆εᵉ|") ? Val["|∆εᵉ|"] : 0.5, 0);
 
