@@ -316,7 +316,7 @@ namespace Synevan.Data
         {
             var p = pile as Pile;
             if (p == null) return false;
-            return MaterialCategory == p.MaterialCategory &&
+            return MaterialCategory == p.MaterialCategory && Material == p.Material &&
                    elasticRadius.Equals(p.elasticRadius) &&
                    FanAngle.Equals(p.FanAngle) &&
                    ElasticZone.Equals(p.ElasticZone);

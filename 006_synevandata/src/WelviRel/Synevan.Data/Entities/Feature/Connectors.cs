@@ -43,7 +43,7 @@ namespace Synevan.Data
         {
             var other = connector as Connector;
             if (other == null) return false;
-            return (MaterialCategory == other.MaterialCategory) && (UsePrestress == other.UsePrestress) && PrestressForce.Equals(other.PrestressForce) && Prestress.Equals(other.Prestress);
+            return (MaterialCategory == other.MaterialCategory) && Material == other.Material && (UsePrestress == other.UsePrestress) && PrestressForce.Equals(other.PrestressForce) && Prestress.Equals(other.Prestress);
         }
 
         public override int GetHashCode()
