@@ -1,16 +1,20 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Windows;
 using System.Xml;
+using DocumentFormat.OpenXml.Packaging;
 using Synevan.Common.Extensions;
 using Synevan.Data;
 using Synevan.Parameters;
 using Synevan.Shapes;
 using Synevan.Shared.Attributes;
 using Xunit;
+using Xl = DocumentFormat.OpenXml.Spreadsheet;
 
 namespace Synevan.Tests
 {
@@ -98,6 +102,24 @@ namespace Synevan.Tests
         }
 
         [Fact]
+        public void PlatesOfDifferentMaterialsStaySeparateWhenTheirJointLosesItsThirdEdge()
+        {
+            // two plates in line, steel and concrete, and a third edge at their joint
+            var graph = new Graph();
+            var nodes = new[] { new Point(0, 0), new Point(5, 0), new Point(10, 0), new Point(5, 5) }.Select(p => new Node(p)).ToList();
+            foreach (var node in nodes)
+                graph.Insert(node);
+            foreach (var end in new[] { 0, 2, 3 })
+                graph.Insert(new Edge(EdgeType.Line, nodes[1], nodes[end]));
+            foreach (var edge in graph.Edges.Where(e => e.Bounds.Height == 0).ToList())
+                edge.Features[typeof(Plate)] = new Plate(edge) { Material = new Material { Name = edge.Bounds.X == 0 ? "Steel" : "Concrete" } };
+
+            graph.Delete(graph.Edges.Single(e => e.Bounds.Height > 0));
+
+            Assert.Equal(new[] { "Concrete", "Steel" }, graph.Edges.Select(e => e.FeatureOfType<Plate>().Material.Name).OrderBy(n => n));
+        }
+
+        [Fact]
         public void ListsOfferTheFirstCommitsValuesOnceUnderTheirFirstCommitNames()
         {
             var supports = HiddenAttribute.FilterEnum(typeof(ESupportType));
@@ -161,7 +183,7 @@ namespace Synevan.Tests
         }
 
         [Fact]
-        public void MapParameterInterpolatesLinearlyInsideItsPointsAndRefusesPointsOutside()
+        public void MapParameterInterpolatesInsideItsPointsRefusesPointsOutsideAndIsNotChangedByScalingItsClone()
         {
             var parameter = new MaterialParameter();
             var data = parameter.Data[EMaterialParameterDependency.Space];
@@ -173,6 +195,12 @@ namespace Synevan.Tests
             Assert.Equal(2 * 3.0 + 3 * 0.5 + 1, parameter.GetValue(new[] { 3.0, 0.5 }), 9);
             Assert.Equal(2 * 0.5 + 3 * 1.5 + 1, parameter.GetValue(new[] { 0.5, 1.5 }), 9);
             Assert.Throws<Exception>(() => parameter.GetValue(new[] { 6.0, 1.0 }));
+
+            // as Tables.InitMaterialParameters scales the clone it analyses with
+            var clone = (MaterialParameter)parameter.Clone();
+            clone.Scale(2.0, 0.5);
+            Assert.Equal(2 * 1.0 + 3 * 0.5 + 1, parameter.GetValue(new[] { 1.0, 0.5 }), 9);
+            Assert.Equal(2 * (2 * 1.0 + 3 * 0.5 + 1), clone.GetValue(new[] { 0.5, 0.25 }), 9);
         }
 
         [Fact]
@@ -216,6 +244,39 @@ namespace Synevan.Tests
             Assert.Equal(new[] { 0.0, 0.5, 0.25, double.NaN }, readSet.Variables[0].Values);
             Assert.Equal(new[] { readSet.Variables[0], readSet.Variables[1] }, readSet.Variables[2].Refs);
             Assert.Equal(0.5, readSet.Variables[0].Range.DataMaximumValue);
+        }
+
+        [Fact]
+        public void XlsxRowWithAnEmptyCellGivesItsColumnCountAndValuesByCellReference()
+        {
+            // A1 = 1.5, B1 empty (no cell written), C1 = 2.5
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
+            using (var doc = SpreadsheetDocument.Create(file, DocumentFormat.OpenXml.SpreadsheetDocumentType.Workbook))
+            {
+                var book = doc.AddWorkbookPart();
+                book.Workbook = new Xl.Workbook();
+                var sheet = book.AddNewPart<WorksheetPart>();
+                var row = new Xl.Row { RowIndex = 1 };
+                row.Append(new Xl.Cell { CellReference = "A1", CellValue = new Xl.CellValue("1.5") }, new Xl.Cell { CellReference = "C1", CellValue = new Xl.CellValue("2.5") });
+                sheet.Worksheet = new Xl.Worksheet(new Xl.SheetData(row));
+                book.Workbook.AppendChild(new Xl.Sheets(new Xl.Sheet { Id = book.GetIdOfPart(sheet), SheetId = 1, Name = "Data" }));
+            }
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");   // a decimal comma: the file's numbers are invariant
+            try
+            {
+                using (var importer = new DataImporter(file, new CsvImportParameters { FirstRowIsHeader = false }))
+                {
+                    var first = importer.Rows[0];
+                    Assert.Equal(3, DataImporter.GetColumnCount(first));
+                    Assert.Equal(new[] { 1.5, 0.0, 2.5 }, Enumerable.Range(0, 3).Select(c => DataImporter.GetCell(first, c)));
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+                File.Delete(file);
+            }
         }
 
         private class QueueRunner : AnalysisRunner

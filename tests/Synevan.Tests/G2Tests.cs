@@ -167,6 +167,21 @@ namespace Synevan.Tests
             Assert.True(double.IsNaN(named("σ′[1]").Values[0]));               // no effective components given
         }
 
+        [Fact]
+        public void ReactionsAtRotationNodesAreScaledAsMoments()
+        {
+            FENode.Dof = new SortedDictionary<EFEType, Dictionary<EFEDofType, Dictionary<EFEDof, int>>> { { EFEType.Beam, new Dictionary<EFEDofType, Dictionary<EFEDof, int>> {
+                { EFEDofType.Rotation, new Dictionary<EFEDof, int> { { EFEDof.θz, 0 } } } } } };
+            var nod = new G2FENode(EFEDofType.Rotation) { Str = 1 };
+            var vars = new Dictionary<string, double[]> { { "Rᵢ", new[] { 1.0, 1.0, 1.0 } } };
+            var sclFct = new Dictionary<string, double> { { "Stress", 1.0 }, { "Force", 10.0 }, { "Moment", 100.0 } };   // as Tables.SetSclFct for millimetres
+
+            typeof(G2FENodeStatic).GetMethod("ScaleVars", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] {
+                nod, vars, new[] { "Rᵢ" }, EFEType.Beam, EFECode.ConstStrain, EFEDofType.Rotation, sclFct, EScalingAction.Scale, EMappingScheme.GaussPoint, 1.0, 1.0 });
+
+            Assert.Equal(new[] { 1.0, 100.0, 1.0 }, vars["Rᵢ"]);
+        }
+
         // A material as the project holds it, its parameters taken as PreRun takes them (Tables.MatPar)
         private static Material Material(string type, EMaterialCategory category, EDrainage? drainage = null)
         {
@@ -206,6 +221,35 @@ namespace Synevan.Tests
             Assert.True(elastic.AlwaysOneIterate());
             Assert.True(plate.AlwaysOneIterate());
             Assert.Equal(19.0, drained.GetWeight(0.5, new[] { 0.0, 0.0 }), 9);   // dry and saturated weights by saturation
+        }
+
+        [Fact]
+        public void FixedEndAnchorAtZeroInclinationAlongItsConnectorIsAcceptedAsAligned()
+        {
+            var stage = TelmezaMeshTests.RectangleStage("solid");
+            stage.Name = "Stage 1";
+            Synevan.Shapes.GraphUpdate update = null;
+            stage.Data.InsertLineEdge(new System.Windows.Point(2, 2), new System.Windows.Point(6, 2), ref update);
+            var edge = stage.Data.Edges.Single(e => e.Bounds.Height == 0 && e.Bounds.Y == 2);
+            var material = Material("Anchor", EMaterialCategory.Connectors);
+            material.Parameters.AddProperty(new SynevanProperty("Spacing", typeof(double), material.Parameters));
+            material.Parameters.SetValue("Spacing", 1.0);
+            Tables.SclFct = new Dictionary<string, double> { { "Gamma", 1 }, { "Stress", 1 }, { "Length", 1 }, { "Force", 1 }, { "Moment", 1 }, { "Work", 1 } };
+            Tables.InitMaterialParameters(new[] { material }, new SynevanParameters(), Tables.SclFct, 1);
+            var connector = new Connector(edge) { Material = material };
+            edge.Features[typeof(Connector)] = connector;
+            var node = stage.Data.Nodes.Single(n => n.Position == new System.Windows.Point(6, 2));   // along the connector from (2, 2): 0°
+            var anchor = new FixedEndAnchor(node) { InclinationAngle = 0.0, Material = material };
+            node.Features[typeof(FixedEndAnchor)] = anchor;
+            var analysis = Analysis(stage, EAnalysisType.SinglePhaseSeepage);
+            var log = new System.IO.StringWriter();
+            Set(analysis, "Graph", stage.Data);
+            Set(analysis, "Progress", new ConsoleProgressLogger(false) { LogWriter = log });
+            Set(analysis, "Features", new Dictionary<Synevan.Shapes.SynevanFeature, Type> { { anchor, typeof(FixedEndAnchor) }, { connector, typeof(Connector) } });
+            Set(analysis, "Materials", new Dictionary<Material, HashSet<Synevan.Shapes.SynevanShape>>());
+
+            Assert.True((bool)typeof(G2Analysis).GetMethod("DataValid", Members).Invoke(analysis, null), log.ToString());
+            Assert.Contains("Fixed End Anchor was aligned", log.ToString());
         }
 
         [Fact]

@@ -73,6 +73,15 @@ namespace Synevan.Tests
             // the dense route joins the same way
             res = null;
             AssertClose(M.MatMul(x, ref res), M.ToSparse().MultV(x));
+
+            // rows given as dictionaries of their nonzero entries by column, and a dictionary by row spread over columns in order
+            var byRow = new CoordList();
+            for (int i = 0; i < 3; i++)
+                byRow.Add(Enumerable.Range(0, 4).Where(j => M[i, j] != 0).ToDictionary(j => j, j => M[i, j]), i, 0, orient: 1);
+            AssertClose(M, ToDense(byRow.ToSparse(0, true)));
+            var spread = new CoordList();
+            spread.Add(new Dictionary<int, double> { { 1, 7.0 }, { 2, 9.0 } }, orient: -2);
+            AssertClose(new double[,] { { 0, 0 }, { 7, 0 }, { 0, 9 } }, ToDense(spread.ToSparse(0, true)));
         }
 
         [Fact]
@@ -89,6 +98,15 @@ namespace Synevan.Tests
             Sparse U = A.MultM(At, null, true, true);
             Assert.True(Enumerable.Range(0, U.NumRow).All(i => Enumerable.Range(U.Idr[i], U.Idr[i + 1] - U.Idr[i]).All(k => U.Col[k] >= i)));
             AssertClose(MMt.MatMul(x, ref res), U.MultV(x, null, 0, -1, null, true));
+
+            // a fully stored matrix added to the triangle, either way round, meets both of its halves
+            var cl = new CoordList(3, 3);
+            cl.Add(new double[,] { { 1, 2, 0 }, { 0, 3, 0 }, { 4, 0, 5 } }, 0, 0);
+            Sparse F = cl.ToSparse();
+            double[,] sum = null;
+            sum = MMt.Plus(ToDense(F), ref sum);
+            AssertClose(sum, ToDense(F.PlusM(U)));
+            AssertClose(sum, ToDense(U.PlusM(F)));
 
             // new values into the same structure, as the flow solver does on later steps
             A.Multiply(2.0);

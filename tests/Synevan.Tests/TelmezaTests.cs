@@ -171,7 +171,7 @@ namespace Synevan.Tests
     public class TelmezaFemTests
     {
         [Fact]
-        public void MohrCoulombConeTransformHoldsTheStressesOfTheYieldCriterion()
+        public void MohrCoulombAndTrescaConeTransformsHoldTheStressesOfTheirYieldCriteria()
         {
             double c = 10, phi = 30 * Math.PI / 180;
             var K = new SortedList<object, Dictionary<ECone, Cone>>();
@@ -207,6 +207,31 @@ namespace Synevan.Tests
             Assert.Equal(0.0, yield(stress(new[] { 5.0, 3.0, 4.0 })), 9);      // on the cone: q0 = |(q1, q2)|
             Assert.True(yield(stress(new[] { 8.0, 3.0, 4.0 })) < 0);            // inside the cone
             Assert.Equal(0.0, yield(stress(new[] { 0.0, 0.0, 0.0 })), 9);      // apex: isotropic tension limit
+
+            // generalized Tresca in plane stress, without an out-of-plane stress: the first cone row takes the
+            // mean in-plane stress with alpha / (2 + alpha), and no out-of-plane term lands on that column
+            double kt = 10, alpha = 0.5;
+            var gt = EFEDofType.Stress;
+            Transforms.ArrangeTransforms(gt, 3, K, A, RA, T, RT);
+            var dofPlaneStress = new Dictionary<EFEDof, int> { { EFEDof.Txx, 0 }, { EFEDof.Tyy, 1 }, { EFEDof.Txy, 2 } };
+            row = 0;
+            Transforms.TransformConeGT(K[gt], 2, true, EDimensionality.PlaneStress, nod, kt, alpha, A[gt], RA[gt], T[gt], RT[gt],
+                new Dictionary<ECone, Dictionary<EFEDof, Dictionary<int, double>>>(), new Dictionary<ECone, Dictionary<EFEDof, double>>(),
+                new Dictionary<ECone, Dictionary<EFEDof, double>>(), ref row, 0, new Dictionary<ECone, int>(), dofPlaneStress, dofPlaneStress.Keys.ToList());
+            var F = A[gt][ECone.F];
+            Assert.Equal(alpha / (2 + alpha), Enumerable.Range(0, F.Cmp.Count).Where(i => F.Row[i] == 0 && F.Col[i] == 0).Sum(i => F.Cmp[i]), 12);
+        }
+
+        [Fact]
+        public void PlaneStressInvariantsKeepTheInPlaneShear()
+        {
+            // pure shear tau = 1 in plane stress (sxx, syy, sxy): q = sqrt(3) tau, principal stresses tau, 0, -tau
+            double I1 = 0, J2 = 0, p = 0, q = 0, lode = 0, s1 = 0, s2 = 0, s3 = 0;
+            new[] { 0.0, 0.0, 1.0 }.GetStressInvariants(EDimensionality.PlaneStress, ref I1, ref J2, ref p, ref q, ref lode, ref s1, ref s2, ref s3);
+
+            Assert.Equal(Math.Sqrt(3.0), q, 9);
+            Assert.Equal(0.0, p, 9);
+            Assert.Equal(new[] { 1.0, 0.0, -1.0 }, new[] { s1, s2, s3 }.OrderByDescending(s => s).Select(s => Math.Round(s, 9)));
         }
 
         [Fact]

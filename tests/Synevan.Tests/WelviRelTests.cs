@@ -206,6 +206,11 @@ namespace Synevan.Tests
             Assert.Equal("Displacements", lines[0].Key);
             Assert.Equal(new KeyValuePair<string, string>("  ux [m]", "0.70"), lines[1]);
 
+            // a node of the block, with no results of its own: the results of the face under it
+            var atNode = new PointResults2D(results, EResType.Solids, 2);
+            atNode.CalculateResults(new Point(10, 5), graph.Nodes.Single(n => n.Position == new Point(10, 5)));
+            Assert.Equal(new KeyValuePair<string, string>("  ux [m]", "1.50"), atNode["Displacements [m]"][1]);
+
             var outside = new PointResults2D(results, EResType.Solids, 2);
             outside.CalculateResults(new Point(14, 3), null);
             Assert.Empty(outside);
