@@ -73,8 +73,8 @@ namespace Synevan.Analysis.G2
           var SsfC = Tables.SafFct[EDAType.Nodal][name]["c"];
           var SsfPhi = Tables.SafFct[EDAType.Nodal][name]["Phi"];
           c = Math.Max(Par["c min"], c / SsfC); φ = Math.Max(Par["φ min"], Math.Atan(Math.Tan(φ) / SsfPhi)); SmL = Math.Sin(φ); Math.Cos(φ);
-          var yNeg = Math.Tan(φ); var komos = Math.Abs(yNeg) > 1e-16 ? c / yNeg : 0;
-          matVar[EFEDof.ShrLat] = Math.Max(matVar[EFEDof.ShrLat], Math.Max(Par["μ min"], J2 / Math.Max(1e-16, I1 + komos)));
+          var tan_φ = Math.Tan(φ); var UCS = Math.Abs(tan_φ) > 1e-16 ? c / tan_φ : 0;
+          matVar[EFEDof.ShrLat] = Math.Max(matVar[EFEDof.ShrLat], Math.Max(Par["μ min"], J2 / Math.Max(1e-16, I1 + UCS)));
 
           var lode = stsVec != null ? Stress.Lode(stsVec, prbSts) : 0; double SlL = Math.Sin(lode); double CmL = Math.Cos(lode);
           var SoS = 3 * SmL / (Math.Sqrt(3) * CmL + SlL * SmL);
