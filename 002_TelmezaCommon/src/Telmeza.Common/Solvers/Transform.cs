@@ -402,17 +402,17 @@ namespace Telmeza.Transform
             else
             {
                 // Round and Pointed cone
-                double kay = yldPar["M"];
-                double azi = yldPar["a"];
+                double M = yldPar["M"];
+                double σu = yldPar["a"];
                 if ((prbSts == EDimensionality.PlSt) || (prbSts == EDimensionality.PlSn))
                 {
                     if (replace)
                     {
-                        if (kay > 0)
+                        if (M > 0)
                         {
-                            Rlc[ECone.R][EFEDof.SigXX] = -azi;
-                            Rlc[ECone.R][EFEDof.SigYY] = -azi;
-                            Rlc[ECone.R][EFEDof.SigZZ] = -azi;
+                            Rlc[ECone.R][EFEDof.SigXX] = -σu;
+                            Rlc[ECone.R][EFEDof.SigYY] = -σu;
+                            Rlc[ECone.R][EFEDof.SigZZ] = -σu;
                             foreach (var dof in Rlc[ECone.R].Keys)
                             {
                                 Vec.Add(RT, Rlc[ECone.R][dof], mi + dofSig[dof], 0.0, replace: true);
@@ -421,8 +421,8 @@ namespace Telmeza.Transform
                     }
                     else
                     {
-                        Vec.Add(RA, 0.5 * kay * azi, AnumRow, 0.0, replace: true); // r equality
-                        Vec.Add(RA, -kay * azi, AnumRow + 1, 0.0, replace: true); // s equality
+                        Vec.Add(RA, 0.5 * M * σu, AnumRow, 0.0, replace: true); // r equality
+                        Vec.Add(RA, -M * σu, AnumRow + 1, 0.0, replace: true); // s equality
                         AnumRow += 6;
                     }
 
