@@ -274,9 +274,9 @@ namespace Synevan.Analysis.G2
                                                     string matNam = elm.Mat.MaterialTypeName.Name;
                                                     if (matNam == "AUS")
                                                     {
-                                                        double swell = (double)parNod["su"];
-                                                        double coupng = (double)parNod["a"];
-                                                        double fac = .5 * coupng * swell;
+                                                        double su = (double)parNod["su"];
+                                                        double a = (double)parNod["a"];
+                                                        double fac = .5 * a * su;
                                                         dR = new double[] { fac, -2 * fac, fac, 0, 0, 0 };
                                                     }
                                                     tHy += Telmeza.Fem.Stress.Lode(varVal, prbSts, dR) * recip / (Math.PI / 180D);
