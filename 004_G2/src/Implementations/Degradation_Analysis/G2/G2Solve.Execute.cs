@@ -121,8 +121,8 @@ namespace Synevan.Analysis.G2
                         }
 
                         // keep the old FEM model and its variables
-                        G2FEM okdF = Analysis.Fem;
-                        Dictionary<string, double[]> okdV = Analysis.Var;
+                        G2FEM oldFem = Analysis.Fem;
+                        Dictionary<string, double[]> oldVar = Analysis.Var;
 
                         OptCtr[EOptControl.OptCeiling] /= Tables.SclFct["Work"];
                         OptCtr[EOptControl.StepLength] /= Tables.SclFct["Work"];
@@ -138,9 +138,9 @@ namespace Synevan.Analysis.G2
                         {
                             MapLstIni = Analysis.Fem.FormVarIniMapList(Var, null);
                             MapLstVar = Analysis.Fem.FormVarMapList(Var, this.anlTyp, null);
-                            okdF.Mesh.SplitJoints();
-                            StoIni = new Store().StoreVarAveraged(okdF, okdV, MapLstIni, Analysis.Fem.Mesh.SclFct);
-                            okdF.Mesh.UnsplitJoints();
+                            oldFem.Mesh.SplitJoints();
+                            StoIni = new Store().StoreVarAveraged(oldFem, oldVar, MapLstIni, Analysis.Fem.Mesh.SclFct);
+                            oldFem.Mesh.UnsplitJoints();
                         }
 
                         OptCtr[EOptControl.OptCeiling] *= Tables.SclFct["Work"];
@@ -162,10 +162,10 @@ namespace Synevan.Analysis.G2
                         switch (mapScheme)
                         {
                             case EMappingScheme.ByElement:
-                                Analysis.Fem.MapFromFem(Analysis.Var, okdF, okdV, MapLstVar);
+                                Analysis.Fem.MapFromFem(Analysis.Var, oldFem, oldVar, MapLstVar);
                                 break;
                             case EMappingScheme.ByNode:
-                                Analysis.Fem.MapFromFemAveraged(Analysis.Var, null, okdF, okdV, MapLstVar);
+                                Analysis.Fem.MapFromFemAveraged(Analysis.Var, null, oldFem, oldVar, MapLstVar);
                                 break;
                         }
                         Progress.WriteLine(EProgressPage.Log, string.Format("TIME_MATCH: {0,9:mm\\.ss\\.ff}", watch.Elapsed));
@@ -183,7 +183,7 @@ namespace Synevan.Analysis.G2
                         Analysis.Assemble = new G2Assemble(Analysis, anlTyp).Build(anlPhs, EMappingOption.Remap);
                         Asm = Analysis.Assemble;
                         Var = Analysis.Var;
-                        okdF = null; okdV = null;
+                        oldFem = null; oldVar = null;
                         GC.Collect(2);
                         if (stream != null)
                             Var["σ′ₒ"].Write(stream, "Vector of initial Stresses in StepAdapt");
