@@ -1273,13 +1273,13 @@ namespace Telmeza.Fem
                         double der2 = GetCurvature(der1, I1e);
              
                         T = Par["Id"] * (Par["Q"] - Math.Log(Par["cc"])) - Par["R"];
-                        T = Math.Atan(Math.Tan(Math.Max(Par["φᶜᵛ"], Math.Min(89D, Par["φᶜᵛ"] + Par["b"] * T)) * 0.017453292519943295) * Par["redFct"]);
+                        T = Math.Atan(Math.Tan(Math.Max(Par["φᶜᵛ"], Math.Min(89D, Par["φᶜᵛ"] + Par["b"] * T)) * Const.DGTORD) * Par["redFct"]);
                         Par["φ1"] = T;
                         Par["c1"] = Par["c min"];
                         
                         double I1s = Math.Min(I1e, -1E-12);
                         T = Par["Id"] * (Par["Q"] - Math.Log(-I1s * Par["sclFct"] + Par["cc"])) - Par["R"];
-                        T = Math.Atan(Math.Tan(Math.Max(Par["φᶜᵛ"], Math.Min(89D, Par["φᶜᵛ"] + Par["b"] * T)) * 0.017453292519943295) * Par["redFct"]);
+                        T = Math.Atan(Math.Tan(Math.Max(Par["φᶜᵛ"], Math.Min(89D, Par["φᶜᵛ"] + Par["b"] * T)) * Const.DGTORD) * Par["redFct"]);
                         Par["φ"] = T;
                         T = GetYLine(I1s, 1D, -Math.Sin(Par["φ"]), 0D);
                         slope = Math.Min(GetSlope(I1s), 100D);
@@ -1290,7 +1290,7 @@ namespace Telmeza.Fem
 
                         I1s = GetDistantSig(I1e);
                         T = Math.Min(4D, Par["Id"] * (Par["Q"] - Math.Log(-I1s * Par["sclFct"] + Par["cc"])) - Par["R"]);
-                        T = Math.Atan(Math.Tan(Math.Max(Par["φᶜᵛ"], Math.Min(89D, Par["φᶜᵛ"] + Par["b"] * T)) * 0.017453292519943295) * Par["redFct"]);
+                        T = Math.Atan(Math.Tan(Math.Max(Par["φᶜᵛ"], Math.Min(89D, Par["φᶜᵛ"] + Par["b"] * T)) * Const.DGTORD) * Par["redFct"]);
                         Par["φ2"] = T;
                         T = GetYLine(I1s, 1D, -Math.Sin(Par["φ2"]), 0D);
                         slope = Math.Min(GetSlope(I1s), 100D);
@@ -1312,7 +1312,7 @@ namespace Telmeza.Fem
                     }
                     else
                     {
-                        Par["φ"] = Par["φᶜᵛ"] * 0.017453292519943295;
+                        Par["φ"] = Par["φᶜᵛ"] * Const.DGTORD;
                         Par["c"] = Par["c min"];
                         Par["numMC"] = 1D;
                     }
@@ -1456,11 +1456,11 @@ namespace Telmeza.Fem
             double T = Math.Min(4D,
                 Par["Id"] * (Par["Q"] - Math.Log(-I1 * Par["sclFct"] + Par["cc"])) - Par["R"]);
 
-            double phi = Math.Max(Par["φᶜᵛ"], Math.Min(89D, Par["φᶜᵛ"] + Par["b"] * T)) * 0.017453292519943295;
+            double phi = Math.Max(Par["φᶜᵛ"], Math.Min(89D, Par["φᶜᵛ"] + Par["b"] * T)) * Const.DGTORD;
             T = Math.Tan(phi) * Par["redFct"];
             double A = Math.Atan(T);
             double aPhic_dI1 = Par["redFct"] / (Math.Cos(phi) * Math.Cos(phi));
-            double toRad = 0.017453292519943295;
+            double toRad = Const.DGTORD;
             double dArg_dI1 = -(Par["b"] * Par["Id"]) / (-I1 * Par["sclFct"] + Par["cc"]);
             double dT_dI1 = aPhic_dI1 * toRad * dArg_dI1 / (1 + T * T);
             return Math.Sin(A) - I1 * Par["sclFct"] * dT_dI1 * Math.Cos(A);
@@ -1572,11 +1572,11 @@ namespace Telmeza.Fem
             double T = Math.Min(4D,
                 Par["Id"] * (Par["Q"] - Math.Log(-I1 * Par["sclFct"] + Par["cc"])) - Par["R"]);
 
-            double phi = Math.Max(Par["φᶜᵛ"], Math.Min(89D, Par["φᶜᵛ"] + Par["b"] * T)) * 0.017453292519943295;
+            double phi = Math.Max(Par["φᶜᵛ"], Math.Min(89D, Par["φᶜᵛ"] + Par["b"] * T)) * Const.DGTORD;
             T = Math.Tan(phi) * Par["redFct"];
             double A = Math.Atan(T);
             double aPhic_dI1 = Par["redFct"] / (Math.Cos(phi) * Math.Cos(phi));
-            double toRad = 0.017453292519943295;
+            double toRad = Const.DGTORD;
             double dArg_dI1 = -(Par["b"] * Par["Id"]) / (-I1 * Par["sclFct"] + Par["cc"]);
             double dT_dI1 = aPhic_dI1 * toRad * dArg_dI1 / (1 + T * T);
             return Math.Abs(dT_dI1 * (2 * Math.Cos(A) + -I1 * Par["sclFct"] * (dT_dI1 * Math.Sin(A) - Math.Cos(A) / (-I1 * Par["sclFct"] + Par["cc"])))) / Math.Pow(1 + der1 * der1, 1.5);
@@ -1825,13 +1825,13 @@ namespace Telmeza.Fem
             double fa = x1, fb = x2 - x1, fc = fb;
             double T = Id * (Q - Math.Log(-x1 * sclFct + cc)) - R;
             double phi = Math.Max(Phicv, Math.Min(89D, Phicv + m * T));
-            phi = Math.Atan(Math.Tan(phi * 0.017453292519943295) * redFct);
+            phi = Math.Atan(Math.Tan(phi * Const.DGTORD) * redFct);
             double y = GetYLine(x1, 1.0, -Math.Sin(phi), 0);
             double z = GetYLine(x1, A, B, C);
             double fd = y - z;
             T = Id * (Q - Math.Log(-x2 * sclFct + cc)) - R;
             phi = Math.Max(Phicv, Math.Min(89D, Phicv + m * T));
-            phi = Math.Atan(Math.Tan(phi * 0.017453292519943295) * redFct);
+            phi = Math.Atan(Math.Tan(phi * Const.DGTORD) * redFct);
             y = GetYLine(x2, 1.0, -Math.Sin(phi), 0);
             z = GetYLine(x2, A, B, C);
             double fe = y - z;
@@ -1840,7 +1840,7 @@ namespace Telmeza.Fem
             {
                 NLE.zBrent(ref x1, ref x2, ref fa, ref fb, ref fc, ref fd, ref fe, ref old_fd, 1E-8);
                 T = Math.Max(0, Math.Min(4D, Id * (Q - Math.Log(-x2 * sclFct + cc)) - R));
-                phi = Math.Atan(Math.Tan((Phicv + m * T) * 0.017453292519943295) * redFct);
+                phi = Math.Atan(Math.Tan((Phicv + m * T) * Const.DGTORD) * redFct);
                 y = GetYLine(x2, 1.0, -Math.Sin(phi), 0);
                 z = GetYLine(x2, A, B, C);
                 fe = y - z;
@@ -1975,8 +1975,8 @@ namespace Telmeza.Fem
                     {
                         double A = Math.Sin(Lode);
                         double B = Math.Cos(Lode);
-                        double N = 1.7320508075688772 * B + A * sinPsi;
-                        double M = 1.7320508075688772 * B + A * sinPhi;
+                        double N = Const.SQRT3 * B + A * sinPsi;
+                        double M = Const.SQRT3 * B + A * sinPhi;
                         Par["c"] = Math.Max(Math.Max(Par["φ"] >= 0 ? 0 : 1, (p * sinPsi + N * (c * cosPhi - p * sinPhi) / M) / cosPsi), cMin);
                     }
                     break;
@@ -2092,8 +2092,8 @@ namespace Telmeza.Fem
                 case EDimensionality.Plane_Stress:
                     Su["s[u]"] = S > 0
                         ? (Su.ContainsKey("s[u]")
-                            ? Math.Max(Su["s[u]"], 0.5773502691896257 * (k - p * M))
-                            : Math.Max(0, 0.5773502691896257 * (k - p * M)))
+                            ? Math.Max(Su["s[u]"], Const.ISQR3 * (k - p * M))
+                            : Math.Max(0, Const.ISQR3 * (k - p * M)))
                         : 0;
                     break;
                 case EDimensionality.Axisymmetric:
