@@ -603,7 +603,7 @@ namespace Telmeza.Fem
       double J3 = stsDev.J3();
       J2 = stsDev.J2();
 
-      q = 1.7320508075688772 * J2;
+      q = Const.SQRT3 * J2;
 
       lode = Lode(J2, J3);
       double pc = 1.1547005383792515 * J2;
