@@ -396,10 +396,10 @@ namespace Synevan.Analysis.G2
                       }
 
                       var J1degs = Math.Tan(Lode);
-                      scale1 = 0.005 * (1.0 - 1.7320508075688772 * J1degs) * e50 + 0.005 * (1.0 +
-                        1.7320508075688772 * J1degs) * u50;
+                      scale1 = 0.005 * (1.0 - Const.SQRT3 * J1degs) * e50 + 0.005 * (1.0 +
+                        Const.SQRT3 * J1degs) * u50;
                       kappa1 = Math.Log(2.0) * (su - s1[dofMat[EFEDof.Hc]]) / scale1;
-                      H1 = Math.Max(0.0, kappa1 / (6.0 / (1.7320508075688772 * (1.0 + 1.0 / rho) *
+                      H1 = Math.Max(0.0, kappa1 / (6.0 / (Const.SQRT3 * (1.0 + 1.0 / rho) *
                         Math.Cos(Lode) - 3.0 * (1.0 - 1.0 / rho) * Math.Sin(Lode))));
                     }
 
@@ -410,10 +410,10 @@ namespace Synevan.Analysis.G2
                     {
                       Lode = Stress.Lode(s2, prbSts, R);
                       var J2degs = Math.Tan(Lode);
-                      scale0 = 0.005 * (1.0 - 1.7320508075688772 * J2degs) * e50 + 0.005 * (1.0 +
-                        1.7320508075688772 * J2degs) * u50;
+                      scale0 = 0.005 * (1.0 - Const.SQRT3 * J2degs) * e50 + 0.005 * (1.0 +
+                        Const.SQRT3 * J2degs) * u50;
                       kappa0 = Math.Log(2.0) * (su - s2[dofMat[EFEDof.Hc]]) / scale0;
-                      H0 = Math.Max(0.0, kappa0 / (6.0 / (1.7320508075688772 * (1.0 + 1.0 / rho) *
+                      H0 = Math.Max(0.0, kappa0 / (6.0 / (Const.SQRT3 * (1.0 + 1.0 / rho) *
                         Math.Cos(Lode) - 3.0 * (1.0 - 1.0 / rho) * Math.Sin(Lode))));
                     }
 
@@ -540,7 +540,7 @@ namespace Synevan.Analysis.G2
                           var dCreepPotential = variables["∆Φᶜ"][nod.ID] = mu > 0.0 ?
                             Math.Log(val["∆t"] + Math.Exp(f1 * creepPotential / mu)) * mu / f1 - creepPotential : 0.0;
                           M = prbSts == EDimensionality.Axisymmetric ?
-                            3.0 * sinPhi / (1.7320508075688772 * Math.Cos(Lode) + sinPhi * Math.Sin(Lode)) :
+                            3.0 * sinPhi / (Const.SQRT3 * Math.Cos(Lode) + sinPhi * Math.Sin(Lode)) :
                             3.0 * sinPhi / Math.Sqrt(3.0 + sinPhi * sinPhi);
                           creepVol = dCreepPotential * (1.0 - q * q / (M * M * p1 * p1)) / 3.0;
                           creepDev = dCreepPotential / (M * M * p1);
@@ -703,8 +703,8 @@ namespace Synevan.Analysis.G2
                       cosLode = Math.Cos(Lode);
 
                       // Mohr-Coulomb slopes in the deviatoric plane for friction and dilation
-                      M1 = 3.0 * sinPhi / (1.7320508075688772 * cosLode + sinLode * sinPhi);
-                      Mpsi1 = 3.0 * sinPsi / (1.7320508075688772 * cosLode + sinLode * sinPsi);
+                      M1 = 3.0 * sinPhi / (Const.SQRT3 * cosLode + sinLode * sinPhi);
+                      Mpsi1 = 3.0 * sinPsi / (Const.SQRT3 * cosLode + sinLode * sinPsi);
                       kappaHmc1 = s1[dofMat[EFEDof.Nw]];
                       sRef = Math.Max(Tables.SclFct["Stress"], S) + Math.Max(0.0, -sigma3);
                       sPref = Math.Max(Tables.SclFct["Stress"], S) + Pref;
@@ -741,8 +741,8 @@ namespace Synevan.Analysis.G2
                         ref inv2, ref p0, ref q, ref Lode, ref inv6, ref inv7, ref sigma3, null);
                       sinLode = Math.Sin(Lode);
                       cosLode = Math.Cos(Lode);
-                      M0 = 3.0 * sinPhi / (1.7320508075688772 * cosLode + sinLode * sinPhi);
-                      Mpsi0 = 3.0 * sinPsi / (1.7320508075688772 * cosLode + sinLode * sinPsi);
+                      M0 = 3.0 * sinPhi / (Const.SQRT3 * cosLode + sinLode * sinPhi);
+                      Mpsi0 = 3.0 * sinPsi / (Const.SQRT3 * cosLode + sinLode * sinPsi);
                       kappaHmc0 = s2[dofMat[EFEDof.Nw]];
 
                       sRef = Math.Max(Tables.SclFct["Stress"], S) + Math.Max(0.0, -sigma3);
