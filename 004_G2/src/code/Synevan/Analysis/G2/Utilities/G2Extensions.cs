@@ -380,7 +380,7 @@ namespace Synevan.Analysis.G2 {
             foreach (Solid drn in solve.Analysis.Features.Keys.Where(s => s is Solid && Drainage(((Solid)s).Material) == EDrainage.Undrained)) {
                 double z = drn.RelatedShape.Bounds.Height;
                 var origin = (Point)(((Vector)drn.RelatedShape.Bounds.BottomLeft + (Vector)drn.RelatedShape.Bounds.TopRight) * Tables.SclFct["Length"] / 2.0);
-                var mat = ((Solid)drn).Material;
+                var mat = drn.Material;
                 double E = 1.0, ν = 0.0, K = 1.0, G = 1.0, kx = 1.0, ky = 1.0;
                 switch (mat.MaterialTypeName.Name) {
                     case "Mohr-Coulomb":
