@@ -386,7 +386,7 @@ namespace Synevan.Analysis.G2
                 ESupportType oldType = ESupportType.Free;   //531
                 if (edge.ContainsFeature(typeof(Support)))  //533
                 {
-                  supp = (Support)edge.FeatureOfType<Support>();//534
+                  supp = edge.FeatureOfType<Support>();//534
                   edge.Features.Remove(typeof(Support));    //535
                   oldType = supp.Type;                      //536
                   if (!OldFeature.ContainsKey(edge))        //537
@@ -432,7 +432,7 @@ namespace Synevan.Analysis.G2
             ValueOrEnum<EBCDisplacement> yDisp = null;      //563
             if (node.ContainsFeature(typeof(PlateBC)))      //565
             {
-              plateY = (PlateBC)node.FeatureOfType<PlateBC>();//566
+              plateY = node.FeatureOfType<PlateBC>();//566
               node.Features.Remove(typeof(PlateBC));        //567
               yDisp = plateY.YDisplacement;                 //568
               if (!OldFeature.ContainsKey(node))            //569
