@@ -195,7 +195,7 @@ namespace Synevan.Analysis.G2
 											ShapeResults shpRes = res[resTyp].ShapeResults[shp];
 											double ld = 0; // How far from line before exiting simplex
 
-											tSmp = (TreeSimplex)shpRes.Trees.FindSimplex(oldCrd, ref ip, shpRes.TreePoints, ref ld, null, newCrd);
+											tSmp = shpRes.Trees.FindSimplex(oldCrd, ref ip, shpRes.TreePoints, ref ld, null, newCrd);
 
 											if (tSmp != null)
 											{
