@@ -147,8 +147,8 @@ namespace Synevan.Analysis.G2
                 bool estrStruct = convertSolidGrp != null ? (Boolean)convertSolidGrp : false;
                 bool convert = typAsm == EFEType.SolidDrained ? estrSolid : estrStruct;
 
-                ESROption rdust = femTyp.GetType().GetField(femTyp.ToString()).FirstAttribute<AssociatedSROption>().SROption;
-                double rdn = ReductionOption != null && (ESROption)ReductionOption == rdust && anlPhs == EAnalysisPhase.StrengthReduction ? 1 / Val["RF"] : 1;
+                ESROption sro = femTyp.GetType().GetField(femTyp.ToString()).FirstAttribute<AssociatedSROption>().SROption;
+                double rdn = ReductionOption != null && (ESROption)ReductionOption == sro && anlPhs == EAnalysisPhase.StrengthReduction ? 1 / Val["RF"] : 1;
 
                 foreach (G2FENode nod in Asm.Fem.Nod[femTyp][EFEDofType.DisplacementGradient])
                 {
