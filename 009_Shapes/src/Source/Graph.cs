@@ -971,10 +971,10 @@ namespace Synevan.Shapes
         {
             HashSet<Edge> edges = new HashSet<Edge>();
             Dictionary< Edge, double> hash = new Dictionary<Edge, double>(); // hash<edge, 1> opposit-up; hash<edge, -1> same-up 
-            Face flange = Faces.FirstOrDefault(face => face.Type == FaceType.Hole && face.GetNodes().ContainsKey(node));
-            if (flange == null)
+            Face hole = Faces.FirstOrDefault(face => face.Type == FaceType.Hole && face.GetNodes().ContainsKey(node));
+            if (hole == null)
                 return edges;
-            foreach (EdgeKey item in flange.Edges)
+            foreach (EdgeKey item in hole.Edges)
             {
                 Edge edg = item.Edge;
                 if (!((edg.NodBgn.Position.Y > node.Position.Y) && (edg.NodEnd.Position.Y > node.Position.Y)))
@@ -1008,7 +1008,7 @@ namespace Synevan.Shapes
             }
             if (aux0 != null)
                 hash.Remove(aux0);
-            if (node0 != null && Math.Abs(node0.Position.Y - flange.Bounds.Top) < 1e-8)
+            if (node0 != null && Math.Abs(node0.Position.Y - hole.Bounds.Top) < 1e-8)
                 return edges;
             while (true)
             {
