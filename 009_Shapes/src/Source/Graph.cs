@@ -895,7 +895,7 @@ namespace Synevan.Shapes
         {
             HashSet<SynevanShape> trace = new HashSet<SynevanShape>();
             bool newSegment = true;
-            double gp = (pntRef.X - pntBgn.X) / (pntEnd.X - pntBgn.X);
+            double gp = (pntEnd.X != pntBgn.X) ? (pntRef.X - pntBgn.X) / (pntEnd.X - pntBgn.X) : (pntRef.Y - pntBgn.Y) / (pntEnd.Y - pntBgn.Y);
             Point bgn = pntBgn;
             Point end = pntEnd;
             SortedDictionary<double, Point> tempCross = CrossSectionPoints(pntBgn, pntEnd, false);
@@ -971,10 +971,10 @@ namespace Synevan.Shapes
         {
             HashSet<Edge> edges = new HashSet<Edge>();
             Dictionary< Edge, double> hash = new Dictionary<Edge, double>(); // hash<edge, 1> opposit-up; hash<edge, -1> same-up 
-            Face flange = Faces.FirstOrDefault(face => face.Type == FaceType.Hole && face.GetNodes().ContainsKey(node));
-            if (flange == null)
+            Face hole = Faces.FirstOrDefault(face => face.Type == FaceType.Hole && face.GetNodes().ContainsKey(node));
+            if (hole == null)
                 return edges;
-            foreach (EdgeKey item in flange.Edges)
+            foreach (EdgeKey item in hole.Edges)
             {
                 Edge edg = item.Edge;
                 if (!((edg.NodBgn.Position.Y > node.Position.Y) && (edg.NodEnd.Position.Y > node.Position.Y)))
@@ -1008,7 +1008,7 @@ namespace Synevan.Shapes
             }
             if (aux0 != null)
                 hash.Remove(aux0);
-            if (node0 != null && Math.Abs(node0.Position.Y - flange.Bounds.Top) < 1e-8)
+            if (node0 != null && Math.Abs(node0.Position.Y - hole.Bounds.Top) < 1e-8)
                 return edges;
             while (true)
             {
@@ -1025,7 +1025,7 @@ namespace Synevan.Shapes
                 }
                 if (aux0 != null)
                     hash.Remove(aux0);
-                if (node0 == null)
+                if (node0 == null || aux0 == null)
                     break;
             }
             return edges;
@@ -2030,7 +2030,8 @@ namespace Synevan.Shapes
                                     if (strType == "Beam") strType = "Plate";
                                     if (strType == "BeamBC") strType = "PlateBC";
 #pragma warning restore
-                                    Type type = types[strType];
+                                    Type type;
+                                    types.TryGetValue(strType, out type);
                                     SynevanShape shape = null;
                                     if (element == "Node.Features")
                                     {

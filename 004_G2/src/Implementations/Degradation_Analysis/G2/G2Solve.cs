@@ -147,8 +147,8 @@ namespace Synevan.Analysis.G2
                 bool estrStruct = convertSolidGrp != null ? (Boolean)convertSolidGrp : false;
                 bool convert = typAsm == EFEType.SolidDrained ? estrSolid : estrStruct;
 
-                ESROption rdust = femTyp.GetType().GetField(femTyp.ToString()).FirstAttribute<AssociatedSROption>().SROption;
-                double rdn = ReductionOption != null && (ESROption)ReductionOption == rdust && anlPhs == EAnalysisPhase.StrengthReduction ? 1 / Val["RF"] : 1;
+                ESROption sro = femTyp.GetType().GetField(femTyp.ToString()).FirstAttribute<AssociatedSROption>().SROption;
+                double rdn = ReductionOption != null && (ESROption)ReductionOption == sro && anlPhs == EAnalysisPhase.StrengthReduction ? 1 / Val["RF"] : 1;
 
                 foreach (G2FENode nod in Asm.Fem.Nod[femTyp][EFEDofType.DisplacementGradient])
                 {
@@ -344,8 +344,8 @@ namespace Synevan.Analysis.G2
             // remove inactive rows of quad when using smoothing
             if (option < 3 && Tran["q"] != null) ScaleQuad("q", Tran["q"]);
             if (OptCtr[EOptControl.OptMinimize] > 1) return; // leave it untransformed
-            List<int> blockPos = Quad["q"].FindBlocks(true);
-            double[] dummy = new double[Quad["q"].NumCol];
+            List<int> blockPos = Tran["q"].FindBlocks(true);
+            double[] dummy = new double[Tran["q"].NumCol];
             Tran["q"] = Tran["q"].RemoveBlocks(blockPos, ref dummy, true);
 
             // update dimensions of arrays
