@@ -438,7 +438,8 @@ namespace Synevan.Analysis.G2
                                         double sclFct = 1d / Mesh.SclFct;
                                         gblPnt = node.Crd.ToPoint();
                                         curPnt = gblPnt.Mult(sclFct);
-                                        distance = pleEdg.DistanceToPoint(curPnt, out gblPntOnEdge);
+                                        gblPntOnEdge = pile.BaseCrd().ToPoint();
+                                        distance = curPnt.DistanceToPoint(gblPntOnEdge);
                                         double zoneRad;
                                         if (curEZtyp == EElasticZone.Radius)
                                             zoneRad = pile.ElasticRadius;
