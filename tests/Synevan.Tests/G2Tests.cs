@@ -253,6 +253,16 @@ namespace Synevan.Tests
         }
 
         [Fact]
+        public void StrengthReductionAnalysisSchedulesTheStrengthReductionPhase()
+        {
+            var analysis = Analysis(new Stage(null), EAnalysisType.SRM2D);
+            Set(analysis, "Features", new Dictionary<Synevan.Shapes.SynevanFeature, Type>());
+
+            Assert.True((bool)typeof(G2Analysis).GetMethod("InitAnalysesList", Members).Invoke(analysis, null));
+            Assert.Equal(new[] { EAnalysisPhase.StrengthReduction }, Get<SortedList<EAnalysisType, List<EAnalysisPhase>>>(analysis, "AnalysesIni")[EAnalysisType.SRM2D].ToArray());
+        }
+
+        [Fact]
         public void StochasticParameterIsCollectedAndSetsTheRunsOfTheAnalysis()
         {
             var material = new Material { Name = "Clay", MaterialTypeName = new MaterialType("Tresca", EMaterialCategory.Soil) };

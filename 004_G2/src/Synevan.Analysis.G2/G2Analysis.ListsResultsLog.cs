@@ -66,7 +66,7 @@ namespace Synevan.Analysis.G2
 					{
 						AnalysesIni[Type].Add(EAnalysisPhase.Drained);
 					}
-					AnalysesIni[Type].Add(Type == EAnalysisType.SRM2D ? EAnalysisPhase.SRStab : EAnalysisPhase.SRM2d);
+					AnalysesIni[Type].Add(Type == EAnalysisType.SRM2D ? EAnalysisPhase.SRM2d : EAnalysisPhase.SRStab);
 					break;
                 case EAnalysisType.DynamicAnalysis2D:
                     if(Start == null)
