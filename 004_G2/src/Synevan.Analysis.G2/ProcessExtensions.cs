@@ -1627,6 +1627,8 @@ namespace Synevan.Analysis.G2
 
                             yld.Par["cc"] = (double)nodPar["cc"];
 
+                            yld.Par["σᵗ"] = 0;
+
                             yld.Par["sclFct"] = scaled ? 1 / Tables.SclFct["Stress"] : 1;
 
                             yld.Par["redFct"] = redFct;
@@ -1839,7 +1841,7 @@ namespace Synevan.Analysis.G2
                                             }
 
                                             //recalculate frictional angle
-                                            yld.Par["φ"] = Math.Asin((yld.Par["J2"] + yld.Par["σᵗ"]) / (yld.Par["I1"] - yld.Par["σᵗ"])) / (Math.PI / 180);
+                                            yld.Par["φ"] = Math.Asin((yld.Par["J2"] + yld.Par["σᵗ"]) / (yld.Par["I1"] - yld.Par["σᵗ"]));
 
                                             //update dynamic parameters
                                             yld.GetDynamicMC(0.01, 1);
