@@ -1584,6 +1584,20 @@ namespace Synevan.Numeric
                             res += 4.0 * IntTriAnl(dim, idx, factor);
                         }
                     }
+                    else if (ordTwo == 2)
+                    {
+                        //quadratic times quadratic nodes: 2L² - L at corners, 4·L·L at edges
+                        int[][] fctOne = nmbOne <= dim ? new[] { new[] { nmbOne, nmbOne }, new[] { nmbOne } } : new[] { new[] { nmbOne, nmbOne + 1 } };
+                        int[][] fctTwo = nmbTwo <= dim ? new[] { new[] { nmbTwo, nmbTwo }, new[] { nmbTwo } } : new[] { new[] { nmbTwo, nmbTwo + 1 } };
+                        foreach (int[] one in fctOne)
+                            foreach (int[] two in fctTwo)
+                            {
+                                idx = Vec.Init(new int[dim + 1], 0);
+                                foreach (int j in one.Concat(two))
+                                    idx[j % (dim + 1)]++;
+                                res += (one.Length == 1 ? -1.0 : nmbOne <= dim ? 2.0 : 4.0) * (two.Length == 1 ? -1.0 : nmbTwo <= dim ? 2.0 : 4.0) * IntTriAnl(dim, idx, factor);
+                            }
+                    }
                     break;
             }
             return res;
