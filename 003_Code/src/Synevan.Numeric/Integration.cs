@@ -116,6 +116,9 @@ namespace Synevan.Numeric
                             wgh[3] = 0.2393143352496832;
                             wgh[4] = 0.1184634425280945;
                             break;
+                        default:
+                            wgh = null;
+                            break;
                     }
                     break;
                 case 2: // 2d
@@ -245,6 +248,9 @@ namespace Synevan.Numeric
                         case 2:
                         case 3:  // 2 point rule
                             wgh[0] = wgh[1] = 0.5;
+                            break;
+                        default:
+                            wgh = null;
                             break;
                     }
                     break;
