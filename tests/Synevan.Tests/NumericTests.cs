@@ -73,6 +73,8 @@ namespace Synevan.Tests
             // the dense route joins the same way
             res = null;
             AssertClose(M.MatMul(x, ref res), M.ToSparse().MultV(x));
+            double[,] MtM = null;
+            AssertClose(M.Transpose().MatMul(M, ref MtM), M.Transpose().MatMul(A));
 
             // rows given as dictionaries of their nonzero entries by column, and a dictionary by row spread over columns in order
             var byRow = new CoordList();
@@ -216,7 +218,7 @@ namespace Synevan.Tests
         }
 
         [Fact]
-        public void GaussRuleIntegratesAQuadraticAndLagrangeShapesRecoverItsPoints()
+        public void GaussRuleIntegratesAQuadraticLagrangeShapesRecoverItsPointsAndUnknownOrdersAreRefused()
         {
             double[,] tri = { { 1, 1 }, { 4, 2 }, { 2, 5 } };
             double[][] triJag = tri.ToJagged();
@@ -239,6 +241,22 @@ namespace Synevan.Tests
             for (int d = 0; d < 2; d++)
                 for (int e = 0; e < 2; e++)
                     Assert.Equal(d == e ? 1.0 : 0.0, drv.Select((g, i) => g[d] * tri[i, e]).Sum(), 12);
+
+            // a 1D rule of an order without a scheme is refused, as in 2D and 3D
+            Assert.Throws<ArgumentOutOfRangeException>(() => Integration.GetLagrangeWeights(1, 4));
+            Assert.Throws<ArgumentOutOfRangeException>(() => Integration.GetGaussWeights(1, 10));
+        }
+
+        [Fact]
+        public void QuadraticShapeProductsIntegrateToTheQuadraticMassMatrix()
+        {
+            // triangle of area 180: corners 0-2, edge nodes 3 (0-1), 4 (1-2), 5 (2-0)
+            Assert.Equal(6.0, Lagrange.IntTriAnlNxN(2, 0, 2, 0, 2, 180), 9);
+            Assert.Equal(-1.0, Lagrange.IntTriAnlNxN(2, 0, 2, 1, 2, 180), 9);
+            Assert.Equal(0.0, Lagrange.IntTriAnlNxN(2, 0, 2, 3, 2, 180), 9);
+            Assert.Equal(-4.0, Lagrange.IntTriAnlNxN(2, 4, 2, 0, 2, 180), 9);
+            Assert.Equal(32.0, Lagrange.IntTriAnlNxN(2, 3, 2, 3, 2, 180), 9);
+            Assert.Equal(16.0, Lagrange.IntTriAnlNxN(2, 3, 2, 5, 2, 180), 9);
         }
     }
 }

@@ -1154,6 +1154,7 @@ namespace Synevan.Numeric
         public static double[,] MatMul(this double[,] A, Sparse B, int rowStr = 0, int rowStp = -1)
         {
             rowStp = (rowStp == -1) ? A.GetLength(0) : rowStp;
+            B = B.Transpose();
             int m = rowStp - rowStr;
             int n = B.NumRow;
             double[,] res = new double[m, n];
